@@ -1,0 +1,14 @@
+using System;
+
+namespace Bravivia.Infrastructure;
+
+/// <summary>
+/// Online defaults to false and PendingDownloads to null, so callers omitting them report offline
+/// with no download count.
+/// </summary>
+public sealed record SynchronizationHealth(string State, int Pending, int Conflicts, long Cursor, DateTimeOffset? LastSuccess, string? Error, bool Online = false, long? PendingDownloads = null);
+public sealed record SyncUploadReceipt(string OperationId, long Cursor, bool Replayed, string Status, string? Error = null);
+/// <summary>
+/// PendingDownloads stays null when the server response carries no download count.
+/// </summary>
+public sealed record SyncUploadResponse(SyncUploadReceipt[] Results, long? PendingDownloads = null);

@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+
+namespace Bravivia.Core;
+
+/// <summary>
+/// One entry per table, holding its row count and a SHA-256 checksum for comparing the copy.
+/// </summary>
+public sealed record MigrationTableValidation(string Table, long Rows, string Sha256);
+
+public sealed record DatabaseMigrationResult(
+    string BackupPath,
+    IReadOnlyList<MigrationTableValidation> Tables,
+    bool Verified);

@@ -1,0 +1,30 @@
+using System;
+using System.Globalization;
+
+namespace Bravivia.Desktop;
+
+sealed class CountRow
+{
+    public CountRow(Core.StockLot lot, string currency, string basis)
+    {
+        Lot = lot;
+        // The counted quantity starts at the expected balance, floored at zero so a negative
+        // balance is never prefilled.
+        Actual = Math.Max(0m, lot.Balance).ToString("#,##0.###", CultureInfo.InvariantCulture);
+        // When basis is "USD" the stored unit cost is divided by 100 before exchange, so 250
+        // becomes 2.50; other bases pass through unchanged.
+        Cost = Ui.Exchange(lot.UnitCost / (basis == "USD" ? 100m : 1m), basis, currency).ToString("#,##0.#########", CultureInfo.InvariantCulture);
+    }
+
+    public Core.StockLot Lot { get; }
+    public string Product => Lot.Product;
+    public string Unit => Lot.Unit;
+    /// <summary>
+    /// Lots with an empty code show a fixed Arabic label instead.
+    /// </summary>
+    public string Batch => Lot.Code.Length == 0 ? "دون دفعة" : Lot.Code;
+    public string Expiry => Lot.Expiry ?? "غير محدد";
+    public string Expected => Lot.Balance.ToString("#,##0.###", CultureInfo.InvariantCulture);
+    public string Actual { get; set; }
+    public string Cost { get; set; }
+}
