@@ -1,4 +1,4 @@
-using Bravivia.Contracts; using Bravivia.Core; using System.Text.Json;
+using Bravivia.Contracts; using Bravivia.Core; using System.Text.Json; using Payment = Bravivia.Core.Payment;
 namespace Bravivia.Application;
 public static class BusinessCommands
 {

@@ -11,3 +11,8 @@ public sealed record DatabaseMigrationResult(
     string BackupPath,
     IReadOnlyList<MigrationTableValidation> Tables,
     bool Verified);
+
+/// <summary>
+/// A company file copied from a snapshot under a new database identity.
+/// </summary>
+public sealed record StandaloneForkResult(string Path, string SourceDatabaseId, string NewDatabaseId);

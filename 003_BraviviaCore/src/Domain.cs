@@ -91,3 +91,11 @@ public static class Passwords
         return System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(hash, Convert.FromBase64String(parts[2]));
     }
 }
+public static class MoneyShares
+{
+    /// <summary>
+    /// The share of value that part is of whole, rounded like Money.Round: 1000.ProRate(1, 3)
+    /// gives 333.
+    /// </summary>
+    public static long ProRate(this long value, long part, long whole) => whole == 0 ? 0 : Money.Round((decimal)value * part / whole);
+}

@@ -17,3 +17,17 @@ public record Product(long Id, string Name, string Barcode, string Category, str
 }
 
 public record Contact(long Id, string Name, string Kind, string Phone, long Limit, long Balance);
+
+/// <summary>
+/// A selling or purchase unit of a product; Factor is how many base units one of it holds.
+/// </summary>
+public record ProductUnit(string Name, decimal Factor, bool PurchaseDefault, bool SaleDefault);
+
+public record NamedOption(long Id, string Name, bool Active);
+
+/// <summary>
+/// POS screen layout: the order and visibility of categories and products.
+/// </summary>
+public record PosLayout(IReadOnlyList<PosCategory> Categories, IReadOnlyList<PosProduct> Products);
+public record PosCategory(string Name, int Order, bool Visible);
+public record PosProduct(long Id, int Order, bool Visible);

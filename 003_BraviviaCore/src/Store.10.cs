@@ -82,7 +82,7 @@ public sealed partial class Store : IDisposable {
     ("u", User?.Id), ("t", Now), ("a", action), ("d", detail));
 
   /// <summary>Validates username/password or the per-account PIN and opens a local session.</summary>
-  public Session Login(string username, string password, bool usePin = false) {
+  public Session Login(string username, string password, bool usePin = false, bool requireActive = true) {
     User = null; var result = Atomic(() => {
     var table = Table("SELECT * FROM users WHERE username=$u COLLATE NOCASE", ("u", username.Trim()));
     if (table.Rows.Count == 0) throw new BusinessException("اسم المستخدم أو كلمة المرور غير صحيح.");
@@ -92,7 +92,7 @@ public sealed partial class Store : IDisposable {
     if (locked is not null && DateTimeOffset.Parse(locked, CultureInfo.InvariantCulture) > DateTimeOffset.UtcNow) throw new BusinessException("الحساب مقفل مؤقتًا؛ حاول بعد خمس دقائق.");
     string value = usePin ? Passwords.NormalizePin(password) : password;
     string stored = usePin ? row["pin"] as string : row["password"] as string;
-    bool ok = Convert.ToInt64(row["active"]) == 1 && stored is not null &&
+    bool ok = (!requireActive || Convert.ToInt64(row["active"]) == 1) && stored is not null &&
               (!usePin || Regex.IsMatch(value, "^[0-9]{4,8}$")) && Passwords.Verify(value, stored);
     // A failed check returns the negated id instead of throwing, so the transaction still commits
     // and the failure counter is then written in its own transaction by LoginFailed. Throwing here

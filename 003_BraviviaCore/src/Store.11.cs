@@ -36,7 +36,7 @@ public sealed partial class Store : IDisposable
         }
     }
 
-    private string CheckDate(string? date)
+    private string CheckDate(string? date = null)
     {
         date ??= Today;
         // Dates must be exactly yyyy-MM-dd and not after today. Back-dating needs admin or

@@ -128,7 +128,7 @@ public sealed partial class Store : IDisposable
         if (limit is < 1 or > 500) throw new BusinessException("Invalid synchronization batch size.");
         // Pending rows are ordered by their sequence (zero when none is recorded), then by
         // creation time and ID, so uploads preserve local operation order.
-        return Table("SELECT o.envelope FROM sync_outbox o LEFT JOIN sync_sequences s ON s.sequence_key='outbox:'||o.operation_id WHERE o.state='pending' AND o.actor_user_id=$u ORDER BY COALESCE(s.value,0),o.created,o.operation_id LIMIT $limit", ("u", user.Id), ("limit", limit))
+        return Table("SELECT o.envelope FROM sync_outbox o LEFT JOIN sync_sequences s ON s.sequence_key='outbox:'||o.operation_id WHERE o.state='pending' AND o.actor_user_id=$u ORDER BY COALESCE(s.value,0),o.created,o.operation_id LIMIT $limit", ("u", user.Id), ("limit", limit)).Rows
             .Cast<DataRow>().Select(r => JsonSerializer.Deserialize<SyncCommandEnvelope>((string)r[0])!).ToList();
     }
 
@@ -174,7 +174,7 @@ public sealed partial class Store : IDisposable
 
     public IReadOnlyList<SyncConflict> SynchronizationConflicts() {
         Need("admin");
-        return Table("SELECT operation_id,envelope,error,created FROM sync_outbox WHERE state='conflict' ORDER BY created")
+        return Table("SELECT operation_id,envelope,error,created FROM sync_outbox WHERE state='conflict' ORDER BY created").Rows
             .Cast<DataRow>().Select(r => new SyncConflict((string)r[0], JsonSerializer.Deserialize<SyncCommandEnvelope>((string)r[1])!.Method, (string)r[2], (string)r[3])).ToList();
     }
     public void RetrySynchronizationConflict(string operationId) {

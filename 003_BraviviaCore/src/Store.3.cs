@@ -76,9 +76,10 @@ public sealed partial class Store:IDisposable
  // history cannot be replayed without changing later costs.
  if(Math.Abs(stock)>9_000_000_000_000||(stock==0&&value!=0)||(stock>0&&value<0)||(stock<0&&value>0))throw new BusinessException("تعذر حذف الفاتورة دون تغيير تكلفة حركات لاحقة للصنف: "+product.Name);
  result.Add(new DeletionStock(product.Id,stock,value,cost));}return result;}
- public void DeleteDocument(long id,string password,string reason){using(BeginSyncCommand("DeleteDocument",(id,reason))){
-  Need("admin");InvoiceDeletionGuard.ValidatePassword(id,password,reason);
-  InvoiceDeletionGuard.ValidateIntegrity(GetInvoice(id),SqlCounts());
+ public void DeleteDocument(long id,string password,string reason){using(BeginSyncCommand("DeleteDocument",new{id,reason})){
+  Need("admin");Required(reason,"سبب الحذف");
+  // The deletion password is the day of deletion; a replay recomputes it from its business date.
+  if(password!=InvoiceDeletionPassword(DateOnly.ParseExact(Today,"yyyy-MM-dd",CultureInfo.InvariantCulture)))throw new BusinessException("كلمة مرور حذف الفاتورة غير صحيحة.");
   // The snapshot name carries the invoice id and a fresh GUID, so repeated deletions of the same
   // invoice never overwrite an earlier backup.
   string backup=System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Path)!,"Backups",
@@ -86,110 +87,32 @@ public sealed partial class Store:IDisposable
   // The snapshot is taken before the transaction starts, so a copy exists even if the deletion
   // later fails partway.
   Snapshot(backup);Atomic(()=>{
-   // Once a sale is queued in the sync outbox, it may already be on the server. Deleting it
-   // locally would split the two copies.
-   var doc=Row("SELECT * FROM documents WHERE id=$id",("id",id));if((string)doc["kind"]=="sale"&& ScalarLong("SELECT COUNT(*) FROM sync_outbox WHERE table_name='documents' AND record_key=$k",("k",Invariant.Text(doc["number"])))>0)throw new BusinessException("لا يمكن حذف فاتورة بيع تمت مزامنتها مع الخادم.");
-   CompleteApproval((long)doc["approval_id"]);
-   string table=(string)doc["kind"]=="sale"?"sale_lines":"purchase_lines";
-   // The purged_* rows record what the deleted invoice touched: products, weighed references, the
-   // supplier invoice number and the paid amounts. INSERT OR IGNORE and ON CONFLICT keep repeated
-   // deletions from failing on duplicates.
-   Execute("INSERT OR IGNORE INTO purged_invoice_stock(product_id) SELECT product_id FROM movements WHERE document_id=$d",("d",id));
-   Execute("INSERT OR IGNORE INTO purged_invoice_references(kind,value) SELECT DISTINCT $k,value FROM movements WHERE document_id=$d AND COALESCE(value,'')<>''",("k","weighted_ref"),("d",id));
-   Execute("INSERT OR IGNORE INTO purged_invoice_references(kind,value) SELECT DISTINCT $k,b.weighed_ref FROM movements m JOIN batches b ON b.id=m.batch WHERE m.document_id=$d AND COALESCE(b.weighed_ref,'')<>''",("k","weighted_ref"),("d",id));
-   if((string)doc["kind"]=="purchase")Execute("INSERT INTO purged_invoice_references(kind,value) VALUES($k,$v) ON CONFLICT DO NOTHING",("k","supplier_invoice"),("v",doc["supplier_invoice"]));
-   // Paid amounts accumulate in one row, so several payments add up to a single total.
-   foreach(DataRow pay in Table("SELECT amount FROM payments WHERE $d IN(sale_invoice,purchase_invoice)",("d",id)).Rows)Execute("INSERT INTO purged_invoice_references(kind,value) VALUES($k,$p) ON CONFLICT DO UPDATE SET value=purged_invoice_references.value+$p",("k","paid_operations"),("p",pay[0]));
-   if((string)doc["kind"]=="sale"&&ScalarLong("SELECT COALESCE(SUM(amount),0) FROM payments WHERE sale_invoice=$d",("d",id))>0)Execute("INSERT INTO purged_invoice_references(kind,value) VALUES($k,'1') ON CONFLICT DO NOTHING",("k","prior_settlement"));
-  foreach(DataRow row in Table("SELECT id,debited_invoice FROM payments WHERE sale_invoice=$d AND debited_invoice IS NOT NULL",("d",id)).Rows){InvoiceDeletionGuard.ValidatePaymentDetachment(1);Execute("UPDATE payments SET sale_invoice=NULL WHERE id=$i",("i",row[0]));Audit("payment_detached_before_invoice_delete","{\"payment\":"+row[0]+",\"invoice\":"+id+"}");}
-  foreach(DataRow row in Table("SELECT id FROM payments WHERE purchase_invoice=$d",("d",id)).Rows){
-   if(Table("SELECT j.id FROM journals j WHERE j.reference=$n AND j.source='payment' AND j.document_id IS NULL AND NOT EXISTS(SELECT 1 FROM payments x WHERE x.journal_id=j.id)",("n",row[0])).Rows.Count!=1)throw new BusinessException("لا يمكن حذف الفاتورة لأن حركة سداد مرتبطة بها غير صالحة للتحقق.");}
-  // Purchases get no replayed stock. Their movements are reversed through compensating batches
-  // further down.
-  var replacementStock=(string)doc["kind"]=="sale"?StockWithoutInvoice(id):new List<DeletionStock>();
-  if((string)doc["kind"]=="sale"){var pendingSales=new Dictionary<long,SaleStockRow>();foreach(DataRow item in Table("SELECT product_id,qty FROM sale_lines WHERE document_id=$d",("d",id)).Rows)SaleStockLedger.Add(pendingSales,(long)item[0],(long)item[1]);var repliedStock=replacementStock.ToDictionary(r=>r.Product);
-   foreach(var target in pendingSales.Values){long signed=-target.Qty;
-    var movements=Table("SELECT * FROM movements WHERE product_id=$p AND document_id=$d ORDER BY record_order",("p",target.Product),("d",id)).Rows.Cast<DataRow>().ToList();
-    bool sourcePresent=repliedStock.ContainsKey(target.Product);bool valuationConsumed=SaleStockLedger.CanConsumeValuation(sourcePresent,signed);
-    // The invoice's movement count must match the pattern its kind implies, including an optional
-    // valuation pair, and one movement must carry exactly the sold quantity. Any other shape means
-    // the rows were edited.
-    int expected=movements.Count+(valuationConsumed?2:(sourcePresent?0:1));if(signed!=0)expected++;if(movements.Count!=expected||!movements.Any(m=>(long)m["qty"]==signed))throw new BusinessException("حركة المخزون مفقودة أو تغيرت؛ لا يمكن حذف الفاتورة بأمان.");
-    // Remaining FIFO starts from the stock recorded on the invoice's last movement and is reduced
-    // by each non-valuation movement.
-    long originalSourceStock=(long)movements[^1]["stock"];long qty=0,value=0;long? valuedVersion=null;decimal lastCost=0;long remainingFifo=originalSourceStock;
-    foreach(var move in valuationConsumed?movements.SkipLast(2):movements)
-    {
-     long n=(long)move["qty"],v=(long)move["value"];string source=(string)move["source"];
-     if(source!="stock_valuation")remainingFifo=checked(remainingFifo-n);
-     if(source!="stock_valuation"&& n>0&&((move["batch"]==DBNull.Value&&(valuedVersion==(long?)null))||(move["batch"]!=DBNull.Value&&ScalarLong("SELECT establishes_cost FROM batches WHERE id=$b",("b",move["batch"]))>0&&(valuedVersion==(long?)null||valuedVersion!=(long)move["batch"]))))valuedVersion=(long?)move["batch"];
-     bool source9=AllowNegativeStock&&remainingFifo<0 ||(valuedVersion!=null&&ScalarLong("SELECT COUNT(*) FROM movements WHERE document_id=$d AND batch=$v",("d",id),("v",valuedVersion))>0);
-     bool latest=qty+n==0;long? row=move["batch"]==DBNull.Value?null:(long)move["batch"];var bal=LotStock(target.Product,row);if(bal.n!=n||bal.v!=v||!source9)throw new BusinessException("حركة المخزون مفقودة أو تغيرت؛ لا يمكن حذف الفاتورة بأمان.");
-     qty=checked(qty+n);value=checked(value+v);long correctValue=value;
-     if(latest&&(SourceOppositeStock(target.Product,row)!=0))throw new BusinessException("لا يمكن حذف الفاتورة لأن حركة المخزون ليست آخر حركة لهذه الدفعة.");
-     if(qty!=0){if(AllowNegativeStock){long delta=checked((long)move["stock"]-qty);correctValue=checked(value+(n==0?Math.Sign(qty)*(long)Math.Ceiling((decimal)Math.Abs(qty)*(delta-1)/delta):checked(delta*v/n)));}
-      else{long sold=0;decimal? precise=null;foreach(var row2 in Table("SELECT * FROM movements WHERE product_id=$p AND batch IS NOT NULL AND (qty>0 OR source<>'stock_valuation') ORDER BY record_order",("p",target.Product)).Rows.Cast<DataRow>()){long q=(long)row2["qty"];if(row2["batch"]!=DBNull.Value&&(long)row2["batch"]==(long)move["batch"]){if(sold+q==qty)precise=v*1000m/n;break;}sold=checked(sold+q);}
-       if(precise.HasValue)correctValue=value-(long)Math.Round(Math.Abs(qty)*precise.Value/1000m,MidpointRounding.AwayFromZero);}
-      // Later synced sales/purchases may depend on the old reported cost. Keep the historical adjustment only when no later cost dependency exists.
-      long dependents=ScalarLong("SELECT COUNT(*) FROM movements WHERE product_id=$p AND row_order>$o AND source NOT IN('sale','purchase','return','stock_valuation') AND value<>0",("p",target.Product),("o",move["row_order"]))
-       +ScalarLong("SELECT COUNT(*) FROM movements WHERE product_id=$p AND row_order>$o AND COALESCE(source,'')<>'stock_valuation' AND COALESCE(value,0)<>0 AND (qty>0 OR batch IN(SELECT batch FROM movements WHERE document_id=$d))",("p",target.Product),("o",move["row_order"]),("d",id));
-      // Cost per 1000 units follows the remaining quantity. When stock is exhausted, it falls back
-      // to the movement's own unit cost.
-      if(dependents>0&&latest&&correctValue!=value)throw new BusinessException("لا يمكن حذف الفاتورة لأن بيعات مزامنة لاحقة اعتمدت على تكلفة هذه الدفعة. عالج الحركات اللاحقة أولًا.");value=correctValue;lastCost=qty>0?value*1000m/qty:remainingFifo==0?v*1000m/n:lastCost;}}
-    long replacement=repliedStock.Remove(target.Product,out var repliedStockRow)?Valuation.Next(1,0,qty,value,lastCost,null):0;if(replacement!=0)valuedVersion=null;
-    if(Math.Abs(value)>9_000_000_000_000||(qty==0&&value!=0)||(qty>0&&value<0)||(qty<0&&value>0))throw new BusinessException("تعذر حذف الفاتورة دون تغيير تكلفة حركات لاحقة للصنف ذي الرقم "+target.Product);
-    // The invoice movements are deleted before the return batch and the stock row are written, so
-    // the product's stock reflects only the restored quantity.
-    Execute("DELETE FROM movements WHERE product_id=$p AND document_id=$d",("p",target.Product),("d",id));
-    if(valuedVersion!=null)Execute("UPDATE batches SET establishes_cost=0 WHERE id=$i",("i",valuedVersion));
-    if(qty!=0)CreateBatch(target.Product,doc,Math.Abs(qty),Math.Abs(value),"return","استرجاع كمية الفاتورة المحذوفة");
-    // This is an upsert, so a product with no stock row gets one, and an existing row is
-    // overwritten with the recomputed quantity.
-    Execute("INSERT INTO stock(product_id,qty,counted_at) VALUES($p,$q,$n) ON CONFLICT(product_id) DO UPDATE SET qty=excluded.qty,counted_at=excluded.counted_at",("p",target.Product),("q",qty),("n",Now));
-    var product=ProductById(target.Product);
-    // A positive replacement debits 1400 and credits 5000. A negative one does the reverse. The
-    // entry is dated in the current open period.
-    if(replacement!=0)Journal(CurrentOpenDate(),$"تسوية تكلفة {product.Name} لحذف الفاتورة #{doc["number"]}","return",null,new[]{new Posting(replacement<0?"5000":"1400",Math.Abs(replacement),0),new Posting(replacement<0?"1400":"5000",0,Math.Abs(replacement))});
-    StockChanged(target.Product,signed,"return","حذف فاتورة #"+doc["number"],id);
-   }}
-   else foreach(DataRow m in Table("SELECT product_id,qty,value,unit,price,batch FROM movements WHERE document_id=$d",("d",id)).Rows){long p=(long)m[0];
-    var line=Row("SELECT factor,cost FROM purchase_lines WHERE document_id=$d AND product_id=$p AND unit=$u AND price=$i LIMIT 1",("d",id),("p",p),("u",m[3]),("i",m[4]));
-    CreateBatch(p,doc,(long)m[1],(long)m[2],"purchase_delete","حذف فاتورة #"+doc["number"],weight:InPackage(line["factor"],(long)m[1]),settings:PurchaseInvoiceBatchSettings((long)line["cost"],(long)m[5]));}
-   foreach(DataRow r in Table("SELECT id,journal_id FROM returns WHERE document_id=$d",("d",id)).Rows)
-    if((string)doc["kind"]!="sale"||Table("SELECT 1 FROM journals j WHERE j.id=$ordinary AND (j.source<>'sale' OR COALESCE(j.document_id,0)<>$d)",("ordinary",r[1]),("d",id)).Rows.Count>0)ReverseJournal((long)r[1]);else Execute("DELETE FROM journals WHERE id=$j",("j",r[1]));
-   foreach(DataRow r in Table("SELECT id FROM returns WHERE document_id=$d",("d",id)).Rows){Execute("DELETE FROM return_lines WHERE return_id=$r",("r",r[0]));Execute("DELETE FROM returns WHERE id=$r",("r",r[0]));}
-   // The payment is released from the invoice and its amount becomes its remaining credit plus
-   // what this invoice used.
-   foreach(DataRow r in Table("SELECT id,journal_id,debited_invoice,amount FROM payments WHERE $d IN(sale_invoice,purchase_invoice)",("d",id)).Rows){if(r[2]!=DBNull.Value)InvoiceDeletionGuard.ValidatePaymentDetachment(1);Execute("UPDATE payments SET sale_invoice=NULL,amount=credit_remaining+$used WHERE id=$p",("p",r[0]),("used",r[3]));}
-   foreach(DataRow r in Table("SELECT p.id,p.journal_id,j.id ordinary FROM payments p LEFT JOIN journals j ON j.reference=p.id AND j.source='payment' AND j.document_id IS NULL WHERE p.purchase_invoice=$d",("d",id)).Rows)
-    {if(r[2]==DBNull.Value)throw new BusinessException("لا يمكن حذف الفاتورة لأن حركة سداد مرتبطة بها غير صالحة للتحقق.");InvoiceDeletionGuard.ValidateLinkedPaymentDeletion(1);if((long)Row("SELECT amount FROM payments WHERE id=$p",("p",r[0]))["amount"]!=(long)ScalarLong("SELECT COALESCE(ABS(SUM(CASE WHEN l.account='1300' THEN l.debit-l.credit ELSE l.credit-l.debit END)),0) FROM journal_lines l WHERE l.journal_id=$j AND l.account IN('1300','2200')",("j",r[1])))throw new BusinessException("لا يمكن حذف الفاتورة لأن حركة سداد مرتبطة بها مقسومة على أكثر من جهة.");
-     // Each other invoice this payment settled has its paid amount reduced, and its pending outbox
-     // entries are dropped.
-     foreach(DataRow apply in Table("SELECT * FROM payment_applications WHERE payment_id=$p",("p",r[0])).Rows){string invoiceId=Invariant.Text(apply["purchase_invoice"]);if(invoiceId!="#"&&invoiceId!="*"){var invoice=Row("SELECT number,contact_id FROM documents WHERE id=$d",("d",long.Parse(invoiceId,CultureInfo.InvariantCulture)));Execute("UPDATE documents SET paid_amount=paid_amount-$a WHERE id=$d",("a",apply["amount"]),("d",long.Parse(invoiceId,CultureInfo.InvariantCulture)));foreach(DataRow outbox in Table("SELECT id FROM sync_outbox WHERE table_name='documents' AND record_key=$i",("i",SyncKeys.Document(invoiceId,Invariant.Text(invoice["number"]),Invariant.Text(invoice["contact_id"])))).Rows)Execute("DELETE FROM sync_outbox WHERE id=$i",("i",outbox[0]));}Execute("DELETE FROM payment_applications WHERE id=$i",("i",apply["id"]));}
-     ReverseJournal((long)r[1],replaceOrdinary:true,converted:true);}
-   foreach(DataRow move in Table("SELECT id,source,batch,qty,value,product_id FROM movements WHERE document_id=$d",("d",id)).Rows){long source=(long)move["id"],batch=(long)move["batch"],qty=(long)move["qty"],value=(long)move["value"];string kind=(string)move["source"];
-    if(kind=="sale"||kind=="purchase")continue;if(qty==0&&(long)move["value"]==0)continue;
-    if(kind=="return")value=(long)Row("SELECT value FROM movements WHERE batch=$b AND qty<0 AND id<>$i",("b",batch),("i",source))["value"];
-    else if(qty>0&&ScalarLong("SELECT COUNT(*) FROM movements WHERE batch=$b AND id<>$i",("b",batch),("i",move["id"]))>0)throw new BusinessException("لا يمكن حذف الفاتورة لأن حركاتها مستعملة في دفعة/مخزن آخر.");
-    long other=ScalarLong("SELECT COUNT(*) FROM movements WHERE batch=$b AND id<>$i",("b",batch),("i",source));
-    long remaining=ScalarLong("SELECT COALESCE(qty,0) FROM batch_balances WHERE batch=$b",("b",batch));
-    if(other==0){if(remaining!=0)throw new BusinessException("لا يمكن حذف الفاتورة لأن الدفعة تغيرت.");}
-    else{if(qty<=0||remaining+qty>(long)Row("SELECT qty FROM batches WHERE id=$b",("b",batch))["qty"])throw new BusinessException("لا يمكن حذف الفاتورة لأن كمية الدفعة تغيرت.");
-     Execute("INSERT INTO batch_balances(batch,qty) VALUES($b,$q) ON CONFLICT(batch) DO UPDATE SET qty=excluded.qty",("b",batch),("q",remaining+qty));
-     Execute("INSERT INTO batch_remaining_balances(batch,qty) VALUES($b,$q) ON CONFLICT(batch) DO UPDATE SET qty=excluded.qty",("b",batch),("q",remaining+qty));}
-    bool latest=ScalarLong("SELECT COUNT(*) FROM movements WHERE stock_id=$s AND id>$i",("s",move["source"]),("i",move["id"]))==0;
-    // The guarded UPDATE touches only rows whose stock and value still equal the removed amounts.
-    // Later rows that fail this check abort the whole deletion.
-    if(!latest)ScalarLong("UPDATE movements SET stock=stock-$q,value=value-$v WHERE id=$i AND stock=$q AND value=$v",("q",qty),("v",value),("i",move["id"]));
-    foreach(DataRow after in Table("SELECT id,qty,value FROM movements WHERE stock_id=$s AND id>$i ORDER BY id",("s",move["source"]),("i",move["id"])).Rows){
-     if(ScalarLong("UPDATE movements SET stock=stock-$q,value=value-$v WHERE id=$i AND stock=$q AND value=$v",("q",qty),("v",value),("i",after[0]))!=1)throw new BusinessException("لا يمكن حذف الفاتورة لأن حركة لاحقة في المخزن والدفعة تغيرت.");}
-    // Warehouse totals are floored at zero so a subtraction never leaves negative quantity or
-    // value.
-    if(latest)Execute("UPDATE warehouse_stock SET qty=MAX(0,qty-$q),value=MAX(0,value-$v) WHERE warehouse=$w AND product_id=$p",
-     ("q",qty),("v",value),("w",move["source"]),("p",move["product_id"]));}
-   // Child rows are deleted before the document row, after every reversal above has read them.
-   Execute($"DELETE FROM {table} WHERE document_id=$d",("d",id));Execute("DELETE FROM movements WHERE document_id=$d",("d",id));Execute("DELETE FROM journals WHERE document_id=$d",("d",id));Execute("DELETE FROM documents WHERE id=$d",("d",id));
-   string deleted=(string)doc["kind"]+" رقم "+doc["number"];Audit("invoice_deleted",deleted+" — "+reason,"warning");
+   var found=Table("SELECT * FROM documents WHERE id=$id",("id",id));if(found.Rows.Count!=1)throw new BusinessException("الفاتورة غير موجودة.");var doc=found.Rows[0];
+   if(doc["deleted_at"] is string)throw new BusinessException("الفاتورة محذوفة.");
+   // Every product the invoice moved is replayed without it first; a later movement that relied on
+   // its stock or cost refuses the deletion before anything changes.
+   var replacementStock=StockWithoutInvoice(id);
+   _deletingInvoiceId=id;
+   try{
+    // Lots give back exactly what the invoice's movements took from or added to them.
+    foreach(DataRow lot in Table("SELECT lm.lot_id,SUM(lm.qty) qty FROM stock_lot_movements lm JOIN movements m ON m.id=lm.movement_id WHERE m.document_id=$d GROUP BY lm.lot_id",("d",id)).Rows)Execute("UPDATE stock_lots SET qty=qty-$q WHERE id=$l",("q",lot["qty"]),("l",lot["lot_id"]));
+    Execute("DELETE FROM stock_lot_movements WHERE movement_id IN(SELECT id FROM movements WHERE document_id=$d)",("d",id));
+    Execute("DELETE FROM movements WHERE document_id=$d",("d",id));
+    foreach(var stock in replacementStock)Execute("UPDATE products SET stock=$s,value=$v,last_cost=$c WHERE id=$p",("s",stock.Stock),("v",stock.Value),("c",stock.Cost.ToString(CultureInfo.InvariantCulture)),("p",stock.Product));
+    // Child rows are deleted before the rows they reference, after every reversal above has read
+    // them.
+    Execute("DELETE FROM sale_consumptions WHERE line_id IN(SELECT id FROM document_lines WHERE document_id=$d)",("d",id));
+    Execute("DELETE FROM return_line_analytics WHERE return_id IN(SELECT id FROM returns WHERE document_id=$d)",("d",id));
+    Execute("DELETE FROM line_analytics WHERE line_id IN(SELECT id FROM document_lines WHERE document_id=$d)",("d",id));
+    Execute("DELETE FROM returns WHERE document_id=$d",("d",id));
+    Execute("DELETE FROM payments WHERE document_id=$d",("d",id));
+    Execute("DELETE FROM journal_lines WHERE journal_id IN(SELECT id FROM journals WHERE document_id=$d)",("d",id));
+    Execute("DELETE FROM journals WHERE document_id=$d",("d",id));
+    Execute("DELETE FROM document_lines WHERE document_id=$d",("d",id));Execute("DELETE FROM documents WHERE id=$d",("d",id));
+    // The request key stays as a tombstone, so the same submission can never post again.
+    Execute("INSERT INTO deleted_document_requests(request_key,deleted_at) VALUES($k,$t)",("k",doc["request_key"]),("t",Now));
+   }finally{_deletingInvoiceId=0;}
+   string deleted=(string)doc["kind"]+" رقم "+doc["number"];Audit("invoice_deleted",deleted+" — "+reason);
    return 0;
   });}
  }

@@ -97,28 +97,21 @@ foreach(var row in rows)
     // since the preview.
     var existing=new HashSet<long>();foreach(var code in codes)if(Scalar("SELECT product_id FROM product_barcodes WHERE barcode=$b",("b",code))is long barcodeOwner)existing.Add(barcodeOwner);
     if(existing.Count>1)throw new BusinessException("الباركودات مرتبطة بأصناف مختلفة.");
-    var prices=new[]{row.PurchaseUnit.Length>0?new ProductUnit(row.PurchaseUnit,row.PurchaseFactor,false,true):null,
-        row.SaleUnit.Length>0?new ProductUnit(row.SaleUnit,row.SaleFactor,false,false):null}
-        .Where(u=>u!=null).Cast<ProductUnit>().ToArray();
-    // Unit validation is skipped when a sale price is given.
-    if(row.SalePrice==null)Products.ValidateUnits(new Product{Unit=row.Unit,Price=ImportMinor(row.Price),Kind=row.Kind},prices);
     if(existing.Count==0)
     {
-        Execute("INSERT INTO products(name,category,kind,unit,price,metadata,active) VALUES($n,$c,$k,$u,$p,'',1)",
-            ("n",row.Name.Trim()),("c",row.Category.Trim()),("k",row.Kind),("u",row.Unit.Trim()),("p",ImportMinor(row.Price)));
+        Execute("INSERT INTO products(name,barcode,category,unit,price,minimum,active,kind) VALUES($n,$b,$c,$u,$p,$m,1,$k)",
+            ("n",row.Name.Trim()),("b",row.Barcode.Trim().Length>0?row.Barcode.Trim():null),("c",row.Category.Trim()),("u",row.Unit.Trim()),("p",ImportMinor(row.Price)),("m",Money.Round(row.Minimum*1000)),("k",row.Kind));
         long product=Id;created++;
-        foreach(var (alias,factor) in new[]{(row.PurchaseUnit,row.PurchaseFactor),(row.SaleUnit,row.SaleFactor)})
-            if(alias.Length>0){ValidateUnitConversion(row.Unit.Trim(),alias.Trim(),factor);Execute("INSERT INTO unit_conversions VALUES($p,$a,$f) ON CONFLICT DO NOTHING",("p",product),("a",alias.Trim()),("f",factor));}
         // Only the row's primary barcode is stored as primary; the others are additional.
-        foreach(var c in codes)Execute("INSERT INTO product_barcodes VALUES($b,$p,$i)",("b",c),("p",product),("i",c==row.Barcode?1:0));
-        ApplyPriceList(product,row);
+        foreach(var c in codes)Execute("INSERT INTO product_barcodes VALUES($b,$p,$i)",("b",c),("p",product),("i",c==row.Barcode.Trim()?1:0));
+        ImportUnits(product,row);
     }
     else if(updateExisting)
     {
         long product=existing.Single();var current=ProductById(product);if(current.Unit!=row.Unit||current.Kind!=row.Kind)throw new BusinessException("لا يغير الاستيراد وحدة التخزين أو نوع صنف موجود.");
-        Execute("UPDATE products SET name=$n,category=$c,kind=$k,price=$p WHERE id=$i",("n",row.Name.Trim()),("c",row.Category.Trim()),("k",row.Kind),("p",ImportMinor(row.Price)),("i",product));
-        if(row.PurchaseUnit.Length>0){ValidateUnitConversion(row.Unit.Trim(),row.PurchaseUnit.Trim(),row.PurchaseFactor);Execute("INSERT INTO unit_conversions VALUES($p,$a,$f) ON CONFLICT(product_id,alias) DO UPDATE SET factor=excluded.factor",("p",product),("a",row.PurchaseUnit.Trim()),("f",row.PurchaseFactor));}
-        if(row.SaleUnit.Length>0){ValidateUnitConversion(row.Unit.Trim(),row.SaleUnit.Trim(),row.SaleFactor);Execute("INSERT INTO unit_conversions VALUES($p,$a,$f) ON CONFLICT(product_id,alias) DO UPDATE SET factor=excluded.factor",("p",product),("a",row.SaleUnit.Trim()),("f",row.SaleFactor));}
+        Execute("UPDATE products SET name=$n,category=$c,kind=$k,price=$p,minimum=$m WHERE id=$i",("n",row.Name.Trim()),("c",row.Category.Trim()),("k",row.Kind),("p",ImportMinor(row.Price)),("m",Money.Round(row.Minimum*1000)),("i",product));
+        // The file's primary barcode replaces the old one, which stays as an additional barcode.
+        if(row.Barcode.Trim().Length>0)Execute("UPDATE product_barcodes SET is_primary=0 WHERE product_id=$p",("p",product));
         foreach(var c in codes)
         {
             // A barcode that belongs to another product is never reassigned.
@@ -126,15 +119,42 @@ foreach(var row in rows)
             // Checked before the upsert, because its conflict clause would otherwise move the
             // barcode onto this product.
             if(owner is long taken&&taken!=product)throw new BusinessException("الباركود مستخدم لصنف آخر: "+c);
-            Execute("INSERT INTO product_barcodes VALUES($b,$p,$i) ON CONFLICT(barcode) DO UPDATE SET is_primary=excluded.is_primary",("b",c),("p",product),("i",c==row.Barcode?1:0));
+            Execute("INSERT INTO product_barcodes VALUES($b,$p,$i) ON CONFLICT(barcode) DO UPDATE SET is_primary=excluded.is_primary",("b",c),("p",product),("i",c==row.Barcode.Trim()?1:0));
         }
+        // The products row keeps the primary barcode too.
+        if(row.Barcode.Trim().Length>0)Execute("UPDATE products SET barcode=$b WHERE id=$i",("b",row.Barcode.Trim()),("i",product));
         // Clearing the base-list override for the stock unit keeps the newly imported price in
         // effect, since an override row would be found before products.price.
         Execute("DELETE FROM product_prices WHERE product_id=$p AND unit=$u AND list_id=1",("p",product),("u",row.Unit.Trim()));
-        ApplyPriceList(product,row);updated++;
+        ImportUnits(product,row);updated++;
     }
 }
 Audit("products_imported","created="+created+"; updated="+updated);return(created,updated);});}
+/// <summary>
+/// The stock unit, the file's purchase and sale units with their default flags, the sale price in
+/// the named price list (the basic list when blank) and an empty default lot in every warehouse.
+/// </summary>
+void ImportUnits(long product,ProductImportRow row)
+{
+    EnsureUnits(product,row.Unit.Trim());
+    foreach(var (alias,factor,purchase) in new[]{(row.PurchaseUnit.Trim(),row.PurchaseFactor,true),(row.SaleUnit.Trim(),row.SaleFactor,false)})
+    {
+        if(alias.Length==0)continue;
+        ValidateUnitConversion(row.Unit.Trim(),alias,factor);
+        Execute("INSERT INTO product_units(product_id,name,factor) VALUES($p,$a,$f) ON CONFLICT(product_id,name) DO UPDATE SET factor=excluded.factor",("p",product),("a",alias),("f",factor.ToString(CultureInfo.InvariantCulture)));
+        var flag=purchase?"purchase_default":"sale_default";
+        Execute("UPDATE product_units SET "+flag+"=0 WHERE product_id=$p",("p",product));Execute("UPDATE product_units SET "+flag+"=1 WHERE product_id=$p AND name=$a",("p",product),("a",alias));
+    }
+    if(row.SalePrice is decimal salePrice)
+    {
+        long list=1;
+        if(row.PriceList.Trim().Length>0){if(PriceLists(false).FirstOrDefault(l=>l.Name.Equals(row.PriceList.Trim(),StringComparison.OrdinalIgnoreCase)) is {} named)list=named.Id;else{Execute("INSERT INTO price_lists(name,active) VALUES($n,1)",("n",row.PriceList.Trim()));list=Id;}}
+        if(list==1&&row.SaleUnit.Trim().Equals(row.Unit.Trim(),StringComparison.OrdinalIgnoreCase))Execute("UPDATE products SET price=$v WHERE id=$p",("v",ImportMinor(salePrice)),("p",product));
+        else Execute("INSERT INTO product_prices VALUES($p,$u,$l,$v) ON CONFLICT(product_id,unit,list_id) DO UPDATE SET price=excluded.price",("p",product),("u",row.SaleUnit.Trim()),("l",list),("v",ImportMinor(salePrice)));
+    }
+    if(row.Kind is "stock" or "raw")foreach(DataRow warehouse in Table("SELECT id FROM warehouses ORDER BY id").Rows)
+        Execute("INSERT OR IGNORE INTO stock_lots(product_id,warehouse_id,code) VALUES($p,$w,'')",("p",product),("w",warehouse[0]));
+}
 /// <summary>Finds the price list of one of the two wholesale tiers by its English or Arabic
 /// alias names; <c>null</c> when no such list exists.</summary>
 long?TierList(int tier)

@@ -281,7 +281,7 @@ public sealed partial class Store : IDisposable
     {
         Need("admin");
         // Reject an invalid amount before starting the synchronized command.
-        Money.Valid(permission.MaximumAmount, allowNegative: false);
+        Money.Valid(permission.MaximumAmount);
         using (BeginSyncCommand(nameof(SaveSaleDiscountPermission), new { permission }))
         {
             if (permission.MaximumBps is < 0 or > 10000 || permission.MaximumAmount < 0
@@ -336,7 +336,7 @@ public sealed partial class Store : IDisposable
             ValidateOriginalCash(count.Amount, count.Currency, count.Rate);
             // The running total is overflow-checked and must stay a valid non-negative amount
             // after each currency is added.
-            total = checked(total + Money.Convert(count.Amount, count.Currency, Currency, count.Rate)); Money.Valid(total, allowNegative: false);
+            total = checked(total + Money.Convert(count.Amount, count.Currency, Currency, count.Rate)); Money.Valid(total);
         }
         // The converted counts must add up exactly to the amount in the store's minor units; no
         // rounding tolerance is allowed.
@@ -360,7 +360,7 @@ public sealed partial class Store : IDisposable
         // digits, 1.005 fails and 1.01 passes.
         if (amount < 0 || decimal.Round(amount, rule.MinorDigits) != amount)
             throw new BusinessException("عدّ النقد غير صالح / Invalid cash count.");
-        Money.Valid(Money.Minor(amount, currency), allowNegative: false);
+        Money.Valid(Money.Minor(amount, currency));
         // Called only for its validation; a rate that cannot convert throws here.
         Money.Convert(amount, currency, Currency, rate);
     }

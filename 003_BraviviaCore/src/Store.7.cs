@@ -90,6 +90,8 @@ public sealed partial class Store : IDisposable
             var snapshot = shift.Currencies.Where(c => !rates.ContainsKey(c.Currency)).ToDictionary(c => c.Currency, c => c.Opening ?? 0m);
             var values = false;
             decimal Sum(Func<ShiftCashBalance, decimal?> amount) => Smallest(currency, shift.Currencies.Sum(c => DailyReport.ConvertedShiftBalance(amount(c), c.Currency, currency, snapshot, rates, ref values) ?? 0m));
+            // Stored base-currency totals are converted into the report currency as well.
+            decimal QX(long amount) => Smallest(currency, DailyReport.ConvertedShiftBalance(Money.Major(amount, Currency), Currency, currency, snapshot, rates, ref values) ?? 0m);
             // Without per-currency opening counts, the stored base-currency totals are used
             // instead, and the row is then labelled as an estimate.
             decimal opening = shift.OpeningCountsKnown ? Sum(c => c.Opening) : QX(shift.OpeningBase);

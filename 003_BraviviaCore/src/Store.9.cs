@@ -16,7 +16,7 @@ public static Store Create(string path,string company,string currency,string use
     Required(company,"اسم الشركة");Required(username,"اسم المستخدم");CurrencyCatalog.Get(currency);
     // The password is hashed before the store is opened, so a hashing failure leaves no file
     // behind. GetFullPath allows a bare file name, whose directory is then the current one.
-    var hash=Passwords.Hash(password);Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+    var hash=Passwords.Hash(password);Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(path))!);
     // The file exists from this point on. Every later failure must pass through the catch below so
     // the file is removed.
     var s=new Store(path,true);

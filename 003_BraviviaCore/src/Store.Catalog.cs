@@ -24,13 +24,21 @@ public sealed partial class Store
         var activeLists = Table("SELECT id FROM price_lists WHERE active=1").Rows.Cast<DataRow>().Select(r => (long)r[0]).ToHashSet();
         var prices = Table("SELECT product_id,unit,list_id,price FROM product_prices WHERE product_id IN (" + names + ")", parameters).Rows.Cast<DataRow>().GroupBy(r => ((long)r["product_id"], (long)r["list_id"])).ToDictionary(g => g.Key, g => g.ToDictionary(r => (string)r["unit"], r => (long)r["price"], StringComparer.OrdinalIgnoreCase));
         long sub = 0, tax2 = 0; var rows = new List<CartQuoteRow>(); var lineTotals = new List<long>();
+        // Units and prices come from the rows loaded above, resolved the way SellingPrice resolves
+        // them.
+        ProductUnit UnitConfig(Product p, string? name) => name is null ? new(p.Unit, 1, false, false)
+            : units.TryGetValue(p.Id, out var named) && named.TryGetValue(name.Trim(), out var unit) ? unit
+            : name.Trim().Equals(p.Unit, StringComparison.OrdinalIgnoreCase) ? new(p.Unit, 1, false, false) : throw new BusinessException("الوحدة غير معرّفة لهذا الصنف: " + name);
+        long Rate(Product p, CartLine l) => l.Price ?? (activeLists.Contains(l.PriceListId)
+            ? ResolveSellingPrice(p, UnitConfig(p, l.Unit), l.PriceListId, (unit, list) => prices.TryGetValue((p.Id, list), out var byUnit) && byUnit.TryGetValue(unit, out var price) ? price : null)
+            : throw new BusinessException("قائمة الأسعار غير متاحة."));
         foreach (var g in lines.GroupBy(l => l.ProductId))
         {
             if (!products.TryGetValue(g.Key, out var p)) throw new BusinessException("الصنف غير موجود.");
             var sale = g.First(); ValidateGroup(g);
             // Repeated lines of one product are merged into a single row, so they must all carry
             // the same rate.
-            var lineRates = g.Select(l => l.Rate).Distinct().ToList(); if (lineRates.Count != 1) throw new BusinessException("كرر الصنف بسعر واحد في الفاتورة.");
+            var lineRates = g.Select(l => Rate(p, l)).Distinct().ToList(); if (lineRates.Count != 1) throw new BusinessException("كرر الصنف بسعر واحد في الفاتورة.");
             var rate = lineRates[0]; Money.Valid(rate);
             // Each line's quantity and the merged quantity are converted only so that invalid unit
             // or quantity combinations throw here. The results are discarded.
@@ -188,7 +196,7 @@ public sealed partial class Store
             {
                 var date = CheckDate(purchased);
                 var journal = Journal(date, "اقتناء أصل: " + name, "asset", null,
-                    new[] { new Posting(AssetAccount, cost), new Posting(funding, 0, cost) });
+                    new[] { new Posting(AssetAccount, cost, 0), new Posting(funding, 0, cost) });
                 Execute("INSERT INTO fixed_assets(name,category,cost,purchased,life_months,method,residual,acquisition_journal,note) VALUES($n,$c,$v,$d,$l,$m,$r,$j,$note)",
                     ("n", name.Trim()), ("c", category.Trim()), ("v", cost), ("d", date), ("l", lifeMonths),
                     ("m", method), ("r", residual), ("j", journal), ("note", note));

@@ -4,7 +4,7 @@ public sealed partial class Store
 {
     private partial record Prepared
     {
-        public IReadOnlyList<Consumption> Consumed { get; init; }
+        public IReadOnlyList<Consumption> Consumed { get; init; } = [];
         /// <summary>
         /// Settable after init, unlike Consumed, so the saved line id can be filled in later.
         /// </summary>

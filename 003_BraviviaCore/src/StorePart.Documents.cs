@@ -23,8 +23,7 @@ public sealed partial class Store
     };
 
     private partial record Prepared(Product Product, long Quantity, long Price, long Net, long Tax, long Cost, string Unit = "", decimal Factor = 1, string? BatchCode = null, string? Expiry = null);
-    private record Consumption(long ProductId, long Quantity, long Cost);
-    private sealed record DeletionStock(long Product, long Quantity, long Value, decimal LastCost);
+    private record Consumption(long ProductId, long Quantity, long Cost, long OriginalQuantity = 0, long OriginalCost = 0);
     /// <summary>
     /// Applies a signed base quantity to the stock lots of one product in one warehouse and returns
     /// every lot delta. Modes are checked in order: restore exact lots, adjust one fixed lot,
@@ -182,39 +181,36 @@ public sealed partial class Store
             {
                 CheckWarehouse(warehouse, true);
                 var date = CheckDate(null);
-                Execute("INSERT INTO stock_counts(date,user_id,warehouse_id,reason) VALUES($t,$u,$w,$r)", ("t", date), ("u", Need().Id), ("w", warehouse), ("r", reason));
+                Execute("INSERT INTO stock_counts(date,user_id,warehouse_id,reason,opening) VALUES($t,$u,$w,$r,$o)", ("t", date), ("u", Need().Id), ("w", warehouse), ("r", reason), ("o", opening ? 1 : 0));
                 var count = Id;
+                // The checkpoint is the movement order just before the count's own movements.
+                Execute("INSERT INTO stock_count_checkpoints(count_id,movement_id) VALUES($c,(SELECT COALESCE(MAX(record_order),0) FROM movements))", ("c", count));
                 foreach (var line in lines)
                 {
-                    var lot = Table("SELECT product_id,qty,code,expiry,warehouse_id FROM stock_lots WHERE id=$l", ("l", line.LotId));
+                    var lot = Table("SELECT product_id,qty,warehouse_id FROM stock_lots WHERE id=$l", ("l", line.LotId));
                     if (lot.Rows.Count == 0 || (long)lot.Rows[0]["warehouse_id"] != warehouse) throw new BusinessException("دفعة الجرد لا تنتمي للمستودع المحدد.");
-                    var product = ProductById((long)lot.Rows[0]["product_id"]).WithPhysicalSemantics();
+                    var product = ProductById((long)lot.Rows[0]["product_id"]);
                     if (!product.IsStocked) throw new BusinessException("الخدمات والوصفات والمنتجات النصف مصنعة لا تدخل ضمن جرد الأرصدة المباشرة.");
+                    if (line.Actual < 0 || line.Actual > 1_000_000_000 || decimal.Round(line.Actual, 3) != line.Actual || line.UnitCost < 0 || line.UnitCost > Money.Max) throw new BusinessException("الكمية المعدودة أو التكلفة غير صالحة.");
                     var oldQty = (long)lot.Rows[0]["qty"];
+                    var counted = Money.Round(line.Actual * 1000);
                     // checked makes an overflowing difference throw rather than wrap.
-                    var delta = checked(line.CountedQty - oldQty);
+                    var delta = checked(counted - oldQty);
                     // Every counted line is stored, including ones with no difference, so the
                     // count keeps a full before/after record.
-                    Execute("INSERT INTO stock_count_lines(count_id,lot_id,product_id,warehouse_id,counted_qty,before_qty,reason) VALUES($c,$l,$p,$w,$q,$b,$r)", ("c", count), ("l", line.LotId), ("p", product.Id), ("w", warehouse), ("q", line.CountedQty), ("b", oldQty), ("r", reason));
+                    Execute("INSERT INTO stock_count_lines(count_id,lot_id,expected,actual,cost) VALUES($c,$l,$e,$a,$k)", ("c", count), ("l", line.LotId), ("e", oldQty), ("a", counted), ("k", line.UnitCost.ToString(System.Globalization.CultureInfo.InvariantCulture)));
                     if (delta == 0) continue;
-                    var note = reason;
-                    // When an unreviewed non-opening count finds extra stock and gives a value for
-                    // it, the product cost is adjusted by that value minus the old quantity at the
-                    // last cost.
-                    if (!opening && !line.Reviewed && line.CountedQty > oldQty && line.FoundValue != null)
-                    {
-                        AdjustProductCost(product.Id, checked(line.FoundValue.Value - oldQty * product.LastCost), line.CountedQty);
-                        note += " | تسوية تسعير: " + product.LastCost / 1000.0 + " -> " + line.FoundValue / 1000.0 + " لكل وحدة أساس";
-                    }
-                    // A shortage is converted through the line's unit, while a surplus goes
-                    // through FromBase. Both are then applied to the counted lot alone (fixedLot).
-                    var baseDelta = delta < 0
-                        ? -BaseQuantity(product.Id, -delta, line.Unit)
-                        : product.FromBase(delta);
-                    var ledger = ChangeLots(product.Id, baseDelta, warehouse, (string?)lot.Rows[0]["code"], lot.Rows[0]["expiry"] is DBNull ? null : (string)lot.Rows[0]["expiry"], opening, true, line.LotId);
-                    Execute("INSERT INTO movements(id,product_id,qty,value,date,reason,warehouse_id) VALUES($i,$p,0,0,$t,$r,$w)", ("i", NextMovementId), ("p", product.Id), ("t", date), ("r", (opening ? "رصيد افتتاحي / جرد #" : "جرد #") + count + ": " + note), ("w", warehouse));
-                    var movement = Id;
-                    RecordLotChanges(movement, null, ledger);
+                    // Found stock is valued at the line's unit cost and missing stock at its cost
+                    // out of stock; the difference goes to 6100, or to equity 3000 for an opening
+                    // count.
+                    var value = delta > 0 ? Money.Round(line.UnitCost * delta / 1000m) : -CostThrough(product, -delta);
+                    var note = (opening ? "رصيد افتتاحي / جرد #" : "جرد #") + count + ": " + reason;
+                    var offset = opening ? "3000" : "6100";
+                    long? journal = value == 0 ? null : Journal(date, note, "stock_count", null, value > 0
+                        ? [new Posting("1300", value, 0), new Posting(offset, 0, value)]
+                        : [new Posting(offset, -value, 0), new Posting("1300", 0, -value)]);
+                    // The whole difference lands on the counted lot alone.
+                    Movement(product, delta, value, journal, null, date, note, false, warehouse, overrideLots: new Dictionary<long, long> { [line.LotId] = delta });
                 }
                 Audit("stock_counted", count + " | " + warehouse);
                 return count;

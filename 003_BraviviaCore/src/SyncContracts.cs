@@ -10,6 +10,11 @@ public sealed record SyncIdentitySnapshot(
     IReadOnlyList<SyncIdentity> Users,
     IReadOnlyList<long>? OfflineUserIds = null);
 
+/// <summary>
+/// A user account as it travels between replicas; the secrets are hashes only.
+/// </summary>
+public sealed record SyncIdentity(long Id, string Username, string Name, string PasswordHash, string? PinHash, string Role, bool Active);
+
 public sealed record SyncBinding(
     string TenantId,
     string DeviceId,

@@ -30,3 +30,5 @@ public sealed record StockCountLineInput(long LotId, decimal Expected, decimal A
 public sealed record StockCountInput(long WarehouseId, StockCountLineInput[] Lines, string Reason, bool Opening = false);
 
 public sealed record StockTransferLineInput(long ProductId, decimal Quantity, string? Unit = null, string? BatchCode = null);
+
+public sealed record StockTransferInput(long Source, long Destination, StockTransferLineInput[] Lines, string Reason);

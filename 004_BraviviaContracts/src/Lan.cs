@@ -42,3 +42,9 @@ public sealed record LanDatabaseAccess(
 }
 
 public sealed record LanPublishRequest(LanDatabaseAccess Connection);
+
+public sealed record LanConnectRequest(string Address);
+
+public sealed record LanConnectResult(LanDatabaseAccess Connection, SignedLanGrant Grant, LanPublicKey PublicKey);
+
+public sealed record LanRenewResult(SignedLanGrant Grant, LanPublicKey PublicKey);
