@@ -16,3 +16,10 @@ public sealed record DatabaseMigrationResult(
 /// A company file copied from a snapshot under a new database identity.
 /// </summary>
 public sealed record StandaloneForkResult(string Path, string SourceDatabaseId, string NewDatabaseId);
+
+/// <summary>Moves a SQLite company into an empty MySQL database and verifies the copy.</summary>
+public static class SqliteMySqlMigration
+{
+    public static DatabaseMigrationResult Migrate(string sqlitePath, string mysqlConnectionString, string verificationSnapshot, string user, string password) =>
+        Store.MigrateFromSqlite(sqlitePath, mysqlConnectionString, verificationSnapshot, user, password);
+}

@@ -200,7 +200,7 @@ public sealed partial class Store : IDisposable
     /// conflict, and the transaction posts nothing.
     /// </summary>
     static bool IsSyncConstraintFailure(Exception error) => error is Microsoft.Data.Sqlite.SqliteException { SqliteErrorCode: 19 }
-        || error is MySqlConnector.MySqlException { Number: 1062 or 1451 or 1452 or 1644 or 3819 };
+        || error is MySqlConnector.MySqlException { Number: 1062 or 1451 or 1452 or 1644 or 3819 or 4025 };
 
     static bool SupportsSynchronizationSchema(int version) => version >= 13 && version <= DatabaseSchemaVersion;
 

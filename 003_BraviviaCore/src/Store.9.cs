@@ -150,9 +150,6 @@ ALTER TABLE products_v11 RENAME TO products;
             // to the current schema version, so opening the file later does not replay these same
             // migrations.
             s.Execute($"PRAGMA application_id=1296652865; PRAGMA user_version={DatabaseSchemaVersion}");
-            // The chart of accounts is seeded before the asset tables and EnsureAssetAccounts. It
-            // must exist before any journal line can reference an account code.
-            foreach(var (code,name,type)in Schema.Accounts)s.Execute("INSERT INTO accounts VALUES($c,$n,$t)",("c",code),("n",name),("t",type));
             // A fixed asset's cost basis cannot change once recorded, and assets and depreciation
             // rows cannot be deleted. UNIQUE(asset_id,period) allows only one depreciation per
             // asset per period. residual must stay below cost, and life_months must be between 1
@@ -255,16 +252,7 @@ CREATE TRIGGER immutable_journal_details_insert BEFORE INSERT ON journal_line_de
 CREATE TRIGGER immutable_journal_details_update BEFORE UPDATE ON journal_line_details BEGIN SELECT RAISE(ABORT,'journal currency metadata is immutable'); END;
 CREATE TRIGGER immutable_journal_details_delete BEFORE DELETE ON journal_line_details BEGIN SELECT RAISE(ABORT,'journal currency metadata is immutable'); END;
 """);
-            // This runs after the accounts from Schema.Accounts and the fixed-asset tables exist.
-            s.EnsureAssetAccounts();
-            // These are the defaults for a new company. The tax rate and exchange rate start at
-            // "0", and closed_through starts empty. Plain INSERT fails if a key already exists.
-            // The 'theme' and 'document_high_water' keys were inserted earlier with INSERT OR
-            // IGNORE.
-            foreach(var (k,v)in new[]{("company",company.Trim()),("currency",currency),("tax_bps","0"),("exchange_rate","0"),("closed_through",""),("receipt_footer","شكرًا لزيارتكم"),("address",""),("phone",""),("tax_number",""),("auto_lock_minutes","10"),("allow_negative_stock","0")})s.Execute("INSERT INTO settings VALUES($k,$v)",("k",k),("v",v));
-            // The administrator is the only user created, with role 'admin' and the password hash
-            // computed before the file existed. The audit row has no user_id.
-            s.Execute("INSERT INTO users(username,name,password,role) VALUES($u,$n,$p,'admin')",("u",username.Trim()),("n","المدير"),("p",hash));s.Execute("INSERT INTO audit(at,action,detail) VALUES($d,'company_created',$c)",("d",Now),("c",company));
+            s.SeedCompany(company,currency,username,hash);
             // Atomic expects a value; the return value is not used.
             return 0;
         });
@@ -273,5 +261,23 @@ CREATE TRIGGER immutable_journal_details_delete BEFORE DELETE ON journal_line_de
         s.EnsureSynchronizationSchema();
         return s;
     }catch{s.Dispose();File.Delete(path);throw;}
+}
+/// <summary>
+/// The chart of accounts, the company settings and the administrator of a new company, on SQLite
+/// and on MySQL alike.
+/// </summary>
+void SeedCompany(string company,string currency,string username,string hash){
+    // The chart of accounts comes first: EnsureAssetAccounts and every journal line refer to it.
+    foreach(var (code,name,type)in Schema.Accounts)Execute("INSERT INTO accounts VALUES($c,$n,$t)",("c",code),("n",name),("t",type));
+    // This runs after the accounts from Schema.Accounts and the fixed-asset tables exist.
+    EnsureAssetAccounts();
+    // These are the defaults for a new company. The tax rate and exchange rate start at
+    // "0", and closed_through starts empty. Plain INSERT fails if a key already exists.
+    // The 'theme' and 'document_high_water' keys were inserted earlier with INSERT OR
+    // IGNORE.
+    foreach(var (k,v)in new[]{("company",company.Trim()),("currency",currency),("tax_bps","0"),("exchange_rate","0"),("closed_through",""),("receipt_footer","شكرًا لزيارتكم"),("address",""),("phone",""),("tax_number",""),("auto_lock_minutes","10"),("allow_negative_stock","0")})Execute("INSERT INTO settings VALUES($k,$v)",("k",k),("v",v));
+    // The administrator is the only user created, with role 'admin' and the password hash
+    // computed before the file existed. The audit row has no user_id.
+    Execute("INSERT INTO users(username,name,password,role) VALUES($u,$n,$p,'admin')",("u",username.Trim()),("n","المدير"),("p",hash));Execute("INSERT INTO audit(at,action,detail) VALUES($d,'company_created',$c)",("d",Now),("c",company));
 }
 }
