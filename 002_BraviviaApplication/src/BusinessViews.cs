@@ -10,7 +10,7 @@ public static class BusinessViews
     /// Without includeCosts each line becomes a fixed projection, so any line field left off this
     /// list is hidden.
     /// </summary>
-    public static object Document(Document d, bool includeCosts=false)=>new{d.Id,d.Number,d.Kind,d.Date,d.Contact,d.Total,d.Paid,d.Returned,d.Outstanding,username=d.Username,userName=d.UserName,lines=d.Lines.Select(line=> includeCosts ? (object)line : new{line.Id,line.ProductId,line.Name,line.Quantity,line.Net,line.Tax,line.ReturnedQty,line.IsRecipe,line.UnitPrice,line.Unit,line.UnitFactor,line.BatchCode,line.Expiry,line.DisplayQuantity,line.DisplayReturned}).ToArray(),d.Note,d.WarehouseId,d.DeletedAt};
+    public static object Document(Document d, bool includeCosts=false)=>new{d.Id,d.Number,d.Kind,d.Date,d.Contact,d.Total,d.Paid,d.Returned,d.Outstanding,username=d.Username,userDisplayName=d.UserName,lines=d.Lines.Select(line=> includeCosts ? (object)line : new{line.Id,line.ProductId,line.Name,line.Quantity,line.Net,line.Tax,line.ReturnedQty,line.IsRecipe,line.UnitPrice,line.Unit,line.UnitFactor,line.BatchCode,line.Expiry,line.DisplayQuantity,line.DisplayReturned}).ToArray(),d.Note,d.WarehouseId,d.DeletedAt};
     public static JsonElement DocumentReceiptForRole(JsonElement data,bool includeCosts)
     {
         // Non-object receipts and cost-allowed callers get a clone, so the result outlives the

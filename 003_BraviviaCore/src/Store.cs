@@ -178,9 +178,12 @@ CREATE TABLE IF NOT EXISTS application_versions(aggregate_key TEXT PRIMARY KEY,v
         // not log a backup that never happened on this device.
         if(IsMySql){ ExportMySqlSnapshot(target,DatabaseSchemaVersion); if(_syncCapture==null && !_syncReplay) Audit("backup_created",System.IO.Path.GetFileName(target)); return; }
         var options=new SqliteConnectionStringBuilder{DataSource=target,Pooling=false}; using var copy=new SqliteConnection(options.ToString());
+        // Inside an open transaction the own connection cannot be copied (SQLITE_BUSY), so a read-only
+        // connection copies the last committed state instead.
+        using var source=_tx is null?null:new SqliteConnection(new SqliteConnectionStringBuilder{DataSource=this.Path,Mode=SqliteOpenMode.ReadOnly,Pooling=false}.ToString());
         // If the copy fails, the connection is disposed before the partial target is deleted,
         // because the open handle would block the delete.
-        try{copy.Open();((SqliteConnection)(object)_db).BackupDatabase(copy);if(_syncCapture==null && !_syncReplay)Audit("backup_created",System.IO.Path.GetFileName(target));}
+        try{copy.Open();source?.Open();(source??(SqliteConnection)(object)_db).BackupDatabase(copy);if(_syncCapture==null && !_syncReplay)Audit("backup_created",System.IO.Path.GetFileName(target));}
         catch { copy.Dispose(); File.Delete(target); throw; }
     }
     public void Backup(string target,string password)
