@@ -85,9 +85,9 @@ public sealed partial class Store : IDisposable
         foreach (var shift in ShiftCashReports())
         {
             // Currencies missing from the current rate table fall back to the shift's own opening
-            // amounts as the snapshot for conversion. The values flag is set when an estimate had
+            // rates as the snapshot for conversion. The values flag is set when an estimate had
             // to be used.
-            var snapshot = shift.Currencies.Where(c => !rates.ContainsKey(c.Currency)).ToDictionary(c => c.Currency, c => c.Opening ?? 0m);
+            var snapshot = shift.Currencies.Where(c => !rates.ContainsKey(c.Currency)).ToDictionary(c => c.Currency, c => c.OpeningRate ?? 0m);
             var values = false;
             decimal Sum(Func<ShiftCashBalance, decimal?> amount) => Smallest(currency, shift.Currencies.Sum(c => DailyReport.ConvertedShiftBalance(amount(c), c.Currency, currency, snapshot, rates, ref values) ?? 0m));
             // Stored base-currency totals are converted into the report currency as well.
@@ -221,11 +221,11 @@ public sealed partial class Store : IDisposable
                 copy.Atomic(() =>
                 {
                     // The conflict check is repeated inside the transaction and again after
-                    // creation, because creating the company can itself raise new conflicts. Only
-                    // renumber conflicts may remain open.
-                    if (copy.Table("SELECT 1 FROM sync_conflicts WHERE resolved=0 AND action<>'accept_renumber'").Rows.Count > 0 || copy.Table("SELECT 1 FROM sync_outbox").Rows.Count > 0) throw new BusinessException("Resolve every pending local operation and every non-renumber conflict before creating an independent company.");
+                    // creation, because creating the company can itself raise new conflicts. A
+                    // conflict is an outbox row in state 'conflict'.
+                    if (copy.Table("SELECT 1 FROM sync_outbox WHERE state='conflict'").Rows.Count > 0 || copy.Table("SELECT 1 FROM sync_outbox").Rows.Count > 0) throw new BusinessException("Resolve every pending local operation and every non-renumber conflict before creating an independent company.");
                     copy.CreateCompanyFromExistingData(newIdentity);
-                    if (copy.Table("SELECT 1 FROM sync_conflicts WHERE resolved=0 AND action<>'accept_renumber'").Rows.Count > 0) throw new BusinessException("Resolve every pending local operation and every non-renumber conflict before creating an independent company.");
+                    if (copy.Table("SELECT 1 FROM sync_outbox WHERE state='conflict'").Rows.Count > 0) throw new BusinessException("Resolve every pending local operation and every non-renumber conflict before creating an independent company.");
                     copy.RemovePlatformSharingConfiguration();
                     return 0;
                 });
