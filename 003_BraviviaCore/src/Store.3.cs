@@ -14,7 +14,7 @@ public sealed partial class Store:IDisposable
  /// The total is summed with checked arithmetic, so an overflow throws and the whole Atomic block
  /// rolls back instead of reporting a wrapped figure.
  /// </summary>
- public long PostDepreciation(string through,long? assetId=null){using(BeginSyncCommand("PostDepreciation",(through,assetId))){Need("admin","accountant");return Atomic(()=>{CheckDate(through);long amount=0;
+ public long PostDepreciation(string through,long? assetId=null){using(BeginSyncCommand("PostDepreciation",new{through,assetId})){Need("admin","accountant");return Atomic(()=>{CheckDate(through);long amount=0;
  // If a due period falls inside the closed range, it is posted on the day after closed_through
  // instead of its due date. This keeps closed periods untouched while the entry text still shows
  // the real period and due date.
@@ -195,7 +195,7 @@ WHERE d.kind=$k AND d.deleted_at IS NULL AND r.date BETWEEN $f AND $t AND ($role
  public JournalEntry SaveJournalEntry(long id,long revision,string date,string description,IReadOnlyList<JournalEntryLine> lines,bool copyDescription,bool post)
  {
   Need("admin","accountant");lines=lines?.ToArray()??throw new BusinessException("Journal rows are required.");
-  using(BeginSyncCommand("SaveJournalEntry",(id,revision,date,description,lines,copyDescription,post)))
+  using(BeginSyncCommand("SaveJournalEntry",new{id,revision,date,description,lines,copyDescription,post}))
   {
    // New drafts (id 0) must have revision 0. A draft allows at most 500 rows and a 1000-character
    // description, and its date must be exactly yyyy-MM-dd.

@@ -78,4 +78,33 @@ public class InventoryTests
         var sugar = TestCompany.Product(store, "Sugar", unit: "g");
         Assert.Throws<BusinessException>(() => store.SaveUnit(sugar, "kg", 12));
     }
+
+    [Fact]
+    public void WarehousesHoldLotsThatTransfersMoveAndReportsShow()
+    {
+        using var store = TestCompany.Create();
+        var tea = store.SaveProduct(0, "Tea", "", "Drinks", "piece", 250, 20);
+        var branch = store.SaveWarehouse(0, "Branch");
+        Assert.Equal([1L, branch], store.Warehouses().Select(w => w.Id));
+        string Day(int days) => DateTime.Today.AddDays(days).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+        store.AdjustStock(tea, 10, 100, "opening", opening: true);
+        store.AdjustStock(tea, 4, 120, "found", batchCode: "B1", expiry: Day(30));
+        store.AdjustStock(tea, 2, 100, "old lot", expiry: Day(-1));
+        Assert.Equal((14_000L, 16_000L), (store.AvailableStock(tea), store.AvailableStock(tea, 1, true)));
+
+        var transfer = store.TransferStock(1, branch, [new StockTransferLine(tea, 3, null, "B1")], "restock");
+        var moved = store.Lots(branch, true).Single();
+        Assert.Equal(("B1", Day(30), 3_000L), (moved.Code, moved.Expiry, moved.Quantity));
+        Assert.Equal((11_000L, 3_000L, 16_000L), (store.AvailableStock(tea), store.AvailableStock(tea, branch), store.Product(tea).Stock));
+        store.AdjustStock(tea, -1, 0, "broken", warehouseId: branch);
+
+        Assert.Equal((15_000L, 1_575L), (store.Product(tea).Stock, store.Product(tea).Value));
+        Assert.Equal((-1_000L, -575L), (TestCompany.Balance(store, "3000"), TestCompany.Balance(store, "6100")));
+        var row = store.InventoryReport(lowOnly: true).Rows.Cast<DataRow>().Single();
+        Assert.Equal((15.0, 1_575L), ((double)row["الكمية"], (long)row["القيمة"]));
+        var reasons = store.StockMovements(Store.Today, Store.Today).Rows.Cast<DataRow>().Select(r => (string)r["السبب"]).ToList();
+        Assert.Equal(["broken", "تحويل #" + transfer + ": restock", "old lot", "found", "opening"], reasons);
+        Assert.Throws<BusinessException>(() => store.SaveWarehouse(branch, "Branch", false));
+        TestCompany.AssertReconciled(store);
+    }
 }
