@@ -19,12 +19,16 @@ public sealed partial class Store : IDisposable
     readonly HashSet<string> _syncReplayVersionKeys = new(StringComparer.Ordinal);
 
     /// <summary>
-    /// A publishing replay runs as the signed-in actor; the envelope must name that same account.
+    /// Resumes the session of an account that was authenticated elsewhere: the actor of an uploaded
+    /// operation the server publishes, or the user whose online session drives this replica's
+    /// synchronization. The account must be active here.
     /// </summary>
-    void ResumeAuthenticatedSession(long actorId)
+    internal void ResumeAuthenticatedSession(long actorId)
     {
-        if (User is null || User.Id != actorId) throw new BusinessException("Sign in as the operation's actor before publishing it.");
-        User = Need();
+        var account = Table("SELECT username,name,role,active FROM users WHERE id=$id", ("id", actorId));
+        if (account.Rows.Count != 1 || Convert.ToInt64(account.Rows[0]["active"], CultureInfo.InvariantCulture) != 1) throw new BusinessException("Sign in as the operation's actor before publishing it.");
+        User = new Session(actorId, (string)account.Rows[0]["username"], (string)account.Rows[0]["name"], (string)account.Rows[0]["role"]);
+        Need();
     }
 
     /// <summary>
