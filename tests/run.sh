@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
-# Builds the solution and runs every test, starting what the tests need first:
-# a MariaDB server on loopback with a data folder of its own.
+# Builds the solution and runs every test, starting what the tests need first: a MariaDB server
+# on loopback with a data folder of its own, and the online-service stand-in (stubs/OnlineService).
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 cd "$root"
@@ -10,7 +10,11 @@ if ! command -v mariadbd >/dev/null; then
 fi
 work=$(mktemp -d /tmp/bravivia-tests.XXXXXX)
 pids=()
-cleanup() { for pid in "${pids[@]}"; do kill "$pid" 2>/dev/null || true; done; wait 2>/dev/null || true; rm -rf "$work"; }
+cleanup() {
+  for pid in "${pids[@]}"; do kill "$pid" 2>/dev/null || true; done
+  pkill -f "$work" 2>/dev/null || true  # database servers the tests started through LocalMySql
+  wait 2>/dev/null || true; rm -rf "$work"
+}
 trap cleanup EXIT
 free_port() { python3 -c 'import socket;s=socket.socket();s.bind(("127.0.0.1",0));print(s.getsockname()[1])'; }
 
@@ -27,4 +31,16 @@ mariadb --no-defaults --socket="$work/mysql.sock" -uroot -e \
 export BRAVIVIA_TEST_MYSQL="Server=127.0.0.1;Port=$port;User ID=tests;Password=tests-password"
 
 dotnet build Bravivia.sln -c Release
+
+# The online-service stand-in; only the tests know its test key.
+service_port=$(free_port); service_key=$(python3 -c 'import secrets;print(secrets.token_hex(16))')
+STUB_TEST_KEY="$service_key" dotnet stubs/OnlineService/bin/Release/net10.0/OnlineService.dll \
+  --urls "http://127.0.0.1:$service_port" --data "$work/service" >"$work/service.log" 2>&1 &
+pids+=($!)
+for _ in $(seq 1 60); do (exec 3<>"/dev/tcp/127.0.0.1/$service_port") 2>/dev/null && break; sleep 0.5; done
+(exec 3<>"/dev/tcp/127.0.0.1/$service_port") 2>/dev/null || { cat "$work/service.log" >&2; echo "The online-service stand-in did not start." >&2; exit 1; }
+export BRAVIVIA_SERVICE_URL="http://127.0.0.1:$service_port/" BRAVIVIA_TEST_SERVICE_KEY="$service_key"
+# The program's own folder (DatabaseProfiles.Root) for the tests.
+export XDG_DATA_HOME="$work/home"
+
 dotnet test Bravivia.sln -c Release --no-build

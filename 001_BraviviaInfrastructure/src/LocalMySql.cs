@@ -216,7 +216,13 @@ public static class LocalMySql
             await using var reader = await command.ExecuteReaderAsync();
             while (await reader.ReadAsync()) hosts.Add(reader.GetString(0));
         }
-        foreach (var host in hosts) await ExecuteAsync(connection, "ALTER USER @user@@host IDENTIFIED BY @password", ("@user", "root"), ("@host", host), ("@password", settings.RootPassword));
+        // With name resolution off only the address accounts can connect; a host-name account
+        // that cannot be altered is dropped instead.
+        foreach (var host in hosts)
+        {
+            try { await ExecuteAsync(connection, "ALTER USER @user@@host IDENTIFIED BY @password", ("@user", "root"), ("@host", host), ("@password", settings.RootPassword)); }
+            catch (MySqlException) when (host is not ("127.0.0.1" or "::1" or "localhost")) { await ExecuteAsync(connection, "DROP USER IF EXISTS @user@@host", ("@user", "root"), ("@host", host)); }
+        }
     }
 
     static async Task ShutdownAsync(ServerSettings settings, CancellationToken token)
