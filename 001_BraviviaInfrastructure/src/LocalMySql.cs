@@ -227,8 +227,16 @@ public static class LocalMySql
 
     static async Task ShutdownAsync(ServerSettings settings, CancellationToken token)
     {
-        await RootAsync(settings, connection => ExecuteAsync(connection, "SHUTDOWN"));
-        while (await RespondsAsync(settings)) await Task.Delay(250, token);
+        // Over TLS the server may drop the connection while it answers; whether it stopped is
+        // what counts, and that is checked below.
+        try { await RootAsync(settings, connection => ExecuteAsync(connection, "SHUTDOWN")); }
+        catch (MySqlException) { }
+        var deadline = DateTime.UtcNow.AddSeconds(90);
+        while (await RespondsAsync(settings))
+        {
+            if (DateTime.UtcNow > deadline) throw new BusinessException("The local database server did not stop.");
+            await Task.Delay(250, token);
+        }
         var pid = Path.Combine(Folder, "server.pid");
         while (File.Exists(pid) && int.TryParse((await File.ReadAllTextAsync(pid, token)).Trim(), out var id) && Running(id)) await Task.Delay(250, token);
     }
