@@ -9,6 +9,7 @@ using Bravivia.Core;
 namespace Bravivia.Desktop;
 public sealed partial class MainWindow
 {
+#if false // One JournalWindow is built, in MainWindow.Management.cs, with the rows and save of this one.
     /// <summary>
     /// Builds and shows a modal editor for one journal voucher; a null draft opens an empty
     /// voucher, otherwise its lines are loaded. Closing via save refreshes the accounting view.
@@ -102,6 +103,7 @@ public sealed partial class MainWindow
         window.Loaded += (_, _) => SelectLine(rows[0]);
         window.ShowDialog();
     }
+#endif
     void JournalGrid(DataGrid grid)
     {
         DataTable table = new(); table.Columns.Add("Id", typeof(long)); table.Columns.Add("التاريخ"); table.Columns.Add("الوصف"); table.Columns.Add("مدين", typeof(long)); table.Columns.Add("دائن", typeof(long));
