@@ -251,7 +251,7 @@ internal static class LoginChoiceSmoke
         {
             var local = Cloud(tenant, database) with { Mode = DatabaseMode.Local, LocalDatabaseId = Guid.NewGuid().ToString() };
             var hybrid = Cloud(tenant, database);
-            var direct = Cloud(tenant, database) with { Mode = DatabaseMode.Direct };
+            var direct = Cloud(tenant, database) with { Mode = DatabaseMode.DirectRemote };
             var cloud = Cloud(tenant, database) with { Mode = DatabaseMode.Cloud };
             var profiles = new[] { File(folder, local), File(folder, hybrid), File(folder, direct), File(folder, cloud) };
             // Only hybrid and cloud profiles are normal choices, with the recent hybrid first.

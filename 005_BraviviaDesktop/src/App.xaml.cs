@@ -71,7 +71,7 @@ namespace Bravivia.Desktop
                     ActiveDatabaseProfilePath = login.Profile is null ? null : login.SelectedCompanyPath;
                     var shell = new MainWindow(store); MainWindow = shell; FullScreenMode.AttachStartup(shell);
                     if (ActiveDatabaseProfile?.Mode == DatabaseMode.Lan) shell.AttachLanRenewal();
-                    if (ActiveDatabaseProfile?.Mode == DatabaseMode.Shared) SyncWorker = new(ActiveDatabaseProfile, store.User.Id);
+                    if (ActiveDatabaseProfile?.Mode == DatabaseMode.Hybrid) SyncWorker = new(ActiveDatabaseProfile, store.User.Id);
                     Exception? shellError = null;
                     try { shell.ShowDialog(); }
                     catch (Exception caught) { shellError = caught; }

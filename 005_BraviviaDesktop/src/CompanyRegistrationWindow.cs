@@ -198,7 +198,7 @@ internal sealed class CompanyRegistrationWindow : Window
 
     private void ConnectExisting()
     {
-        var wizard = new DatabaseWizard(this, defaultMode: DatabaseMode.CloudClient);
+        var wizard = new DatabaseWizard(this, defaultMode: DatabaseMode.Hybrid);
         // A profile is adopted only when the wizard both succeeds and returns a path, and this
         // dialog then closes with that company's username.
         if (wizard.ShowDialog() == true && wizard.ProfilePath != null)

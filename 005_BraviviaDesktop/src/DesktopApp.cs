@@ -7,8 +7,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using Bravivia.Infrastructure;
-using Bravivia.Infrastructure.Printing;
-using Bravivia.Infrastructure.Services;
 
 namespace Bravivia.Desktop;
 
@@ -93,7 +91,7 @@ internal sealed partial class PosRowDrag
             e.Effects = DragDropEffects.None;
             if (Accept(e.Data, out var source)
                 && (e.AllowedEffects & DragDropEffects.Move) is not 0
-                && Target(e.GetPosition(grid), out var target, out var after, out _)
+                && Target(e.GetPosition(grid), out var target, out var after, out double _)
                 && Move(grid, source, target, after)) e.Effects = DragDropEffects.Move;
             ClearTarget();
         };
@@ -216,6 +214,19 @@ internal sealed partial class PosRowDrag
         // The layer is dropped too, so the next ShowTarget looks it up again, for instance after
         // the grid is reloaded.
         _line = null; _layer = null;
+    }
+    /// <summary>The first visual descendant of the given type, searched breadth first.</summary>
+    internal static T? Find<T>(DependencyObject root) where T : DependencyObject
+    {
+        var queue = new Queue<DependencyObject>([root]);
+        while (queue.Count > 0)
+        {
+            var node = queue.Dequeue();
+            if (node != root && node is T found) return found;
+            if (node is Visual or System.Windows.Media.Media3D.Visual3D)
+                for (var i = 0; i < VisualTreeHelper.GetChildrenCount(node); i++) queue.Enqueue(VisualTreeHelper.GetChild(node, i));
+        }
+        return null;
     }
     private static DependencyObject? Parent(DependencyObject node)
         => node is Visual or System.Windows.Media.Media3D.Visual3D

@@ -177,7 +177,7 @@ internal static class GlobalizationSmoke
                         }
                         finally { registration.Close(); }
 
-                        var subscription = new SubscriptionWindow(login, session: null, expiredTenantId: null, expiredCompany: null, bootstrapMode: false) { Width = 640, Height = 600, WindowStartupLocation = System.Windows.WindowStartupLocation.Manual, Left = -20000, Top = -20000, ShowInTaskbar = false };
+                        var subscription = new SubscriptionWindow(login) { Width = 640, Height = 600, WindowStartupLocation = System.Windows.WindowStartupLocation.Manual, Left = -20000, Top = -20000, ShowInTaskbar = false };
                         subscription.Show();
                         try
                         {

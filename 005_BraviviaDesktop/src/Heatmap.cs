@@ -7,6 +7,7 @@ using System.Windows.Media;
 
 namespace Bravivia.Desktop;
 
+internal enum InsightChartKind { Line, Bar, Pie, Doughnut }
 internal record InsightPoint(string Label, decimal Value, decimal Cost=0, decimal Profit=0, long Id=0);
 internal sealed class InsightChart:FrameworkElement
 {

@@ -9,7 +9,7 @@ sealed class KeypadWindow : Window
 {
     readonly TextBox _text;
     public decimal Value { get; private set; }
-    public KeypadWindow(Window owner, string title, decimal initial)
+    public KeypadWindow(Window owner, string title, decimal initial = 0)
     {
         Style = (Style)Application.Current.FindResource(typeof(Window));
         Owner = owner; Title = L.T(title); Width = 340; SizeToContent = SizeToContent.Height;

@@ -144,8 +144,10 @@ internal static class L
         Application.Current.Resources["UiFlowDirection"] = Flow;
     }
 
-    public static void SetLanguage(string language, bool persist = true)
+    /// <summary>Some callers name persist save.</summary>
+    public static void SetLanguage(string language, bool persist = true, bool? save = null)
     {
+        persist = save ?? persist;
         if (language is not ("ar" or "en")) throw new ArgumentException("Unsupported language.", nameof(language));
         Language = language;
         Application.Current.Resources["UiFlowDirection"] = Flow;

@@ -43,7 +43,7 @@ internal sealed class LegacyCompanyRecoveryWindow : Window
         // and see export only.
         if (store.User!.Role == "admin") panel.Children.Add(Ui.Button(L.IsEnglish ? "Connect registered company" : "ربط شركة مسجلة", () =>
         {
-            var wizard = new DatabaseWizard(this, store, DatabaseMode.Custom);
+            var wizard = new DatabaseWizard(this, store, DatabaseMode.Hybrid);
             // Setting DialogResult closes the dialog. ConnectedProfilePath is set only when the
             // wizard both succeeds and returns a path, so callers should read it only after a true
             // result.

@@ -62,7 +62,7 @@ namespace Bravivia.Desktop
                 Path.GetFullPath(p.Path).Equals(Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase)).Profile;
             // && binds tighter than ||, so a file with no profile counts as recovery only when it
             // has a .db extension.
-            return profile?.Mode is DatabaseMode.Local or DatabaseMode.Remote ||
+            return profile?.Mode is DatabaseMode.Local or DatabaseMode.DirectRemote ||
                    profile == null &&
                    Path.GetExtension(path).Equals(".db", StringComparison.OrdinalIgnoreCase);
         }
@@ -122,10 +122,10 @@ namespace Bravivia.Desktop
             var company = profile.Company;
             var mode = profile.Mode switch
             {
-                DatabaseMode.Offline => english ? "Local + cloud" : "محلي وسحابي",
+                DatabaseMode.Hybrid => english ? "Local + cloud" : "محلي وسحابي",
                 DatabaseMode.Lan => english ? "Local network" : "الشبكة المحلية",
                 DatabaseMode.Cloud => english ? "Cloud" : "سحابي",
-                DatabaseMode.Remote => english ? "Remote server" : "خادم بعيد",
+                DatabaseMode.DirectRemote => english ? "Remote server" : "خادم بعيد",
                 _ => english ? "Local" : "محلي"
             };
             return company + " — " + mode;

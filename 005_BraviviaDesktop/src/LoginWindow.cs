@@ -244,7 +244,7 @@ public sealed class LoginWindow : Window
     private Infrastructure.DatabaseProfile? SelectedProfile()
         => Path.GetExtension(_companyPath).Equals(".bravivia", StringComparison.OrdinalIgnoreCase)
             ? Infrastructure.DatabaseProfiles.Load(_companyPath) : null;
-    private void ConnectCompany() => OpenDatabaseWizard(Infrastructure.DatabaseMode.CompanyServer);
+    private void ConnectCompany() => OpenDatabaseWizard(Infrastructure.DatabaseMode.Hybrid);
     private void ConnectLan()
     {
         var dialog = new LanConnectionWindow(this, SelectedProfile());
@@ -259,10 +259,10 @@ public sealed class LoginWindow : Window
             DialogResult = true;
         }
     }
-    private void AdvancedDatabaseSetup() => OpenDatabaseWizard(Infrastructure.DatabaseMode.SingleFile);
+    private void AdvancedDatabaseSetup() => OpenDatabaseWizard(Infrastructure.DatabaseMode.Local);
     private void OpenDatabaseWizard(Infrastructure.DatabaseMode mode)
     {
-        var dialog = new DatabaseWizard(this, mode: mode);
+        var dialog = new DatabaseWizard(this, defaultMode: mode);
         if (dialog.ShowDialog() != true || dialog.ProfilePath is null) return;
         Remember(dialog.ProfilePath);
         _username.Text = dialog.Username;
@@ -356,20 +356,20 @@ public sealed class LoginWindow : Window
             // Attached before the mode-specific login so that every login path below runs with the
             // authority already set on the store.
             Infrastructure.CloudOfflineAuthority.Attach(store, profile);
-            if (profile is not null && profile.Mode == Infrastructure.DatabaseMode.CompanyServer)
+            if (profile is not null && profile.Mode == Infrastructure.DatabaseMode.Hybrid)
                 profile = await Infrastructure.CloudEnrollment.LoginAsync(profile, store, username, password, usePin);
-            else if (profile is not null && profile.Mode == Infrastructure.DatabaseMode.LanServer)
+            else if (profile is not null && profile.Mode == Infrastructure.DatabaseMode.Lan)
                 profile = await Infrastructure.LanEnrollment.LoginAsync(profile, store, username, password, usePin);
             else
                 await Task.Run(() => store.Login(username, password, usePin));
             // Only company-server and LAN profiles go straight into the workspace; local files and
             // profiles of other modes take the recovery detour below.
-            if (!App.IsSmoke && profile?.Mode is not (Infrastructure.DatabaseMode.CompanyServer or Infrastructure.DatabaseMode.LanServer))
+            if (!App.IsSmoke && profile?.Mode is not (Infrastructure.DatabaseMode.Hybrid or Infrastructure.DatabaseMode.Lan))
             {
                 _password.Clear();
                 IsEnabled = true;
-                new LegacyCompanyRecoveryWindow(this, store).ShowDialog();
-                if (LegacyCompanyRecoveryWindow.ConnectedProfilePath is { } repairedPath)
+                var recovery = new LegacyCompanyRecoveryWindow(this, store); recovery.ShowDialog();
+                if (recovery.ConnectedProfilePath is { } repairedPath)
                     Remember(repairedPath);
                 // Non-server companies stop here after the recovery window; the store is disposed
                 // and the dialog stays open, so DialogResult is never set on this path outside

@@ -59,7 +59,7 @@ public sealed partial class MainWindow : Window
         {
             // The pause state is read back from the profile after the call, so the button label
             // follows what the worker actually recorded.
-            worker.Pause(!worker.Profile.SyncPaused);
+            worker.SetPaused(!worker.Profile.SyncPaused);
             pause.Content = worker.Profile.SyncPaused ? L.IsEnglish ? "Resume synchronization" : "متابعة المزامنة" : L.IsEnglish ? "Pause synchronization" : "إيقاف المزامنة مؤقتًا";
         };
 

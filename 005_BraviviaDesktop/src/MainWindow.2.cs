@@ -354,7 +354,7 @@ public sealed partial class MainWindow : Window
         var profile = App.ActiveDatabaseProfile;
         // A client of a main computer only sees where it is connected and the subscription button,
         // and returns early, so the sync controls and database setup below are never shown on it.
-        if (profile?.Mode == DatabaseMode.CentralClient)
+        if (profile?.Mode == DatabaseMode.Lan)
         {
             panel.Children.Add(Ui.Text(L.IsEnglish ? "Connected to the main computer" : "متصل بالجهاز الرئيسي", 18, true));
             var address = Ui.RawText(profile.Connection.Host, 18, true);
@@ -372,12 +372,12 @@ public sealed partial class MainWindow : Window
         panel.Children.Add(Ui.Text(profile is null
             ? L.IsEnglish ? "Existing SQLite company · Ready for verified MySQL migration" : "شركة SQLite حالية · جاهزة للنقل الموثق إلى MySQL"
             : (L.IsEnglish ? "Active mode: " : "الوضع الحالي: ") + profile.Mode, 15, false));
-        if (profile?.Mode == DatabaseMode.MysqlShared)
+        if (profile?.Mode == DatabaseMode.Hybrid)
         {
             panel.Children.Add(Ui.Button(L.IsEnglish ? "Subscription, purchase & activation" : "الاشتراك والشراء والتفعيل",
                 () => OpenSubscription("admin"), true, "SettingsSubscription"));
         }
-        if (profile?.Mode == DatabaseMode.MysqlShared)
+        if (profile?.Mode == DatabaseMode.Hybrid)
         {
             var worker = App.SyncWorker;
             if (worker is not null)
@@ -390,8 +390,8 @@ public sealed partial class MainWindow : Window
                 {
                     status.Text = health.Error is { } err
                         ? err
-                        : health.State + " • " + health.Message + (health.LastSuccessUtc is null
-                            ? "" : "\nآخر نجاح: " + health.LastSuccessUtc);
+                        : health.State + " • " + health.Message + (health.LastSuccess is null
+                            ? "" : "\nآخر نجاح: " + health.LastSuccess);
                 }
                 void OnChanged(SynchronizationHealth health) => RunOnUi(() => RefreshHealth(health));
                 // The handler runs on the worker's thread, so it is marshalled to the UI thread.

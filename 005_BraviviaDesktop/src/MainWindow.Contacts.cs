@@ -245,7 +245,7 @@ public sealed partial class MainWindow
     {
         var profile = App.ActiveDatabaseProfile;
         if (profile is null || profile.Mode is not
-            (Bravivia.Infrastructure.DatabaseMode.LocalCloud or Bravivia.Infrastructure.DatabaseMode.Cloud))
+            (Bravivia.Infrastructure.DatabaseMode.Hybrid or Bravivia.Infrastructure.DatabaseMode.Cloud))
             return false;
 
         var url = Bravivia.Infrastructure.CloudEndpointMigration.WorkspaceUrl(profile.ApiUrl).ToString();

@@ -589,7 +589,7 @@ public sealed partial class MainWindow : Window
         {
             // The dialog is modal, so the refresh runs only after it closes and shows any renewal
             // made in it.
-            new SubscriptionWindow(owner, profile, renew: true).ShowDialog();
+            new SubscriptionWindow(owner, profile, useCurrentSession: true).ShowDialog();
             await RefreshAsync();
         }
 

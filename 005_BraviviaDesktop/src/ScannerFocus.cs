@@ -33,4 +33,12 @@ internal static partial class ScannerFocus
       box.Focus();
     }, System.Windows.Threading.DispatcherPriority.Input);
   }
+
+  /// <summary>The element itself or its nearest visual (else logical) ancestor of the given type.</summary>
+  internal static T? Ancestor<T>(DependencyObject? node) where T : DependencyObject
+  {
+    for (; node is not null; node = node is System.Windows.Media.Visual or System.Windows.Media.Media3D.Visual3D ? System.Windows.Media.VisualTreeHelper.GetParent(node) ?? LogicalTreeHelper.GetParent(node) : LogicalTreeHelper.GetParent(node))
+      if (node is T found) return found;
+    return null;
+  }
 }

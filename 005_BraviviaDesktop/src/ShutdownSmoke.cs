@@ -17,7 +17,7 @@ internal static class ShutdownSmoke
         {
             var profile = new DatabaseProfile
             {
-                Mode = DatabaseMode.Remote,
+                Mode = DatabaseMode.DirectRemote,
                 ApiUrl = "https://sync.example",
                 SyncPaused = true,
                 TenantId = Guid.NewGuid().ToString("N"),

@@ -149,3 +149,17 @@ internal class SmoothScrollViewer : ScrollViewer
         }
     }
 }
+
+/// <summary>The vertical scroller each page is placed in.</summary>
+internal sealed class PageViewport : SmoothScrollViewer
+{
+    public PageViewport(FrameworkElement page)
+    {
+        Content = page;
+        VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
+        HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled;
+        PanningMode = PanningMode.VerticalOnly;
+        CanContentScroll = false;
+        Focusable = false;
+    }
+}

@@ -42,7 +42,7 @@ internal sealed class SubscriptionWindow : Window
     {
         LocalPreview.RequireFullInstallation();
         Owner = owner;
-        _profile = profile is { Mode: DatabaseMode.MySqlBravivia or DatabaseMode.CloudSync } ? CloudEndpointMigration.Candidate(profile) : null;
+        _profile = profile is { Mode: DatabaseMode.Hybrid } ? CloudEndpointMigration.Candidate(profile) : null;
         _apiUrl = _profile?.ApiUrl ?? "https://cloud.example";
         _worker = useCurrentSession && App.SyncWorker?.Profile.ProfileId == _profile?.ProfileId ? App.SyncWorker : null;
         Style = (Style)Application.Current.FindResource(typeof(Window));
@@ -54,13 +54,13 @@ internal sealed class SubscriptionWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Icon = Brand.Logo;
         var root = new DockPanel { Margin = new Thickness(22) };
-        _buy = Ui.Button(S("شراء / تجديد الاشتراك", "Purchase / renew subscription"), () => Run(Purchase), primary: false, "PurchaseSubscription");
+        _buy = Ui.Button(S("شراء / تجديد الاشتراك", "Purchase / renew subscription"), () => Run(Purchase), primary: false, id: "PurchaseSubscription");
         _buy.IsEnabled = false; // Enabled once the subscription has loaded.
-        _refresh = Ui.Button(S("تحديث حالة الدفع", "Check payment status"), () => Run(Refresh), primary: true, "RefreshSubscription");
+        _refresh = Ui.Button(S("تحديث حالة الدفع", "Check payment status"), () => Run(Refresh), primary: true, id: "RefreshSubscription");
         _refresh.IsEnabled = false; // Available after sign-in.
         var buttons = new StackPanel();
         buttons.Children.Add(_status);
-        buttons.Children.Add(Ui.Row(_buy, _refresh, Ui.Button(S("إغلاق", "Close"), Close, primary: true, null)));
+        buttons.Children.Add(Ui.Row(_buy, _refresh, Ui.Button(S("إغلاق", "Close"), Close, primary: true)));
         DockPanel.SetDock(buttons, Dock.Bottom);
         root.Children.Add(buttons);
         var content = new StackPanel();
@@ -86,7 +86,7 @@ internal sealed class SubscriptionWindow : Window
         Field(S("رمز الشركة", "Company code"), _tenant, "BillingTenant");
         Field(S("اسم المستخدم", "Username"), _username, "BillingUsername");
         Field(S("كلمة مرور المدير", "Administrator password"), _password, "BillingPassword");
-        _login = Ui.Button(S("عرض الاشتراك", "View subscription"), () => Run(SignIn), primary: false, "BillingSignIn");
+        _login = Ui.Button(S("عرض الاشتراك", "View subscription"), () => Run(SignIn), primary: false, id: "BillingSignIn");
         _signIn.Children.Add(_login);
         content.Children.Add(_signIn);
         root.Children.Add(Ui.Scroll(content));

@@ -64,10 +64,15 @@ internal sealed class ToolbarMenu : Button
     internal static bool Matches(Button button, string selector) =>
         AutomationProperties.GetAutomationId(button) == selector || button.Content?.ToString() == L.T(selector);
 
+    /// <summary>Whether the button matches any of the selectors.</summary>
+    internal static bool HasAction(Button button, params string[] selectors) => selectors.Any(s => Matches(button, s));
+
     /// <summary>Replaces adjacent page actions with one visible, categorized menu while retaining command bindings.</summary>
     internal static ToolbarMenu? Group(Panel panel, string label, string id, string[] selectors, bool primary = false,
-        Func<Button, bool>? allowed = null)
+        Func<Button, bool>? allowed = null, Func<Button, bool>? itemEnabled = null)
     {
+        // Some callers name the predicate itemEnabled.
+        allowed ??= itemEnabled;
         var buttons = panel.Children.OfType<Button>().ToArray();
         // Menu order follows selector order, not panel order; Distinct stops a button matched by
         // two selectors from appearing twice.

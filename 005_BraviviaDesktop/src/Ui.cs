@@ -48,8 +48,14 @@ internal static class Ui
         Text = text, FontSize = size, FontWeight = bold ? System.Windows.FontWeights.SemiBold : System.Windows.FontWeights.Normal,
         TextWrapping = System.Windows.TextWrapping.Wrap, Margin = new System.Windows.Thickness(4)
     };
-    public static System.Windows.Controls.Button Button(string label, System.Action action, bool secondary = false, string id = null)
+    /// <summary>
+    /// Callers name the secondary look secondary, sub or primary, and the automation id id,
+    /// automationId, toolId or name; each set means the same.
+    /// </summary>
+    public static System.Windows.Controls.Button Button(string label, System.Action action, bool secondary = false, string id = null,
+        bool sub = false, bool primary = false, string automationId = null, string toolId = null, string name = null)
     {
+        secondary |= sub || primary; id ??= automationId ?? toolId ?? name;
         var b = new LocalizedButton { Content = label };
         if (secondary)
         {
@@ -367,3 +373,5 @@ internal static class Ui
         return "\"" + text.Replace("\"", "\"\"") + "\"";
     }
 }
+/// <summary>A grid row that is an object rather than a DataRowView, with the id Ui.Selected reads.</summary>
+internal interface IIdentifiedRow { long Id { get; } }
