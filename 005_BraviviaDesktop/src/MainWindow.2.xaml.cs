@@ -113,7 +113,7 @@ public sealed partial class MainWindow
     /// <summary>
     /// Reloads the drafts list after the editor closes so edits and posts show up.
     /// </summary>
-    void EditJournalDraft(DataGrid grid) { long id = Ui.Selected(grid); JournalWindow(_store.GetJournalEntry(id)); JournalGrid(grid); }
+    void EditJournalDraft(DataGrid grid) { long id = Ui.Selected(grid); JournalWindow(_store.GetJournalEntry(id)).ShowDialog(); JournalGrid(grid); }
 }
 
 /// <summary>

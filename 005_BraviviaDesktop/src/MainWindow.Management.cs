@@ -33,7 +33,7 @@ public sealed partial class MainWindow
         // rows have no single invoice, so the button is disabled in grouped mode.
         var openInvoice=Ui.Button("فتح الفاتورة",()=>{if(grid.SelectedItems.Count!=1||grid.SelectedItems[0] is not DataRowView rv||rv["معرف الفاتورة"]is not(long i))Alert("اختر سطرًا واحدًا لفتح فاتورته");else Sales(kind,kind=="sale",kind=="purchase",i);},true,"OpenItemInvoice");openInvoice.IsEnabled=!_itemReportGrouped;scope.Children.Add(openInvoice);
         scope.Children.Add(Ui.Button("تصدير",()=>Export(display),true));scope.Children.Add(Ui.Button("طباعة",()=>Print(display),true,"PrintInvoiceItems"));scope.Children.Add(all);top.Children.Add(scope);
-        var dates=Ui.Row(Ui.Row(Ui.Text("من"),from),Ui.Row(Ui.Text("إلى"),to),Ui.Button("تطبيق الفترة",()=>{_itemReportFrom=from.EditValue is DateTime f?f.Date:DateTime.Today;_itemReportTo=to.EditValue is DateTime d?d.Date:DateTime.Today;InvoiceItems(kind);},true,"ApplyInvoiceItemsRange"));dates.Visibility=_itemReportAll?Visibility.Collapsed:Visibility.Visible;Id(dates,"InvoiceItemsDateFilters");top.Children.Add(dates);
+        var dates=Ui.Row(Ui.Row(Ui.Text("من"),from),Ui.Row(Ui.Text("إلى"),to),Ui.Button("تطبيق الفترة",()=>{_itemReportFrom=from.SelectedDate is DateTime f?f.Date:DateTime.Today;_itemReportTo=to.SelectedDate is DateTime d?d.Date:DateTime.Today;InvoiceItems(kind);},true,"ApplyInvoiceItemsRange"));dates.Visibility=_itemReportAll?Visibility.Collapsed:Visibility.Visible;Id(dates,"InvoiceItemsDateFilters");top.Children.Add(dates);
         void refreshRange(object sender,RoutedEventArgs args){_itemReportAll=all.IsChecked==true;dates.Visibility=_itemReportAll?Visibility.Collapsed:Visibility.Visible;InvoiceItems(kind);}
         all.Checked+=refreshRange;all.Unchecked+=refreshRange;
         // The saved category is added to the choices even when this period has no such category,
@@ -62,24 +62,20 @@ public sealed partial class MainWindow
     internal Window JournalWindow(JournalEntry? draft)
     {
         var accounts = new ObservableCollection<Choice>();
-        // Protected accounts are never offered. Non-admin users see only accounts whose Plugin is
-        // "A".
+        // Only the accounts Core allows in manual journals are offered.
         void refreshAccounts()
-        {var manager=_store.User.Role=="admin";accounts.Clear();foreach(var a in _store.Accounts())if(!a.Protected&&(manager||a.Plugin=="A"))accounts.Add(new(a.Code,$"{a.Code}  ·  {(_lang=="ar"?a.NameAr:a.NameEn)}"));}
+        {accounts.Clear();foreach(DataRow a in _store.JournalAccounts().Rows)accounts.Add(new((string)a["الحساب"],$"{a["الحساب"]}  ·  {a["الاسم"]}"));}
         refreshAccounts();
         var rates = _store.CurrencyRates(); Button Compact(Button button) { button.Padding = new Thickness(10, 5, 10, 5); button.MinHeight = 32; button.Height = 34; button.FontSize = 12; button.Margin = new Thickness(3); return button; }
         var w = new Window { Owner = this, Title = T(draft == null ? "قيد يومية جديد" : "مسودة قيد يومية"), WindowState = WindowState.Maximized, MinWidth = 600, MinHeight = 440, WindowStartupLocation = WindowStartupLocation.CenterOwner };KeyboardActions.DialogKeys(w);
         var root = new DockPanel { Margin = new Thickness(14) }; var head = new StackPanel(); head.Children.Add(Ui.Text(draft == null ? "قيد يومية جديد" : "مسودة قيد يومية", 21, true));
         var desc = new TextBox { Text = draft?.Description ?? "", ToolTip = T("وصف القيد"), MinHeight = 36 };Id(desc, "JournalDescription");head.Children.Add(desc);
-        // SQLite error 19 is a constraint violation, which here means the account code already
-        // exists. The loop then offers the next code and asks again until the user cancels or the
-        // account is created.
-        var date = Ui.DateInput(draft == null ? DateTime.Today : DateTime.ParseExact(draft.Date, "yyyy-MM-dd", CultureInfo.InvariantCulture));date.MinWidth=145;date.Width=145;Id(date,"JournalDate");var copy = new CheckBox { Content = T("نسخ الوصف إلى الأسطر الجديدة"), IsChecked = draft?.CopyDescription == true, Margin = new Thickness(10, 4, 10, 4) };Id(copy,"CopyJournalDescription");copy.FontSize=12;copy.MaxWidth=200;copy.Margin=new Thickness(6,2,6,2); head.Children.Add(Ui.Row(Ui.Text("التاريخ",12), date, copy,Compact(Ui.Button("حساب جديد", () => { var f=new AccountForm(); var code=TextInput(T("حساب جديد"),T("الرمز"),text:f.Code.Next());code.ErrorMessage=T("أدخل رمزًا.");while(code.ShowDialog()==true){try{int id=_store.CreateAccount(code.Text,T("الحساب الجديد"),T("New account"),"A",true,allowOpening:f.Opening,baseOpening:f.BaseMode,baseOpeningCurrency:f.UseCurrency?(string?)f.Currency.Text:null);if(f.AllowBankDetails)_store.SaveBankDetails(id,f.Name.Text,f.Iban.Text,f.Swift.Text,f.BillingCycles.Text,f.MonthlyElectricAmount.Text,f.MonthlyElectricDay.Text,f.MonthlyProviderAmount.Text,f.MonthlyProviderDay.Text);refreshAccounts();code.Dispose();Alert(T("تمت إضافة الحساب."));break;}catch(Microsoft.Data.Sqlite.SqliteException ex)when(ex.SqliteErrorCode==19){Alert(T("رمز الحساب مستخدم مسبقًا. اختر رمزًا آخر."));code.Text=f.Code.Next();}catch(Exception ex){Alert(ex.Message);code.Text=f.Code.Next();}}
- code.Dispose();},true,"NewJournalAccount"))));
+        // A new account is added through the account dialog, and the pickers reload the list.
+        var date = Ui.DateInput(draft == null ? DateTime.Today : DateTime.ParseExact(draft.Date, "yyyy-MM-dd", CultureInfo.InvariantCulture));date.MinWidth=145;date.Width=145;Id(date,"JournalDate");var copy = new CheckBox { Content = T("نسخ الوصف إلى الأسطر الجديدة"), IsChecked = draft?.CopyDescription == true, Margin = new Thickness(10, 4, 10, 4) };Id(copy,"CopyJournalDescription");copy.FontSize=12;copy.MaxWidth=200;copy.Margin=new Thickness(6,2,6,2); head.Children.Add(Ui.Row(Ui.Text("التاريخ",12), date, copy,Compact(Ui.Button("حساب جديد", () => { AccountDialog(w); refreshAccounts(); },true,"NewJournalAccount"))));
         var rateText=string.Join("   ·   ",rates.Select(r=>$"{r.Key}: {r.Value:0.####}"));
         var rateDisplay=Ui.Text(rateText,12);
         rateDisplay.FlowDirection=FlowDirection.LeftToRight;rateDisplay.TextWrapping=TextWrapping.NoWrap;rateDisplay.TextTrimming=TextTrimming.CharacterEllipsis;rateDisplay.ToolTip=rateText;head.Children.Add(rateDisplay);DockPanel.SetDock(head, Dock.Top); root.Children.Add(head);
-        var rows = new ObservableCollection<JournalRow>(); long nextId = 1;
+        var rows = new ObservableCollection<JournalRow>(); long nextId = 1; var fixedNotes=new HashSet<JournalRow>();
         var grid = Ui.Grid(new DataTable()); grid.AutoGenerateColumns=false;grid.IsReadOnly=false;grid.RowHeight=64;grid.ItemsSource=rows;grid.EnableRowVirtualization=true;KeyboardNavigation.SetTabNavigation(grid,KeyboardNavigationMode.Continue);Id(grid, "JournalLines");
         var combo = new FrameworkElementFactory(typeof(JournalAccountBox));
         combo.SetValue(ItemsControl.ItemsSourceProperty, accounts);
@@ -93,70 +89,49 @@ public sealed partial class MainWindow
         var rateLabel = new FrameworkElementFactory(typeof(TextBlock));rateLabel.SetBinding(TextBlock.TextProperty, new Binding("RateCaption"));rateLabel.SetValue(TextBlock.FontSizeProperty,11d);rateLabel.SetValue(FrameworkElement.FlowDirectionProperty, FlowDirection.LeftToRight);rate.AppendChild(rateLabel);
         var tb = new FrameworkElementFactory(typeof(TextBox)); tb.SetValue(FrameworkElement.MinHeightProperty, 32d); tb.SetValue(Control.PaddingProperty, new Thickness(5, 2, 5, 2)); tb.SetValue(FrameworkElement.FlowDirectionProperty, FlowDirection.LeftToRight); tb.SetBinding(TextBox.TextProperty, new Binding("RateInput") { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });tb.SetBinding(FrameworkElement.ToolTipProperty,new Binding("RateEquation"));rate.AppendChild(tb);
         grid.Columns.Add(new DataGridTemplateColumn { Header = T("سعر الصرف"), CellTemplate = new DataTemplate { VisualTree = rate }, Width = new DataGridLength(160) });
+        // Each text cell is an always-editable box bound to the row; Tab in the last amount column of the last row adds a row.
+        DataGridTemplateColumn JournalColumn(string field,string header,double width,bool amount,bool last){var box=new FrameworkElementFactory(amount?typeof(AmountBox):typeof(TextBox));box.SetBinding(TextBox.TextProperty,new Binding(field){Mode=BindingMode.TwoWay,UpdateSourceTrigger=UpdateSourceTrigger.PropertyChanged});box.SetValue(FrameworkElement.MinHeightProperty,32d);if(amount)box.SetValue(FrameworkElement.FlowDirectionProperty,FlowDirection.LeftToRight);if(last)box.AddHandler(Keyboard.PreviewKeyDownEvent,new KeyEventHandler((s,e)=>{if(e.Key==Key.Tab&&Keyboard.Modifiers==ModifierKeys.None&&(s as FrameworkElement)?.DataContext==rows.LastOrDefault())addRow(true,null);}));return new DataGridTemplateColumn{Header=T(header),CellTemplate=new DataTemplate{VisualTree=box},Width=new DataGridLength(width)};}
         grid.Columns.Add(JournalColumn("Note","وصف السطر",220,false,false)); grid.Columns.Add(JournalColumn("Debit","مدين بالعملة",130,true,false));grid.Columns.Add(JournalColumn("Credit","دائن بالعملة",130,true,true));
         foreach (var item in new[] { ("BaseDebitText", "مدين"), ("BaseCreditText", "دائن") }) { var style = new Style(typeof(TextBlock)); style.Setters.Add(new Setter(FrameworkElement.FlowDirectionProperty, FlowDirection.LeftToRight)); grid.Columns.Add(new DataGridTextColumn { Header = T(item.Item2) + $" ({_baseCurrency})", Binding = new Binding(item.Item1), IsReadOnly = true, Width = new DataGridLength(130), ElementStyle = style }); }
         var footer = new StackPanel(); footer.Children.Add(summary); var note = Ui.Text("المسودة لا تؤثر على الأرصدة. الاعتماد يتطلب توازن القيد بالعملة الأساسية.", 12) ; note.TextWrapping=TextWrapping.NoWrap;note.TextTrimming=TextTrimming.CharacterEllipsis;note.ToolTip=note.Text;footer.Children.Add(note);
-        footer.Children.Add(Ui.Row(Ui.Button("إضافة سطر وموازنة", () => addRow(true,null), name:"AddJournalLine"), Ui.Button("حذف السطر",()=>{var selected=grid.SelectedItems.OfType<JournalRow>().ToArray();if(selected.Length>0){foreach(var row in selected)rows.Remove(row);drawSummary();}},name:"DeleteJournalLine"), Ui.Button("حفظ مسودة",()=>save(false),name:"SaveJournalDraft"), Ui.Button("اعتماد القيد",()=>save(true),false,"PostJournal"), Ui.Button("إلغاء",w.Close)));
+        footer.Children.Add(Ui.Row(Ui.Button("إضافة سطر وموازنة", () => addRow(true,null), name:"AddJournalLine"), Ui.Button("حذف السطر",()=>{var selected=grid.SelectedItems.OfType<JournalRow>().ToArray();if(selected.Length>0){var index=rows.IndexOf(selected[0]);foreach(var row in selected)rows.Remove(row);if(rows.Count==0)addRow(false,null);grid.SelectedItem=rows[Math.Clamp(index,0,rows.Count-1)];drawSummary();}},name:"DeleteJournalLine"), Ui.Button("حفظ مسودة",()=>save(false),name:"SaveJournalDraft"), Ui.Button("اعتماد القيد",()=>save(true),false,"PostJournal"), Ui.Button("إلغاء",w.Close)));
         foreach(var b in((Panel)footer.Children[^1]).Children.OfType<Button>())Compact(b);
         DockPanel.SetDock(footer, Dock.Bottom); root.Children.Add(footer); root.Children.Add(Ui.Card(grid,new Thickness(2))); w.Content = root;
-        // A foreign amount is converted to base by multiplying by the typed rate and rounding to 2
-        // places. For example, 100 at rate 3.6725 becomes "367.25". A missing, unparsable or
-        // non-positive rate is treated as 1, and a zero, negative or unparsable amount gives an
-        // empty string. Base-currency lines pass their text through unchanged, so validation
-        // happens later in drawSummary.
-        string debit(JournalRow r) => r.Currency == _baseCurrency ? r.Debit : (LocalizedAmountInput(r.Debit, out var value) && value > 0m ? Math.Round(value * (decimal.TryParse(r.Rate, NumberStyles.Number, CultureInfo.InvariantCulture, out var rt) && rt > 0 ? rt : 1m), 2).ToString("0.##", CultureInfo.InvariantCulture) : "");
-        // This is the credit counterpart of debit(), using the same rate fallback to 1 and the
-        // same rounding to 2 places.
-        string credit(JournalRow r) => r.Currency == _baseCurrency ? r.Credit : (LocalizedAmountInput(r.Credit, out var value) && value > 0m ? Math.Round(value * (decimal.TryParse(r.Rate, NumberStyles.Number, CultureInfo.InvariantCulture, out var rt) && rt > 0 ? rt : 1m), 2).ToString("0.##", CultureInfo.InvariantCulture) : "");
-        // Only one error message is shown, and later checks in the loop overwrite earlier ones. An
-        // account that is empty or starts with '#' counts as unresolved only when the row has an
-        // amount. The entry is reported as postable only when there are no errors and the base
-        // debit and credit totals are exactly equal.
+        // The totals are the rows' base amounts. A row with an amount and no account, or with both a
+        // debit and a credit, is reported; the entry is postable only with no such row and equal
+        // base totals.
         void drawSummary()
-        {decimal d=0,c=0;string error="";foreach(var row in rows){if ((row.Debit.Length>0||row.Credit.Length>0)&&(row.Account.Length==0||row.Account.StartsWith('#'))){row.SummaryBrush=System.Windows.Media.Brushes.Firebrick;error="اكتمل آخر سطر بعشرات الحسابات؛ تعذّر تحديده بدقة. أغلق النافذة وأدخل عدّة أحرف من اسم الحساب في السطر الفارغ.";}else row.SummaryBrush=System.Windows.Media.Brushes.Black;if(!LocalizedAmountInput(debit(row),out var dv))error=T("حرف مدين مرفوض: استخدم أرقامًا فقط.");if(!LocalizedAmountInput(credit(row),out var cv))error=T("حرف دائن مرفوض: استخدم أرقامًا فقط.");if(dv<0||cv<0)error=T("قيم المدين والدائن يجب ألا تكون سالبة.");if(dv>0&&cv>0)error=T("لا يجمع السطر الواحد بين مدين ودائن.");d+=dv;c+=cv;}summary.Text=$"{T("المسودة")}: {rows.Count(r=>r.Account.Length>0)}    {T("مدين")}: {Ui.Amount(d,_baseCurrency)}    {T("دائن")}: {Ui.Amount(c,_baseCurrency)}    {(error.Length==0&&d==c?T("قابل للاعتماد"):error.Length>0?error:T("غير موازن"))}";}
+        {long d=rows.Sum(r=>r.BaseDebit),c=rows.Sum(r=>r.BaseCredit);string error=rows.Any(r=>(JournalRow.Number(r.Debit)!=0||JournalRow.Number(r.Credit)!=0)&&r.Account.Length==0)?T("أدخل حسابًا لسطر فيه مبلغ."):rows.Any(r=>JournalRow.Number(r.Debit)>0&&JournalRow.Number(r.Credit)>0)?T("لا يجمع السطر الواحد بين مدين ودائن."):"";summary.Text=$"{T("المسودة")}: {rows.Count(r=>r.Account.Length>0)}    {T("مدين")}: {Ui.Amount(d,_baseCurrency)}    {T("دائن")}: {Ui.Amount(c,_baseCurrency)}    {(error.Length==0&&d==c?T("قابل للاعتماد"):error.Length>0?error:T("غير موازن"))}";}
         // With the copy option on, a row takes its note from the row above, or from the header
         // description for the first row. This happens when its note is empty or when no other
-        // unposted row shares its note. Marking the row PostedNote stops later description edits
+        // unposted row shares its note. A row in fixedNotes stops later description edits
         // from overwriting a note that was already set.
-        void refreshCopiedNote(JournalRow row){if(copy.IsChecked==true&&(row.Note.Length==0||rows.All(other=>other==row||other.Note!=row.Note||other.PostedNote))){var above=rows.IndexOf(row)-1;row.Note=above>=0?rows[above].Note:desc.Text;row.PostedNote=true;}else if(row.Note.Length>0)row.PostedNote=true;}
-        void edited(object? s,EventArgs e){if(s is not Control source)return;var row=source.ParentOfType<DataGridRow>()?.Item as JournalRow;if(row==null)return;if(row.Account.Length>0&&!row.Account.StartsWith('#'))row.AccountError="";foreach(var account in accounts)if(row.Account==account.Value)row.AccountText=account.Text;refreshCopiedNote(row);row.Format();drawSummary();}
+        void refreshCopiedNote(JournalRow row){if(copy.IsChecked==true&&(row.Note.Length==0||rows.All(other=>other==row||other.Note!=row.Note||fixedNotes.Contains(other)))){var above=rows.IndexOf(row)-1;row.Note=above>=0?rows[above].Note:desc.Text;fixedNotes.Add(row);}else if(row.Note.Length>0)fixedNotes.Add(row);}
+        void edited(object? s,EventArgs e){if(s is not Control source)return;var row=ScannerFocus.Ancestor<DataGridRow>(source)?.Item as JournalRow;if(row==null)return;refreshCopiedNote(row);drawSummary();}
         void addRow(bool focusNew,JournalEntryLine? line)
-        {var previous=rows.LastOrDefault();if(previous!=null&&(previous.Note!=desc.Text||copy.IsChecked!=true))previous.PostedNote=true;var r=new JournalRow(nextId++){Currency=_baseCurrency,Adjustment=draft?.Adjustment==true};if(previous!=null){r.Account=previous.Account;if(previous.AccountError.Length>0)r.AccountError=previous.AccountError;}
-            // When a draft line is loaded, an empty currency code means the base currency. Foreign
-            // lines show their foreign amounts rather than the stored base ones, and a zero amount
-            // is shown as an empty field.
-            if(line!=null){var currency=string.IsNullOrEmpty(line.CurrencyCode)?_baseCurrency:line.CurrencyCode;var foreign=currency!=_baseCurrency;var debitValue=foreign?line.ForeignDebit:line.Debit;var creditValue=foreign?line.ForeignCredit:line.Credit;r.Account=line.Account;r.Note=line.Description;r.Currency=currency;r.Rate=line.ExchangeRate.ToString(CultureInfo.InvariantCulture);r.Debit=debitValue>0?debitValue.ToString("0.##",CultureInfo.InvariantCulture):"";r.Credit=creditValue>0?creditValue.ToString("0.##",CultureInfo.InvariantCulture):"";r.PostedNote=true;}
+        {var previous=rows.LastOrDefault();if(previous!=null&&(previous.Note!=desc.Text||copy.IsChecked!=true))fixedNotes.Add(previous);var r=new JournalRow(nextId++,accounts,_baseCurrency,rates){Currency=previous?.Currency??_baseCurrency};if(previous!=null)r.Account=previous.Account;
+            // A new row without a draft line takes, in its own currency, the amount that balances
+            // the rows above; for example an 895000 LBP debit above gives an 895000 LBP credit.
+            if(line==null&&previous!=null){var net=rows.Sum(x=>x.BaseDebit-x.BaseCredit);var balance=Math.Round(Money.Major(Math.Abs(net),_baseCurrency)/JournalRow.Parse(r.Rate),CurrencyCatalog.Get(r.Currency).MinorDigits).ToString(CultureInfo.InvariantCulture);if(net>0)r.Credit=balance;else if(net<0)r.Debit=balance;}
+            // A draft line is shown as entered, in its own currency and rate; a zero amount is
+            // shown as an empty field.
+            if(line!=null){r.Account=line.Account;r.Note=line.Note;r.Currency=line.Currency;r.Rate=line.Rate.ToString(CultureInfo.InvariantCulture);r.Debit=line.Debit>0?line.Debit.ToString(CultureInfo.InvariantCulture):"";r.Credit=line.Credit>0?line.Credit.ToString(CultureInfo.InvariantCulture):"";fixedNotes.Add(r);}
             // Focus is deferred until the grid has loaded the new row, then pushed to Render
             // priority. This is because setting CurrentCell before the row exists would have no
             // effect.
-            r.PropertyChanged+=(sender,args)=>{if(args.PropertyName==nameof(JournalRow.Account))drawSummary();if(args.PropertyName==nameof(JournalRow.Note)&&r.Note!=desc.Text&&r.Note!="")r.PostedNote=true;};rows.Add(r);refreshCopiedNote(r);drawSummary();if(focusNew)Dispatcher.BeginInvoke(()=>{grid.ScrollIntoView(r,grid.Columns[0]);grid.CurrentCell=new DataGridCellInfo(r,grid.Columns[0]);grid.CommitEdit(DataGridEditingUnit.Cell,true);
-                Dispatcher.BeginInvoke(new Action(()=>grid.Focus()),System.Windows.Threading.DispatcherPriority.Render);},System.Windows.Threading.DispatcherPriority.Loaded);
+            r.PropertyChanged+=(sender,args)=>{if(args.PropertyName is nameof(JournalRow.Account) or nameof(JournalRow.Debit) or nameof(JournalRow.Credit) or nameof(JournalRow.Rate))drawSummary();if(args.PropertyName==nameof(JournalRow.Note)&&r.Note!=desc.Text&&r.Note!="")fixedNotes.Add(r);};rows.Add(r);refreshCopiedNote(r);drawSummary();if(focusNew){grid.SelectedItem=r;Dispatcher.BeginInvoke(()=>{grid.ScrollIntoView(r,grid.Columns[0]);grid.CurrentCell=new DataGridCellInfo(r,grid.Columns[0]);grid.CommitEdit(DataGridEditingUnit.Cell,true);
+                Dispatcher.BeginInvoke(new Action(()=>grid.Focus()),System.Windows.Threading.DispatcherPriority.Render);},System.Windows.Threading.DispatcherPriority.Loaded);}
         }
         void save(bool post)
-        {bool hasBase=LocalizedAmountInput(_store.GetSetting("base_currency_type") == "grams" ? _store.GetSetting("base_currency_gold_grams") ?? "10" : _store.GetSetting("base_currency_amount") ?? "100000", out var baseAmount);if(!hasBase||baseAmount<=0)baseAmount=100000;decimal debitBase=Math.Round(rows.Sum(r=>decimal.TryParse(debit(r),NumberStyles.Number,CultureInfo.InvariantCulture,out var value)?value:0),2),creditBase=Math.Round(rows.Sum(r=>decimal.TryParse(credit(r),NumberStyles.Number,CultureInfo.InvariantCulture,out var value)?value:0),2);decimal net=debitBase-creditBase;decimal counterpart=Math.Abs(net)>.005m&&!hasBase?baseAmount:net,counterDebit=counterpart>0?counterpart:0,counterCredit=counterpart<0?-counterpart:0;if(Math.Abs(net-counterpart)<=.01m)net=counterpart=counterDebit=counterCredit=0;
-            // This counts the lines that will actually be saved, plus one for the balancing line
-            // when there is one. A line counts only if it has an account, has a note or the copy
-            // option is on, and has a positive base debit or credit. When any line has an amount
-            // but no usable account, the count is forced to 0.
-            bool copied=copy.IsChecked==true;var invalida=rows.FirstOrDefault(r=>(r.Debit.Length>0||r.Credit.Length>0)&&(r.Account.Length==0||r.Account.StartsWith('#')));var prepared=invalida==null?rows.Count(r=>r.Account.Length>0&&(copied||r.Note.Length>0)&&((decimal.TryParse(debit(r),NumberStyles.Number,CultureInfo.InvariantCulture,out var d)&&d>0)||(decimal.TryParse(credit(r),NumberStyles.Number,CultureInfo.InvariantCulture,out var c)&&c>0)))+(counterpart==0?0:1):0;
-            if(date.EditValue is not DateTime posted){Alert(T("التاريخ مطلوب."));return;}
-            try{if(invalida!=null)throw new InvalidOperationException(invalida.Account.StartsWith('#')?"اكتمل آخر سطر بعشرات الحسابات؛ تعذّر تحديده بدقة. أغلق النافذة وأدخل عدّة أحرف من اسم الحساب في السطر الفارغ.":"أدخل حسابًا لسطر فيه مبلغ.");if(prepared<2)throw new InvalidOperationException(T("القيد لا يحتوي على سطرين مكتملين."));
-               // With no header description, the first row note is used. If there is none, the
-               // account name taken after the "·" separator is used instead.
-               var entry=new JournalEntry{State=post?"posted":"draft",Date=posted.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture),Description=desc.Text,CopyDescription=copy.IsChecked==true,Adjustment=draft?.Adjustment==true,SourceKind=draft?.SourceKind,SourceId=draft?.SourceId,Reference=draft?.Reference};if(entry.Description.Length==0)foreach(var r in rows){if(r.Note.Length>0){entry.Description=r.Note;break;}if(r.Account.Length>0&&accounts.FirstOrDefault(a=>a.Value==r.Account) is{Text:{} name}){entry.Description=name.Split("·")[1].Trim();break;}}
-                // Lines with no account are skipped. Without the copy option, lines with no note
-                // are skipped too. A foreign-currency line is also skipped unless exactly one of
-                // its debit or credit is a positive amount. Base-currency lines store the typed
-                // amounts as they are. Foreign lines keep the typed amount as ForeignDebit or
-                // ForeignCredit and store its base value rounded to 2 places, e.g. 50 at rate 3.75
-                // gives 187.5.
-                foreach(var r in rows){if(r.Account.Length==0||(!copied&&r.Note.Length==0))continue;bool foreignDebit=r.Currency!=_baseCurrency&&LocalizedAmountInput(r.Debit,out var amount)&&amount>0,foreignCredit=r.Currency!=_baseCurrency&&LocalizedAmountInput(r.Credit,out amount)&&amount>0;if(r.Currency!=_baseCurrency&&foreignDebit==foreignCredit)continue;var line=new JournalEntryLine{Account=r.Account,Description=r.Note.Length==0?desc.Text:r.Note,CurrencyCode=r.Currency,ExchangeRate=decimal.TryParse(r.Rate,NumberStyles.Number,CultureInfo.InvariantCulture,out var rt)&&rt>0?rt:1m};LocalizedAmountInput(r.Debit,out var debt);LocalizedAmountInput(r.Credit,out var cred);if(r.Currency==_baseCurrency){line.Debit=debt;line.Credit=cred;}else if(foreignDebit){line.ForeignDebit=debt;line.Debit=Math.Round(debt*line.ExchangeRate,2);}else{line.ForeignCredit=cred;line.Credit=Math.Round(cred*line.ExchangeRate,2);}entry.Lines.Add(line);}
-                // The balancing line always posts to account 3300 in the base currency.
-                // counterDebit and counterCredit are never both nonzero, because one of them is
-                // taken from a positive counterpart and the other from a negative one.
-                if(counterpart!=0)entry.Lines.Add(new(){Account="3300",Description=T("الموازنة الآلية"),Debit=counterDebit,Credit=counterCredit});
-                // After saving, the window closes and the drafts list opens.
-                if(draft==null)_store.SaveJournal(entry,post);else _store.UpdateJournalSource(draft.Id,entry,post);w.Close();Go(i=>JournalDraftDialog());}catch(Exception ex){Alert(ex.Message);}}
+        {
+            // Commits any cell still being edited so its text reaches the row before lines are
+            // collected. Rows without data are dropped; an id and revision of 0 mark a new voucher
+            // rather than an update.
+            grid.CommitEdit();
+            var lines=rows.Where(r=>r.HasData).Select(r=>r.ToEntry()).ToArray();
+            if(date.SelectedDate is not DateTime posted)throw new BusinessException(T("التاريخ مطلوب."));
+            _store.SaveJournalEntry(draft?.Id??0L,draft?.Revision??0L,posted.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture),desc.Text,lines,copy.IsChecked==true,post);
+            w.Close();Accounting();}
         void descEdited(object? s,EventArgs e){foreach(var row in rows)refreshCopiedNote(row);drawSummary();}
         if(draft!=null)foreach(var line in draft.Lines)addRow(false,line);
         if(rows.Count==0)addRow(false,null);
@@ -174,9 +149,8 @@ public sealed partial class MainWindow
     }
 
     /// <summary>
-    /// The draft numbers are list positions, not ids, and the real id is kept in a column. Single()
-    /// throws if the chosen draft is no longer a draft.
+    /// The draft numbers are list positions, not ids, and the real id is kept in a column.
     /// </summary>
     private void JournalDraftDialog()
-    {var dialog=new Window{Owner=this,Title=T("مسودات القيود"),Width=960,Height=600,WindowStartupLocation=WindowStartupLocation.CenterOwner};var panel=new DockPanel{Margin=new Thickness(16)};var grid=Ui.Grid(new DataTable());void openDraft(){if(grid.SelectedItem is DataRowView v&&v.Row["معرف القيد"]is long id){var source=_store.JournalEntries().Single(e=>e.Id==id && e.State=="draft");JournalWindow(source).Show();}else Alert("اختر مسودة لفتحها.");}var actions=Ui.Row(Ui.Button("فتح المسودة",openDraft,false,"OpenJournalDraft"),Ui.Button("إغلاق",dialog.Close));DockPanel.SetDock(actions,Dock.Bottom);panel.Children.Add(actions);panel.Children.Add(grid);dialog.Content=panel;KeyboardActions.OpenOnDoubleClick(grid,openDraft);KeyboardActions.DialogKeys(dialog);void refreshList(){var sourceItems=_store.JournalEntries().Where(e=>e.State=="draft").ToArray();var display=new DataTable();display.Columns.Add(T("مسودة"));display.Columns.Add(T("التاريخ"));display.Columns.Add(T("الوصف"));display.Columns.Add(T("التأثير على الرصيد"));display.Columns.Add("معرف القيد",typeof(long));for(var i=0;i<sourceItems.Length;i++)display.Rows.Add(T("مسودة")+" #"+(i+1),sourceItems[i].Date,sourceItems[i].Description,T("لا أثر"),sourceItems[i].Id);grid.ItemsSource=display.DefaultView;}refreshList();dialog.ShowDialog();}
+    {var dialog=new Window{Owner=this,Title=T("مسودات القيود"),Width=960,Height=600,WindowStartupLocation=WindowStartupLocation.CenterOwner};var panel=new DockPanel{Margin=new Thickness(16)};var grid=Ui.Grid(new DataTable());void openDraft(){if(grid.SelectedItem is DataRowView v&&v.Row["معرف القيد"]is long id){var source=_store.GetJournalEntry(id);JournalWindow(source).Show();}else Message("اختر مسودة لفتحها.");}var actions=Ui.Row(Ui.Button("فتح المسودة",openDraft,false,"OpenJournalDraft"),Ui.Button("إغلاق",dialog.Close));DockPanel.SetDock(actions,Dock.Bottom);panel.Children.Add(actions);panel.Children.Add(grid);dialog.Content=panel;KeyboardActions.OpenOnDoubleClick(grid,openDraft);KeyboardActions.DialogKeys(dialog);void refreshList(){var sourceItems=_store.JournalDrafts().ToArray();var display=new DataTable();display.Columns.Add(T("مسودة"));display.Columns.Add(T("التاريخ"));display.Columns.Add(T("الوصف"));display.Columns.Add(T("التأثير على الرصيد"));display.Columns.Add("معرف القيد",typeof(long));for(var i=0;i<sourceItems.Length;i++)display.Rows.Add(T("مسودة")+" #"+(i+1),sourceItems[i].Date,sourceItems[i].Description,T("لا أثر"),sourceItems[i].Id);grid.ItemsSource=display.DefaultView;}refreshList();dialog.ShowDialog();}
 }
