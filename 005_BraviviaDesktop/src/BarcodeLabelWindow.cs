@@ -128,7 +128,7 @@ internal sealed class BarcodeLabelWindow : Window
         doc.DocumentPaginator.PageSize = new Size((double)p.Options.WidthMm * 96 / 25.4, (double)p.Options.HeightMm * 96 / 25.4);
         // One identical page is added per copy; zero copies produce an empty document.
         for (var i = 0; i < p.Options.Copies; i++)
-        { var content = new PageContent(); content.AddChild(Draw(p)); doc.Pages.Add(content); }
+        { var content = new PageContent(); ((System.Windows.Markup.IAddChild)content).AddChild(Draw(p)); doc.Pages.Add(content); }
         return doc;
     }
     private void Print()

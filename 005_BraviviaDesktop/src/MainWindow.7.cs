@@ -147,9 +147,9 @@ public sealed partial class MainWindow : Window
         if (permission.MaximumBps > 0 || _discount > 0) options.Add(new("percent", "نسبة مئوية %"));
         if (permission.MaximumAmount > 0 || _flatDiscount > 0) options.Add(new("amount", L.T("مبلغ ثابت") + " (" + _store.Currency + ")"));
         if (options.Count == 0) throw new BusinessException("هذا الخصم غير مسموح لحسابك أو انتهت مدة العرض.");
-        var form = new FormWindow("الخصم", new(
+        var form = new FormWindow("الخصم", [
             new("mode", "نوع الخصم", _flatDiscount > 0 ? "amount" : options[0].Value, options),
-            new("value", "قيمة الخصم — صفر لإلغاء الخصم", (_flatDiscount > 0 ? Money.Major(_flatDiscount,_store.Currency):(decimal)_discount/100).ToString(System.Globalization.CultureInfo.InvariantCulture), null, false, false, false, false, true)),
+            new("value", "قيمة الخصم — صفر لإلغاء الخصم", (_flatDiscount > 0 ? Money.Major(_flatDiscount,_store.Currency):(decimal)_discount/100).ToString(System.Globalization.CultureInfo.InvariantCulture), null, false, false, false, false, true)],
             f =>
             {
                 var flat = f.Get("mode") == "amount"; var selected = f.Number("value");
@@ -175,7 +175,7 @@ public sealed partial class MainWindow : Window
         // A cart with a discount, or one that was recalled from a held order, cannot be held
         // again; the recalled order stays stored under its id until sold or deleted.
         if (_discount != 0 || _flatDiscount != 0 || _heldId is not null) throw new BusinessException("ألغِ الخصم قبل التعليق. الطلب المستعاد يبقى محفوظًا حتى البيع أو الحذف من قائمة الطلبات.");
-        var form = new FormWindow("تعليق الطلب", new(new Field("name", "اسم الطلب", "طلب " + DateTime.Now.ToString("HH:mm"))),
+        var form = new FormWindow("تعليق الطلب", [new Field("name", "اسم الطلب", "طلب " + DateTime.Now.ToString("HH:mm"))],
             f => { _store.Hold(f.Get("name"), _cart, _warehouseId); _cart.Clear(); _requestKey = Guid.NewGuid().ToString("N"); RefreshCart(); }, this, "تعليق");
         form.ShowDialog();
     }
@@ -220,7 +220,7 @@ public sealed partial class MainWindow : Window
         if (_cart.Count == 0) throw new BusinessException("السلة فارغة.");
         if (_store.CurrentShift is null) throw new BusinessException("افتح الصندوق أولًا.");
         var quote = _store.Quote(_cart, _discount, _flatDiscount);
-        new PaymentWindow(this, _store, quote.total, "الدفع", _store.Contacts("customer"), (payments, contact) =>
+        new PaymentWindow(this, _store, quote.Total, "الدفع", _store.Contacts("customer"), (payments, contact) =>
         {
             // The request key passed with the sale lets the store recognise a repeated post of the
             // same checkout; it is renewed only after a successful post.

@@ -312,7 +312,7 @@ public sealed partial class MainWindow
                 ? "ثيمات متعددة الألوان — الأزرار حسب الوظيفة"
                 : "الألوان الكلاسيكية", 18, true));
             var themes = new WrapPanel();
-            foreach (var palette in Themes.Palettes.Where(p => p.MultiColor == multi))
+            foreach (var palette in Themes.Palettes.Where(p => p.Multi == multi))
             {
                 // The theme is saved and applied before the window content is rebuilt from a new
                 // MainWindow, so every control picks up the new palette.
