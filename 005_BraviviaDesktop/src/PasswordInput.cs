@@ -20,14 +20,15 @@ internal sealed class PasswordInput : ContentControl
         _box.PasswordChanged += (_, _) => Sync(() => _text.Text = _box.Password);
         _text.TextChanged += (_, _) => Sync(() => _box.Password = _text.Text);
         // Revealing swaps the visible box and keeps the cursor in whichever box is now shown.
-        _show.Click += (_, _) =>
+        void Reveal(object sender, RoutedEventArgs e)
         {
             var shown = _show.IsChecked == true;
             var focused = IsKeyboardFocusWithin;
             _text.Visibility = shown ? Visibility.Visible : Visibility.Collapsed;
             _box.Visibility = shown ? Visibility.Collapsed : Visibility.Visible;
             if (focused) FocusSecret();
-        };
+        }
+        _show.Checked += Reveal; _show.Unchecked += Reveal;
         var row = new DockPanel();
         DockPanel.SetDock(_show, Dock.Right); row.Children.Add(_show);
         var boxes = new Grid(); boxes.Children.Add(_box); boxes.Children.Add(_text); row.Children.Add(boxes);
