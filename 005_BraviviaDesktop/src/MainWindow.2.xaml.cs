@@ -9,6 +9,7 @@ using Bravivia.Core;
 namespace Bravivia.Desktop;
 public sealed partial class MainWindow
 {
+#if false // One JournalWindow is built, in MainWindow.Management.cs, with the rows and save of this one.
     /// <summary>
     /// Builds and shows a modal editor for one journal voucher; a null draft opens an empty
     /// voucher, otherwise its lines are loaded. Closing via save refreshes the accounting view.
@@ -102,6 +103,7 @@ public sealed partial class MainWindow
         window.Loaded += (_, _) => SelectLine(rows[0]);
         window.ShowDialog();
     }
+#endif
     void JournalGrid(DataGrid grid)
     {
         DataTable table = new(); table.Columns.Add("Id", typeof(long)); table.Columns.Add("التاريخ"); table.Columns.Add("الوصف"); table.Columns.Add("مدين", typeof(long)); table.Columns.Add("دائن", typeof(long));
@@ -111,7 +113,7 @@ public sealed partial class MainWindow
     /// <summary>
     /// Reloads the drafts list after the editor closes so edits and posts show up.
     /// </summary>
-    void EditJournalDraft(DataGrid grid) { long id = Ui.Selected(grid); JournalWindow(_store.GetJournalEntry(id)); JournalGrid(grid); }
+    void EditJournalDraft(DataGrid grid) { long id = Ui.Selected(grid); JournalWindow(_store.GetJournalEntry(id)).ShowDialog(); JournalGrid(grid); }
 }
 
 /// <summary>
