@@ -1,5 +1,5 @@
 namespace Bravivia.Desktop;
-internal static class Ui
+internal static partial class Ui
 {
     public static readonly System.Windows.Media.Brush Muted = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(102, 128, 135));
     public static System.Windows.Media.Brush Accent => Themes.Brush("Accent");
