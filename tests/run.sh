@@ -26,9 +26,12 @@ if [ "${1:-}" = "--lan" ]; then
   dotnet test Bravivia.sln -c Release --no-build --filter "Category=Lan"
   exit
 fi
-if ! command -v mariadbd >/dev/null; then
-  DEBIAN_FRONTEND=noninteractive apt-get install -y -q mariadb-server mariadb-client >/dev/null \
-    || { apt-get update -q >/dev/null && DEBIAN_FRONTEND=noninteractive apt-get install -y -q mariadb-server mariadb-client >/dev/null; }
+missing=()
+command -v mariadbd >/dev/null || missing+=(mariadb-server mariadb-client)
+command -v ip >/dev/null || missing+=(iproute2)
+if [ ${#missing[@]} -gt 0 ]; then
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -q "${missing[@]}" >/dev/null \
+    || { apt-get update -q >/dev/null && DEBIAN_FRONTEND=noninteractive apt-get install -y -q "${missing[@]}" >/dev/null; }
 fi
 work=$(mktemp -d /tmp/bravivia-tests.XXXXXX)
 pids=()
