@@ -11,11 +11,12 @@ sealed class CountRow
         // The counted quantity starts at the expected balance, floored at zero so a negative
         // balance is never prefilled.
         Actual = Math.Max(0m, lot.Balance).ToString("#,##0.###", CultureInfo.InvariantCulture);
-        // When basis is "USD" the stored unit cost is divided by 100 before exchange, so 250
-        // becomes 2.50; other bases pass through unchanged.
-        Cost = Ui.Exchange(lot.UnitCost / (basis == "USD" ? 100m : 1m), basis, currency).ToString("#,##0.#########", CultureInfo.InvariantCulture);
+        // The stored unit cost is in minor units of the basis and is divided by its minor-unit
+        // scale before exchange, so 250 becomes 2.50 in USD.
+        Cost = Ui.Exchange(lot.UnitCost / MinorScale(basis), basis, currency).ToString("#,##0.#########", CultureInfo.InvariantCulture);
     }
 
+    internal static decimal MinorScale(string currency) => (decimal)Math.Pow(10, Core.CurrencyCatalog.Get(currency).MinorDigits);
     public Core.StockLot Lot { get; }
     public string Product => Lot.Product;
     public string Unit => Lot.Unit;

@@ -148,6 +148,7 @@ public sealed partial class MainWindow : Window
         Navigate(L.IsEnglish ? "Synchronization" : "المزامنة", true)!.Content = Ui.Page(L.IsEnglish ? "Synchronization" : "المزامنة", status, Ui.Row(pause, syncNow, conflicts, diagnostics), Ui.Row(subscription, activate, connect, recovery, switchCompany));
     }
 
+#if false // The inventory page is Inventory() (MainWindow.3.cs), the sidebar's; this one belongs to a page system (Navigate, RegisterRefresh, Ui.Page) that exists nowhere.
     private void Lots()
     {
         var warehouse = new ComboBox { MinWidth = 260, ItemsSource = _store.Warehouses(false), DisplayMemberPath = "Name", SelectedValuePath = "Id" };
@@ -182,14 +183,15 @@ public sealed partial class MainWindow : Window
         RegisterRefresh(load);
         Navigate(L.IsEnglish ? "Batches and expiry" : "الدفعات والصلاحية", true)!.Content = Ui.Page(L.IsEnglish ? "Batches and expiry" : "الدفعات والصلاحية", Ui.Row(L.IsEnglish ? "Warehouse" : "المستودع", warehouse), Ui.Row(zeros, expired), Ui.Row(add, edbtn, transfer, reconcile, count, exp), grid);
     }
+#endif
 
-    private Window StockCountWindow(long warehouse)
+    internal Window StockCountWindow(long warehouse)
     {
         // First throws if the warehouse id is not among active warehouses, for example when the
         // field still holds zero before any warehouse was chosen.
         var name = _store.Warehouses(false).First(x => x.Id == warehouse).Name;
         var currency = Ui.ViewCurrency(_baseCurrency);
-        var grid = Ui.Grid();
+        var grid = Ui.Grid(new DataTable()); System.Windows.Automation.AutomationProperties.SetAutomationId(grid, "CountLines");
         grid.AutoGenerateColumns = false; grid.IsReadOnly = false;
         void column(string title, string property, bool edit = false, bool money = false)
         {
@@ -222,19 +224,21 @@ public sealed partial class MainWindow : Window
             // Actual or Cost.
             grid.CommitEdit(DataGridEditingUnit.Cell, true);
             grid.CommitEdit(DataGridEditingUnit.Row, true);
-            // Cost is entered in the view currency and converted to base; with a USD base it is
-            // scaled by 100 (e.g. 12.34 becomes 1234), other bases pass unchanged, so the posted
-            // line carries the base amount in the unit the store expects.
-            var lines = rows.Select(r => new StockCountLine(r.Lot.Id, r.Lot.Balance, Money.Parse(r.Actual), Ui.Exchange(Money.Parse(r.Cost), currency, _baseCurrency) * (_baseCurrency == "USD" ? 100m : 1m))).ToList();
+            // Cost is entered in the view currency and converted to base minor units (e.g. 12.34
+            // USD becomes 1234), so the posted line carries the amount in the unit the store
+            // expects.
+            var lines = rows.Select(r => new StockCountLine(r.Lot.Id, r.Lot.Balance, Money.Parse(r.Actual), Ui.Exchange(Money.Parse(r.Cost), currency, _baseCurrency) * CountRow.MinorScale(_baseCurrency))).ToList();
             _store.PostStockCount(warehouse, lines, reason.Text, opening.IsChecked == true);
             w.Close();
             Inventory();
-        }, true, null);
-        w.Content = Ui.Page((L.IsEnglish ? "Stock count — " : "جرد المخزون — ") + name, grid, Ui.Row(L.IsEnglish ? "Reason" : "السبب", reason), opening, post);
+        }, true, "PostStockCount");
+        var top = Ui.Text((L.IsEnglish ? "Stock count — " : "جرد المخزون — ") + name, 22, true); var bottom = Ui.Row(Ui.Text(L.IsEnglish ? "Reason" : "السبب"), reason, opening, post);
+        DockPanel.SetDock(top, Dock.Top); DockPanel.SetDock(bottom, Dock.Bottom); w.Content = new DockPanel { Margin = new Thickness(16), Children = { top, bottom, grid } };
         load();
         return w;
     }
 
+#if false // Units and barcodes open in ProductOptionsWindow (MainWindow.4.cs), which the Products page and MW2 call; this void UnitForm(long) hides that file's FormWindow UnitForm(long, string?) both bodies use.
     private void UnitForm(long productId)
     {
         var p = _store.Products(false).First(x => x.Id == productId);
@@ -292,6 +296,7 @@ public sealed partial class MainWindow : Window
         load();
         window.ShowDialog();
     }
+#endif
 
     private void ShowImportDetails(DataGrid grid, TextBlock details, IReadOnlyList<ProductImportRow> rows)
     {

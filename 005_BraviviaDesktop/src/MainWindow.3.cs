@@ -111,10 +111,10 @@ public sealed partial class MainWindow : Window
         System.Windows.Automation.AutomationProperties.SetAutomationId(grid, "LotList");
         var tools = new WrapPanel();
         tools.Children.Add(Ui.Text("المستودع", 15)); tools.Children.Add(warehouse);
-        tools.Children.Add(Ui.Button("مستودع جديد", NewWarehouse, automationId: "NewWarehouse")); tools.Children.Add(Ui.Button("تعديل المستودع", EditWarehouse));
-        tools.Children.Add(Ui.Button("جرد جماعي", BulkStockCount, false, "BulkStockCount"));
-        tools.Children.Add(Ui.Button("تحويل بين المستودعات", Transfer, true, "TransferStock"));
-        tools.Children.Add(Ui.Button("مطابقة أرصدة المستودعات", () => Reports("WarehouseReconciliation"))); tools.Children.Add(Ui.Button("تصدير", () => ExportTable(grid)));
+        tools.Children.Add(Ui.Button("مستودع جديد", () => WarehouseForm(0).ShowDialog(), automationId: "NewWarehouse")); tools.Children.Add(Ui.Button("تعديل المستودع", () => WarehouseForm(_inventoryWarehouse).ShowDialog()));
+        tools.Children.Add(Ui.Button("جرد جماعي", () => StockCountWindow(_inventoryWarehouse).ShowDialog(), false, "BulkStockCount"));
+        tools.Children.Add(Ui.Button("تحويل بين المستودعات", () => StockTransferForm(Ui.Selected(grid)).ShowDialog(), true, "TransferStock"));
+        tools.Children.Add(Ui.Button("مطابقة أرصدة المستودعات", () => ShowTable("مطابقة أرصدة المستودعات", _store.LocationReconciliation()))); tools.Children.Add(Ui.Button("تصدير", () => Ui.Export(grid, "المستودعات")));
         tools.Children.Add(zeros); tools.Children.Add(expired);
         void Lot()
         {
@@ -122,10 +122,12 @@ public sealed partial class MainWindow : Window
             // balances are dropped unless the checkbox asks for them. Value is balance times cost,
             // for example 12 × 2.5 = 30. A lot counts as expired only when its expiry is strictly
             // before today; a lot expiring today still shows as available.
-            grid.ItemsSource = _store.Lots(_inventoryWarehouse==0?null:_inventoryWarehouse, expired.IsChecked == true).Where(x => zeros.IsChecked == true || x.Balance != 0).Select(x => new { الصنف = SearchIndex.ProductDisplay(x.ProductId, x.Product, x.SKU), x.Warehouse, الدفعة = x.Code,
-                الصلاحية = x.Expiry, الرصيد = CurrencyRules.Amount(x.Balance), الوحدة = x.Unit, التكلفة = CurrencyRules.Money(_baseCurrency, x.Cost),
-                القيمة = CurrencyRules.Money(_baseCurrency, x.Balance * x.Cost), الحالة = x.Expiry != null && DateOnly.Parse(x.Expiry) < DateOnly.FromDateTime(DateTime.Today) ? L.T("منتهية") : L.T("متاحة"),
-                x.Id,x.WarehouseId,x.ProductId }).ToArray();
+            var table = new System.Data.DataTable(); var soon = DateTime.Today.AddDays(30).ToString("yyyy-MM-dd");
+            foreach (var c in new[] { "الصنف", "المستودع", "الدفعة", "الصلاحية", "الرصيد", "الوحدة", "التكلفة", "القيمة", "الحالة", "الرقم", "WarehouseId", "ProductId" }) table.Columns.Add(c, c == "الرصيد" ? typeof(decimal) : c is "الرقم" or "WarehouseId" or "ProductId" ? typeof(long) : typeof(string));
+            foreach (var x in _store.Lots(_inventoryWarehouse==0?null:_inventoryWarehouse).Where(x => (zeros.IsChecked == true || x.Balance != 0) && (expired.IsChecked != true || x.Expiry != null && string.CompareOrdinal(x.Expiry, soon) <= 0)))
+                table.Rows.Add(x.Product, x.Warehouse, x.Code, x.Expiry, x.Balance, x.Unit, Ui.Amount(Money.Round(x.UnitCost), _baseCurrency), Ui.Amount(Money.Round(x.Balance * x.UnitCost), _baseCurrency),
+                    x.Expiry != null && DateOnly.Parse(x.Expiry) < DateOnly.FromDateTime(DateTime.Today) ? L.T("منتهية") : L.T("متاحة"), x.Id, x.WarehouseId, x.ProductId);
+            grid.ItemsSource = table.DefaultView;
             // With no rows there may be no generated columns, so indexing would fail.
             if (grid.Columns.Count > 0)
             {

@@ -28,7 +28,7 @@ public sealed partial class MainWindow : Window
         AutomationProperties.SetAutomationId(unitGrid, "ProductUnits");
         // The anonymous property names become the grid column headers, and the edit button depends
         // on them. Default flags are shown as "1" or "0".
-        void refreshUnits() => unitGrid.ItemsSource = _store.Units(p.Id).Select(u => new { الوحدة = u.Name, التحويل = u.Factor + " " + p.Unit, شراء_افتراضي = Ui.T(u.PurchaseDefault ? "1" : "0"), بيع_افتراضي = Ui.T(u.SaleDefault ? "1" : "0") }).ToList();
+        void refreshUnits() => unitGrid.ItemsSource = _store.Units(p.Id).Select(u => new { الوحدة = u.Name, التحويل = u.Factor + " " + p.Unit, شراء_افتراضي = L.T(u.PurchaseDefault ? "1" : "0"), بيع_افتراضي = L.T(u.SaleDefault ? "1" : "0") }).ToList();
         // This reads the unit name back by reflection from the anonymous row built in
         // refreshUnits. The property name "الوحدة" must stay the same in both places.
         var unitButtons = Ui.Row(Ui.Button("وحدة جديدة", () => UnitForm(p.Id).Show(), true, "AddProductUnit"), Ui.Button("تعديل الوحدة", () => { if (unitGrid.SelectedItem is { } row) { var unitName = row.GetType().GetProperty("الوحدة")!.GetValue(row)?.ToString(); if (unitName is not null) UnitForm(p.Id, unitName).Show(); } }));
@@ -46,7 +46,7 @@ public sealed partial class MainWindow : Window
         AutomationProperties.SetAutomationId(extras, "AdditionalBarcodes");
         barcodes.Children.Add(extras);
         // Saving the barcodes also closes the whole options window.
-        barcodes.Children.Add(Ui.Button("حفظ الباركودات", () => { _store.AddBarcodes(productId, extras.Text); w.Close(); }, false, "SaveBarcodes"));
+        barcodes.Children.Add(Ui.Button("حفظ الباركودات", () => { _store.SaveBarcodes(productId, extras.Text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)); w.Close(); }, false, "SaveBarcodes"));
         tabs.Items.Add(new TabItem { Header = L.T("الباركودات"), Content = barcodes });
 
         // The price-list tab is built only for the "admin" role. Other users see units and
@@ -66,20 +66,17 @@ public sealed partial class MainWindow : Window
             AutomationProperties.SetAutomationId(amount, "ListPriceAmount");
             void loadPrice()
             {
-                // The cast assumes a price list is selected. SelectedIndex = 0 picks the first
-                // list when at least one exists.
-                var price = _store.ListPrice(productId, (long)list.SelectedValue, unit.SelectedItem.ToString());
-                // With no list-specific price, the box shows the normal sale price for that unit.
-                // If the selected value is not a long, list 1 is used.
-                amount.Amount = price is null ? _store.SaleUnitPrice(productId, unit.SelectedItem.ToString(), (int)(list.SelectedValue as long? ?? 1)) : _store.DisplayToBase(price.Value);
+                // The box shows the price the list resolves for that unit: its own price, else the
+                // price it inherits. If the selected value is not a long, list 1 is used.
+                amount.Text = Ui.ViewInput(_store.SellingPrice(productId, unit.SelectedItem.ToString(), list.SelectedValue as long? ?? 1), _baseCurrency);
             }
             list.SelectionChanged += (_, _) => loadPrice(); unit.SelectionChanged += (_, _) => loadPrice();
             priceTab.Children.Add(list); priceTab.Children.Add(unit);
             priceTab.Children.Add(Ui.Text("السعر — " + Ui.ViewCurrency(_baseCurrency), 15));
             priceTab.Children.Add(amount);
-            // The amount is converted from base to display currency before storing, the reverse of
-            // the conversion used when loading.
-            priceTab.Children.Add(Ui.Row(Ui.Button("حفظ السعر", () => { _store.SetListPrice(productId, (long)list.SelectedValue, unit.SelectedItem.ToString(), _store.BaseToDisplay(amount.Amount)); Ui.Info("تم حفظ سعر القائمة لهذه الوحدة."); }, false, "SaveListPrice"), Ui.Button("قائمة أسعار جديدة", PriceListForm, true, "NewPriceList")));
+            // The amount is converted from the display currency to base before storing, the
+            // reverse of the conversion used when loading.
+            priceTab.Children.Add(Ui.Row(Ui.Button("حفظ السعر", () => { _store.SetListPrice(productId, unit.SelectedItem.ToString(), (long)list.SelectedValue, Ui.ToBase(amount.Text, Ui.ViewCurrency(_baseCurrency), _baseCurrency)); Ui.Info("تم حفظ سعر القائمة لهذه الوحدة."); }, false, "SaveListPrice"), Ui.Button("قائمة أسعار جديدة", () => PriceListForm(list), true, "NewPriceList")));
             loadPrice();
             tabs.Items.Add(new TabItem { Header = L.T("قوائم الأسعار"), Content = priceTab });
         }
@@ -96,8 +93,8 @@ public sealed partial class MainWindow : Window
         return new FormWindow("وحدة وتحويل: " + p.Name, [
             new("name", "اسم الوحدة", name ?? ""),
             new("factor", "1 من هذه الوحدة = كم " + p.Unit + "؟", (existing?.Factor ?? 1m).ToString(System.Globalization.CultureInfo.InvariantCulture)),
-            new("purchase", "وحدة الشراء الافتراضية", existing?.PurchaseDefault == true ? "1" : "0", choice: true),
-            new("sale", "وحدة البيع الافتراضية", existing?.SaleDefault == true ? "1" : "0", choice: true)], f =>
+            new("purchase", "وحدة الشراء الافتراضية", existing?.PurchaseDefault == true ? "1" : "0", Flag: true),
+            new("sale", "وحدة البيع الافتراضية", existing?.SaleDefault == true ? "1" : "0", Flag: true)], f =>
         {
             // Unit names are matched without regard to case, so "Box" and "box" are the same unit
             // here.
@@ -130,44 +127,48 @@ public sealed partial class MainWindow : Window
         var grid = Ui.Grid(new DataTable()); AutomationProperties.SetAutomationId(grid, "ImportPreview"); var rows = initial ?? Array.Empty<ProductImportRow>();
         var details = Ui.Text("", 12); AutomationProperties.SetAutomationId(details, "ImportDetails");
         var detailScroll = Ui.Scroll(details); detailScroll.MaxHeight = 80;
-        grid.SelectionChanged += (_, _) =>
-        {
-            // This guards against a grid index that falls outside `rows`, since the grid and
-            // `rows` are reassigned separately.
-            if (grid.SelectedItem is null || grid.SelectedIndex < 0 || grid.SelectedIndex >= rows.Count) return;
-            var r = rows[grid.SelectedIndex]; details.Text = r.Name + Environment.NewLine + r.Describe(); r.DisplayDetails(_baseCurrency,11,25);
-        };
+        grid.SelectionChanged += (_, _) => ShowImportDetails(grid, details, rows);
         var commit = Ui.Button("اعتماد الاستيراد", () =>
         {
-            // Commit is refused unless the update box is ticked, so saving always runs with
-            // updates of existing products allowed.
-            if (update.IsChecked != true) { Ui.Warn("فعّل التحديث قبل اعتماد الملف الذي يحتوي أصنافًا موجودة."); return; }
-            var (inserted, updated, skipped) = _store.CommitImport(rows, true);
-            Ui.Info($"اكتمل الاستيراد: {inserted} صنف جديد، {updated} صنف محدث، {skipped} سطر متجاوز."); w.Close();
+            // Existing products are updated only when the update box is ticked; without it the
+            // preview refuses them and commit stays disabled.
+            var (inserted, updated) = _store.ImportProducts(rows, update.IsChecked == true);
+            Ui.Info($"اكتمل الاستيراد: {inserted} صنف جديد، {updated} صنف محدث."); w.Close(); Products();
         }, false, "CommitProductImport");
+        // The preview is Core's: each row with its error, refused rows keep commit disabled.
+        // Prices stay in the base currency, as the file gives them.
+        string source = "";
+        void preview()
+        {
+            var table = new DataTable();
+            foreach (var c in new[] { "الملف", "السطر", "الاسم", "الباركود", "التصنيف", "الوحدة", "السعر", "الملاحظات" }) table.Columns.Add(c, c == "السطر" ? typeof(int) : typeof(string));
+            table.Columns["السعر"]!.Caption = "السعر (" + _baseCurrency + ")";
+            var checkedRows = rows.Count == 0 ? [] : _store.PreviewProductImport(rows, update.IsChecked == true);
+            foreach (var r in checkedRows) table.Rows.Add(source, r.Data.Row, r.Data.Name, r.Data.Barcode, r.Data.Category, r.Data.Unit, r.Data.Price.ToString(System.Globalization.CultureInfo.InvariantCulture), r.Error ?? L.T(r.ExistingId > 0 ? "تحديث صنف موجود" : "جاهز"));
+            grid.ItemsSource = table.DefaultView;
+            commit.IsEnabled = checkedRows.Count > 0 && checkedRows.All(r => r.Error == null);
+            if (checkedRows.Count > 0) report.Text = $"المعاينة: {checkedRows.Count(r => r.Error == null)} صالحة، {checkedRows.Count(r => r.Error != null)} تحتاج تصحيح. الافتراضي إضافة جديدة؛ ولن يُحدّث موجود إلا بعد تفعيل مفتاح التحديث. لم يُحفظ شيء بعد؛ استخدم زر اعتماد الاستيراد عند الاقتناع بالمعاينة.";
+        }
         var fileTools = new WrapPanel();
         fileTools.Children.Add(Ui.Button("اختيار ملف", () =>
         {
             // Nothing is read until the user confirms. The preview itself never saves anything.
-            if (!LibrarySafety.ConfirmAutomation(w, L.T("تأكيد اختيار ملف استيراد"), L.T("سيفتح النظام ملفًا ويحضّر معاينة. الحفظ لا يتم إلا بعد استخدام زر اعتماد الاستيراد."))) return;
+            if (!Ui.Confirm(L.T("سيفتح النظام ملفًا ويحضّر معاينة. الحفظ لا يتم إلا بعد استخدام زر اعتماد الاستيراد."))) return;
             var file = Ui.FirstFile(w);
             if (file is null) { report.Text = "لا يوجد ملف مناسب."; return; }
-            rows = ProductExchange.ReadFile(file);
-            grid.ItemsSource = rows.Select(r => new { الملف = file.Name, السطر = r.Line, الاسم = r.Name, الباركود = r.Barcode, المعرف = r.ExternalId, الرمز = r.Code, الوحدة = r.Unit, سعر_الشراء = r.PurchasePrice, سعر_البيع = r.SalePrice, التصنيف = r.Category, الحالة = r.Valid ? "جاهز" : string.Join("؛ ", r.Errors) });
-            // The first valid row's name is shown only when the grid has items. Otherwise a hint
-            // is shown.
-            details.Text = rows.FirstOrDefault(r => r.Valid)?.Name is { } first && grid.Items.Count > 0 ? first : "اختر صنفًا من المعاينة لعرض بياناته كاملة.";
-            rows.Where(r=>r.Valid).Take(1).ToList().ForEach(r=>r.DisplayDetails(_baseCurrency,11,25));
-            report.Text = $"المعاينة: {rows.Count(r => r.Valid)} صالحة، {rows.Count(r => !r.Valid)} تحتاج تصحيح. الافتراضي إضافة جديدة؛ ولن يُحدّث موجود إلا بعد تفعيل مفتاح التحديث. لم يُحفظ شيء بعد؛ استخدم زر اعتماد الاستيراد عند الاقتناع بالمعاينة.";
+            rows = ProductImportFile.Read(file.FullName); source = file.Name; preview();
+            // The first row's name is shown only when the grid has items. Otherwise a hint is
+            // shown.
+            details.Text = rows.FirstOrDefault()?.Name is { } first && grid.Items.Count > 0 ? first : "اختر صنفًا من المعاينة لعرض بياناته كاملة.";
         }, true, "ChooseProductImport"));
-        fileTools.Children.Add(Ui.Button("قالب Excel — 300 صنف", () => { var t = ProductExchange.ExcelTemplate(); if (Ui.SaveFile(t.Name, "Excel|*.xlsx") is { } p) { ExchangeTemplates.WriteExcel(p); } }, true, "SaveExcelProductTemplate"));
-        fileTools.Children.Add(Ui.Button("قالب CSV — 300 صنف", () => { var t=ExchangeTemplates.ProductCsv(); if (Ui.SaveFile(t.Name,"CSV UTF-8|*.csv") is {} p) ExchangeTemplates.WriteCsv(p,t.Recognized); }, true, "SaveCsvProductTemplate"));
-        fileTools.Children.Add(Ui.Button("معاينة 300 صنف تجريبي", () => { rows = ProductExchange.ParseCsv(ProductExchange.DemoCsv()); grid.ItemsSource = rows.Select(r => new { الملف = "قالب تجريبي", السطر = r.Line, الاسم = r.Name, الباركود = r.Barcode, المعرف = r.ExternalId, الرمز = r.Code, الوحدة = r.Unit, سعر_الشراء = r.PurchasePrice, سعر_البيع = r.SalePrice, التصنيف = r.Category, الحالة = r.Valid ? "جاهز" : string.Join("؛ ", r.Errors) }); details.Text = rows[0].Name; rows[0].DisplayDetails(_baseCurrency,11,25); report.Text = $"المعاينة: {rows.Count(r => r.Valid)} صالحة، {rows.Count(r => !r.Valid)} تحتاج تصحيح. الافتراضي إضافة جديدة؛ ولن يُحدّث موجود إلا بعد تفعيل مفتاح التحديث. لم يُحفظ شيء بعد؛ استخدم زر اعتماد الاستيراد عند الاقتناع بالمعاينة."; }, true, "PreviewDemoProducts"));
+        fileTools.Children.Add(Ui.Button("قالب Excel — 300 صنف", () => { if (Ui.SaveFile("products-300.xlsx", "Excel|*.xlsx") is { } p) ProductImportFile.WriteTemplate(p, _baseCurrency, L.Language); }, true, "SaveExcelProductTemplate"));
+        fileTools.Children.Add(Ui.Button("قالب CSV — 300 صنف", () => { if (Ui.SaveFile("products-300.csv", "CSV UTF-8|*.csv") is {} p) ProductImportFile.WriteTemplate(p, _baseCurrency, L.Language); }, true, "SaveCsvProductTemplate"));
+        fileTools.Children.Add(Ui.Button("معاينة 300 صنف تجريبي", () => { rows = ProductImportFile.DemoRows(_baseCurrency, L.Language); source = "قالب تجريبي"; preview(); details.Text = rows[0].Name; }, true, "PreviewDemoProducts"));
         ToolbarMenu.Group(fileTools, "القوالب والعرض التجريبي", "ProductTemplates", new[] { "SaveExcelProductTemplate", "SaveCsvProductTemplate", "PreviewDemoProducts" });
         var detailExpander=new Expander { Header=L.T("تفاصيل الصنف المحدد"),Content=detailScroll,IsExpanded=true,Margin=new Thickness(4),FontSize=13 };
         controls.Children.Add(fileTools); controls.Children.Add(update); controls.Children.Add(report); controls.Children.Add(detailExpander);
-        update.Checked += (_, _) => { title.Text = "تحديث الأصناف الموجودة حسب الباركود"; commit.Content = L.T("اعتماد التحديث والإضافة"); intro.Text = update.IsChecked == true ? "سيقوم الاعتماد الثاني بتعديل الأصناف التي تطابق الباركود وإضافة الأصناف الجديدة. راجع الجدول أولاً." : "اختر الملف لمعاينته."; };
-        update.Unchecked += (_, _) => { title.Text = "استيراد الأصناف — معاينة قبل الحفظ"; commit.Content = L.T("اعتماد الاستيراد"); intro.Text = "اختر الملف لمعاينته."; };
+        update.Checked += (_, _) => { title.Text = "تحديث الأصناف الموجودة حسب الباركود"; commit.Content = L.T("اعتماد التحديث والإضافة"); intro.Text = update.IsChecked == true ? "سيقوم الاعتماد الثاني بتعديل الأصناف التي تطابق الباركود وإضافة الأصناف الجديدة. راجع الجدول أولاً." : "اختر الملف لمعاينته."; preview(); };
+        update.Unchecked += (_, _) => { title.Text = "استيراد الأصناف — معاينة قبل الحفظ"; commit.Content = L.T("اعتماد الاستيراد"); intro.Text = "اختر الملف لمعاينته."; preview(); };
         DockPanel.SetDock(controls, Dock.Top); dock.Children.Add(controls);
         var actions = new WrapPanel(); actions.Children.Add(commit); actions.Children.Add(Ui.Button("إلغاء", w.Close, true, "CancelProductImport"));
         DockPanel.SetDock(actions, Dock.Bottom); dock.Children.Add(actions); dock.Children.Add(grid); w.Content = dock;
@@ -175,10 +176,9 @@ public sealed partial class MainWindow : Window
         // same state do nothing. Below 980 wide or 680 high counts as compact. The null start
         // means the first qualifying event always applies a layout.
         bool? compact = null; w.SizeChanged += (_, e) => { if (e.WidthChanged) return; bool value = w.ActualWidth < 980 || w.ActualHeight < 680; if (value == compact) return; compact = value; fileTools.Orientation = value ? Orientation.Vertical : Orientation.Horizontal; grid.FontSize = value ? 10 : 12; };
-        // The refresh is queued at Background priority so that it runs after the window has
-        // finished its first layout.
-        w.Loaded += (_, _) => { rows.Where(r=>r.Valid).Take(1).ToList().ForEach(r=>r.DisplayDetails(_baseCurrency)); Dispatcher.BeginInvoke(()=>grid.RefreshRows(),System.Windows.Threading.DispatcherPriority.Background); };
-        report.Text = "الأسعار بعملة " + _baseCurrency + ". القالب يحتوي 300 صنف تجريبي ضمن 20 تصنيفًا. اختر الملف لمعاينته.";
+        // The first row is selected once the window shows, so its details are on view.
+        w.Loaded += (_, _) => { if (grid.Items.Count > 0) grid.SelectedIndex = 0; };
+        report.Text = "الأسعار بعملة " + _baseCurrency + ". القالب يحتوي 300 صنف تجريبي ضمن 20 تصنيفًا. اختر الملف لمعاينته."; preview();
         return w;
     }
 

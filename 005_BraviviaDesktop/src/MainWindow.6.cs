@@ -155,6 +155,7 @@ public sealed partial class MainWindow : Window
         grid.SelectionUnit = DataGridSelectionUnit.FullRow;
         grid.FrozenColumnCount = 1;
         AddProductSelectionColumn(grid);
+        _productGrid = grid;
         var search = new TextBox { Text = _productSearch, Width = 250, ToolTip = L.T("البحث بالاسم أو الباركود") };
         AutomationProperties.SetAutomationId(search, "ProductSearch");
         var state = new ComboBox { Width = 170, ItemsSource = new[] { new Choice("active", "الأصناف النشطة"), new Choice("archived", "الأصناف المؤرشفة"), new Choice("all", "كل الأصناف") }, SelectedValuePath = "Value", SelectedValue = _productFilter };
@@ -172,7 +173,7 @@ public sealed partial class MainWindow : Window
         tools.Children.Add(Ui.Button("حذف / أرشفة", () => RemoveSelectedProduct(view), true, "RemoveProduct"));
         tools.Children.Add(Ui.Button("المكونات / الوصفة", () => EditRecipeProduct(view), true, "EditRecipe"));
         tools.Children.Add(Ui.Button("رصيد / تسوية", () => AdjustStock(view), true));
-        tools.Children.Add(Ui.Button("تصدير", () => Ui.Export(grid, "المنتجات", view), true));
+        tools.Children.Add(Ui.Button("تصدير", () => Ui.Export(grid, "المنتجات"), true));
         tools.Children.Add(state);
         tools.Children.Add(search);
         tools.Children.Add(Ui.Button("وحدات / باركودات / أسعار", () => ProductOptions(view), true, "ProductOptions"));
@@ -180,6 +181,7 @@ public sealed partial class MainWindow : Window
         KeyboardActions.Toolbar(grid, tools, "تعديل", "حذف / أرشفة", "المكونات / الوصفة", "رصيد / تسوية", "وحدات / باركودات / أسعار", "كشف حساب");
         DockPanel.SetDock(tools, Dock.Top);
         dock.Children.Add(tools);
+#if false // The label job is BarcodeLabels → BarcodeLabelWindow (ProductBarcodeLabel); this body needs Code128Renderer, App.BarcodeRegex and ProductKind, which exist nowhere.
         KeyboardActions.Add(grid, new RowAction(L.IsEnglish ? "Print barcode" : "طباعة الباركود", () =>
         {
             if (Lookup(grid, view, "id") is not long id) return;
@@ -224,6 +226,8 @@ public sealed partial class MainWindow : Window
             ((DockPanel)preview.Content).Children[0].SetValue(DockPanel.DockProperty, Dock.Bottom);
             preview.ShowDialog();
         }, Key.None, ModifierKeys.None));
+#endif
+        KeyboardActions.Add(grid, new RowAction(L.IsEnglish ? "Print barcode" : "طباعة الباركود", () => BarcodeLabels(view), Key.None, ModifierKeys.None));
         tools.Children.Add(Ui.Button("مادة خام جديدة", () => ProductForm(null, "raw").ShowDialog(), false, "AddRawProduct"));
         ToolbarMenu.Group(tools, "إنشاء", "ProductCreate", ["AddProduct", "AddRawProduct", "AddRecipeProduct", "AddServiceProduct", "RegisterAssetFromProducts"], true, null);
         ToolbarMenu.Group(tools, "إجراءات", "ProductActions", ["ProductBarcodeLabels", "EditRecipe", "رصيد / تسوية", "ProductOptions", "RemoveProduct"], false, selectedProductAction);
@@ -276,7 +280,7 @@ public sealed partial class MainWindow : Window
         DockPanel.SetDock(note, Dock.Bottom);
         dock.Children.Add(note);
         dock.Children.Add(Ui.Card(TableTotals.Wrap(grid, _baseCurrency, "القيمة"), new Thickness(4)));
-        PositionProductActions();
+        PositionProductActions(grid, tools);
         SetPage("الأصناف والمخزون", dock, Products);
     }
 
@@ -302,6 +306,7 @@ public sealed partial class MainWindow : Window
 
     void EditProduct(Product product, string defaultKind = "stock") => ProductForm(product, defaultKind).ShowDialog();
 
+#if false // ProductForm is built around bg (MainWindow.Products.cs): this body needs RecipeEditor, EditProduct, ProductKind and some 60 other names the current Core and desktop lack.
     internal FormWindow ProductForm(Product? product, string defaultKind = "stock", Action<long>? saved = null)
     {
         var currency = Ui.ViewCurrency(_baseCurrency);
@@ -642,4 +647,5 @@ public sealed partial class MainWindow : Window
         }
         return form;
     }
+#endif
 }

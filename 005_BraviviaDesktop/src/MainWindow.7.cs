@@ -281,6 +281,7 @@ public sealed partial class MainWindow : Window
         });
     }
 
+#if false // Bulk removal is built around cj (MainWindow.Products.cs): this body needs ObservableProducts, RemoveProductsReplacingCapture and product caches the current Core lacks.
         internal Window ProductBulkRemovalWindow(IReadOnlyCollection<long> ids, bool allProducts = false)
         {
             var selected = ids.ToHashSet();
@@ -342,4 +343,5 @@ public sealed partial class MainWindow : Window
             var grid = Ui.Grid(table); AutomationProperties.SetAutomationId(grid, "BulkRemovalPreview"); panel.Children.Add(grid);
             window.Content = panel; InitialFocus.Prefer(window, cancel); return window;
         }
+#endif
 }

@@ -29,10 +29,13 @@ internal sealed class RecipeComposer : DockPanel
     public RecipeComposer(Store store, IReadOnlyList<RecipePart>? existing = null)
     {
         _store = store;
-        _products = store.Products(includeInactive: false).Where(p => p.IsStocked).ToDictionary(p => p.Id);
-        var catalog = store.Catalog(1, 1, includeReusable: true);
-        var choices = catalog.Select(e => new Choice(e.Product.Id.ToString(CultureInfo.InvariantCulture), e.Product.Name)).ToList();
-        var tokens = catalog.ToDictionary(e => e.Product.Id, e => e.Product.Name + " " + string.Join(" ", e.Barcodes));
+        // Archived ingredients stay known so an existing recipe can still list them; only active
+        // stock items and raw materials are offered, searchable by name and every barcode.
+        _products = store.Products(activeOnly: false).Where(p => p.IsStocked).ToDictionary(p => p.Id);
+        var barcodes = store.ProductBarcodeIndex();
+        var catalog = _products.Values.Where(p => p.Active).ToList();
+        var choices = catalog.Select(e => new Choice(e.Id.ToString(CultureInfo.InvariantCulture), e.Name)).ToList();
+        var tokens = catalog.ToDictionary(e => e.Id, e => e.Name + " " + string.Join(" ", barcodes.GetValueOrDefault(e.Id) ?? []));
         var view = new ListCollectionView(choices);
         _ingredient.ItemsSource = view;
         _ingredient.SelectedIndex = choices.Count > 0 ? 0 : -1;
