@@ -31,7 +31,7 @@ public sealed partial class MainWindow : Window
         void refreshUnits() => unitGrid.ItemsSource = _store.Units(p.Id).Select(u => new { الوحدة = u.Name, التحويل = u.Factor + " " + p.Unit, شراء_افتراضي = L.T(u.PurchaseDefault ? "1" : "0"), بيع_افتراضي = L.T(u.SaleDefault ? "1" : "0") }).ToList();
         // This reads the unit name back by reflection from the anonymous row built in
         // refreshUnits. The property name "الوحدة" must stay the same in both places.
-        var unitButtons = Ui.Row(Ui.Button("وحدة جديدة", () => UnitForm(p.Id).Show(), true, "AddProductUnit"), Ui.Button("تعديل الوحدة", () => { if (unitGrid.SelectedItem is { } row) { var unitName = row.GetType().GetProperty("الوحدة")!.GetValue(row)?.ToString(); if (unitName is not null) UnitForm(p.Id, unitName).Show(); } }));
+        var unitButtons = Ui.Row(Ui.Button("وحدة جديدة", () => { if (UnitForm(p.Id).ShowDialog() == true) refreshUnits(); }, true, "AddProductUnit"), Ui.Button("تعديل الوحدة", () => { if (unitGrid.SelectedItem is { } row) { var unitName = row.GetType().GetProperty("الوحدة")!.GetValue(row)?.ToString(); if (unitName is not null && UnitForm(p.Id, unitName).ShowDialog() == true) refreshUnits(); } }));
         KeyboardActions.Toolbar(unitGrid, unitButtons, "تعديل الوحدة");
         DockPanel.SetDock(unitButtons, Dock.Top); unitsPanel.Children.Add(unitButtons); unitsPanel.Children.Add(unitGrid);
         tabs.Items.Add(new TabItem { Header = L.T("الوحدات والتحويل"), Content = unitsPanel });
