@@ -232,7 +232,7 @@ public sealed partial class MainWindow : Window
         ToolbarMenu.Group(tools, "إنشاء", "ProductCreate", ["AddProduct", "AddRawProduct", "AddRecipeProduct", "AddServiceProduct", "RegisterAssetFromProducts"], true, null);
         ToolbarMenu.Group(tools, "إجراءات", "ProductActions", ["ProductBarcodeLabels", "EditRecipe", "رصيد / تسوية", "ProductOptions", "RemoveProduct"], false, selectedProductAction);
         ToolbarMenu.Group(tools, "أدوات", "ProductTools", ["تصدير", "ImportProducts"], false, null);
-        bool selectedProductAction(Button button) => ToolbarMenu.HasAction(button, "EditProduct", "RemoveProduct", "AddFixedAssetFromProduct");
+        bool selectedProductAction(Button button) => !ToolbarMenu.HasAction(button, "EditProduct", "RemoveProduct", "AddFixedAssetFromProduct") || grid.SelectedItem != null;
         var selectedCount = Ui.Text("", 13, true);
         AutomationProperties.SetAutomationId(selectedCount, "ProductSelectionCount");
         var selectVisible = Ui.Button("تحديد المعروض", () => SelectVisibleProducts(view), true, "SelectVisibleProducts");
