@@ -21,6 +21,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private InsightPoint SalesInsight(DataTable table, IGrouping<string, DataRow> g) => new InsightPoint(g.Key, DisplayMajor(g.Sum(r => (long)r["المبيعات"])), table.Columns.Contains("التكلفة") ? DisplayMajor(g.Sum(r => (long)r["التكلفة"])) : 0m, table.Columns.Contains("الربح") ? DisplayMajor(g.Sum(r => (long)r["الربح"])) : 0m, 0L);
 
+#if false // A page of another page system (Navigate, Ui.Page); the settings hub shows DatabaseSettingsCard (MainWindow.2.cs) instead.
     private void ShowSynchronization(DatabaseProfile profile, SynchronizationWorker worker)
     {
         var status = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 14 };
@@ -147,6 +148,7 @@ public sealed partial class MainWindow : Window
 
         Navigate(L.IsEnglish ? "Synchronization" : "المزامنة", true)!.Content = Ui.Page(L.IsEnglish ? "Synchronization" : "المزامنة", status, Ui.Row(pause, syncNow, conflicts, diagnostics), Ui.Row(subscription, activate, connect, recovery, switchCompany));
     }
+#endif
 
     private void Lots()
     {

@@ -88,6 +88,7 @@ public sealed partial class MainWindow : Window
         return chart;
     }
 
+#if false // Groups by a "الفترة" column the dashboard trends lack; MainWindow.Shell.cs builds TrendPoints around ea.
     /// <summary>
     /// Rows that share a period label are summed into one point, and the ordinal sort on the label
     /// fixes the axis order. A null label is grouped under the empty string. Sales and profit are
@@ -102,6 +103,7 @@ public sealed partial class MainWindow : Window
                 DisplayMajor(g.Sum(r => Convert.ToInt64(r["الربح"], CultureInfo.InvariantCulture))),
                 g.Sum(r => Convert.ToInt64(r["عدد الفواتير"], CultureInfo.InvariantCulture)))).ToList();
 
+#endif
     /// <summary>
     /// Only positive values are kept. The six largest are shown one by one, and everything after
     /// them is summed into one remainder slice, so a chart has at most seven slices. With nine
@@ -419,7 +421,7 @@ public sealed partial class MainWindow : Window
                 };
                 panel.Children.Add(Ui.Row(now, pause,
                     Ui.Button(L.IsEnglish ? "Cloud sign-in" : "الدخول إلى السحابة",
-                        () => new LoginWindow(_store) { Owner = this }.ShowDialog())));
+                        ConnectCloudUser)));
                 // Reviewing conflicts and rebuilding the replica are offered to admins only. Other
                 // roles keep sync now, pause or resume, sign-in and diagnostics.
                 if (_store.User.Role == "admin")

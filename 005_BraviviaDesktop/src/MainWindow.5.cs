@@ -108,6 +108,7 @@ controls.Children.Add(_viewCurrency);SubscriptionButton(controls);
 var rate=store.User.Role=="admin"?Button("أسعار الصرف","إدارة أسعار الصرف",DollarRateDialog,"DollarRate"):null;
 var appearance=Button("ألوان","ألوان البرنامج",ThemeDialog,"Appearance");
 var refresh=Button("تحديث","تحديث الصفحة",()=>_refresh?.Invoke(),"Refresh");
+foreach(var headerButton in new[]{rate,appearance,refresh})if(headerButton!=null)controls.Children.Add(headerButton);
 Grid.SetColumn(controls,2);header.Children.Add(controls);
 DockPanel.SetDock(header,Dock.Top);body.Children.Add(header);body.Children.Add(_content);main.Children.Add(body);
 Panel.SetZIndex(_scanNotice,20);main.Children.Add(_scanNotice);shell.Children.Add(main);Content=shell;

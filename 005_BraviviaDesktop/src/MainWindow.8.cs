@@ -240,9 +240,7 @@ public sealed partial class MainWindow : Window
         // Every tile opens its section unless a direct action is given. Its automation id is built
         // from the section key, so keys must stay unique.
         void Tile(string section, string arTitle, string enTitle, string arText, string enText, string icon, Action? direct = null) =>
-            tiles.Children.Add(Ui.SettingsTile(this, SettingsText(arTitle, enTitle),
-                SettingsText(arText, enText), icon, direct ?? (() => OpenSettingsSection(section)),
-                SettingsText("فتح", "Open"), "SettingsOpen_" + section));
+            new SettingsScope { owner = this, tiles = tiles }.AddTile(section, arTitle, enTitle, arText, enText, icon, direct);
     }
 
     internal void OpenSettingsSection(string section)

@@ -102,7 +102,7 @@ public sealed partial class MainWindow
         // register query and the displayed rows use the same window.
         var bounds = InvoiceFilters.LocalBounds(_invoiceFrom, _invoiceTo, _invoiceFromTime, _invoiceToTime, TimeZoneInfo.Local);
         var table = Ui.Display(_store.InvoiceRegister(_invoiceKind, _invoiceFrom.ToString("yyyy-MM-dd"),
-            _invoiceTo.ToString("yyyy-MM-dd"), _deletedInvoices, null, bounds.From, bounds.To),
+            _invoiceTo.ToString("yyyy-MM-dd"), _deletedInvoices, null, bounds.From, bounds.Before),
             _baseCurrency, "الإجمالي", "المدفوع", "المرتجع", "المستحق", "مجمل الربح");
         var grid = Ui.Grid(table);
         Id(grid, "InvoiceGrid");
@@ -119,6 +119,7 @@ public sealed partial class MainWindow
         Id(toPicker, "InvoiceToDate");
         var fromClock = ClockBox(_invoiceFromTime, "InvoiceFromTime");
         var toClock = ClockBox(_invoiceToTime, "InvoiceToTime");
+        var scope = new InvoicesScope { owner = this, dock = dock, from = fromPicker, to = toPicker, fromClock = fromClock, toClock = toClock, grid = grid, table = table };
         void ApplyDateLayout()
         {
             // Same zero-width rule as the action layout: before the first measure the pickers keep
@@ -131,38 +132,29 @@ public sealed partial class MainWindow
         dock.SizeChanged += (_, _) => ApplyDateLayout();
         ApplyDateLayout();
         var toolbar = new WrapPanel();
-        // The page is rebuilt through Page so the kind switch reloads the register with the
-        // current filters.
-        toolbar.Children.Add(Ui.Button("المبيعات", () => { _invoiceKind = "sale"; _page.Content = Page("الفواتير", Invoices); }, _invoiceKind != "sale"));
-        if (_store.User.Role is not "cashier") toolbar.Children.Add(Ui.Button("المشتريات", () => { _invoiceKind = "purchase"; _page.Content = Page("الفواتير", Invoices); }, _invoiceKind != "purchase"));
+        // The kind switch rebuilds the page, so the register reloads with the current filters.
+        toolbar.Children.Add(Ui.Button("المبيعات", scope.ShowSales, _invoiceKind != "sale"));
+        if (_store.User.Role is not "cashier") toolbar.Children.Add(Ui.Button("المشتريات", scope.ShowPurchases, _invoiceKind != "purchase"));
         toolbar.Children.Add(Ui.Row(Ui.Text("من", 15, false), fromPicker, Ui.Text("من الساعة", 15, false), fromClock));
         toolbar.Children.Add(Ui.Row(Ui.Text("إلى", 15, false), toPicker, Ui.Text("إلى الساعة", 15, false), toClock));
-        // The filter values are stored before validation, so an invalid clock entry stays in the
-        // boxes for correction; the page is rebuilt only when validation passes, and only argument
-        // errors are shown as a warning.
-        toolbar.Children.Add(Ui.Button("عرض", () => { _invoiceFrom = fromPicker.SelectedDate ?? Document.Today; _invoiceTo = toPicker.SelectedDate ?? Document.Today; _invoiceFromTime = fromClock.Text.Trim(); _invoiceToTime = toClock.Text.Trim(); try { InvoiceFilters.Validate(_invoiceFrom, _invoiceTo, _invoiceFromTime, _invoiceToTime); _page.Content = Page("الفواتير", Invoices); } catch (ArgumentException ex) { L.Message(ex.Message, automationId: "InvoiceFilterError", icon: MessageBoxImage.Warning); } }, automationId: "ApplyInvoiceFilters"));
-        toolbar.Children.Add(Ui.Button("تفاصيل / طباعة", () => ShowInvoiceDetails(Ui.Selected(grid, "الرقم"), _invoiceKind == "sale")));
-        toolbar.Children.Add(Ui.Button(_invoiceKind == "sale" ? "الأصناف المباعة" : "الأصناف المشتراة", () => ShowInvoiceItems(InvoiceFilters.LocalBounds(_invoiceFrom, _invoiceTo, _invoiceFromTime, _invoiceToTime)), automationId: "InvoiceItems"));
+        // The range is stored only when its dates and clock times pass the checks, and then the
+        // page is rebuilt; an invalid clock entry stays in the boxes for correction.
+        toolbar.Children.Add(Ui.Button("عرض", scope.ApplyDateRange, automationId: "ApplyInvoiceFilters"));
+        toolbar.Children.Add(Ui.Button("تفاصيل / طباعة", scope.OpenReceipt));
+        toolbar.Children.Add(Ui.Button(_invoiceKind == "sale" ? "الأصناف المباعة" : "الأصناف المشتراة", scope.ShowItems, automationId: "InvoiceItems"));
         // The profit view is offered only for sales, and only to admins and accountants.
-        if (_invoiceKind == "sale" && _store.User.Role is "admin" or "accountant") toolbar.Children.Add(Ui.Button("التكلفة والربحية", () => ProfitRegister(_invoiceFrom, _invoiceTo, _invoiceFromTime, _invoiceToTime), automationId: "RegisterInvoiceProfit"));
+        if (_invoiceKind == "sale" && _store.User.Role is "admin" or "accountant") toolbar.Children.Add(Ui.Button("التكلفة والربحية", scope.ShowProfit, automationId: "RegisterInvoiceProfit"));
         if (_store.User.Role is not "cashier" && !_deletedInvoices)
         {
-            toolbar.Children.Add(Ui.Button("تسديد", () =>
-            {
-                // The token captures id, kind, last update time (round-trip "O" format) and amount
-                // due, so the payment can be checked against the row as it was when selected; it
-                // is empty when nothing is selected.
-                var token = grid.SelectedItem is DataRowView view ? $"{view["الرقم"]}:{view["النوع"]}:{view["وقت التحديث"]:O}:{view["المستحق"]}" : "";
-                ProcessPayment(Ui.Selected(grid, "الرقم"), token);
-            }));
+            toolbar.Children.Add(Ui.Button("تسديد", scope.PayInvoice));
             toolbar.Children.Add(Ui.Button("مرتجع", () => ReturnDialog(Ui.Selected(grid, "الرقم"))));
         }
-        if (_store.User.Role == "admin") toolbar.Children.Add(Ui.Button("حذف الفاتورة", () => DeleteDocument(Ui.Selected(grid, "الرقم")), automationId: "DeleteInvoice"));
+        if (_store.User.Role == "admin") toolbar.Children.Add(Ui.Button("حذف الفاتورة", scope.DeleteInvoice, automationId: "DeleteInvoice"));
         if (canDeleteFiltered) toolbar.Children.Add(Ui.Button(_deletedInvoices ? "الفواتير الحالية" : "إلغاءات الإصدار السابق",
-            () => { _deletedInvoices = !_deletedInvoices; _page.Content = Page(_deletedInvoices ? "إلغاءات الإصدار السابق" : "الفواتير", Invoices); }, automationId: "ToggleDeletedInvoices"));
+            scope.ToggleDeleted, automationId: "ToggleDeletedInvoices"));
         toolbar.Children.Add(Ui.Button("تصدير", () => Ui.Export(grid, "الفواتير")));
         KeyboardActions.Toolbar(grid, toolbar, "تفاصيل / طباعة", "التكلفة والربحية", "تسديد", "مرتجع", "حذف الفاتورة");
-        KeyboardActions.OpenOnDoubleClick(grid, () => ShowInvoiceDetails(Ui.Selected(grid, "الرقم"), _invoiceKind == "sale"));
+        KeyboardActions.OpenOnDoubleClick(grid, scope.OpenReceipt);
         DockPanel.SetDock(toolbar, Dock.Top);
         dock.Children.Add(toolbar);
         var search = new TextBox { Text = _invoiceSearch, Margin = new Thickness(6), ToolTip = L.T("ابحث برقم الفاتورة أو الجهة أو المستخدم أو حالة الدفع") };
@@ -170,8 +162,8 @@ public sealed partial class MainWindow
         AutomationProperties.SetName(search, L.T("رقم الفاتورة أو اسم العميل"));
         // The trimmed search text is saved in the field so it survives a page rebuild, and it is
         // reapplied right away.
-        search.TextChanged += (_, _) => { _invoiceSearch = search.Text.Trim(); ApplyFilter(); };
-        ApplyFilter();
+        search.TextChanged += (_, _) => { _invoiceSearch = search.Text.Trim(); scope.ApplySearch(); };
+        scope.ApplySearch();
         DockPanel.SetDock(search, Dock.Top);
         dock.Children.Add(search);
         ToolbarMenu.Group(toolbar, "إجراءات الفاتورة", "InvoiceActions",
@@ -314,9 +306,9 @@ public sealed partial class MainWindow
             var themes = new WrapPanel();
             foreach (var palette in Themes.Palettes.Where(p => p.Multi == multi))
             {
-                // The theme is saved and applied before the window content is rebuilt from a new
-                // MainWindow, so every control picks up the new palette.
-                var button = Ui.Button("", () => { Store.SaveTheme(palette.Id); Ui.SetTheme(palette); _root.Content = new MainWindow(Store).Content; L.Message($"تم تطبيق الثيم «{palette.Name}».", "الثيمات", automationId: "ThemeSaved"); }, false, "Theme_" + palette.Id);
+                // The theme is saved for the user and applied, then the appearance section is
+                // rebuilt so every control picks up the new palette.
+                var button = Ui.Button("", new PaletteScope { palette = palette, group = new() { multi = multi, owner = this } }.ApplyPalette, false, "Theme_" + palette.Id);
                 // The accent string must parse as a WPF colour; ConvertFromString throws on an
                 // invalid value.
                 button.Background = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(palette.Accent));

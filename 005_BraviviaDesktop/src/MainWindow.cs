@@ -58,7 +58,7 @@ public sealed partial class MainWindow : Window
         }, this, "تسجيل الأصل",
             "يبدأ الاستحقاق بعد شهر من تاريخ الاقتناء. يوزع القسط الثابت القيمة القابلة للإهلاك بالتساوي. المتناقص يطبق معدل 2 ÷ عدد أشهر العمر على القيمة الدفترية، ويسوي المتبقي في آخر فترة.");
     }
-    internal Window AssetScheduleWindow(long? id)
+    internal Window AssetScheduleWindow(long? id = null)
     {
         var window = new Window
         {
@@ -90,71 +90,48 @@ public sealed partial class MainWindow : Window
         root.Children.Add(TableTotals.Wrap(grid, _baseCurrency, "الإهلاك"));
         window.Content = root;
 
+        string Through() => (date.SelectedDate ?? DateTime.Today).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
         void Refresh()
         {
             try
             {
-                var rows = _store.DepreciationPreview(date.SelectedDate, id);
+                var through = Through();
                 var table = new DataTable();
                 table.Columns.Add("الأصل");
-                table.Columns.Add("الطريقة");
-                table.Columns.Add("تكلفة الاقتناء", typeof(long));
-                table.Columns.Add("القسط/الاستحقاق", typeof(long));
-                table.Columns.Add("أساس الإهلاك", typeof(long));
-                table.Columns.Add("مستحق التجميع", typeof(long));
-                table.Columns.Add("تاريخ الاستحقاق", typeof(DateTime));
+                table.Columns.Add("الفترة", typeof(int));
+                table.Columns.Add("تاريخ الاستحقاق");
+                table.Columns.Add("الإهلاك", typeof(long));
+                table.Columns.Add("المجمع", typeof(long));
+                table.Columns.Add("القيمة الدفترية", typeof(long));
+                table.Columns.Add("الحالة");
                 int periods = 0;
-                foreach (var r in rows)
-                {
-                    // Periods are summed over all rows. Zero means nothing is due, and the summary
-                    // then says that no depreciation is created in advance.
-                    periods += r.Periods;
-                    table.Rows.Add(r.Name, r.Method is "straight" ? "قسط ثابت" : "متناقص", r.Cost, r.Amount,
-                        r.DepreciableAmount, r.NewAccumulated, DateTime.ParseExact(r.NewDate, "yyyy-MM-dd",
-                        System.Globalization.CultureInfo.InvariantCulture));
-                }
-                grid.ItemsSource = Ui.Display(table, _baseCurrency, "تكلفة الاقتناء", "القسط/الاستحقاق", "أساس الإهلاك", "مستحق التجميع");
-                // The suggested total is the sum of Amount over the rows already shown in the
-                // grid.
-                var total = rows.Sum(r => r.Amount);
+                long total = 0;
+                foreach (var asset in _store.FixedAssets(false).Where(a => id is null || a.Id == id))
+                    foreach (var p in _store.DepreciationSchedule(asset.Id))
+                    {
+                        // A period is due when it is not posted yet and falls on or before the
+                        // chosen date. Zero due periods means nothing is due, and the summary then
+                        // says that no depreciation is created in advance.
+                        var due = !p.Posted && string.CompareOrdinal(p.Due, through) <= 0;
+                        if (due) { periods++; total += p.Amount; }
+                        table.Rows.Add(asset.Name, p.Period, p.Due, p.Amount, p.Accumulated, p.BookValue, p.Posted ? "معتمد" : due ? "مستحق" : "لاحق");
+                    }
+                grid.ItemsSource = Ui.Display(table, _baseCurrency, "الإهلاك", "المجمع", "القيمة الدفترية").DefaultView;
                 summary.Text = periods is 0 ? "لا توجد فترات مستحقة. لا ينشئ النظام أي إهلاك مسبقًا."
-                    : $"الفترات المستحقة: {periods}. المبلغ المقترح: {Ui.Money(total, _baseCurrency)}. التعداد حسب الصندوق: {Ui.CashierMoney(total, _baseCurrency)}";
+                    : $"الفترات المستحقة: {periods}. المبلغ المقترح: {Ui.Amount(total, _baseCurrency)}.";
             }
-            catch (Exception exception) { grid.ItemsSource = null; summary.Text = exception.GetType() == typeof(BusinessException) ? exception.Message : UserMessages.ForException(exception, "تعذر حساب جدول الإهلاك."); }
+            catch (Exception exception) { grid.ItemsSource = null; summary.Text = exception.GetType() == typeof(BusinessException) ? exception.Message : "تعذر حساب جدول الإهلاك."; }
         }
 
-        void Export()
-        {
-            var dialog = new Microsoft.Win32.SaveFileDialog
-            {
-                Filter = ViewerExport.DocumentFilter,
-                FileName = "depreciation-" + date.SelectedDate.ToString("yyyy-MM-dd")
-            };
-            // ShowDialog returns a nullable bool, so both cancel and null end the export.
-            if (dialog.ShowDialog(window) is not true) return;
-            try
-            {
-                _store.WriteSecureFile(dialog.FileName, DocumentTools.ViewExport(_store, window.Title, DateTime.Today,
-                    new Appearance("", ReportOrientation.Landscape), Environment.ProcessPath ?? "",
-                    ("تكلفة الاقتناء", grid, [], []), ("الإهلاك", grid, [], new Dictionary<string, AggregateOperation> { ["تكلفة الاقتناء"] = AggregateOperation.Sum, ["القسط/الاستحقاق"] = AggregateOperation.Sum, ["أساس الإهلاك"] = AggregateOperation.Sum, ["مستحق التجميع"] = AggregateOperation.Sum })));
-                Ui.Confirm("تم حفظ جدول الإهلاك.", dialog.FileName);
-            }
-            catch (Exception exception) { Ui.Error(UserMessages.ForException(exception, "تعذر حفظ جدول الإهلاك.")); }
-        }
+        void Export() => Ui.Export(grid, "depreciation-" + Through());
         void Post()
         {
-            try
-            {
-                var result = _store.PostAutomaticDepreciation(date.SelectedDate, "تسجيل إهلاك أصول مستحق");
-                // Refresh runs after posting so the schedule shows only what is still due. Posting
-                // the same date again changes no amount.
-                Refresh();
-                _refresh?.Invoke();
-                // A null result means nothing was posted. The message then matches the zero-period
-                // summary.
-                Ui.Confirm(result is null ? "لا توجد فترات مستحقة. لا ينشئ النظام أي إهلاك مسبقًا." : "تم تسجيل إهلاك الأصول.", result?.Message);
-            }
-            catch (Exception exception) { Ui.ErrorDialog(exception, UserMessages.Swipe(AppErrorTitle.DepreciationPosting), window); }
+            var amount = _store.PostDepreciation(Through(), id);
+            // Refresh runs after posting so the schedule shows only what is still due. Posting
+            // the same date again changes no amount.
+            Refresh();
+            _refresh?.Invoke();
+            L.Message(amount == 0 ? "لا توجد فترات مستحقة. لا ينشئ النظام أي إهلاك مسبقًا." : "تم تسجيل إهلاك الأصول: " + Ui.Amount(amount, _baseCurrency));
         }
         // The schedule is filled once before the window is returned, so it opens with data for
         // today.
@@ -256,6 +233,7 @@ public sealed partial class MainWindow : Window
         KeyboardActions.OpenOnDoubleClick(grid, () => ContactPayment(grid));
         SetPage("العملاء", root, CustomerCollections);
     }
+#if false // Old body: PayInvoiceDue and Ui money helpers Core and Ui lack; MainWindow.Shell.cs builds it around StatementScope on PayDocument.
     internal Window ContactPaymentsWindow(long contactId)
     {
         // This first load is used only for the customer name in the title and header. Load fetches
@@ -330,6 +308,7 @@ public sealed partial class MainWindow : Window
                 Ui.Confirm(L.T("تم تسديد الفاتورة."));
         }
     }
+#endif
     internal DashboardData? LastDashboard { get; private set; }
     private static void Id(DependencyObject element, string id) => AutomationProperties.SetAutomationId(element, id);
 }

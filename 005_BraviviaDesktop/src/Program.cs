@@ -109,10 +109,10 @@ public sealed partial class MainWindow : Window
         // are dereferenced with "!", so a cleared date surfaces here as an error instead of
         // running an unbounded report. The account choice is passed as null when nothing is
         // selected.
-        void load() { try { grid.ItemsSource=Ui.Display(_store.Report(((Choice)type.SelectedItem).Value,from.SelectedDate!.Value,to.SelectedDate!.Value,(account.SelectedItem as Choice)?.Value), _baseCurrency, "مدين","دائن","الإجمالي","المدفوع","المرتجع","المستحق","مجمل الربح","القيمة","خصم الفاتورة"); summary.Text=L.T(_store.ReportSummary(((Choice)type.SelectedItem).Value)); } catch(Exception ex) { Ui.Error(this,ex); } }
+        void load() { try { grid.ItemsSource=Ui.Display(_store.Report(((Choice)type.SelectedItem).Value,from.SelectedDate!.Value,to.SelectedDate!.Value,(account.SelectedItem as Choice)?.Value), _baseCurrency, "مدين","دائن","الإجمالي","المدفوع","المرتجع","المستحق","مجمل الربح","القيمة","خصم الفاتورة","الرصيد","المبلغ","الدفتر","السجل","الفرق","سعر البيع").DefaultView; _reportFrom=from.SelectedDate.Value; _reportTo=to.SelectedDate.Value; summary.Text=L.T(_store.ReportSummary(((Choice)type.SelectedItem).Value)); } catch(Exception ex) { Ui.Error(this,ex); } }
         actions.Children.Add(Ui.Button("عرض", load, false, "LoadReport"));
         actions.Children.Add(Ui.Button("تصدير CSV", () => Ui.Export(grid, "التقرير")));
-        actions.Children.Add(Ui.Button("طباعة", () => new FlowDocumentScrollViewer { Document = Ui.Document(grid,summary.Text==""?"تقرير ميزان":summary.Text) }.Print()));
+        actions.Children.Add(Ui.Button("طباعة", () => ReceiptWindow.PrintTable(this, summary.Text==""?"تقرير ميزان":summary.Text, ((DataView)grid.ItemsSource).Table!)));
         actions.Children.Add(Ui.Button("الأصناف المباعة", () => ItemReportWindow("sales", "الأصناف المباعة").ShowDialog(), true, "ReportSoldItems"));
         actions.Children.Add(Ui.Button("الأصناف المشتراة", () => ItemReportWindow("purchases", "الأصناف المشتراة").ShowDialog(), true, "ReportPurchasedItems"));
         ToolbarMenu.Group(actions, "طباعة / تصدير", "ReportOutput", ["تصدير CSV", "طباعة"], false);
