@@ -234,9 +234,9 @@ public sealed partial class MainWindow : Window
         PosLayoutWindow? editor = null;
         editor = new PosLayoutWindow(this, _store, () =>
         {
-            // The product view reloads only when the edited layout applies to the current user's
-            // company, using 1 when no user is set.
-            if (editor?.Affects(_store.User?.CompanyId ?? 1) == true) { _store.InvalidatePosLayout(); PosProductsView(); }
+            // The product view reloads only when the edited layout is this company's; Core reads the
+            // layout afresh, so there is no cache to drop.
+            if (editor?.Affects(_store) == true) PosProductsView(editor);
         });
         editor.ShowDialog();
     }

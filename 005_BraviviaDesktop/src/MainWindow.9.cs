@@ -609,7 +609,7 @@ public sealed partial class MainWindow : Window
                 CartRow cartRow = owner._cartRows.FirstOrDefault((CartRow candidate) => candidate.Id == selectedId);
                 if (cartRow != null)
                 {
-                    owner.SelectCartRow(cartRow, moveFocus: false);
+                    owner.SelectCartRow(cartRow, focus: false);
                 }
             }
             // Scroll offsets are applied after layout at Loaded priority, since a fresh

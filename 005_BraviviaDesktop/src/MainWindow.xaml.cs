@@ -129,8 +129,8 @@ public sealed partial class MainWindow : Window
             // post keeps the cart for a retry under the same key.
             long id = owner._store.PostDocument(
                 "purchase", owner._purchase, payments, contact,
-                invoiceKey: owner._purchaseKey, warehouseId: owner._warehouseId,
-                productPrices: owner._purchaseSellingPrices.Values.ToList());
+                requestKey: owner._purchaseKey, warehouseId: owner._warehouseId,
+                sellingPrices: owner._purchaseSellingPrices.Values.ToList());
             owner._purchase.Clear();
             owner._purchaseSellingPrices.Clear();
             owner._purchaseKey = Guid.NewGuid().ToString("N");

@@ -78,7 +78,7 @@ internal sealed class PosLayoutWindow : Window
         _status.MaxWidth = 260;
         _status.VerticalAlignment = VerticalAlignment.Center;
         AutomationProperties.SetAutomationId(_status, "PosLayoutSaveStatus");
-        StackPanel actions = Ui.Row(Ui.Button("تم", () => { if (ApplyPending()) DialogResult = true; }, toolId: "SavePosLayout"), Ui.Button("تراجع عن التغييرات", Undo, secondary: true, toolId: "UndoPosLayout"), _status);
+        WrapPanel actions = Ui.Row(Ui.Button("تم", () => { if (ApplyPending()) DialogResult = true; }, toolId: "SavePosLayout"), Ui.Button("تراجع عن التغييرات", Undo, secondary: true, toolId: "UndoPosLayout"), _status);
         DockPanel.SetDock(actions, Dock.Bottom);
         root.Children.Add(actions);
         tabs.Items.Add(new TabItem { Header = L.T("التصنيفات"), Content = Panel(_categories, _categoryGrid, "Category") });
@@ -95,6 +95,9 @@ internal sealed class PosLayoutWindow : Window
         // Aborting the queued save stops it from running against a closed window.
         Closed += (_, _) => { _pending?.Abort(); foreach (DataTable t in new[] { _categories, _products }) t.ColumnChanged -= Changed; };
     }
+
+    /// <summary>The layout is the company file's own, so an edit affects the views of that store.</summary>
+    internal bool Affects(Store store) => ReferenceEquals(store, _store);
 
     private void Changed(object? sender, DataColumnChangeEventArgs e)
     {
