@@ -8,9 +8,9 @@ public sealed partial class Store
     /// The product tiles of the till and the purchase page: active products, each once, in its sale
     /// unit at that unit's price in the given list, with its barcodes (primary first) and CanSell
     /// from the warehouse's stock. They come in the POS layout's order, categories first, then
-    /// products, the saved ones by their place and the rest by name. The layout hides categories
-    /// and products, raw materials unless shown; includeReusable skips that hiding, for the pages
-    /// that reuse every product (purchases, recipes).
+    /// products, the saved ones by their place and the rest by name. The till's catalog leaves out
+    /// what the layout hides, raw materials unless shown; includeReusable gives instead the stocked
+    /// products, raw materials too, whatever the till hides: what purchases buy and recipes use.
     /// </summary>
     public IReadOnlyList<CatalogProduct> Catalog(long warehouseId, long priceListId, bool includeReusable = false)
     {
@@ -24,7 +24,7 @@ public sealed partial class Store
             .ToLookup(r => (long)r["product_id"], r => new ProductUnit((string)r["name"], InvariantDecimal(r["factor"]), Convert.ToInt64(r["purchase_default"]) == 1, Convert.ToInt64(r["sale_default"]) == 1));
         var prices = Table("SELECT product_id,unit,list_id,price FROM product_prices WHERE list_id IN (1,$l)", ("l", priceListId)).Rows.Cast<DataRow>()
             .GroupBy(r => ((long)r["product_id"], (long)r["list_id"])).ToDictionary(g => g.Key, g => g.ToDictionary(r => (string)r["unit"], r => (long)r["price"], StringComparer.OrdinalIgnoreCase));
-        bool Shown(Product p) => includeReusable || (!categories.TryGetValue(p.Category, out var c) || c.Visible) && (placed.TryGetValue(p.Id, out var s) ? s.Visible : p.Kind != "raw");
+        bool Shown(Product p) => includeReusable ? p.IsStocked : (!categories.TryGetValue(p.Category, out var c) || c.Visible) && (placed.TryGetValue(p.Id, out var s) ? s.Visible : p.Kind != "raw");
         return products.Where(Shown)
             .OrderBy(p => categories.TryGetValue(p.Category, out var c) ? c.Order : int.MaxValue).ThenBy(p => p.Category, StringComparer.CurrentCulture)
             .ThenBy(p => placed.TryGetValue(p.Id, out var s) ? s.Order : int.MaxValue).ThenBy(p => p.Name, StringComparer.CurrentCulture).ThenBy(p => p.Id)

@@ -25,6 +25,8 @@ public class PosPageTests
         Assert.Equal(["T1", "T2"], till[1].Barcodes);
         Assert.Empty(till[0].Barcodes);
         Assert.Equal([400L, 2_000L], store.Catalog(1, wholesale).Select(e => e.Price));
+        var service = TestCompany.Product(store, "Delivery", kind: "service");
+        Assert.Contains(service, store.Catalog(1, 1).Select(e => e.Product.Id));
         Assert.Equal([cake, hiddenTea, flour, tea, secret], store.Catalog(1, 1, includeReusable: true).Select(e => e.Product.Id));
 
         store.SavePriceList(wholesale, "Wholesale", false);
