@@ -47,7 +47,9 @@ public static class CloudOfflineAuthority
         var now = DateTimeOffset.UtcNow;
         if (now < checkpoint.LastSeen - Tolerance || now < checkpoint.LocalTime - Tolerance)
             throw new BusinessException("The device clock moved backwards. Correct the date and time, connect to the internet, and sign in again. Your saved work is preserved.");
-        if (now > checkpoint.LastSeen) ProtectedConfiguration.Save(path, checkpoint with { LastSeen = now });
+        // The latest time is kept once a minute; that is fine enough for a five-minute tolerance
+        // and keeps a file write off every store call.
+        if (now > checkpoint.LastSeen.AddMinutes(1)) ProtectedConfiguration.Save(path, checkpoint with { LastSeen = now });
         return now;
     }
 }
