@@ -57,7 +57,7 @@ internal static class BarcodeReportSmoke
    {
       using var store=Bravivia.Core.Store.Create(Path.Combine(folder,Guid.NewGuid()+".db"),"Label reports","USD",
          "admin","TestPassword123");
-      store.Login("admin","TestPassword123");store.OpenShift();
+      store.Login("admin","TestPassword123");store.OpenShift(0);
       var code=store.SuggestProductBarcode();
       long id=store.SaveProduct(0,"قهوة عربية Coffee",code,"Drinks","piece",500,0m,true,"stock"),
          other=store.SaveProduct(0,"Rice","RICE","Food","kg",200,0m,true,"stock");

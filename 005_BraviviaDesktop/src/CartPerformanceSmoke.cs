@@ -36,7 +36,7 @@ static class CartPerformanceSmoke
          try
          {
             store.Login("admin","CartFixture123");store.SetAllowNegativeStock(true);
-            store.OpenShift();
+            store.OpenShift(0);
             // Service items are used so stock levels never block the hundred additions.
             var ids=Enumerable.Range(0,100).Select(i=>store.SaveProduct(0,"Item "+i,"CART-"+i,"Demo","piece",
                100+i,0m,true,"service")).ToArray();

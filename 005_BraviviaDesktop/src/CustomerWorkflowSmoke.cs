@@ -102,10 +102,10 @@ internal static class CustomerWorkflowSmoke
             var customer = store.SaveContact(0, "Samir / سمير", "customer", "", 100_000);
             store.OpenShift(0);
             var first = store.PostDocument("sale", new[] { new CartLine(product, 1) }, [],
-                customerId: customer);
+                contactId: customer);
             var second = store.PostDocument("sale", new[] { new CartLine(product, 2) }, [],
-                customerId: customer);
-            store.SaveUser(0, "promo", "Promotion cashier", "CustomerTest123", "cashier");
+                contactId: customer);
+            store.SaveUser(0, "promo", "Promotion cashier", "CustomerTest123", "cashier", true);
             // Users() returns Arabic column headers, so the lookup uses them regardless of the
             // current language.
             var staff = (long)store.Users().Rows.Cast<DataRow>().Single(r => (string)r["المستخدم"] == "promo")["الرقم"];

@@ -96,7 +96,7 @@ internal static class ExperienceSmoke
             // 0 marks "not posted yet". The submit callback replaces it with the document id.
             var partial = 0L;
             var customer = store.SaveContact(0, "عميل آجل", "customer", "", 100_000);
-            store.OpenShift();
+            store.OpenShift(0);
             var main = new MainWindow(store) { WindowState = WindowState.Normal, WindowStartupLocation = WindowStartupLocation.Manual, Left = -20000, Top = -20000, ShowInTaskbar = false };
             // The empty Invoke at ApplicationIdle waits until the main window's pending startup
             // work has run.
@@ -261,7 +261,7 @@ internal static class ExperienceSmoke
                 {
                     lbp.Login("admin", "ExperienceSmoke123"); lbp.SetDollarRate(89_500m);
                     var p = lbp.SaveProduct(0, "خدمة", "EXP-LBP", "", "ساعة", 44750, 0, true, "service");
-                    lbp.OpenShift();
+                    lbp.OpenShift(0);
                     long id = 0;
                     var pay = new PaymentWindow(main, lbp, 44750, "الدفع بالعملتين", null, (payments, _) =>
                         id = lbp.PostDocument("sale", new[] { new CartLine(p, 1) }, payments));

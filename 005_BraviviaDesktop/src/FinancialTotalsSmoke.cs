@@ -87,19 +87,19 @@ internal static class FinancialTotalsSmoke
             store.SetDollarRate(89500);
             // Specific fixtures, not live business data: one product/service with distinct purchase,
             // sale, return, fee, balance and depreciation amounts makes every additive Total provable.
-            store.OpenShift();
-            var product = store.SaveProduct(0, "صنف المجاميع", "TOTAL-P", "مشروبات", "قطعة", 1000, 0, true, inventoryKind: "stock");
+            store.OpenShift(0);
+            var product = store.SaveProduct(0, "صنف المجاميع", "TOTAL-P", "مشروبات", "قطعة", 1000, 0, true, "stock");
             store.AdjustStock(product, 20, 400, "افتتاحي");
-            service = store.SaveProduct(0, "خدمة المجاميع", "TOTAL-S", "خدمات", "جلسة", 100, 0, true, inventoryKind: "service");
-            var customer = store.SaveContact(0, "عميل المجاميع", "customer", creditLimit: 1_000_000);
-            var supplier = store.SaveContact(0, "مورد المجاميع", "supplier");
+            service = store.SaveProduct(0, "خدمة المجاميع", "TOTAL-S", "خدمات", "جلسة", 100, 0, true, "service");
+            var customer = store.SaveContact(0, "عميل المجاميع", "customer", "", 1_000_000);
+            var supplier = store.SaveContact(0, "مورد المجاميع", "supplier", "", 0);
             store.PostDocument("purchase", [new(product, 2, 400)], [], supplier);
             sale = store.PostDocument("sale", [new(product, 2)], [new Payment("cash", 5)], customer);
             // A service sale must contribute revenue but never inventory cost, while the return
             // below must remove exactly one physical unit.
             store.PostDocument("sale", [new(service, 1)], [new Payment("cash", 1)]);
             store.ReturnDocument(sale, new Dictionary<long, decimal> { [store.GetDocument(sale).Lines.Single().Id] = 1 }, "مرتجع المجاميع");
-            asset = store.RegisterAsset("أصل المجاميع", "معدات", 12000, Store.Today, 12, cost: 1200);
+            asset = store.RegisterAsset("أصل المجاميع", "معدات", 12000, Store.Today, 12, "straight", 1200);
 
             main = new MainWindow(store) { WindowState = WindowState.Normal, Width = 1280, Height = 850 };
             Show(main);
@@ -283,7 +283,7 @@ internal static class FinancialTotalsSmoke
                 main.FinishSmoke();
                 store.SaveUser(0, "totals-cash", "أمين المجاميع", "TotalsSmoke123", "cashier", true);
                 store.Logout(); store.Login("totals-cash", "TotalsSmoke123");
-                store.OpenShift();
+                store.OpenShift(0);
                 // The cashier posts their own service sale in their shift. The expected total of
                 // 100 shows the cashier views list only this shift's sale and not the admin's.
                 store.PostDocument("sale", [new(service, 1)], [new Payment("cash", 1)]);

@@ -221,7 +221,7 @@ internal static class GlobalizationSmoke
             }
 
             using var store = Store.Create(Path.Combine(folder, $"global-eur-{Guid.NewGuid():N}.db"), "Global Company", "EUR", "admin", "GlobalSmoke123");
-            store.Login("admin", "GlobalSmoke123", rememberDevice: false);
+            store.Login("admin", "GlobalSmoke123");
             // At 0.8 EUR per USD, a 1000-minor-unit invoice (10.00 EUR) converts to 12.50 USD.
             store.SetCurrencyRate("USD", 0.8m);
             store.SetSecondaryCurrency("USD");

@@ -42,7 +42,7 @@ internal static class InsightSmoke
             store.OpenShift(0);
             // Dated yesterday: 2 × 1000 = 2000 revenue. The today-only dashboard must exclude it,
             // and the yesterday and week filters must include it.
-            store.PostDocument("sale", new[] { new CartLine(coffee, 2m) }, new[] { new Payment("cash", 20m) }, paymentDate: DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"));
+            store.PostDocument("sale", new[] { new CartLine(coffee, 2m) }, new[] { new Payment("cash", 20m) }, date: DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"));
             // Kept as the invoice for the drill-down checks: 3 coffees give revenue 3000 and cost
             // 3 × 400 = 1200.
             long sale = store.PostDocument("sale", new[] { new CartLine(coffee, 3m) }, new[] { new Payment("cash", 30m) });

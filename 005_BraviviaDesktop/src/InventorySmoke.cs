@@ -211,7 +211,7 @@ internal static class InventorySmoke
                 if ((long)Find<ComboBox>(window, "InventoryWarehouse").SelectedValue! != warehouse) throw new Exception("Warehouse selection missing");
             });
 
-            store.OpenShift();
+            store.OpenShift(0);
             // Buys 2 kg at 600 (6.00 per kilogram) into lot BEAN-BATCH, which expires in 90 days.
             // This lot feeds the checks that follow, so their order matters.
             store.PostDocument("purchase", [new CartLine(beans, 2, 600, "كغ", "BEAN-BATCH", DateTime.Today.AddDays(90).ToString("yyyy-MM-dd"))], [], supplier);

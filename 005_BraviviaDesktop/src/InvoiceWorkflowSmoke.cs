@@ -77,12 +77,12 @@ internal static class InvoiceWorkflowSmoke
         // Each run gets a fresh database file named with a GUID, so row counts start from a known
         // state.
         using var store = Store.Create(Path.Combine(folder, "invoice-workflow-" + Guid.NewGuid() + ".db"), "اختبار تفاصيل الفواتير", "USD", "admin", "InvoiceSmoke123");
-        store.Login("admin", "InvoiceSmoke123", false); store.SetDollarRate(89_500m); store.OpenShift();
+        store.Login("admin", "InvoiceSmoke123", false); store.SetDollarRate(89_500m); store.OpenShift(0);
         long item = store.SaveProduct(0, "قهوة فاتورة", "INVOICE-COFFEE", "مشروبات", "قطعة", 1_000, 0, true, "stock");
         store.AdjustStock(item, 20, 400, "افتتاحي");
-        long supplier = store.SaveContact(0, "مورد اختبار", "supplier");
+        long supplier = store.SaveContact(0, "مورد اختبار", "supplier", "", 0);
         store.SaveUnit(item, "علبة", 5, true);
-        long purchase = store.PostDocument("purchase", [new(item, 2, 2_000, "علبة")], [], supplier: supplier, userId: 1);
+        long purchase = store.PostDocument("purchase", [new(item, 2, 2_000, "علبة")], [], supplier);
         // Payment of 20 USD for two units alongside a price of 1_000 suggests prices are stored in
         // minor units.
         long sale = store.PostDocument("sale", [new(item, 2)], [new("cash", 20, "USD", 1)]);
@@ -183,7 +183,7 @@ internal static class InvoiceWorkflowSmoke
                 // The admin window is closed here, which is why the outer finally closes it only
                 // if it is still visible.
                 main.FinishSmoke();
-                store.SaveUser(0, "invoice-cash", "أمين", "InvoiceSmoke123", "cashier", true); store.Logout(); store.Login("invoice-cash", "InvoiceSmoke123", false); store.OpenShift();
+                store.SaveUser(0, "invoice-cash", "أمين", "InvoiceSmoke123", "cashier", true); store.Logout(); store.Login("invoice-cash", "InvoiceSmoke123", false); store.OpenShift(0);
                 store.PostDocument("sale", [new(service, 1)], [new("cash", 1, "USD", 1)]);
                 var cashier = new MainWindow(store) { WindowState = WindowState.Normal, WindowStartupLocation = WindowStartupLocation.Manual, Left = -20000, Top = -20000, ShowInTaskbar = false };
                 cashier.Show(); Pump(cashier);

@@ -36,7 +36,7 @@ internal static class PaymentSmoke {
         // At 89,500 per dollar, the 44,750 LBP service costs exactly half a dollar, which the
         // change amounts below rely on.
         store.SetDollarRate(89500);
-        store.OpenShift();
+        store.OpenShift(0);
         long product = store.SaveProduct(0, "خدمة", "PAY", "خدمات", "ساعة", 44750, 0, true, "service");
         var owner = new MainWindow(store) { WindowState = WindowState.Normal, WindowStartupLocation = WindowStartupLocation.Manual, Left = -20000, Top = -20000, ShowInTaskbar = false };
         owner.Show(); owner.UpdateLayout();
@@ -63,7 +63,7 @@ internal static class PaymentSmoke {
 
         Check("Simple USD checkout preserves deliberate dollar cash plus LBP cash and returns LBP change without Add Payment", () => {
             using var usdStore = Store.Create(Path.Combine(folder, "simple-usd-" + Guid.NewGuid() + ".db"), "دولار", "USD", "admin", "PaymentSmoke123");
-            usdStore.Login("admin", "PaymentSmoke123"); usdStore.SetDollarRate(89500); usdStore.OpenShift(); long p = usdStore.SaveProduct(0, "خدمة", "PAYUSD", "", "ساعة", 1000, 0, true, "service"); long id = 0;
+            usdStore.Login("admin", "PaymentSmoke123"); usdStore.SetDollarRate(89500); usdStore.OpenShift(0); long p = usdStore.SaveProduct(0, "خدمة", "PAYUSD", "", "ساعة", 1000, 0, true, "service"); long id = 0;
             var pay = new PaymentWindow(owner, usdStore, 1000, "الدفع", null, (ps, _) => id = usdStore.PostDocument("sale", new[] { new CartLine(p, 1) }, ps), _ => true);
             // With USD as the base, 1,000 is prefilled as 10 dollars; 5 USD plus 895,000 LBP (10
             // USD) overpays by 5 USD, which is 447,500 LBP in change.

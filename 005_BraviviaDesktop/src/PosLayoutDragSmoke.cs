@@ -186,20 +186,20 @@ internal static class PosLayoutDragSmoke
         using var store = Store.Create(Path.Combine(folder, "pos-drag-" + Guid.NewGuid() + ".db"),
             "اختبار السحب والترتيب", "LBP", "admin", "DragSmoke123");
         store.Login("admin", "DragSmoke123");
-        var a = store.SaveProduct(0, "Coffee Alpha", "DRAG-A", "قهوة");
-        var b = store.SaveProduct(0, "Tea Bravo", "DRAG-B", "شاي");
-        var c = store.SaveProduct(0, "Coffee Charlie", "DRAG-C", "قهوة");
-        var d = store.SaveProduct(0, "Juice Delta", "DRAG-D", "عصير");
-        var e = store.SaveProduct(0, "Coffee Echo", "DRAG-E", "قهوة");
+        var a = store.SaveProduct(0, "Coffee Alpha", "DRAG-A", "قهوة", "قطعة", 1000, 0);
+        var b = store.SaveProduct(0, "Tea Bravo", "DRAG-B", "شاي", "قطعة", 1000, 0);
+        var c = store.SaveProduct(0, "Coffee Charlie", "DRAG-C", "قهوة", "قطعة", 1000, 0);
+        var d = store.SaveProduct(0, "Juice Delta", "DRAG-D", "عصير", "قطعة", 1000, 0);
+        var e = store.SaveProduct(0, "Coffee Echo", "DRAG-E", "قهوة", "قطعة", 1000, 0);
         // Product b starts hidden, and a, c and e share one category, so the filtered drag later
         // has a hidden row between the matching ones.
         store.SavePosLayout(new PosLayout([
-            new PosCategory("قهوة", 0), new PosCategory("شاي", 1), new PosCategory("عصير", 2)], [
-            new PosProduct(a, 0),
+            new PosCategory("قهوة", 0, true), new PosCategory("شاي", 1, true), new PosCategory("عصير", 2, true)], [
+            new PosProduct(a, 0, true),
             new PosProduct(b, 1, false),
-            new PosProduct(c, 2),
-            new PosProduct(d, 3),
-            new PosProduct(e, 4)]));
+            new PosProduct(c, 2, true),
+            new PosProduct(d, 3, true),
+            new PosProduct(e, 4, true)]));
 
         var owner = new MainWindow(store)
         {
@@ -370,7 +370,7 @@ internal static class PosLayoutDragSmoke
                 // Forty-five extra products make the list longer than the compact window, so the
                 // grid has to scroll.
                 for (var index = 0; index < 45; index++) store.SaveProduct(0, "Additional " + index.ToString("00"),
-                    "DRAG-LONG-" + index, "أصناف إضافية");
+                    "DRAG-LONG-" + index, "أصناف إضافية", "قطعة", 1000, 0);
                 PosLayoutWindow dialog = new(owner, store)
                 {
                     Width = 640,

@@ -1,4 +1,3 @@
-#if DEBUG
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -98,4 +97,3 @@ internal static class ProductPricingSmoke {
         } finally { L.SetLanguage("ar", persist: false); Ui.DisplayCurrency = oldCurrency; }
     }
 }
-#endif

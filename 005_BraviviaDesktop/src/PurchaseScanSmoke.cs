@@ -78,9 +78,9 @@ internal static class PurchaseScanSmoke
                     // hold one row with quantity 2. The empty scan must add nothing and play no
                     // sound, which gives exactly two sound requests.
                     Scan(input, "6290000000000"); Scan(input, "ALIAS-0"); Scan(input, "");
-                    // The unit cost must stay 12, the cost given in the fixture pricing, even
-                    // though the product also has a 12-piece box unit.
-                    if (cart.Items.Count != 1 || cart.SelectedItem is not CartRow row || row.Quantity != 2 || row.PriceValue != 12 || !input.IsKeyboardFocused || input.Text != "" || CashSound.RequestCount != sounds + 2) throw new("Scan duplicate/unit/cost/focus incorrect");
+                    // The line is in the 12-piece box, the purchase default, at the fixture's
+                    // cost of 0.12 a piece: 1.44 a box.
+                    if (cart.Items.Count != 1 || cart.SelectedItem is not CartRow row || row.Quantity != 2 || row.PriceValue != 1.44m || !input.IsKeyboardFocused || input.Text != "" || CashSound.RequestCount != sounds + 2) throw new("Scan duplicate/unit/cost/focus incorrect");
                     if (browser.FilterRevision != revision) throw new("Known scan rebuilt the catalog");
                 });
                 check($"{language}: legacy search scanning and missing codes recover without modal dialogs", () =>

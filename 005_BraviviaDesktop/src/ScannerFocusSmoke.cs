@@ -87,7 +87,7 @@ internal static class ScannerFocusSmoke
                 store.Login("admin","ScannerFixture123",false);store.SetDollarRate(89500m);
                 // Negative stock is allowed because the fixtures save no stock, so adding items to
                 // the cart would otherwise be refused.
-                store.SetAllowNegativeStock(true);store.OpenShift();
+                store.SetAllowNegativeStock(true);store.OpenShift(0);
                 long first=store.SaveProduct(0,"Coffee / قهوة","FOCUS-1","Drinks","piece",200,0,true,"stock");
                 long second=store.SaveProduct(0,"Water / مياه","FOCUS-2","Water","piece",100,0,true,"stock");
                 // The window is placed far off-screen and kept out of the taskbar so it can hold
