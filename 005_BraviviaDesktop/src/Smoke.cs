@@ -1577,6 +1577,55 @@ internal static class Smoke
             .First(c => AutomationProperties.GetAutomationId(c) == id);
     }
 
+    /// <summary>A throwaway company of its own file, its administrator signed in.</summary>
+    internal static Store Company(string folder, string name)
+    {
+        var store = Store.Create(Path.Combine(folder, name + "-" + Guid.NewGuid().ToString("N") + ".db"), name, "USD", "admin", "SmokeOnly123");
+        store.Login("admin", "SmokeOnly123");
+        return store;
+    }
+
+    /// <summary>The main window on the store, off-screen, shown and laid out.</summary>
+    internal static MainWindow Main(Store store)
+    {
+        var window = new MainWindow(store) { WindowState = WindowState.Normal, WindowStartupLocation = WindowStartupLocation.Manual, Left = -20_000, Top = -20_000, ShowInTaskbar = false };
+        window.Show();
+        Pump(window);
+        return window;
+    }
+
+    /// <summary>Returns once the dispatcher is idle, with the window laid out.</summary>
+    internal static void Pump(Window window)
+    {
+        window.Dispatcher.Invoke(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+        window.UpdateLayout();
+    }
+
+    /// <summary>A scanner's code: the text, then Enter on the box.</summary>
+    internal static void Scan(TextBox box, string code)
+    {
+        box.Text = code;
+        box.RaiseEvent(new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromVisual(box), Environment.TickCount, Key.Enter) { RoutedEvent = Keyboard.KeyDownEvent });
+        Pump(Window.GetWindow(box));
+    }
+
+    /// <summary>
+    /// Runs the action inside the next modal dialog of type T that the open call shows, as a user
+    /// would, and throws what the action threw once the dialog is closed.
+    /// </summary>
+    internal static void InDialog<T>(Action open, Action<T> action) where T : Window
+    {
+        Exception? failure = null;
+        Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+        {
+            var dialog = Application.Current.Windows.OfType<T>().LastOrDefault();
+            try { action(dialog ?? throw new Exception("No " + typeof(T).Name + " opened")); }
+            catch (Exception error) { failure = error; dialog?.Close(); }
+        }), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+        open();
+        if (failure is not null) throw failure;
+    }
+
     internal static void ProductClick(Button button)
     {
         button.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
