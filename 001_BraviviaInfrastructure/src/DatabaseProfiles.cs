@@ -20,14 +20,14 @@ public static class DatabaseProfiles
     public static void Save(DatabaseProfile profile) => ProtectedConfiguration.Save(FileName(profile), profile);
 
     /// <summary>
-    /// Opens the profile's database. A company on this computer's server starts that server first;
-    /// a synced company replays application requests through BusinessCommands, and a terminal's
-    /// writes carry their typed requests.
+    /// Opens the profile's database. A company on this computer's server starts that server first
+    /// and connects to the port it runs on; a synced company replays application requests through
+    /// BusinessCommands, and a terminal's writes carry their typed requests.
     /// </summary>
     public static async Task<Store> OpenAsync(DatabaseProfile profile, CancellationToken token = default)
     {
         var connection = profile.Connection ?? throw new BusinessException("Sign in before opening this company.");
-        if (profile.Mode is DatabaseMode.Local or DatabaseMode.Hybrid) await LocalMySql.EnsureStartedAsync();
+        if (profile.Mode is DatabaseMode.Local or DatabaseMode.Hybrid) connection = connection with { Port = (await LocalMySql.EnsureStartedAsync()).Port };
         var store = await Task.Run(() => Store.OpenMySql(connection), token);
         if (profile.Mode == DatabaseMode.Hybrid) BusinessCommands.PrepareSyncReplay(store);
         else if (profile.Mode == DatabaseMode.Lan) BusinessCommands.EnableLanReceipts(store);
@@ -45,7 +45,7 @@ public static class DatabaseProfiles
     /// <summary>Connects with the given account and returns the server's version.</summary>
     public static async Task<string> TestConnectionAsync(MySqlConnectionOptions options)
     {
-        await using var connection = new MySqlConnection(options.BuildConnectionString());
+        await using var connection = new MySqlConnection((options with { Database = "" }).BuildConnectionString());
         await connection.OpenAsync();
         return connection.ServerVersion;
     }

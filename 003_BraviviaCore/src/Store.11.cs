@@ -13,7 +13,7 @@ public sealed partial class Store : IDisposable
             Need("admin");
             Required(company, "اسم الشركة");
             // The tax rate is in basis points, so 10000 is the 100% ceiling; 1500 means 15%.
-            if (taxBps < 0 || taxBps > 10000 || exchangeRate <= 0 || exchangeRate > 1_000_000_000m || lockMinutes < 1 || lockMinutes > 120 ||
+            if (taxBps < 0 || taxBps > 10000 || exchangeRate < 0 || exchangeRate > 1_000_000_000m || lockMinutes < 1 || lockMinutes > 120 ||
                 footer.Length > 500 || address.Length > 500 || phone.Length > 100 || taxNumber.Length > 100)
                 throw new BusinessException("إعدادات غير صالحة.");
             Atomic(() =>

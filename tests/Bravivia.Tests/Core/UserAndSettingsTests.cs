@@ -41,6 +41,9 @@ public class UserAndSettingsTests
     public void SettingsPreferencesAndCurrencyRatesAreKept()
     {
         using var store = TestCompany.Create();
+        // The company form passes a new company's stored rate, 0 (no rate yet), back unchanged.
+        store.SaveSettings("Fresh Co", "", "", "", 0, decimal.Parse(store.Setting("exchange_rate")), "", 10);
+        Assert.Equal("Fresh Co", store.Company);
         store.SaveSettings("New Co", "Main street", "555", "TX-1", 1100, 1m / 89_500, "Thanks", 15);
         Assert.Equal(("New Co", "1100", "Thanks", "15"), (store.Company, store.Setting("tax_bps"), store.Setting("receipt_footer"), store.Setting("auto_lock_minutes")));
         store.SetTheme("rose");

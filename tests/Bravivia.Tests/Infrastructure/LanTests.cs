@@ -1,4 +1,5 @@
 using Bravivia.Infrastructure;
+using MySqlConnector;
 
 namespace Bravivia.Tests.Infrastructure;
 
@@ -41,7 +42,10 @@ public class LanTests(LanCompany company) : IClassFixture<LanCompany>
 
         Assert.NotEqual(terminal.LanAuthority!.Grant.Payload, renewed.LanAuthority!.Grant.Payload);
         CommercialWorkspace.Require(store, renewed);
-        Assert.ThrowsAny<Exception>(() => Store.OpenMySql(terminal.Connection! with { ServerCertificateSha256 = new string('0', 64) }));
+        // The main computer's certificate is its own: a wrong pin, or no pin and no CA file (the
+        // system's roots), refuses it.
+        foreach (var pin in new[] { new string('0', 64), null })
+            Assert.IsType<System.Security.Authentication.AuthenticationException>(Assert.Throws<MySqlException>(() => Store.OpenMySql(terminal.Connection! with { ServerCertificateSha256 = pin })).InnerException);
     }
 
     [Fact]

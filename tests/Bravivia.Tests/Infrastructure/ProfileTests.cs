@@ -34,7 +34,8 @@ public class ProfileTests
         var server = Options(TestMySql.Server);
         var options = server with { Database = "d" + Guid.NewGuid().ToString("N") };
 
-        Assert.Contains("MariaDB", await DatabaseProfiles.TestConnectionAsync(server with { Database = "" }));
+        // The wizard tests the account before it creates the fresh database it names.
+        Assert.Contains("MariaDB", await DatabaseProfiles.TestConnectionAsync(options));
         await DatabaseProfiles.CreateDatabaseAsync(options);
         Store.CreateMySql(options.BuildConnectionString(), "Created Co", "USD", "admin", TestCompany.Password).Dispose();
 
@@ -63,6 +64,8 @@ public class LocalServerTests
 
         await LocalMySql.StopForMaintenanceAsync(default);
         await Assert.ThrowsAsync<MySqlException>(() => DatabaseProfiles.TestConnectionAsync(connection with { ConnectTimeout = 2 }));
+        // The saved profile keeps the old port; the company opens on the port the server now runs on.
+        await LocalMySql.ConfigurePortAsync(TestService.FreePort());
 
         using var reopened = await DatabaseProfiles.OpenAsync(profile);
         reopened.Login("admin", TestCompany.Password);

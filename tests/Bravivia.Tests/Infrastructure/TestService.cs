@@ -27,6 +27,13 @@ static class TestService
         return code;
     }
 
+    public static uint FreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0); listener.Start();
+        var port = (uint)((System.Net.IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
+        return port;
+    }
+
     /// <summary>Makes the next enrolment look like another computer.</summary>
     public static void NewInstallation() => File.Delete(Path.Combine(DatabaseProfiles.Root, "installation.protected"));
 }
@@ -40,12 +47,7 @@ public sealed class LocalServerCollection : ICollectionFixture<LocalServerFixtur
 
 public sealed class LocalServerFixture : IAsyncLifetime
 {
-    public async Task InitializeAsync()
-    {
-        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0); listener.Start();
-        var port = (uint)((System.Net.IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
-        await LocalMySql.ConfigurePortAsync(port);
-    }
+    public Task InitializeAsync() => LocalMySql.ConfigurePortAsync(TestService.FreePort());
 
     public Task DisposeAsync() => LocalMySql.StopForMaintenanceAsync(default);
 }
