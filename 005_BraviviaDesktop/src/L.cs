@@ -109,7 +109,32 @@ internal static class L
         ["The saved cloud session belongs to another user. Sign in again."] = "تعود الجلسة السحابية المحفوظة إلى مستخدم آخر. سجّل الدخول مجددًا.",
         ["Sign in before opening this company."] = "سجّل الدخول قبل فتح هذه الشركة.",
         ["Connect this registered company through https://almizan.app to verify its trial or subscription. Custom database connections remain available for recovery."] = "اربط الشركة المسجلة عبر https://portal.example للتحقق من التجربة أو الاشتراك. تبقى اتصالات قواعد البيانات الخاصة متاحة للاستعادة.",
-        ["Offline authorization expired. Connect to renew access."] = "انتهت صلاحية العمل دون اتصال. اتصل بالإنترنت لتجديدها."
+        ["Offline authorization expired. Connect to renew access."] = "انتهت صلاحية العمل دون اتصال. اتصل بالإنترنت لتجديدها.",
+        ["This sign-in belongs to another company or device. Open the company this connection was made for."] = "تسجيل الدخول هذا يخص شركة أو جهازًا آخر. افتح الشركة التي أُنشئ لها هذا الاتصال.",
+        ["Enter the HTTPS address of the online service."] = "أدخل عنوان HTTPS للخدمة عبر الإنترنت.",
+        ["The online service refused the request ("] = "رفضت الخدمة عبر الإنترنت الطلب (",
+        ["The online sign-in response was empty."] = "وصل رد تسجيل الدخول عبر الإنترنت فارغًا.",
+        ["The online service sent no plan."] = "لم ترسل الخدمة عبر الإنترنت أي خطة.",
+        ["The online service sent no registration."] = "لم ترسل الخدمة عبر الإنترنت بيانات التسجيل.",
+        ["The online service sent no subscription."] = "لم ترسل الخدمة عبر الإنترنت بيانات الاشتراك.",
+        ["The online service sent no checkout."] = "لم ترسل الخدمة عبر الإنترنت صفحة الدفع.",
+        ["The checkout address does not belong to the online service."] = "عنوان صفحة الدفع لا يتبع الخدمة عبر الإنترنت.",
+        ["The online service did not register this computer as a device of the company."] = "لم تسجل الخدمة عبر الإنترنت هذا الجهاز ضمن أجهزة الشركة.",
+        ["The downloaded company could not be verified."] = "تعذر التحقق من بيانات الشركة التي نُزّلت.",
+        ["The online service sent no accounts."] = "لم ترسل الخدمة عبر الإنترنت حسابات المستخدمين.",
+        ["The online service sent no upload receipt."] = "لم ترسل الخدمة عبر الإنترنت إيصال الرفع.",
+        ["The online service sent no changes."] = "لم ترسل الخدمة عبر الإنترنت التغييرات.",
+        ["Synchronization conflict."] = "تعارض في المزامنة.",
+        ["Sign in as the operation's actor before publishing it."] = "سجّل الدخول بحساب منفّذ العملية قبل نشرها.",
+        ["Invalid company identity."] = "هوية الشركة غير صالحة.",
+        ["Database names use 1–64 English letters, digits or underscores."] = "يتكون اسم قاعدة البيانات من 1 إلى 64 حرفًا إنجليزيًا أو رقمًا أو شرطة سفلية.",
+        // A message and the longer one it begins come longest first, so the longer is replaced whole.
+        ["The local database server could not be prepared: "] = "تعذر تجهيز خادم قاعدة البيانات المحلي: ",
+        ["The local database server could not be prepared."] = "تعذر تجهيز خادم قاعدة البيانات المحلي.",
+        ["The local database server did not start. See "] = "لم يبدأ خادم قاعدة البيانات المحلي. راجع ",
+        ["The local database server did not start."] = "لم يبدأ خادم قاعدة البيانات المحلي.",
+        ["The local database server did not stop."] = "لم يتوقف خادم قاعدة البيانات المحلي.",
+        ["Empty protected file: "] = "ملف محمي فارغ: "
     };
     /// <summary>
     /// Remembers each element's original direction and alignment the first time it is seen. Weak

@@ -22,8 +22,10 @@ public sealed partial class MainWindow
         _itemReportKind = kind;
         // "All periods" spans from the earliest date up to today. Dates are passed as invariant
         // yyyy-MM-dd strings.
-        var report=_store.InvoiceItems(kind,_itemReportAll?"0001-01-01":_itemReportFrom.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture),_itemReportAll?Store.Today:_itemReportTo.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture),null,false); var title=kind=="sale"?"تفاصيل الأصناف المباعة":"تفاصيل الأصناف المشتراة";
-        var raw=report.Lines.DefaultView; var display=Ui.Display(InvoiceItemReports.Select(report.Lines,null,_itemReportGrouped),_baseCurrency,"سعر الوحدة","الصافي","الضريبة","الإجمالي","التكلفة","مجمل الربح"); var grid=Ui.Grid(display);Id(grid,"InvoiceItemsGrid"); var root=new DockPanel();
+        // The empty choice is "All categories".
+        var category=string.IsNullOrEmpty(_itemReportCategory)?null:_itemReportCategory;
+        var report=_store.InvoiceItems(kind,_itemReportAll?"0001-01-01":_itemReportFrom.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture),_itemReportAll?Store.Today:_itemReportTo.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture),category,false); var title=kind=="sale"?"تفاصيل الأصناف المباعة":"تفاصيل الأصناف المشتراة";
+        var raw=report.Lines.DefaultView; var display=Ui.Display(InvoiceItemReports.Select(report.Lines,category,_itemReportGrouped),_baseCurrency,"سعر الوحدة","الصافي","الضريبة","الإجمالي","التكلفة","مجمل الربح"); var grid=Ui.Grid(display);Id(grid,"InvoiceItemsGrid"); var root=new DockPanel();
         var top=new StackPanel(); var from=Ui.DateInput(_itemReportFrom);Id(from,"InvoiceItemsFrom"); var to=Ui.DateInput(_itemReportTo);Id(to,"InvoiceItemsTo");
         var all=new CheckBox{Content=T("كل الفترات"),IsChecked=_itemReportAll,VerticalAlignment=VerticalAlignment.Center,Margin=new(5),ToolTip=T("ألغِ التحديد لاختيار فترة معينة")};Id(all,"InvoiceItemsAllDates");
         var salesButton=Ui.Button("الأصناف المباعة",()=>InvoiceItems("sale"),kind!="sale","SoldItems");salesButton.ToolTip=T("تفاصيل الأصناف المباعة");
@@ -48,7 +50,7 @@ public sealed partial class MainWindow
         // TableSearch escapes the text so that quotes and wildcards match literally. The totals are
         // then recomputed from the filtered rows' stored amounts.
         void filter(){TableSearch.Apply(grid,display.DefaultView,TableSearch.Contains(search.Text,display.Columns[0].ColumnName,display.Columns[1].ColumnName,display.Columns[3].ColumnName,display.Columns[4].ColumnName));totals.Children.Clear();foreach(var column in InvoiceItemReports.AmountColumns.Where(display.Columns.Contains)){var source=TableSorting.MoneySource(display,column)!;totals.Children.Add(Ui.Text($"{T(column)}: {Ui.Amount(display.DefaultView.Cast<DataRowView>().Sum(r=>r.Row[source] is long v?v:0L),_baseCurrency)}",12));}}
-        search.TextChanged+=(s,a)=>filter();filter();KeyboardActions.Toolbar(grid,scope,"فتح الفاتورة");ToolbarMenu.Group(scope,"طباعة / تصدير","InvoiceItemsOutput",new[]{"تصدير","PrintInvoiceItems"},false,null);KeyboardActions.OpenOnDoubleClick(grid,()=>{if(grid.SelectedItems.Count==1&&grid.SelectedItems[0] is DataRowView rv&&rv["الرقم"] is long i)Sales(kind,kind=="sale",kind=="purchase",i);});
+        search.TextChanged+=(s,a)=>{_itemReportSearch=search.Text;filter();};filter();KeyboardActions.Toolbar(grid,scope,"فتح الفاتورة");ToolbarMenu.Group(scope,"طباعة / تصدير","InvoiceItemsOutput",new[]{"تصدير","PrintInvoiceItems"},false,null);KeyboardActions.OpenOnDoubleClick(grid,()=>{if(grid.SelectedItems.Count==1&&grid.SelectedItems[0] is DataRowView rv&&rv["الرقم"] is long i)Sales(kind,kind=="sale",kind=="purchase",i);});
         // Legacy returns have no item lines, so the totals shown cover only the saved lines.
         if (report.UnallocatedLegacyReturns > 0) top.Children.Add(Alert($"توجد مرتجعات قديمة بقيمة {Ui.Amount(report.UnallocatedLegacyReturns, _baseCurrency)} لا تحفظ تفاصيل الأصناف. الإجماليات أدناه تخص السطور المحفوظة فقط؛ راجع سجل الفواتير للإجمالي المالي الكامل."));
         DockPanel.SetDock(top,Dock.Top);root.Children.Add(top);root.Children.Add(Ui.Card(TableTotals.Wrap(grid, _baseCurrency,"الصافي","الضريبة","الإجمالي","التكلفة","مجمل الربح"),new Thickness(4)));SetPage(title,root,()=>InvoiceItems(kind));

@@ -5,9 +5,9 @@ using System.Windows.Automation;
 namespace Bravivia.Desktop;
 
 /// <summary>
-/// The shell's members whose bodies were lost: the header, the cash page's shift helpers, the
-/// reports' item window, the settings hub's parts and the sync card's actions, each built around
-/// the capture class that held its body where one is left.
+/// The shell's header and layout, the cash page's shift forms, the reports' item window, the
+/// settings hub's parts and the sync card's actions, each built around the capture class that
+/// keeps its state.
 /// </summary>
 public sealed partial class MainWindow
 {

@@ -23,6 +23,16 @@ public class DesktopRuleTests
     }
 
     [Fact]
+    public void BuiltProgramShipsTheGuideAndFirewallScriptItsJobsOpen()
+    {
+        var tests = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+        var program = Path.Combine(tests.FullName, "..", "..", "..", "..", "..", "005_BraviviaDesktop", "bin", tests.Parent!.Name, "net10.0-windows");
+        Assert.Contains("dir=\"rtl\"", File.ReadAllText(Path.Combine(program, "WORKFLOW_AR.html")));
+        var script = File.ReadAllText(Path.Combine(program, "Tools", "Enable-BraviviaLan.ps1"));
+        Assert.All(new[] { "$DatabaseExecutable", "$Port", "$Address", "exit 42" }, part => Assert.Contains(part, script));
+    }
+
+    [Fact]
     public void ProductClicksWithinTheQuietWindowOrDuringTheActionAreIgnored()
     {
         long now = 1000; var runs = 0;

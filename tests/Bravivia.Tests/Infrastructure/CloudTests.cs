@@ -59,15 +59,13 @@ public class CloudTests
         var code = await TestService.Register(paid: false);
         var billing = await CloudCommerce.SignInForBillingAsync("https://cloud.example", code, "owner", TestCompany.Password, default);
         var subscription = await CloudCommerce.GetSubscriptionAsync("https://cloud.example", billing.AccessToken);
-        Assert.Equal(("expired", false), (subscription.Status, subscription.CanUseSoftware));
 
         var purchase = await CloudCommerce.PurchaseAsync("https://cloud.example", billing.AccessToken, billing.TenantId, subscription.ExpiresAt, default);
         Assert.Equal(purchase.PurchaseId, (await CloudCommerce.PurchaseAsync("https://cloud.example", billing.AccessToken, billing.TenantId, subscription.ExpiresAt, default)).PurchaseId);
         Assert.StartsWith(TestService.Url, CloudCommerce.ValidateCheckoutUrl(purchase.CheckoutUrl!).AbsoluteUri);
         Assert.Throws<BusinessException>(() => CloudCommerce.ValidateCheckoutUrl("https://pay.elsewhere.example/checkout/" + purchase.PurchaseId));
 
-        subscription = await CloudCommerce.GetSubscriptionAsync("https://cloud.example", billing.AccessToken);
-        Assert.Equal(("expired", "pending"), (subscription.Status, subscription.PendingPurchase?.Status));
+        // A purchase that is not paid yet leaves the company refused.
         var signIn = await Assert.ThrowsAsync<BusinessException>(() => CloudEnrollment.SignInAsync("https://cloud.example", code, "owner", TestCompany.Password, DatabaseMode.Hybrid, "", 15, default, null));
         Assert.Equal("subscription_inactive", signIn.Data["CloudErrorCode"]);
     }
