@@ -22,10 +22,10 @@ public sealed partial class MainWindow
         _itemReportKind = kind;
         // "All periods" spans from the earliest date up to today. Dates are passed as invariant
         // yyyy-MM-dd strings.
-        // The empty choice is "All categories".
+        // The empty choice is "All categories"; the store returns only the chosen category's lines.
         var category=string.IsNullOrEmpty(_itemReportCategory)?null:_itemReportCategory;
         var report=_store.InvoiceItems(kind,_itemReportAll?"0001-01-01":_itemReportFrom.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture),_itemReportAll?Store.Today:_itemReportTo.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture),category,false); var title=kind=="sale"?"تفاصيل الأصناف المباعة":"تفاصيل الأصناف المشتراة";
-        var raw=report.Lines.DefaultView; var display=Ui.Display(InvoiceItemReports.Select(report.Lines,category,_itemReportGrouped),_baseCurrency,"سعر الوحدة","الصافي","الضريبة","الإجمالي","التكلفة","مجمل الربح"); var grid=Ui.Grid(display);Id(grid,"InvoiceItemsGrid"); var root=new DockPanel();
+        var raw=report.Lines.DefaultView; var display=Ui.Display(InvoiceItemReports.Select(report.Lines,null,_itemReportGrouped),_baseCurrency,"سعر الوحدة","الصافي","الضريبة","الإجمالي","التكلفة","مجمل الربح"); var grid=Ui.Grid(display);Id(grid,"InvoiceItemsGrid"); var root=new DockPanel();
         var top=new StackPanel(); var from=Ui.DateInput(_itemReportFrom);Id(from,"InvoiceItemsFrom"); var to=Ui.DateInput(_itemReportTo);Id(to,"InvoiceItemsTo");
         var all=new CheckBox{Content=T("كل الفترات"),IsChecked=_itemReportAll,VerticalAlignment=VerticalAlignment.Center,Margin=new(5),ToolTip=T("ألغِ التحديد لاختيار فترة معينة")};Id(all,"InvoiceItemsAllDates");
         var salesButton=Ui.Button("الأصناف المباعة",()=>InvoiceItems("sale"),kind!="sale","SoldItems");salesButton.ToolTip=T("تفاصيل الأصناف المباعة");
