@@ -22,7 +22,7 @@ public static class BusinessCommands
  public static CartLine Line(CartLineInput x)=>new(x.ProductId,x.Quantity,x.Price,x.Unit,x.BatchCode,x.Expiry,x.PriceListId);
  public static Payment Payment(PaymentInput x)=>new(x.Method,x.Amount,x.Currency,x.Rate,x.IsChange);
  public static bool RequiresAdministrator(string kind)=>kind is "products.import" or "discount-permission.save";
- public static bool RequiresProductManager(string kind)=>kind is "products.remove" or "product.save" or "recipe-product.save";
+ public static bool RequiresProductManager(string kind)=>kind is "products.remove" or "product.remove" or "product.save" or "recipe-product.save";
     /// <summary>
     /// The import check adds the application-level "product:" version to the sync "products:"
     /// version. A change through either path therefore moves the sum, for example 3+2=5 becoming 6.
