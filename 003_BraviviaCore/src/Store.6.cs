@@ -211,12 +211,12 @@ public sealed partial class Store : IDisposable
     public (long Today, long SalesCount, long CashDrawer, long StockValue, long ReceivablesNet) Dashboard()
     {
         var s = Need();
-        var today = ScalarLong("SELECT COALESCE(SUM(total-returned),0) FROM documents WHERE kind='sale' AND date=$d AND ($r<>'cashier' OR user_id=$u)", ("d", Today), ("r", s.Role), ("u", s.Id));
+        var today = ScalarLong("SELECT COALESCE(SUM(total-returned),0) FROM documents WHERE kind='sale' AND deleted_at IS NULL AND date=$d AND ($r<>'cashier' OR user_id=$u)", ("d", Today), ("r", s.Role), ("u", s.Id));
         var count = ScalarLong("SELECT COUNT(*) FROM documents WHERE kind='sale' AND deleted_at IS NULL AND date=$d AND ($r<>'cashier' OR user_id=$u)", ("d", Today), ("r", s.Role), ("u", s.Id));
         // A cashier sees the expected cash of their open shift, or 0 with none open. Other roles
         // see the ledger balance of account 1100.
         var cash = s.Role == "cashier" ? CurrentShift is long shift ? ShiftExpected(shift) : 0L : ScalarLong("SELECT COALESCE(SUM(debit-credit),0) FROM journal_lines WHERE account='1100'");
-        return (today, count, cash, s.Role == "cashier" ? 0L : ScalarLong("SELECT COALESCE(SUM(value),0) FROM products"), s.Role == "cashier" ? 0L : ScalarLong("SELECT COALESCE(SUM(total-returned-paid),0) FROM documents WHERE kind='sale'"));
+        return (today, count, cash, s.Role == "cashier" ? 0L : ScalarLong("SELECT COALESCE(SUM(value),0) FROM products"), s.Role == "cashier" ? 0L : ScalarLong("SELECT COALESCE(SUM(total-returned-paid),0) FROM documents WHERE kind='sale' AND deleted_at IS NULL"));
     }
     private SaleDiscountPermission ReadDiscountPermission(long userId)
     {
@@ -245,6 +245,8 @@ public sealed partial class Store : IDisposable
         // RequireSaleDiscount.
         if (actor.Role != "cashier") return new(actor.Id, 0, null, null, false, 0, false);
         var permission = ReadDiscountPermission(actor.Id);
+        if (permission.UserId == actor.Id && permission.MaximumBps == 0 && permission.MaximumAmount == 0)
+            return new(actor.Id, 0, null, null, false, 0, permission.CollectCustomerPayments);
         // A malformed stored entry must never become an unlimited discount.
         if (permission.UserId != actor.Id || permission.MaximumBps is < 0 or > 10000
             || permission.MaximumAmount < 0
