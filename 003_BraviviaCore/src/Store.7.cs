@@ -112,6 +112,7 @@ public sealed partial class Store : IDisposable
     }
     internal void ExportMySqlSnapshot(string target, int sourceVersion = DatabaseSchemaVersion)
     {
+        var started = false;
         try
         {
             // Audit snapshots retain their exact source ordinal and row contents;
@@ -134,7 +135,10 @@ public sealed partial class Store : IDisposable
             if (sourceVersion < 14 && ScalarLong("SELECT COUNT(*) FROM information_schema.tables WHERE table_schema=DATABASE() AND table_name='shift_cash_counts'") > 0
                 && ScalarLong("SELECT COUNT(*) FROM shift_cash_counts") > 0)
                 throw new BusinessException("Unpublished cash-count records require administrator review before exporting an older schema.");
+            // Create refuses an existing file and removes its own partial one, so only a file it
+            // made is deleted below.
             var create = Create(target, "Backup", Currency, "backup", Guid.NewGuid().ToString("N"));
+            started = true;
             try
             {
                 if (sourceVersion < DatabaseSchemaVersion)
@@ -180,7 +184,7 @@ public sealed partial class Store : IDisposable
         catch
         {
             // Never expose a partially written snapshot.
-            foreach (var suffix in new[] { "", "-wal", "-shm" }) File.Delete(target + suffix);
+            if (started) foreach (var suffix in new[] { "", "-wal", "-shm" }) File.Delete(target + suffix);
             // Cleanup deletes the target only after a failure. A successful export leaves it in
             // place.
             throw;
