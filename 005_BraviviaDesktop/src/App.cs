@@ -215,8 +215,8 @@ internal sealed class CartRow : IIdentifiedRow, INotifyPropertyChanged
         // On a narrow grid the product and price headers switch to shorter captions.
         if (showUnit) grid.SizeChanged += (_, _) =>
         {
-            // These captions skip L.T, unlike the ones set when the grid is built.
-            grid.Columns[0].Header = grid.ActualWidth < 450 ? "الصنف" : "الصنف / الوحدة";
+            // These captions go through L.T, like the ones set when the grid is built.
+            grid.Columns[0].Header = L.T(grid.ActualWidth < 450 ? "الصنف" : "الصنف / الوحدة");
             // Below 450 pixels the price header switches to the shorter caption; the currency
             // suffix is kept.
             grid.Columns[2].Header = WithCurrency(grid.ActualWidth < 450 ? "التكلفة" : priceHeader);
