@@ -181,10 +181,10 @@ internal sealed partial class PosRowDrag
         // In blank space after the last row, only the empty space below content
         // means "last"; it must not swallow resize-grip clicks or scrollbar gestures.
         if (_grid.Items.Count is 0
-            || _grid.ItemContainerGenerator.ContainerFromIndex(_grid.Items.Count - 1) is not DataGridRow last) return false;
+            || _grid.ItemContainerGenerator.ContainerFromIndex(_grid.Items.Count - 1) is not DataGridRow { Item: DataRowView lastItem } last) return false;
         var lastBounds = last.TransformToAncestor(_grid).TransformBounds(new(last.RenderSize));
         if (point.Y < lastBounds.Bottom || point.X < 0 || point.X > _grid.ActualWidth || point.Y > _grid.ActualHeight) return false;
-        target = ((DataRowView)last.Item).Row;
+        target = lastItem.Row;
         after = true;
         y = lastBounds.Bottom;
         return true;
