@@ -83,7 +83,7 @@ internal static class CurrencyRateSmoke
     private static void Nested(Window owner, Action open, Action<Window> action)
     {
         Exception? error = null;
-        owner.Dispatcher.BeginInvoke(new Action(() =>
+        var pending = owner.Dispatcher.BeginInvoke(new Action(() =>
         {
             // Takes the most recently opened window owned by this owner, so a nested dialog is
             // found rather than its parent.
@@ -100,6 +100,11 @@ internal static class CurrencyRateSmoke
         // Must follow the BeginInvoke call; queuing after open() would only run once the modal
         // dialog had already closed.
         open();
+        if (pending.Status != System.Windows.Threading.DispatcherOperationStatus.Completed)
+        {
+            pending.Abort();
+            throw new Exception("Expected currency dialog did not open.");
+        }
         if (error != null) throw error;
     }
 

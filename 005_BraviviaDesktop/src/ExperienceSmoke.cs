@@ -72,7 +72,7 @@ internal static class ExperienceSmoke
         Exception? error = null;
         // The check is queued before main.Lock() because Lock does not return until the lock
         // screen is dismissed. The queued work runs at ApplicationIdle, once that screen is up.
-        main.Dispatcher.BeginInvoke(() =>
+        var pending = main.Dispatcher.BeginInvoke(() =>
         {
             // Last() picks the most recently opened lock screen if an older one is still listed.
             var screen = Application.Current.Windows.OfType<LockScreen>().Last();
@@ -80,6 +80,11 @@ internal static class ExperienceSmoke
             catch (Exception e) { error = e; Find<PasswordInput>(screen, "UnlockSecret").Password = "ExperienceSmoke123"; Click(Find<Button>(screen, "Unlock")); }
         }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
         main.Lock();
+        if (pending.Status != System.Windows.Threading.DispatcherOperationStatus.Completed)
+        {
+            pending.Abort();
+            throw new Exception("Lock screen did not open");
+        }
         if (error is not null) throw error;
     }
     public static void Run(Action<string, Action> Check, string folder)

@@ -333,7 +333,7 @@ internal static class InsightSmoke
     private static void Nested<T>(Window owner, Action open, Action<T> action) where T : Window
     {
         Exception? error = null;
-        owner.Dispatcher.BeginInvoke(new Action(() =>
+        var pending = owner.Dispatcher.BeginInvoke(new Action(() =>
         {
             var child = Application.Current.Windows.OfType<T>().LastOrDefault();
             try
@@ -347,6 +347,11 @@ internal static class InsightSmoke
             catch (Exception e) { error = e; child?.Close(); }
         }), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
         open();
+        if (pending.Status != System.Windows.Threading.DispatcherOperationStatus.Completed)
+        {
+            pending.Abort();
+            throw new Exception("No nested dialog");
+        }
         if (error != null) throw error;
     }
 

@@ -67,12 +67,17 @@ internal static class InventorySmoke
         Exception? error = null;
         // The queued action should close the form, normally through FormSave. Otherwise open()
         // would not return.
-        owner.Dispatcher.BeginInvoke(new Action(() => {
+        var pending = owner.Dispatcher.BeginInvoke(new Action(() => {
             var form = Application.Current.Windows.OfType<FormWindow>().LastOrDefault();
             try { if (form == null) throw new Exception("No nested form"); form.UpdateLayout(); action(form); }
             catch (Exception exception) { error = exception; form?.Close(); }
         }), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
         open();
+        if (pending.Status != System.Windows.Threading.DispatcherOperationStatus.Completed)
+        {
+            pending.Abort();
+            throw new Exception("No nested form");
+        }
         if (error != null) throw error;
     }
 

@@ -81,7 +81,7 @@ internal static class InvoiceDeletionSmoke
             Exception? error = null;
             // The deletion dialog is modal, so the toolbar call below blocks; this queued callback
             // runs at idle inside the dialog's own message loop, once the dialog exists.
-            main.Dispatcher.BeginInvoke(() =>
+            var pending = main.Dispatcher.BeginInvoke(() =>
             {
                 // Single fails if the dialog did not open or a previous one was left open.
                 var dialog = Application.Current.Windows.OfType<InvoiceDeletionWindow>().Single();
@@ -130,6 +130,11 @@ internal static class InvoiceDeletionSmoke
                 }
             }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
             ToolbarMenuSmoke.Invoke(main, "DeleteInvoice");
+            if (pending.Status != System.Windows.Threading.DispatcherOperationStatus.Completed)
+            {
+                pending.Abort();
+                throw new Exception("Delete dialog did not open");
+            }
             if (error is not null) throw error;
             // The range starts at the earliest date so the count covers every sale up to today.
             if (store.Documents("sale", "0001-01-01", Store.Today).Rows.Count != 1)
@@ -140,7 +145,7 @@ internal static class InvoiceDeletionSmoke
         {
             Find<DataGrid>(main, "InvoiceGrid").SelectedIndex = 0;
             Exception? error = null;
-            main.Dispatcher.BeginInvoke(() =>
+            var pending = main.Dispatcher.BeginInvoke(() =>
             {
                 var dialog = Application.Current.Windows.OfType<InvoiceDeletionWindow>().Single();
                 dialog.Left = -20000;
@@ -164,6 +169,11 @@ internal static class InvoiceDeletionSmoke
                 }
             }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
             ToolbarMenuSmoke.Invoke(main, "DeleteInvoice");
+            if (pending.Status != System.Windows.Threading.DispatcherOperationStatus.Completed)
+            {
+                pending.Abort();
+                throw new Exception("Delete dialog did not open");
+            }
             if (error is not null) throw error;
             main.UpdateLayout();
             if (Find<DataGrid>(main, "InvoiceGrid").Items.Count != 0)

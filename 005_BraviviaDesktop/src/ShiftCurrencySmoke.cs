@@ -98,7 +98,7 @@ internal static class ShiftCurrencySmoke
     private static void Nested(Window owner, Action open, Action<Window> action)
     {
         Exception? error = null;
-        owner.Dispatcher.BeginInvoke(() =>
+        var pending = owner.Dispatcher.BeginInvoke(() =>
         {
             // The newest window owned by this owner is taken as the form just opened. Any other
             // owned window left open would be picked instead.
@@ -123,6 +123,11 @@ internal static class ShiftCurrencySmoke
         // When the action succeeds, it must close the dialog itself, either by saving or by
         // calling Close. Otherwise this call never returns.
         open();
+        if (pending.Status != DispatcherOperationStatus.Completed)
+        {
+            pending.Abort();
+            throw new Exception("Shift form did not open.");
+        }
         // The error is read only after open() returns, and by then the queued callback has
         // finished.
         if (error is not null) throw error;
