@@ -198,9 +198,9 @@ internal static class L
         if (string.IsNullOrEmpty(text)) return text;
         if (!IsEnglish)
         {
-            // Replaces each English key wherever it appears as a substring, so messages with extra
-            // wording around them are still localised.
-            foreach (var ap in AccessErrors) text = text.Replace(ap.Key, ap.Value, StringComparison.Ordinal);
+            // Replaces each English key, longest first and only as whole words, wherever it appears,
+            // so messages with extra wording around them are still localised.
+            foreach (var ap in AccessErrors.Where(x => text.Contains(x.Key, StringComparison.Ordinal)).OrderByDescending(x => x.Key.Length)) text = Regex.Replace(text, (char.IsLetterOrDigit(ap.Key[0]) ? "(?<![\\p{L}\\p{N}_])" : "") + Regex.Escape(ap.Key) + (char.IsLetterOrDigit(ap.Key[^1]) ? "(?![\\p{L}\\p{N}_])" : ""), _ => ap.Value);
             return text;
         }
         // Text with no character in the Arabic block U+0600–U+06FF is returned unchanged, which
