@@ -82,7 +82,7 @@ public sealed partial class MainWindow
             // than an update.
             var lines = rows.Where(r => r.HasData).Select(r => r.ToEntry()).ToArray();
             // When no date is picked, today's date is used; the date is stored as yyyy-MM-dd.
-            _store.SaveJournalEntry(draft?.Id ?? 0L, draft?.Revision ?? 0L, (date.SelectedDate ?? Calendar.Today(_baseCurrency)).ToString("yyyy-MM-dd"), description.Text, lines, copy.IsChecked == true, post);
+            _store.SaveJournalEntry(draft?.Id ?? 0L, draft?.Revision ?? 0L, (date.SelectedDate ?? Calendar.Today(_baseCurrency)).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), description.Text, lines, copy.IsChecked == true, post);
             window.Close(); Accounting();
         }
         Action DeleteLine = () =>

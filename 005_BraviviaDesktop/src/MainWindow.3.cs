@@ -122,7 +122,7 @@ public sealed partial class MainWindow : Window
             // balances are dropped unless the checkbox asks for them. Value is balance times cost,
             // for example 12 × 2.5 = 30. A lot counts as expired only when its expiry is strictly
             // before today; a lot expiring today still shows as available.
-            var table = new System.Data.DataTable(); var soon = DateTime.Today.AddDays(30).ToString("yyyy-MM-dd");
+            var table = new System.Data.DataTable(); var soon = DateTime.Today.AddDays(30).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             foreach (var c in new[] { "الصنف", "المستودع", "الدفعة", "الصلاحية", "الرصيد", "الوحدة", "التكلفة", "القيمة", "الحالة", "الرقم", "WarehouseId", "ProductId" }) table.Columns.Add(c, c == "الرصيد" ? typeof(decimal) : c is "الرقم" or "WarehouseId" or "ProductId" ? typeof(long) : typeof(string));
             foreach (var x in _store.Lots(_inventoryWarehouse==0?null:_inventoryWarehouse).Where(x => (zeros.IsChecked == true || x.Balance != 0) && (expired.IsChecked != true || x.Expiry != null && string.CompareOrdinal(x.Expiry, soon) <= 0)))
                 table.Rows.Add(x.Product, x.Warehouse, x.Code, x.Expiry, x.Balance, x.Unit, Ui.Amount(Money.Round(x.UnitCost), _baseCurrency), Ui.Amount(Money.Round(x.Balance * x.UnitCost), _baseCurrency),

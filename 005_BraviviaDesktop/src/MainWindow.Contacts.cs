@@ -101,8 +101,8 @@ public sealed partial class MainWindow
         // Date and optional clock filters are turned into local-time bounds once here, so the
         // register query and the displayed rows use the same window.
         var bounds = InvoiceFilters.LocalBounds(_invoiceFrom, _invoiceTo, _invoiceFromTime, _invoiceToTime, TimeZoneInfo.Local);
-        var table = Ui.Display(_store.InvoiceRegister(_invoiceKind, _invoiceFrom.ToString("yyyy-MM-dd"),
-            _invoiceTo.ToString("yyyy-MM-dd"), _deletedInvoices, null, bounds.From, bounds.Before),
+        var table = Ui.Display(_store.InvoiceRegister(_invoiceKind, _invoiceFrom.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+            _invoiceTo.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), _deletedInvoices, null, bounds.From, bounds.Before),
             _baseCurrency, "الإجمالي", "المدفوع", "المرتجع", "المستحق", "مجمل الربح");
         var grid = Ui.Grid(table);
         Id(grid, "InvoiceGrid");

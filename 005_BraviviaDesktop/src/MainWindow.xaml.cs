@@ -251,9 +251,9 @@ public sealed partial class MainWindow : Window
             if (!custom)
             {
                 ((System.Windows.Controls.TextBox)dialog.FieldControl("start")).Text =
-                    DateTime.Today.ToString("yyyy-MM-dd HH:mm");
+                    DateTime.Today.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture);
                 ((System.Windows.Controls.TextBox)dialog.FieldControl("end")).Text =
-                    DateTime.Today.AddDays(choice == "week" ? 7 : 1).AddMinutes(-1).ToString("yyyy-MM-dd HH:mm");
+                    DateTime.Today.AddDays(choice == "week" ? 7 : 1).AddMinutes(-1).ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture);
             }
         }
         internal void ShowField(string key, bool show)

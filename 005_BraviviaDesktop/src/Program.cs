@@ -66,7 +66,7 @@ public sealed partial class MainWindow : Window
         // Only admins get the period-closing action. The date defaults to yesterday, and the close
         // runs only after a second confirmation, because a closed period blocks edits up to that
         // date.
-        if (_store.User.Role == "admin") actions.Children.Add(Ui.Button("إغلاق فترة", () => new FormWindow("إغلاق فترة — يمنع التعديل حتى التاريخ", [new("date", "إغلاق حتى (yyyy-MM-dd)", DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"))],
+        if (_store.User.Role == "admin") actions.Children.Add(Ui.Button("إغلاق فترة", () => new FormWindow("إغلاق فترة — يمنع التعديل حتى التاريخ", [new("date", "إغلاق حتى (yyyy-MM-dd)", DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))],
             f => { if (Ui.Confirm("إغلاق الفترة نهائيًا حتى " + f.Get("date") + "؟")) _store.ClosePeriod(f.Get("date")); }, this, "إغلاق الفترة").ShowDialog()));
         actions.Children.Add(Ui.Button("تصدير", () => Ui.Export(grid, "القيود")));
         KeyboardActions.Toolbar(grid, actions, "تفاصيل القيد", "عكس القيد");
