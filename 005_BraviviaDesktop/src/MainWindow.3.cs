@@ -194,7 +194,7 @@ public sealed partial class MainWindow : Window
 #if false // StockCountWindow is built from MainWindow.10.cs; this version needs rows and rules that exist nowhere.
     internal Window StockCountWindow(long warehouse)
     {
-        var currency = Ui.ViewCurrency(_baseCurrency); var rows = new List<CountRow>();
+        var currency = Ui.ViewCurrency(_baseCurrency); var rows = new List<CountRow>(); var loadedOpening = false;
         Window window = new() { Owner = this, Title = L.T("جرد جماعي"), Width = 1200, Height = 800, WindowState = WindowState.Maximized, WindowStartupLocation = WindowStartupLocation.CenterOwner };
         DockPanel panel = new() { Margin = new Thickness(22) };
         // Single throws if the warehouse id is not among the listed warehouses.
@@ -232,10 +232,12 @@ public sealed partial class MainWindow : Window
 
         void Load()
         {
+            var opening = openingMode();
             Clear();
+            openingBalance.IsChecked = opening; loadedOpening = opening;
             // Rows are replaced wholesale, so reloading discards any unposted counts typed into
             // the grid.
-            grid.ItemsSource = rows = openingMode()
+            grid.ItemsSource = rows = opening
                 ? _store.OpeningStockCountRows(warehouse)
                 : _store.StockCountRows(warehouse);
         }
@@ -249,11 +251,11 @@ public sealed partial class MainWindow : Window
             {
                 // Rows whose Changed flag is false are skipped entirely.
                 if (!row.Changed) continue;
-                // Reject a fractional count, such as 2.5, whenever StockUsesWholeUnits is false
+                // Reject a fractional count, such as 2.5, whenever StockUsesWholeUnits is true
                 // for the row's base unit and count unit.
-                if (!CurrencyRules.StockUsesWholeUnits(row.BaseUnit, row.Unit) && Math.Abs(row.Actual - Math.Truncate(row.Actual)) > decimal.Zero)
+                if (CurrencyRules.StockUsesWholeUnits(row.BaseUnit, row.Unit) && Math.Abs(row.Actual - Math.Truncate(row.Actual)) > decimal.Zero)
                     throw new BusinessException(L.T("الكمية المعدودة لكل دفعة يجب أن تكون عددًا صحيحًا بوحدة ") + row.Unit + ".");
-                if (openingMode())
+                if (loadedOpening)
                 {
                     // Opening counts record only increases against capital. A row equal to or
                     // below the system balance aborts the whole post.
@@ -271,7 +273,7 @@ public sealed partial class MainWindow : Window
                 row.Cost = CurrencyRules.NormalizeMoney(currency, row.Cost);
                 stock.Add(new StockCountLine(row.LotId, row.Unit, row.Actual, row.Cost));
             }
-            if (openingMode())
+            if (loadedOpening)
             {
                 // Posting an opening count with no increase at all is refused.
                 if (opening.Count == 0) throw new BusinessException(L.T("لا توجد زيادة للجرد الافتتاحي."));
