@@ -603,9 +603,9 @@ public sealed partial class MainWindow : Window
                     {
                         // When the units differ, quantities are scaled by the ratio of unit steps.
                         // A zero ingredient step is treated as 1 to avoid dividing by zero.
-                        int factor = ingredient.ProductUnit == ingredient.IngredientUnit
+                        decimal factor = ingredient.ProductUnit == ingredient.IngredientUnit
                             ? 1
-                            : ingredient.ProductUnitStep / (ingredient.IngredientUnitStep == 0 ? 1 : ingredient.IngredientUnitStep);
+                            : (decimal)ingredient.ProductUnitStep / (ingredient.IngredientUnitStep == 0 ? 1 : ingredient.IngredientUnitStep);
                         return new StockNeed(ingredient.ProductId, ingredient.Name, ((decimal)c.Quantity * Store.MoneyScale) / factor, ingredient.IngredientUnit, c.Name, (int)c.Quantity, c.Unit);
                     })]);
                 RecipeEditorView view = new(recipeEditor);
