@@ -122,7 +122,8 @@ static class TableSorting
                 sequence = stableOrder.ColumnName;
                 // Sequence values come from the row index at first sort, so later sorts keep that
                 // same tie order rather than the current view order.
-                for (var i = 0; i < table.Rows.Count; i++) table.Rows[i][stableOrder] = i;
+                for (var i = 0; i < table.Rows.Count; i++)
+                    if (table.Rows[i].RowState != DataRowState.Deleted) table.Rows[i][stableOrder] = i;
                 table.ExtendedProperties[SequenceColumn] = sequence;
             }
             var selected = grid.SelectedItem is DataRowView r ? r.Row : null;
