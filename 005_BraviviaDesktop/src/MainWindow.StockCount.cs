@@ -21,7 +21,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private InsightPoint SalesInsight(DataTable table, IGrouping<string, DataRow> g) => new InsightPoint(g.Key, DisplayMajor(g.Sum(r => (long)r["المبيعات"])), table.Columns.Contains("التكلفة") ? DisplayMajor(g.Sum(r => (long)r["التكلفة"])) : 0m, table.Columns.Contains("الربح") ? DisplayMajor(g.Sum(r => (long)r["الربح"])) : 0m, 0L);
 
-#if false // A page of another page system (Navigate, Ui.Page); the settings hub shows DatabaseSettingsCard (MainWindow.2.cs) instead.
+#if false // A page of another page system (Navigate, Ui.Page); the settings hub shows DatabaseSettingsCard (MainWindow.Dashboard.cs) instead.
     private void ShowSynchronization(DatabaseProfile profile, SynchronizationWorker worker)
     {
         var status = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 14 };
@@ -150,7 +150,7 @@ public sealed partial class MainWindow : Window
     }
 #endif
 
-#if false // The inventory page is Inventory() (MainWindow.3.cs), the sidebar's; this one belongs to a page system (Navigate, RegisterRefresh, Ui.Page) that exists nowhere.
+#if false // The inventory page is Inventory() (MainWindow.Inventory.cs), the sidebar's; this one belongs to a page system (Navigate, RegisterRefresh, Ui.Page) that exists nowhere.
     private void Lots()
     {
         var warehouse = new ComboBox { MinWidth = 260, ItemsSource = _store.Warehouses(false), DisplayMemberPath = "Name", SelectedValuePath = "Id" };
@@ -240,7 +240,7 @@ public sealed partial class MainWindow : Window
         return w;
     }
 
-#if false // Units and barcodes open in ProductOptionsWindow (MainWindow.4.cs), which the Products page and MW2 call; this void UnitForm(long) hides that file's FormWindow UnitForm(long, string?) both bodies use.
+#if false // Units and barcodes open in ProductOptionsWindow (MainWindow.ProductDialogs.cs), which the Products page and the dashboard call; this void UnitForm(long) hides that file's FormWindow UnitForm(long, string?) both bodies use.
     private void UnitForm(long productId)
     {
         var p = _store.Products(false).First(x => x.Id == productId);

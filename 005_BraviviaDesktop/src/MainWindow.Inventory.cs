@@ -191,7 +191,7 @@ public sealed partial class MainWindow : Window
                 "من: " + lot.Warehouse + " • الدفعة: " + (lot.Code.Length == 0 ? "حسب أقرب صلاحية" : lot.Code) + " • الرصيد: " + lot.Balance.ToString("#,##0.###", CultureInfo.InvariantCulture) + " " + lot.Unit);
     }
 
-#if false // StockCountWindow is built from MainWindow.10.cs; this version needs rows and rules that exist nowhere.
+#if false // StockCountWindow is built from MainWindow.StockCount.cs; this version needs rows and rules that exist nowhere.
     internal Window StockCountWindow(long warehouse)
     {
         var currency = Ui.ViewCurrency(_baseCurrency); var rows = new List<CountRow>(); var loadedOpening = false;
