@@ -37,7 +37,7 @@ public sealed partial class Store : IDisposable
     /// </summary>
     static bool InvalidSyncIdentity(SyncIdentity identity)
     {
-        static bool Hash(string? value)
+        static bool IsValidHash(string? value)
         {
             var parts = value?.Split(':');
             if (parts is not { Length: 3 } || !int.TryParse(parts[0], NumberStyles.None, CultureInfo.InvariantCulture, out var iterations) || iterations < 1) return false;
@@ -45,7 +45,7 @@ public sealed partial class Store : IDisposable
             catch (FormatException) { return false; }
         }
         return identity.Id <= 0 || string.IsNullOrWhiteSpace(identity.Username) || identity.Username.Trim().Length > 200 || string.IsNullOrWhiteSpace(identity.Name) || identity.Name.Length > 200
-            || identity.Role is not ("admin" or "accountant" or "cashier") || !Hash(identity.PasswordHash) || identity.PinHash is not null && !Hash(identity.PinHash);
+            || identity.Role is not ("admin" or "accountant" or "cashier") || !IsValidHash(identity.PasswordHash) || identity.PinHash is not null && !IsValidHash(identity.PinHash);
     }
 
     /// <summary>The copied company takes a database identity of its own.</summary>
@@ -130,21 +130,20 @@ public sealed partial class Store : IDisposable
     long? ReverseCurrencyJournal(long id, string reason)
     {
         var rows = Table("SELECT l.account,l.debit,l.credit,d.currency,d.rate,d.original_debit,d.original_credit,d.note FROM journal_lines l JOIN journal_line_details d ON d.line_id=l.id WHERE l.journal_id=$id ORDER BY l.id", ("id", id)).Rows.Cast<DataRow>()
-            .Select(r => (new JournalEntryLine((string)r["account"], (string)r["currency"], Q(r["rate"]), Q(r["original_credit"]), Q(r["original_debit"]), (string)r["note"]), new Posting((string)r["account"], (long)r["credit"], (long)r["debit"]))).ToArray();
+            .Select(r => (new JournalEntryLine((string)r["account"], (string)r["currency"], InvariantDecimal(r["rate"]), InvariantDecimal(r["original_credit"]), InvariantDecimal(r["original_debit"]), (string)r["note"]), new Posting((string)r["account"], (long)r["credit"], (long)r["debit"]))).ToArray();
         if (rows.Length == 0) return null;
         var reversal = PostCurrencyJournal(CheckDate(null), reason, rows, id);
         Audit("journal_reversal", $"{id} -> {reversal}");
         return reversal;
     }
 
-    static decimal Q(object value) => InvariantDecimal(value);
     /// <summary>Drops trailing zeros, so 5.00 shows as 5.</summary>
-    static decimal DI(decimal value) => value / 1.0000000000000000000000000000m;
+    static decimal WithoutTrailingZeros(decimal value) => value / 1.0000000000000000000000000000m;
     static decimal Smallest(string currency, decimal value) => decimal.Round(value, CurrencyCatalog.Get(currency).MinorDigits, MidpointRounding.AwayFromZero);
 }
 
 /// <summary>Conversions for the shift cash report.</summary>
-internal static class DailyReport
+internal static class ShiftCashConversion
 {
     /// <summary>
     /// Rates are base currency per unit. A currency missing from the current rates takes the rate

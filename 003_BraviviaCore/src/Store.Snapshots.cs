@@ -40,9 +40,9 @@ public sealed partial class Store : IDisposable
             long id = (long)shift["id"], opening = (long)shift["opening"];
             long? actual = shift["actual"] is DBNull ? null : (long)shift["actual"];
             string? closed = shift["closed"] is DBNull ? null : (string)shift["closed"];
-            var openCounts = counts[id].Where(r => (string)r["stage"] == "opening").ToDictionary(r => (string)r["currency"], r => new ShiftCashCount((string)r["currency"], Q(r["foreign_amount"]), Q(r["rate"])));
-            var actualCounts = counts[id].Where(r => (string)r["stage"] == "actual").ToDictionary(r => (string)r["currency"], r => new ShiftCashCount((string)r["currency"], Q(r["foreign_amount"]), Q(r["rate"])));
-            var movement = cash[id].GroupBy(r => (string)r["currency"]).ToDictionary(g => g.Key, g => g.Sum(r => Q(r["foreign_amount"])));
+            var openCounts = counts[id].Where(r => (string)r["stage"] == "opening").ToDictionary(r => (string)r["currency"], r => new ShiftCashCount((string)r["currency"], InvariantDecimal(r["foreign_amount"]), InvariantDecimal(r["rate"])));
+            var actualCounts = counts[id].Where(r => (string)r["stage"] == "actual").ToDictionary(r => (string)r["currency"], r => new ShiftCashCount((string)r["currency"], InvariantDecimal(r["foreign_amount"]), InvariantDecimal(r["rate"])));
+            var movement = cash[id].GroupBy(r => (string)r["currency"]).ToDictionary(g => g.Key, g => g.Sum(r => InvariantDecimal(r["foreign_amount"])));
             // An opening counts as known when per-currency counts exist, or when the base opening
             // is zero. A zero opening needs no breakdown.
             bool openingKnown = openCounts.Count > 0 || opening == 0;
@@ -53,16 +53,16 @@ public sealed partial class Store : IDisposable
             // The shop currency is always appended, so every report has at least one row, even
             // with no counts or cash payments. Ordinal ordering keeps the row order stable across
             // cultures.
-            foreach (var cur in openCounts.Keys.Concat(actualCounts.Keys).Concat(movement.Keys).Append(Currency).Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal))
+            foreach (var currency in openCounts.Keys.Concat(actualCounts.Keys).Concat(movement.Keys).Append(Currency).Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal))
             {
                 // An unknown opening leaves the amount null, so the expected and difference values
                 // below become null too, because decimal? arithmetic carries null through. A
                 // currency with no opening count gets zero only when the opening is known.
-                decimal? opening2 = openingKnown ? openCounts.GetValueOrDefault(cur)?.Amount ?? 0 : null;
-                decimal expected = movement.GetValueOrDefault(cur);
-                decimal? expectedAmount = opening2 + expected;
-                decimal? actualAmount = actualKnown ? actualCounts.GetValueOrDefault(cur)?.Amount ?? 0 : null;
-                rows.Add(new ShiftCashBalance(cur, opening2, expected, expectedAmount, actualAmount, actualAmount - expectedAmount, openCounts.GetValueOrDefault(cur)?.Rate, actualCounts.GetValueOrDefault(cur)?.Rate));
+                decimal? openingAmount = openingKnown ? openCounts.GetValueOrDefault(currency)?.Amount ?? 0 : null;
+                decimal expected = movement.GetValueOrDefault(currency);
+                decimal? expectedAmount = openingAmount + expected;
+                decimal? actualAmount = actualKnown ? actualCounts.GetValueOrDefault(currency)?.Amount ?? 0 : null;
+                rows.Add(new ShiftCashBalance(currency, openingAmount, expected, expectedAmount, actualAmount, actualAmount - expectedAmount, openCounts.GetValueOrDefault(currency)?.Rate, actualCounts.GetValueOrDefault(currency)?.Rate));
             }
             reports.Add(new ShiftCashReport(id, (string)shift["user_name"], (string)shift["opened"], closed, (string)shift["note"], opening, shift["expected"] is DBNull ? null : (long)shift["expected"], actual, openingKnown, actualKnown, rows));
         }
@@ -85,23 +85,23 @@ public sealed partial class Store : IDisposable
         foreach (var shift in ShiftCashReports())
         {
             // Currencies missing from the current rate table fall back to the shift's own opening
-            // rates as the snapshot for conversion. The values flag is set when an estimate had
+            // rates as the snapshot for conversion. The estimated flag is set when an estimate had
             // to be used.
             var snapshot = shift.Currencies.Where(c => !rates.ContainsKey(c.Currency)).ToDictionary(c => c.Currency, c => c.OpeningRate ?? 0m);
-            var values = false;
-            decimal Sum(Func<ShiftCashBalance, decimal?> amount) => Smallest(currency, shift.Currencies.Sum(c => DailyReport.ConvertedShiftBalance(amount(c), c.Currency, currency, snapshot, rates, ref values) ?? 0m));
+            var estimated = false;
+            decimal Sum(Func<ShiftCashBalance, decimal?> amount) => Smallest(currency, shift.Currencies.Sum(c => ShiftCashConversion.ConvertedShiftBalance(amount(c), c.Currency, currency, snapshot, rates, ref estimated) ?? 0m));
             // Stored base-currency totals are converted into the report currency as well.
-            decimal QX(long amount) => Smallest(currency, DailyReport.ConvertedShiftBalance(Money.Major(amount, Currency), Currency, currency, snapshot, rates, ref values) ?? 0m);
+            decimal ConvertBaseTotal(long amount) => Smallest(currency, ShiftCashConversion.ConvertedShiftBalance(Money.Major(amount, Currency), Currency, currency, snapshot, rates, ref estimated) ?? 0m);
             // Without per-currency opening counts, the stored base-currency totals are used
             // instead, and the row is then labelled as an estimate.
-            decimal opening = shift.OpeningCountsKnown ? Sum(c => c.Opening) : QX(shift.OpeningBase);
-            decimal expected = shift.OpeningCountsKnown ? Sum(c => c.Expected) : shift.ExpectedBase is long e ? QX(e) : opening + Sum(c => c.Movements);
-            decimal? actual = shift.Closed is null ? null : shift.ActualCountsKnown ? Sum(c => c.Actual) : shift.ActualBase is long a ? QX(a) : null;
+            decimal opening = shift.OpeningCountsKnown ? Sum(c => c.Opening) : ConvertBaseTotal(shift.OpeningBase);
+            decimal expected = shift.OpeningCountsKnown ? Sum(c => c.Expected) : shift.ExpectedBase is long e ? ConvertBaseTotal(e) : opening + Sum(c => c.Movements);
+            decimal? actual = shift.Closed is null ? null : shift.ActualCountsKnown ? Sum(c => c.Actual) : shift.ActualBase is long a ? ConvertBaseTotal(a) : null;
             // A per-currency difference sum is used only when both counts are known. Otherwise the
             // difference is the converted actual minus the expected, which stays null while the
             // actual is unknown.
             decimal? difference = shift.Closed is null ? null : shift.OpeningCountsKnown && shift.ActualCountsKnown ? Sum(c => c.Difference) : actual - expected;
-            table.Rows.Add(shift.Id, shift.User, shift.Opened, shift.Closed ?? "مفتوحة", DI(opening), DI(expected), actual is null ? DBNull.Value : DI(actual.Value), difference is null ? DBNull.Value : DI(difference.Value), values || !shift.OpeningCountsKnown || shift.Closed is not null && !shift.ActualCountsKnown ? "تقديري — العد الأصلي أو سعر الفترة غير متاح" : "عدّ أصلي حسب العملة", shift.Note);
+            table.Rows.Add(shift.Id, shift.User, shift.Opened, shift.Closed ?? "مفتوحة", WithoutTrailingZeros(opening), WithoutTrailingZeros(expected), actual is null ? DBNull.Value : WithoutTrailingZeros(actual.Value), difference is null ? DBNull.Value : WithoutTrailingZeros(difference.Value), estimated || !shift.OpeningCountsKnown || shift.Closed is not null && !shift.ActualCountsKnown ? "تقديري — العد الأصلي أو سعر الفترة غير متاح" : "عدّ أصلي حسب العملة", shift.Note);
         }
         return table;
     }
@@ -146,7 +146,6 @@ public sealed partial class Store : IDisposable
                 if (sourceVersion < 14)
                     create.Execute("DROP TABLE shift_cash_counts;PRAGMA user_version=" + sourceVersion);
                 if (sourceVersion == 12) create.Execute("DROP INDEX ix_movements_record_order;ALTER TABLE movements DROP COLUMN record_order;PRAGMA user_version=12");
-                _ = (SqliteConnection)create._db;
                 // Foreign keys are off during the copy, so tables can be filled in any order.
                 // Consistency is checked afterwards with foreign_key_check.
                 create.Execute("PRAGMA foreign_keys=OFF");
