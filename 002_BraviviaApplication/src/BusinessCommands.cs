@@ -132,11 +132,9 @@ public static class BusinessCommands
     x.WarehouseId,
                     x.SellingPrices?.Select(x=>new ProductSalePrices(x.ProductId,x.Retail,x.Wholesale,x.Wholesale2)).ToList(),
                     x.FlatDiscount);
-   var doc=s.GetDocument(id);
-
    return(id,
        BusinessViews.Document(
-           doc,
+           s.GetDocument(id),
            s.User?.Role is "admin" or "accountant"));
   }
 
@@ -148,11 +146,9 @@ public static class BusinessCommands
     x.Id,
     x.Payments.Select(Payment).ToList());
 
-   var doc=s.GetCollectionDocument(x.Id);
-
    return(id,
        BusinessViews.Document(
-           doc,
+           s.GetCollectionDocument(x.Id),
            s.User?.Role is "admin" or "accountant"));
   }
 
@@ -167,11 +163,9 @@ public static class BusinessCommands
       x.RefundMethod,
       x.RestoreRecipeIngredients);
 
-   var doc=s.GetDocument(x.Id);
-
    return(id,
        BusinessViews.Document(
-           doc,
+           s.GetDocument(x.Id),
            s.User?.Role is "admin" or "accountant"));
   }
 

@@ -21,7 +21,7 @@ public static class CashTender
         if (usd < 0 || lbp < 0)
             throw new BusinessException("المبلغ المستلم لا يمكن أن يكون سالبًا.");
 
-        var receipts = new List<(decimal R, string C)>();
+        var receipts = new List<(decimal Amount, string Currency)>();
         if (usd > 0)
             receipts.Add((usd, "USD"));
         if (lbp > 0)
@@ -32,18 +32,18 @@ public static class CashTender
         return CalculateReceipts(remaining, basis, receipts, dollarRate, changeCurrency, method);
     }
 
-    private static TenderCalculation CalculateReceipts(long remaining, string basis, IReadOnlyList<(decimal R, string C)> receipts, decimal dollarRate, string changeCurrency, string method)
+    private static TenderCalculation CalculateReceipts(long remaining, string basis, IReadOnlyList<(decimal Amount, string Currency)> receipts, decimal dollarRate, string changeCurrency, string method)
     {
         // With basis USD, an LBP receipt converts at 1/dollarRate; a zero rate fails only when the
         // other currency is used.
-        decimal LegacyRate(string k) => k == basis
+        decimal LegacyRate(string code) => code == basis
             ? 1m
             : dollarRate > 0
-                ? (k == "USD" ? dollarRate : 1m / dollarRate)
+                ? (code == "USD" ? dollarRate : 1m / dollarRate)
                 : throw new BusinessException("حدد سعر الدولار قبل استخدام العملة الأخرى.");
         // This path only knows USD and LBP; other currencies must go through CalculateCurrencies
         // with their own rates.
-        if (basis is not "USD" and not "LBP" || receipts.Any(r => r.C is not "USD" and not "LBP")
+        if (basis is not "USD" and not "LBP" || receipts.Any(r => r.Currency is not "USD" and not "LBP")
             || changeCurrency is not "USD" and not "LBP")
             throw new BusinessException("Use configured currency rates for this currency.");
         var rates = new Dictionary<string, decimal> { [basis] = 1m };
@@ -54,11 +54,11 @@ public static class CashTender
 
     public static TenderCalculation CalculateCurrencies(long remaining, string basis, IReadOnlyList<(decimal Amount, string Currency)> receipts, IReadOnlyDictionary<string, decimal> rates, string changeCurrency, string method = "cash")
     {
-        decimal Rate(string q) => q == basis
+        decimal Rate(string code) => code == basis
             ? 1m
-            : rates.TryGetValue(q, out var r) && r > 0
+            : rates.TryGetValue(code, out var r) && r > 0
                 ? r
-                : throw new BusinessException("حدد سعر الصرف / Configure exchange rate: " + q);
+                : throw new BusinessException("حدد سعر الصرف / Configure exchange rate: " + code);
         // A settled invoice (zero remaining) is rejected, so every tender applies at least one
         // minor unit.
         Money.Valid(remaining, false);

@@ -86,10 +86,10 @@ public static class ProductImportFile
         // Uncompressed sizes are summed from the zip directory before anything is inflated.
         if (zip.Entries.Count > 2000 || zip.Entries.Sum(e => e.Length) > 32 * 1024 * 1024) throw new BusinessException("ملف Excel كبير بعد فك ضغطه.");
         // DTDs are prohibited and no resolver is set, so XML cannot pull in external content.
-        static XDocument X(System.IO.Compression.ZipArchive z, string name) { using var s = (z.GetEntry(name) ?? throw new BusinessException("ملف Excel غير مكتمل.")).Open(); using var r = XmlReader.Create(s, new() { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 32 * 1024 * 1024 }); return XDocument.Load(r); }
-        var sheets = X(zip, "xl/workbook.xml").Descendants().Where(e => e.Name.LocalName == "sheet" && (string?)e.Attribute("state") is not ("hidden" or "veryHidden")).FirstOrDefault() ?? throw new BusinessException("لا توجد ورقة Excel مرئية.");
-        var rel = sheets.Attributes().FirstOrDefault(a => a.Name.LocalName == "id")?.Value;
-        var relationships = X(zip, "xl/_rels/workbook.xml.rels").Root?.Elements().ToArray() ?? [];
+        static XDocument LoadPart(System.IO.Compression.ZipArchive z, string name) { using var s = (z.GetEntry(name) ?? throw new BusinessException("ملف Excel غير مكتمل.")).Open(); using var r = XmlReader.Create(s, new() { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 32 * 1024 * 1024 }); return XDocument.Load(r); }
+        var visibleSheet = LoadPart(zip, "xl/workbook.xml").Descendants().Where(e => e.Name.LocalName == "sheet" && (string?)e.Attribute("state") is not ("hidden" or "veryHidden")).FirstOrDefault() ?? throw new BusinessException("لا توجد ورقة Excel مرئية.");
+        var rel = visibleSheet.Attributes().FirstOrDefault(a => a.Name.LocalName == "id")?.Value;
+        var relationships = LoadPart(zip, "xl/_rels/workbook.xml.rels").Root?.Elements().ToArray() ?? [];
         // Relationship targets are resolved against a fixed base URI so relative parts like ".."
         // collapse; any target that resolves to another host is refused, and the path is returned
         // without its leading slash as a zip entry name.
@@ -98,9 +98,9 @@ public static class ProductImportFile
         var sharedTarget = relationships.FirstOrDefault(e => ((string?)e.Attribute("Type"))?.EndsWith("/sharedStrings", StringComparison.Ordinal) == true)?.Attribute("Target")?.Value;
         // Phonetic runs under rPh are skipped so only the displayed text of each shared string is
         // joined.
-        var shared = sharedTarget is null ? [] : X(zip, Target(sharedTarget)!).Descendants().Where(e => e.Name.LocalName == "si").Select(e => string.Concat(e.Descendants().Where(t => t.Name.LocalName == "t" && !t.Ancestors().Any(a => a.Name.LocalName == "rPh")).Select(t => t.Value))).ToArray();
+        var shared = sharedTarget is null ? [] : LoadPart(zip, Target(sharedTarget)!).Descendants().Where(e => e.Name.LocalName == "si").Select(e => string.Concat(e.Descendants().Where(t => t.Name.LocalName == "t" && !t.Ancestors().Any(a => a.Name.LocalName == "rPh")).Select(t => t.Value))).ToArray();
         var result = new List<string[]>();
-        foreach (var row in X(zip, Target(sheet)!).Descendants().Where(e => e.Name.LocalName == "row"))
+        foreach (var row in LoadPart(zip, Target(sheet)!).Descendants().Where(e => e.Name.LocalName == "row"))
         {
             var values = new SortedDictionary<int, string>(); var next = 0;
             foreach (var cell in row.Elements().Where(e => e.Name.LocalName == "c"))

@@ -11,7 +11,7 @@ public sealed partial class Store
         // between 0 and 10000.
         var u = Need(); if (discountBps is < 0 or > 10000 || flatDiscount < 0 || (flatDiscount > 0 && discountBps > 0)) throw new BusinessException("الخصم غير صالح.");
         if (lines.Count > 500) throw new BusinessException("الفاتورة فارغة أو نوعها غير صالح.");
-        var tax = int.Parse(Setting("tax_bps"), CultureInfo.InvariantCulture);
+        var taxBps = int.Parse(Setting("tax_bps"), CultureInfo.InvariantCulture);
         // This returns after the tax setting is read but before the IN query, which would be
         // invalid SQL with an empty list.
         if (lines.Count == 0) return new(0, 0, 0, []);
@@ -23,7 +23,7 @@ public sealed partial class Store
         var units = Table("SELECT * FROM product_units WHERE product_id IN (" + names + ")", parameters).Rows.Cast<DataRow>().GroupBy(r => (long)r["product_id"]).ToDictionary(g => g.Key, g => g.ToDictionary(r => (string)r["name"], r => new ProductUnit((string)r["name"], decimal.Parse((string)r["factor"], CultureInfo.InvariantCulture), (long)r["purchase_default"] == 1, (long)r["sale_default"] == 1), StringComparer.OrdinalIgnoreCase));
         var activeLists = Table("SELECT id FROM price_lists WHERE active=1").Rows.Cast<DataRow>().Select(r => (long)r[0]).ToHashSet();
         var prices = Table("SELECT product_id,unit,list_id,price FROM product_prices WHERE product_id IN (" + names + ")", parameters).Rows.Cast<DataRow>().GroupBy(r => ((long)r["product_id"], (long)r["list_id"])).ToDictionary(g => g.Key, g => g.ToDictionary(r => (string)r["unit"], r => (long)r["price"], StringComparer.OrdinalIgnoreCase));
-        long sub = 0, tax2 = 0; var rows = new List<CartQuoteRow>(); var lineTotals = new List<long>();
+        long subtotal = 0, taxTotal = 0; var rows = new List<CartQuoteRow>(); var lineTotals = new List<long>();
         // Units and prices come from the rows loaded above, resolved the way SellingPrice resolves
         // them.
         ProductUnit UnitConfig(Product p, string? name) => name is null ? new(p.Unit, 1, false, false)
@@ -43,18 +43,18 @@ public sealed partial class Store
             // Each line's quantity and the merged quantity are converted only so that invalid unit
             // or quantity combinations throw here. The results are discarded.
             foreach (var l in g) _ = ConvertBaseQuantity(l.Quantity, UnitConfig(p, l.Unit).Factor);
-            var qty = g.Sum(l => l.Quantity); var qtyBp = Money.Quantity(qty);
+            var qty = g.Sum(l => l.Quantity); var scaledQuantity = Money.Quantity(qty);
             _ = ConvertBaseQuantity(qty, UnitConfig(p, sale.Unit).Factor);
             // Quantity is scaled by 1000 through Money.Quantity, so dividing by 1000 gets back to
             // money units. The percentage discount in basis points is applied to each product's
-            // total before rounding. For example, rate 250, qty 2 (qtyBp 2000) and 1000 bps give
+            // total before rounding. For example, rate 250, qty 2 (scaledQuantity 2000) and 1000 bps give
             // 250*2000/1000*0.9 = 450.
-            var total = Money.Round((decimal)rate * qtyBp / 1000m * (10000 - discountBps) / 10000m);
+            var total = Money.Round((decimal)rate * scaledQuantity / 1000m * (10000 - discountBps) / 10000m);
             lineTotals.Add(total);
-            sub = checked(sub + total);
+            subtotal = checked(subtotal + total);
             // Tax is rounded per line and then summed, so it can differ by a few units from tax on
             // the subtotal. The row keeps the undiscounted rate*qty for display.
-            tax2 = checked(tax2 + Money.Round(total * tax / 10000m)); rows.Add(new(p.Id, p.Name, qty, rate, Money.Round(rate * qty)));
+            taxTotal = checked(taxTotal + Money.Round(total * taxBps / 10000m)); rows.Add(new(p.Id, p.Name, qty, rate, Money.Round(rate * qty)));
         }
         if (flatDiscount > 0)
         {
@@ -62,13 +62,13 @@ public sealed partial class Store
             // discounted line. Both the subtotal and the tax are replaced by these recalculated
             // figures.
             var discounted = ApplyFlatDiscount(lineTotals, flatDiscount);
-            sub = discounted.Sum();
-            tax2 = discounted.Sum(t => Money.Round(t * tax / 10000m));
+            subtotal = discounted.Sum();
+            taxTotal = discounted.Sum(t => Money.Round(t * taxBps / 10000m));
         }
         // The grand total must still be a valid money amount. The checked addition throws on
         // overflow instead of wrapping.
-        Money.Valid(checked(sub + tax2));
-        return new(sub, tax2, sub + tax2, rows);
+        Money.Valid(checked(subtotal + taxTotal));
+        return new(subtotal, taxTotal, subtotal + taxTotal, rows);
     }
     public bool CanCollectCustomerPayments()
     {
@@ -102,8 +102,8 @@ public sealed partial class Store
         var c = Table("SELECT name,kind FROM contacts WHERE id=$id", ("id", contactId)); if (c.Rows.Count != 1) throw new BusinessException("جهة الاتصال غير موجودة.");
         // Non-customer contacts show unpaid purchases, which a cashier is not allowed to see.
         var r = c.Rows[0]; var kind = (string)r["kind"]; if (User?.Role == "cashier" && kind != "customer") throw new BusinessException("ليست لديك صلاحية لتحصيل دفعات العملاء.");
-        var doc = kind == "customer" ? "sale" : "purchase";
-        var rows = Table("SELECT id,number,date,total,paid,returned,total-paid-returned outstanding FROM documents WHERE contact_id=$id AND kind=$kind AND deleted_at IS NULL AND total-paid-returned>0 ORDER BY date,id", ("id", contactId), ("kind", doc))
+        var documentKind = kind == "customer" ? "sale" : "purchase";
+        var rows = Table("SELECT id,number,date,total,paid,returned,total-paid-returned outstanding FROM documents WHERE contact_id=$id AND kind=$kind AND deleted_at IS NULL AND total-paid-returned>0 ORDER BY date,id", ("id", contactId), ("kind", documentKind))
             .Rows.Cast<DataRow>().Select(x => new ContactUnpaidInvoice((long)x["id"], (string)x["number"], (string)x["date"], (long)x["total"], (long)x["paid"], (long)x["returned"], (long)x["outstanding"])).ToList();
         return new(contactId, (string)r["name"], kind, Currency, rows.Sum(i => i.Outstanding), rows);
     }

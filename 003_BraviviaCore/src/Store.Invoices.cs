@@ -112,7 +112,7 @@ public sealed partial class Store:IDisposable
     // The request key stays as a tombstone, so the same submission can never post again.
     Execute("INSERT INTO deleted_document_requests(request_key,deleted_at) VALUES($k,$t)",("k",doc["request_key"]),("t",Now));
    }finally{_deletingInvoiceId=0;}
-   string deleted=(string)doc["kind"]+" رقم "+doc["number"];Audit("invoice_deleted",deleted+" — "+reason);
+   Audit("invoice_deleted",(string)doc["kind"]+" رقم "+doc["number"]+" — "+reason);
    return 0;
   });}
  }
@@ -143,7 +143,7 @@ public sealed partial class Store:IDisposable
   if(kind!="sale"&&kind!="purchase")throw new BusinessException("نوع الفاتورة غير صالح.");
   if(kind=="purchase")Need("admin","accountant");
   InsightRange(from,to);
-  var p=new[]{("k",(object)kind),("f",from),("t",to),("role",session.Role),("user",session.Id)};
+  var args=new[]{("k",(object)kind),("f",from),("t",to),("role",session.Role),("user",session.Id)};
   // Raw lines are authoritative. Historical invoice subtotals were proportionally rounded from
   // fractional quantities; display the exact per-item remeasurement instead of replaying that value.
   var table=Table(@"WITH activity AS(
@@ -165,14 +165,14 @@ SELECT d.id AS 'الرقم',d.number AS 'الفاتورة',e.date AS 'التار
   CASE WHEN a.cost_known=0 THEN 'تكلفة مفقودة / صفرية — الربح تقديري' ELSE '' END AS 'ملاحظة'
 FROM activity e JOIN documents d ON d.id=e.document_id JOIN document_lines l ON l.id=e.line_id
   JOIN line_analytics a ON a.line_id=l.id LEFT JOIN contacts c ON c.id=d.contact_id JOIN warehouses w ON w.id=d.warehouse_id
-ORDER BY e.date DESC,d.id DESC,e.is_return DESC,l.id",p);
+ORDER BY e.date DESC,d.id DESC,e.is_return DESC,l.id",args);
   // Purchases and cashiers never receive cost, profit or the missing-cost note.
   if(kind=="purchase"||session.Role=="cashier")foreach(var column in new[]{"التكلفة","مجمل الربح","ملاحظة"})table.Columns.Remove(column);
   // Returns with no line analytics cannot be placed on item rows, so their total is reported
   // separately as unallocated.
   long unallocated=ScalarLong(@"SELECT COALESCE(SUM(r.total),0) FROM returns r JOIN documents d ON d.id=r.document_id
 WHERE d.kind=$k AND d.deleted_at IS NULL AND r.date BETWEEN $f AND $t AND ($role<>'cashier' OR d.user_id=$user)
-  AND NOT EXISTS(SELECT 1 FROM return_line_analytics a WHERE a.return_id=r.id)",p);
+  AND NOT EXISTS(SELECT 1 FROM return_line_analytics a WHERE a.return_id=r.id)",args);
   var categories=table.Rows.Cast<DataRow>().Select(r=>(string)r["التصنيف"]).Distinct(StringComparer.Ordinal).OrderBy(x=>x,StringComparer.Ordinal).ToArray();
   return new(InvoiceItemReports.Select(table,category,groupByCategory),unallocated){Categories=categories};
  }
@@ -227,7 +227,7 @@ WHERE d.kind=$k AND d.deleted_at IS NULL AND r.date BETWEEN $f AND $t AND ($role
     // Totals are summed as decimal, so a large sum is checked against the 9e12 limit instead of
     // overflowing long.
     decimal totalDebit=normalized.Sum(x=>(decimal)x.Posting.Debit),totalCredit=normalized.Sum(x=>(decimal)x.Posting.Credit);
-    if(totalDebit>9_000_000_000_000m||totalCredit>9_000_000_000_000m)throw new BusinessException("The journal total is too large.");
+    if(totalDebit>Money.Max||totalCredit>Money.Max)throw new BusinessException("The journal total is too large.");
     // Balance is checked in base currency after conversion, and at least two nonzero rows are
     // required.
     if(post){Required(description,"الوصف");CheckDate(date);if(normalized.Count(x=>x.Posting.Debit>0||x.Posting.Credit>0)<2||totalDebit!=totalCredit)throw new BusinessException("The journal must have at least two rows and balance in the base currency before posting.");}

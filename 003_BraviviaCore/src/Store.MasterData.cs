@@ -15,7 +15,7 @@ public sealed partial class Store : IDisposable {
     QueryCount++; if (IsMySql) SetMySqlDeletionContext();
     var cmd = _db.CreateCommand(); cmd.CommandText = IsMySql ? MySqlDialect.Translate(sql) : sql; cmd.Transaction = _tx;
     // SQLite parameters use a $ prefix and MySQL uses @. A null value is sent as DBNull.
-    foreach (var (name, value) in args) { var par = cmd.CreateParameter(); par.ParameterName = (IsMySql ? "@" : "$") + name; par.Value = value ?? DBNull.Value; cmd.Parameters.Add(par); }
+    foreach (var (name, value) in args) { var parameter = cmd.CreateParameter(); parameter.ParameterName = (IsMySql ? "@" : "$") + name; parameter.Value = value ?? DBNull.Value; cmd.Parameters.Add(parameter); }
     return cmd;
   }
   internal int Execute(string sql, params (string Name, object Value)[] args) {

@@ -21,8 +21,8 @@ public sealed partial class Store : IDisposable
             // A tender that gives change is accepted only when it settles the balance exactly;
             // otherwise the change would reduce the outstanding balance by the wrong amount.
             if (tenders.Any(t => t.Payment.IsChange) && amount != d.Outstanding) throw new BusinessException("الباقي يتطلب تسديد المستحق كاملًا.");
-            var party = CheckDate();
-            var person = ScalarLong("SELECT contact_id FROM documents WHERE id=$id", ("id", documentId));
+            var date = CheckDate();
+            var contactId = ScalarLong("SELECT contact_id FROM documents WHERE id=$id", ("id", documentId));
             var entries = tenders.Select(t =>
             {
                 // A sale payment debits the cash or card account and a purchase payment credits
@@ -32,12 +32,12 @@ public sealed partial class Store : IDisposable
             }).ToList();
             // The offsetting line clears the contact's balance: on a sale it credits receivable
             // 1200, on a purchase it debits payable 2100, each for the full tender total.
-            entries.Add(d.Kind == "sale" ? new("1200", 0, amount, person) : new("2100", amount, 0, person));
-            var journal = Journal(party, "تسديد " + d.Number, "payment", documentId, entries);
+            entries.Add(d.Kind == "sale" ? new("1200", 0, amount, contactId) : new("2100", amount, 0, contactId));
+            var journal = Journal(date, "تسديد " + d.Number, "payment", documentId, entries);
             Execute("UPDATE documents SET paid=paid+$a WHERE id=$id",("a",amount),("id",documentId));
             // The sign is +1 for money received on sales and -1 for money paid out on purchases,
             // matching the direction of the ledger entries.
-            foreach (var t in tenders) RecordPayment(documentId, journal, CurrentShift, t, party, d.Kind == "sale" ? 1 : -1);
+            foreach (var t in tenders) RecordPayment(documentId, journal, CurrentShift, t, date, d.Kind == "sale" ? 1 : -1);
             Audit("document_paid", $"{d.Number}: {amount}");
             return journal;
         });
@@ -50,7 +50,7 @@ public sealed partial class Store : IDisposable
         if(refundMethod is not ("cash" or "card")) throw new BusinessException("طريقة رد المبلغ غير صالحة.");
         return Atomic(() =>
         {
-            var d=GetDocument(documentId); if(d.DeletedAt is not null) throw new BusinessException("الفاتورة محذوفة؛ لا يمكن إرجاعها مرة أخرى."); var party=CheckDate();
+            var d=GetDocument(documentId); if(d.DeletedAt is not null) throw new BusinessException("الفاتورة محذوفة؛ لا يمكن إرجاعها مرة أخرى."); var date=CheckDate();
             var lines=new List<(DocumentLine line,Product product,long q,long net,long tax,long originalCost,IReadOnlyList<Consumption>? uses)>();
             // The entered quantity is in the line's selling unit, so it is scaled by UnitFactor
             // before it is compared with the quantity still returnable (quantity minus already
@@ -68,26 +68,26 @@ public sealed partial class Store : IDisposable
             // The return first reduces whatever is still owed and only the rest is refunded. For
             // example, a total of 500 against 300 outstanding clears 300 of the balance and
             // refunds 200.
-            var subtotal=lines.Sum(l=>l.net); var vat=lines.Sum(l=>l.tax); var total=subtotal+vat; if(lines.Count==0) throw new BusinessException("اختر كمية للإرجاع."); Money.Valid(total); var recovered=Math.Min(d.Outstanding,total); var cashRefund=total-recovered; var person=Scalar("SELECT contact_id FROM documents WHERE id=$id",("id",documentId)) as long?;
+            var subtotal=lines.Sum(l=>l.net); var vat=lines.Sum(l=>l.tax); var total=subtotal+vat; if(lines.Count==0) throw new BusinessException("اختر كمية للإرجاع."); Money.Valid(total); var recovered=Math.Min(d.Outstanding,total); var cashRefund=total-recovered; var contactId=Scalar("SELECT contact_id FROM documents WHERE id=$id",("id",documentId)) as long?;
             var entries=new List<Posting>(); var returnCost=lines.Sum(l=>l.originalCost);
-            if(d.Kind=="sale"){entries.Add(new("4000",subtotal,0)); entries.Add(new("2200",vat,0)); entries.Add(new("1200",0,recovered,person)); entries.Add(new(refundMethod=="cash"?"1100":"1120",0,cashRefund)); entries.Add(new("1300",returnCost,0)); entries.Add(new("5000",0,returnCost));}
-            else{entries.Add(new("2100",recovered,0,person)); entries.Add(new(refundMethod=="cash"?"1100":"1120",cashRefund,0)); entries.Add(new("1300",0,returnCost)); entries.Add(new("1400",0,vat)); if(returnCost>subtotal)entries.Add(new("6100",returnCost-subtotal,0)); else entries.Add(new("6100",0,subtotal-returnCost));}
+            if(d.Kind=="sale"){entries.Add(new("4000",subtotal,0)); entries.Add(new("2200",vat,0)); entries.Add(new("1200",0,recovered,contactId)); entries.Add(new(refundMethod=="cash"?"1100":"1120",0,cashRefund)); entries.Add(new("1300",returnCost,0)); entries.Add(new("5000",0,returnCost));}
+            else{entries.Add(new("2100",recovered,0,contactId)); entries.Add(new(refundMethod=="cash"?"1100":"1120",cashRefund,0)); entries.Add(new("1300",0,returnCost)); entries.Add(new("1400",0,vat)); if(returnCost>subtotal)entries.Add(new("6100",returnCost-subtotal,0)); else entries.Add(new("6100",0,subtotal-returnCost));}
             // No journal is created when every posting is zero. A positive refund always produces
             // a nonzero line, so the journal is non-null whenever the refund below runs.
-            long? journal=entries.Any(e=>e.Debit!=0||e.Credit!=0)?Journal(party,"مرتجع "+d.Number+": "+reason,"return",documentId,entries):null;
-            Execute("INSERT INTO returns(document_id,journal_id,date,total,reason) VALUES($d,$j,$t,$v,$r)",("d",documentId),("j",journal),("t",party),("v",total),("r",reason));
+            long? journal=entries.Any(e=>e.Debit!=0||e.Credit!=0)?Journal(date,"مرتجع "+d.Number+": "+reason,"return",documentId,entries):null;
+            Execute("INSERT INTO returns(document_id,journal_id,date,total,reason) VALUES($d,$j,$t,$v,$r)",("d",documentId),("j",journal),("t",date),("v",total),("r",reason));
             // Id is read immediately after the returns insert, before any other insert can change
             // it.
-            var rid=Id; foreach(var it in lines){Execute("INSERT INTO return_line_analytics VALUES($r,$l,$q,$n,$t,$c)",("r",rid),("l",it.line.Id),("q",it.q),("n",it.net),("t",it.tax),("c",it.originalCost)); Execute("UPDATE document_lines SET returned_qty=returned_qty+$q WHERE id=$id",("q",it.q),("id",it.line.Id));
+            var returnId=Id; foreach(var returnLine in lines){Execute("INSERT INTO return_line_analytics VALUES($r,$l,$q,$n,$t,$c)",("r",returnId),("l",returnLine.line.Id),("q",returnLine.q),("n",returnLine.net),("t",returnLine.tax),("c",returnLine.originalCost)); Execute("UPDATE document_lines SET returned_qty=returned_qty+$q WHERE id=$id",("q",returnLine.q),("id",returnLine.line.Id));
                 // Restored consumptions are matched back to the lots the sale originally drew
                 // from, rather than to a new lot.
-                if(d.Kind=="sale") foreach(var c in it.uses!.Where(c=>c.Quantity!=0||c.Cost!=0)) Movement(ProductById(c.ProductId),c.Quantity,c.Cost,journal,documentId,party,"مرتجع",false,d.WarehouseId,originalLotId:it.line.Id,overrideLots:OriginalLots(it.line,c.ProductId,c.Quantity));
-                else Movement(it.product,-it.q,-it.originalCost,journal,documentId,party,"مرتجع",false,d.WarehouseId,it.line.BatchCode,originalLotId:it.line.Id);
+                if(d.Kind=="sale") foreach(var c in returnLine.uses!.Where(c=>c.Quantity!=0||c.Cost!=0)) Movement(ProductById(c.ProductId),c.Quantity,c.Cost,journal,documentId,date,"مرتجع",false,d.WarehouseId,originalLotId:returnLine.line.Id,overrideLots:OriginalLots(returnLine.line,c.ProductId,c.Quantity));
+                else Movement(returnLine.product,-returnLine.q,-returnLine.originalCost,journal,documentId,date,"مرتجع",false,d.WarehouseId,returnLine.line.BatchCode,originalLotId:returnLine.line.Id);
             }
             // Only the cash part of the refund reduces paid; the part that cleared the outstanding
             // balance leaves paid unchanged.
             Execute("UPDATE documents SET returned=returned+$t,paid=paid-$r WHERE id=$id",("t",total),("r",cashRefund),("id",documentId));
-            if(cashRefund>0) RecordPayment(documentId,journal!.Value,CurrentShift,new Tender(new Payment(refundMethod,Money.Major(cashRefund,Currency),Currency,1,false),cashRefund),party,d.Kind=="sale"?-1:1);
+            if(cashRefund>0) RecordPayment(documentId,journal!.Value,CurrentShift,new Tender(new Payment(refundMethod,Money.Major(cashRefund,Currency),Currency,1,false),cashRefund),date,d.Kind=="sale"?-1:1);
             Audit("document_returned",$"{d.Number}: {total}; {reason}; restore ingredients={restoreRecipeIngredients}"); return journal.GetValueOrDefault();
         });
     }
@@ -111,9 +111,9 @@ public sealed partial class Store : IDisposable
         // accounts must differ.
         var cash=method=="cash"?"1100":"1120"; if(cash==counterpart) throw new BusinessException("اختر حسابين مختلفين."); return Atomic(() =>
         {
-        var p=CheckDate(); var e=incoming?new[]{new Posting(cash,amount,0),new Posting(counterpart,0,amount)}:new[]{new Posting(counterpart,amount,0),new Posting(cash,0,amount)};
-        var j=Journal(p,reason,"cash",null,e); RecordPayment(null,j,CurrentShift,new Tender(original??new Payment(method,Money.Major(amount,Currency),Currency,1,false),amount),p,incoming?1:-1);
-        Audit("cash_movement",$"{j}: {amount}"); return j;
+        var date=CheckDate(); var postings=incoming?new[]{new Posting(cash,amount,0),new Posting(counterpart,0,amount)}:new[]{new Posting(counterpart,amount,0),new Posting(cash,0,amount)};
+        var journal=Journal(date,reason,"cash",null,postings); RecordPayment(null,journal,CurrentShift,new Tender(original??new Payment(method,Money.Major(amount,Currency),Currency,1,false),amount),date,incoming?1:-1);
+        Audit("cash_movement",$"{journal}: {amount}"); return journal;
         });
     }
 

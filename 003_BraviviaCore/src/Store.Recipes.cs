@@ -97,7 +97,7 @@ public sealed partial class Store : IDisposable
 
     public ProductRemovalInfo RemoveProduct(long id)
     {
-        using var timing = BeginSyncCommand(nameof(RemoveProduct), new { id });
+        using var sync = BeginSyncCommand(nameof(RemoveProduct), new { id });
         Need("admin", "accountant");
         return Atomic(() =>
         {
@@ -128,7 +128,7 @@ public sealed partial class Store : IDisposable
 
     public void SaveReceiptPreferences(string paper, bool showPayments)
     {
-        using var timing = BeginSyncCommand(nameof(SaveReceiptPreferences), new { paper, showPayments });
+        using var sync = BeginSyncCommand(nameof(SaveReceiptPreferences), new { paper, showPayments });
         Need("admin");
         // Only these two paper sizes are accepted. ReceiptPaper maps any other stored value to A4.
         if (paper is not ("A4" or "80mm")) throw new BusinessException("اختر A4 أو إيصال 80 مم.");
@@ -145,7 +145,7 @@ public sealed partial class Store : IDisposable
     // Theme choices are user-scoped preference, not shared configuration.
     public void SetTheme(string theme)
     {
-        using var timing = BeginSyncCommand(nameof(SetTheme), new { theme });
+        using var sync = BeginSyncCommand(nameof(SetTheme), new { theme });
         var user = Need();
         if (theme is not ("teal" or DefaultTheme or "rose" or "cyan" or "wine" or "gold"
             or "purple" or "coffee" or "orange" or "indigo" or "forest" or "graphite" or "multi-bootstrap" or "multi-ocean" or "multi-slate" or "multi-aurora" or "multi-citrus" or "multi-ruby"))
@@ -183,7 +183,7 @@ public sealed partial class Store : IDisposable
 
     public void SetDollarRate(decimal rate)
     {
-        using var timing = BeginSyncCommand(nameof(SetDollarRate), new { rate });
+        using var sync = BeginSyncCommand(nameof(SetDollarRate), new { rate });
         Need("admin");
         // The upper bound caps the rate at one billion; zero and negatives are rejected, so the
         // 1/rate inversion never divides by zero.
@@ -217,7 +217,7 @@ public sealed partial class Store : IDisposable
 
     public void SaveRecipe(long id, IReadOnlyList<RecipePart> components)
     {
-        using var timing = BeginSyncCommand(nameof(SaveRecipe), new { id, components });
+        using var sync = BeginSyncCommand(nameof(SaveRecipe), new { id, components });
         Need("admin", "accountant");
         // Duplicate ingredients are refused because each ingredient must map to a single
         // recipe_components row per product.
@@ -258,7 +258,7 @@ public sealed partial class Store : IDisposable
     public long SaveRecipeProduct(long id, string name, string? barcode, string? category, string unit, long price,
         decimal minimum, bool active, IReadOnlyList<RecipePart> components, bool? showInPos = null, ProductPricing? pricing = null)
     {
-        using var timing = BeginSyncCommand(nameof(SaveRecipeProduct), new { id, name, barcode, category, unit, price, minimum, active, components, showInPos, pricing });
+        using var sync = BeginSyncCommand(nameof(SaveRecipeProduct), new { id, name, barcode, category, unit, price, minimum, active, components, showInPos, pricing });
         Need("admin", "accountant");
         return Atomic(() =>
         {

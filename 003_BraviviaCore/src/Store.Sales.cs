@@ -98,9 +98,9 @@ public sealed partial class Store
                 var measured = first.Unit is null ? new ProductUnit(product.Unit, 1, false, false) : Unit(product.Id, first.Unit);
                 // All lines of one product must resolve to a single price, whether explicit or
                 // from the price list. Otherwise the grouped line could not carry one unit price.
-                var price=group.Select(l=>l.Price??SellingPrice(product.Id,l.Unit,l.PriceListId)).Distinct().ToList();
-                if(price.Count!=1) throw new BusinessException("كرر الصنف بسعر واحد في الفاتورة.");
-                var saleUnitPrice=price[0]; Money.Valid(saleUnitPrice);
+                var prices=group.Select(l=>l.Price??SellingPrice(product.Id,l.Unit,l.PriceListId)).Distinct().ToList();
+                if(prices.Count!=1) throw new BusinessException("كرر الصنف بسعر واحد في الفاتورة.");
+                var saleUnitPrice=prices[0]; Money.Valid(saleUnitPrice);
                 // Selling away from the price-list price requires an administrator.
                 if(kind=="sale" && saleUnitPrice!=SellingPrice(product.Id,first.Unit,first.PriceListId)) Need("admin");
                 if (kind == "purchase" && group.Any(l=>!l.Price.HasValue)) throw new BusinessException("أدخل تكلفة الشراء.");
@@ -112,7 +112,7 @@ public sealed partial class Store
                 if (kind == "sale" && !AllowNegativeStock && product.IsStocked && baseQuantity > AvailableStock(product.Id,warehouseId,false)) throw new BusinessException("المخزون المتاح في المستودع لا يكفي للصنف: " + product.Name);
                 // Quantities are in thousandths, and the discount is in basis points. For example,
                 // price 2500, quantity 2000 (two units) and 1000 bps give 2500*2*0.9 = 4500. At a
-                // tax_bps of 1500, line 96 then adds 675.
+                // tax_bps of 1500, the `var tax` statement below then adds 675.
                 var net = Money.Round((decimal)saleUnitPrice * quantity / 1000m * (10000 - discountBps) / 10000m);
                 var tax = Money.Round((decimal)(net * taxBps) / 10000);
                 var cost = kind == "sale" ? 0L : net;

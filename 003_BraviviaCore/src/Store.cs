@@ -183,7 +183,7 @@ CREATE TABLE IF NOT EXISTS application_versions(aggregate_key TEXT PRIMARY KEY,v
         using var source=_tx is null?null:new SqliteConnection(new SqliteConnectionStringBuilder{DataSource=this.Path,Mode=SqliteOpenMode.ReadOnly,Pooling=false}.ToString());
         // If the copy fails, the connection is disposed before the partial target is deleted,
         // because the open handle would block the delete.
-        try{copy.Open();source?.Open();(source??(SqliteConnection)(object)_db).BackupDatabase(copy);if(_syncCapture==null && !_syncReplay)Audit("backup_created",System.IO.Path.GetFileName(target));}
+        try{copy.Open();source?.Open();(source??(SqliteConnection)_db).BackupDatabase(copy);if(_syncCapture==null && !_syncReplay)Audit("backup_created",System.IO.Path.GetFileName(target));}
         catch { copy.Dispose(); File.Delete(target); throw; }
     }
     public void Backup(string target,string password)
@@ -197,7 +197,7 @@ CREATE TABLE IF NOT EXISTS application_versions(aggregate_key TEXT PRIMARY KEY,v
         try{Snapshot(plain);
             // The compressed data is held in memory, so the source file is capped at 256 MiB. The
             // limit mirrors the cap that Restore enforces.
-            using var ms=new MemoryStream(); using(var br=new System.IO.Compression.BrotliStream(ms,System.IO.Compression.CompressionLevel.Optimal,true))using(var f=File.OpenRead(plain)){if(f.Length>256*1024*1024)throw new BusinessException("الملف كبير جدًا للتشفير؛ استخدم لقطة قاعدة البيانات.");f.CopyTo(br);}
+            using var ms=new MemoryStream(); using(var brotli=new System.IO.Compression.BrotliStream(ms,System.IO.Compression.CompressionLevel.Optimal,true))using(var f=File.OpenRead(plain)){if(f.Length>256*1024*1024)throw new BusinessException("الملف كبير جدًا للتشفير؛ استخدم لقطة قاعدة البيانات.");f.CopyTo(brotli);}
             var data=ms.ToArray();var salt=System.Security.Cryptography.RandomNumberGenerator.GetBytes(16);var nonce=System.Security.Cryptography.RandomNumberGenerator.GetBytes(12);var tag=new byte[16];var encrypted=new byte[data.Length];
             // PBKDF2-SHA256 with 210,000 iterations and a fresh 16-byte salt gives a 32-byte
             // AES-256 key. Restore must use the same iteration count and hash or decryption fails.
