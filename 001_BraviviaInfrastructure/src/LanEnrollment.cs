@@ -53,7 +53,7 @@ public static class LanEnrollment
         string profilePath=Path.Combine(DatabaseProfiles.ProfilesFolder,identity.ProfileId+".bravivia");
         var existing=File.Exists(profilePath)?DatabaseProfiles.Load(profilePath):null;
         var login=await CloudEnrollment.SignInAsync("https://cloud.example",companyCode,username,password,
-            DatabaseMode.Cloud,existing?.LocalDatabaseId??Guid.Empty.ToString(),15,token,identity.InstallationId);
+            DatabaseMode.Cloud,existing?.LocalDatabaseId??Guid.Empty.ToString(),Store.DatabaseSchemaVersion,token,identity.InstallationId);
         var basis=existing??new DatabaseProfile {ProfileId=identity.ProfileId,Mode=DatabaseMode.Lan,ApiUrl="https://cloud.example",
             TenantCode=companyCode,CloudInstallationId=identity.InstallationId};
         var connected=await Pair(basis,login,address,username,token);
@@ -135,7 +135,7 @@ public static class LanEnrollment
             try
             {
                 var login=await CloudEnrollment.SignInAsync(profile.ApiUrl,profile.TenantCode,username,password,DatabaseMode.Cloud,
-                    profile.LocalDatabaseId,15,timeout.Token,profile.CloudInstallationId);
+                    profile.LocalDatabaseId,Store.DatabaseSchemaVersion,timeout.Token,profile.CloudInstallationId);
                 verifiedSession=login;
                 var connected=await Pair(profile,login,profile.Connection!.Host,username,timeout.Token,provision:false);
                 // Renewal reuses the stored connection, so a grant that would change host, port,

@@ -131,7 +131,7 @@ internal static class ProductImportDemo
         }
         // 20 groups of 15 must give exactly 300 rows. Adding or removing a group breaks this
         // check.
-        if (rows.Count != 300)
+        if (rows.Count != ProductImportFile.TemplateProductCount)
         {
             throw new InvalidOperationException("Invalid demo catalogue size.");
         }

@@ -240,7 +240,7 @@ public sealed partial class Store : IDisposable
         var actor = Need();
         // An admin gets the full 100% percentage limit and a very large flat ceiling, with no
         // validity window.
-        if (actor.Role == "admin") return new(actor.Id, 10000, null, null, false, 9_000_000_000_000L, false);
+        if (actor.Role == "admin") return new(actor.Id, 10000, null, null, false, Money.Max, false);
         // Any role other than admin or cashier gets zero limits, so only a zero discount passes
         // RequireSaleDiscount.
         if (actor.Role != "cashier") return new(actor.Id, 0, null, null, false, 0, false);

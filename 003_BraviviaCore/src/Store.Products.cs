@@ -203,7 +203,7 @@ void ApplyProductPricing(long productId,ProductPricing pricing)
     {
         // Recipes are rejected because their cost is derived from their ingredients.
         if(!product.IsStocked)throw new BusinessException("Reference cost is only available for stocked products and raw materials. Recipe costs come from their ingredients.");
-        if(cost<0||cost>9_000_000_000_000m)throw new BusinessException("Invalid reference unit cost.");
+        if(cost<0||cost>Money.Max)throw new BusinessException("Invalid reference unit cost.");
         // The cost is stored as invariant text so the decimal separator does not depend on the
         // culture.
         Execute("UPDATE products SET last_cost=$c WHERE id=$p",("c",cost.ToString(CultureInfo.InvariantCulture)),("p",productId));

@@ -149,7 +149,7 @@ ALTER TABLE products_v11 RENAME TO products;
             // The application id marks the file as belonging to this program. user_version is set
             // to the current schema version, so opening the file later does not replay these same
             // migrations.
-            s.Execute($"PRAGMA application_id=1296652865; PRAGMA user_version={DatabaseSchemaVersion}");
+            s.Execute($"PRAGMA application_id={Schema.AppId}; PRAGMA user_version={DatabaseSchemaVersion}");
             // A fixed asset's cost basis cannot change once recorded, and assets and depreciation
             // rows cannot be deleted. UNIQUE(asset_id,period) allows only one depreciation per
             // asset per period. residual must stay below cost, and life_months must be between 1

@@ -41,7 +41,7 @@ public sealed record SyncCommandEnvelope(
     string CreatedAt,
     string BusinessDate,
     SyncBinding Binding,
-    int SchemaVersion = 15,
+    int SchemaVersion = Store.DatabaseSchemaVersion,
     IReadOnlyDictionary<string, long>? RecordVersions = null,
     string ActorRole = "",
     [property: System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
