@@ -103,7 +103,6 @@ public sealed partial class MainWindow : Window
     {
         UpdateCatalogLocks();
         if (_cartGrid is null || _cartTotal is null) return;
-        var currency = _baseCurrency;
         // Rows are updated in place rather than rebuilt so the grid keeps its selection; only rows
         // whose product left the cart are removed.
         foreach (var stale in _cartRows.Where(r => _cart.All(l => l.ProductId != r.Id)).ToList()) _cartRows.Remove(stale);
@@ -114,16 +113,16 @@ public sealed partial class MainWindow : Window
             if (row is null) _cartRows.Add(row = new(line.ProductId));
             row.Update(line.Name, line.Quantity, Ui.ViewInput(line.Price, _baseCurrency), Ui.ViewInput(line.DisplayTotal, _baseCurrency), "", "");
         }
-        _cartTotal.Text = Ui.Amount(quote.Total, currency);
+        _cartTotal.Text = Ui.Amount(quote.Total, _baseCurrency);
         // The discount is shown as an amount when a flat discount is set, otherwise as a
         // percentage from basis points; 1250 shows as 12.5%.
-        _cartTotal.ToolTip = L.T("الصافي: ") + Ui.Amount(quote.Net, currency) + " • الضريبة: " + Ui.Amount(quote.Tax, currency) + " • الخصم: " + (_flatDiscount > 0 ? Ui.Amount(_flatDiscount, currency) : ((decimal)_discount / 100).ToString() + "%");
+        _cartTotal.ToolTip = L.T("الصافي: ") + Ui.Amount(quote.Net, _baseCurrency) + " • الضريبة: " + Ui.Amount(quote.Tax, _baseCurrency) + " • الخصم: " + (_flatDiscount > 0 ? Ui.Amount(_flatDiscount, _baseCurrency) : ((decimal)_discount / 100).ToString() + "%");
         if (_cartSummary is not null)
             _cartSummary.Text = (string)_cartTotal.ToolTip;
         if (_cartSecondary is not null)
         {
-            _cartSecondary.Text = Ui.SecondaryAmount(quote.Total, currency);
-            _cartSecondary.Visibility = Ui.SecondaryFor(currency) is null ? Visibility.Collapsed : Visibility.Visible;
+            _cartSecondary.Text = Ui.SecondaryAmount(quote.Total, _baseCurrency);
+            _cartSecondary.Visibility = Ui.SecondaryFor(_baseCurrency) is null ? Visibility.Collapsed : Visibility.Visible;
         }
     }
 
@@ -207,8 +206,8 @@ public sealed partial class MainWindow : Window
                 }, false),
                 Ui.Button("حذف الطلب", () => { if (Ui.Confirm("حذف الطلب المعلق؟")) { _store.DeleteHeld(Ui.Selected(grid)); grid.ItemsSource = _store.HeldSales().DefaultView; } }));
             KeyboardActions.Configure(grid,
-                new RowAction("استعادة الطلب", () => ((System.Windows.Controls.Button)tools.Children[0]).RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent)), Key.Enter),
-                new RowAction("حذف الطلب", () => ((System.Windows.Controls.Button)tools.Children[1]).RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent)), Key.Delete));
+                new RowAction("استعادة الطلب", () => tools.Children[0].RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent)), Key.Enter),
+                new RowAction("حذف الطلب", () => tools.Children[1].RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent)), Key.Delete));
             KeyboardActions.DialogKeys(window);
             DockPanel.SetDock(tools, Dock.Bottom); panel.Children.Add(tools); panel.Children.Add(grid);
             window.Content = panel;
@@ -281,7 +280,7 @@ public sealed partial class MainWindow : Window
         });
     }
 
-#if false // Bulk removal is built around cj (MainWindow.Products.cs): this body needs ObservableProducts, RemoveProductsReplacingCapture and product caches the current Core lacks.
+#if false // Bulk removal is built around BulkRemovalScope (MainWindow.Products.cs): this body needs ObservableProducts, RemoveProductsReplacingCapture and product caches the current Core lacks.
         internal Window ProductBulkRemovalWindow(IReadOnlyCollection<long> ids, bool allProducts = false)
         {
             var selected = ids.ToHashSet();

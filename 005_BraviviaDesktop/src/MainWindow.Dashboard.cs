@@ -88,7 +88,7 @@ public sealed partial class MainWindow : Window
         return chart;
     }
 
-#if false // Groups by a "الفترة" column the dashboard trends lack; MainWindow.Shell.cs builds TrendPoints around ea.
+#if false // Groups by a "الفترة" column the dashboard trends lack; MainWindow.Shell.cs builds TrendPoints around TrendPeriodScope.
     /// <summary>
     /// Rows that share a period label are summed into one point, and the ordinal sort on the label
     /// fixes the axis order. A null label is grouped under the empty string. Sales and profit are
@@ -404,7 +404,7 @@ public sealed partial class MainWindow : Window
                 // The current state is shown at once, without waiting for the first change event.
                 RefreshHealth(worker.Health);
 
-                var now = Ui.Button(L.IsEnglish ? "Synchronize now" : "مزامنة الآن",
+                var syncNow = Ui.Button(L.IsEnglish ? "Synchronize now" : "مزامنة الآن",
                     () => _ = TriggerSyncAsync(), true, "SynchronizeNow");
                 var pause = Ui.Button(worker.Profile.SyncPaused
                     ? L.IsEnglish ? "Resume synchronization" : "متابعة المزامنة"
@@ -419,7 +419,7 @@ public sealed partial class MainWindow : Window
                         ? L.IsEnglish ? "Resume synchronization" : "متابعة المزامنة"
                         : L.IsEnglish ? "Pause synchronization" : "إيقاف المزامنة مؤقتًا";
                 };
-                panel.Children.Add(Ui.Row(now, pause,
+                panel.Children.Add(Ui.Row(syncNow, pause,
                     Ui.Button(L.IsEnglish ? "Cloud sign-in" : "الدخول إلى السحابة",
                         ConnectCloudUser)));
                 // Reviewing conflicts and rebuilding the replica are offered to admins only. Other

@@ -7,9 +7,9 @@ public sealed partial class MainWindow : Window
 {
     DataGrid? _productGrid;
 
-    private sealed partial class bg
+    private sealed partial class ProductFormScope
     {
-        public MainWindow awb;
+        public MainWindow owner;
         public Product? product;
         public FormWindow form;
         public TextBox barcodeBox;
@@ -26,7 +26,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     internal FormWindow ProductForm(Product? product, string defaultKind = "stock", Action<long>? saved = null)
     {
-        var s = new bg { awb = this, product = product };
+        var s = new ProductFormScope { owner = this, product = product };
         var currency = Ui.ViewCurrency(_baseCurrency);
         string kind = product?.Kind ?? defaultKind;
         var tiers = product is null ? null : _store.ProductSellingPrices(product.Id);
@@ -114,7 +114,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     internal Window ProductBulkRemovalWindow(IReadOnlyCollection<long> ids, bool allProducts = false)
     {
-        var s = new cj { baa = this, selected = ids.ToHashSet(), allProducts = allProducts };
+        var s = new BulkRemovalScope { owner = this, selected = ids.ToHashSet(), allProducts = allProducts };
         s.EnsureNotInCarts();
         s.preview = _store.PreviewProductsRemoval(s.selected);
         s.capturedIds = s.preview.Items.Select(p => p.Id).ToArray();

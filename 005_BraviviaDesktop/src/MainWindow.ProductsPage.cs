@@ -306,7 +306,7 @@ public sealed partial class MainWindow : Window
 
     void EditProduct(Product product, string defaultKind = "stock") => ProductForm(product, defaultKind).ShowDialog();
 
-#if false // ProductForm is built around bg (MainWindow.Products.cs): this body needs RecipeEditor, EditProduct, ProductKind and some 60 other names the current Core and desktop lack.
+#if false // ProductForm is built around ProductFormScope (MainWindow.Products.cs): this body needs RecipeEditor, EditProduct, ProductKind and some 60 other names the current Core and desktop lack.
     internal FormWindow ProductForm(Product? product, string defaultKind = "stock", Action<long>? saved = null)
     {
         var currency = Ui.ViewCurrency(_baseCurrency);

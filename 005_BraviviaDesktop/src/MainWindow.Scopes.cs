@@ -21,7 +21,7 @@ namespace Bravivia.Desktop;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class bg
+    private sealed partial class ProductFormScope
     {
         /// <summary>
         /// Reference cost is editable only for stock and raw kinds. For any kind other than recipe,
@@ -51,8 +51,8 @@ public sealed partial class MainWindow : Window
                 // the amount in the unit the user typed. A zero factor is treated as 1. For
                 // example, a stored 2500 with factor 1 shows as 2.5. When no entered unit was
                 // saved, the base unit is used.
-                List<RecipePart> initialParts = product == null ? new List<RecipePart>() : awb._store.Recipe(product.Id).Select((RecipeIngredient component) => new RecipePart(component.Id, component.Quantity / 1000m / (component.UnitFactor == 0 ? 1 : component.UnitFactor), component.EnteredUnit.Length == 0 ? component.Unit : component.EnteredUnit)).ToList();
-                recipeEditor = new RecipeComposer(awb._store, initialParts) { MinHeight = 430 };
+                List<RecipePart> initialParts = product == null ? new List<RecipePart>() : owner._store.Recipe(product.Id).Select((RecipeIngredient component) => new RecipePart(component.Id, component.Quantity / 1000m / (component.UnitFactor == 0 ? 1 : component.UnitFactor), component.EnteredUnit.Length == 0 ? component.Unit : component.EnteredUnit)).ToList();
+                recipeEditor = new RecipeComposer(owner._store, initialParts) { MinHeight = 430 };
                 recipeTab = form.AddTab("الوصفة والمكونات", new PageViewport(recipeEditor));
                 AutomationProperties.SetAutomationId(recipeTab, "RecipeTab");
                 recipeTab.AddHandler(Selector.SelectedEvent, new RoutedEventHandler((object _, RoutedEventArgs e) =>
@@ -78,7 +78,7 @@ public sealed partial class MainWindow : Window
             {
                 return;
             }
-            barcodeBox.Text = awb._store.SuggestProductBarcode();
+            barcodeBox.Text = owner._store.SuggestProductBarcode();
             barcodeBox.Focus();
             barcodeBox.SelectAll();
         }
@@ -136,11 +136,10 @@ public sealed partial class MainWindow : Window
         internal void FitDatePickers()
         {
             bool compact = dock.ActualWidth < 850 || dock.ActualHeight < 600;
-            DatePicker[] array = new DatePicker[2] { from, to };
-            foreach (DatePicker element in array)
+            foreach (var picker in new[] { from, to })
             {
-                element.MinWidth = (compact ? 136 : 180);
-                element.Width = (compact ? 136 : 180);
+                picker.MinWidth = (compact ? 136 : 180);
+                picker.Width = (compact ? 136 : 180);
             }
         }
 
@@ -168,15 +167,15 @@ public sealed partial class MainWindow : Window
         /// </summary>
         internal void ApplyDateRange()
         {
-            DateTime selectedDate = from.SelectedDate ?? DateTime.Today;
-            DateTime selectedDate2 = to.SelectedDate ?? DateTime.Today;
-            InvoiceFilters.LocalBounds(selectedDate, selectedDate2, fromClock.Text, toClock.Text, TimeZoneInfo.Local);
-            if (selectedDate > selectedDate2)
+            DateTime fromDate = from.SelectedDate ?? DateTime.Today;
+            DateTime toDate = to.SelectedDate ?? DateTime.Today;
+            InvoiceFilters.LocalBounds(fromDate, toDate, fromClock.Text, toClock.Text, TimeZoneInfo.Local);
+            if (fromDate > toDate)
             {
                 throw new BusinessException("تاريخ النهاية يجب ألا يسبق البداية.");
             }
-            owner._invoiceFrom = selectedDate;
-            owner._invoiceTo = selectedDate2;
+            owner._invoiceFrom = fromDate;
+            owner._invoiceTo = toDate;
             owner._invoiceFromTime = fromClock.Text;
             owner._invoiceToTime = toClock.Text;
             owner.Invoices();
@@ -273,17 +272,15 @@ public sealed partial class MainWindow : Window
         /// </summary>
         internal void FitActions()
         {
-            bool flag = dock.ActualWidth < 850 || dock.ActualHeight < 600;
-            bool? flag2 = compactActions;
-            bool flag3 = flag;
-            if (flag2.GetValueOrDefault() == flag3 && flag2.HasValue)
+            bool compact = dock.ActualWidth < 850 || dock.ActualHeight < 600;
+            if (compactActions == compact)
             {
                 return;
             }
-            compactActions = flag;
+            compactActions = compact;
             foreach (var actionLabel in actionLabels)
             {
-                actionLabel.Item1.Content = (flag ? actionLabel.Item3 : actionLabel.Item2);
+                actionLabel.Item1.Content = (compact ? actionLabel.Item3 : actionLabel.Item2);
                 // The full label stays as tooltip and automation name, so the short compact
                 // caption still tells the user and screen readers what the button does.
                 actionLabel.Item1.ToolTip = actionLabel.Item2;
@@ -291,18 +288,18 @@ public sealed partial class MainWindow : Window
             }
             foreach (Control item in toolbar.Children.OfType<Control>().Concat(new Control[5] { from, to, fromClock, toClock, search }))
             {
-                item.MinHeight = (flag ? 32 : 43);
-                item.Height = (flag ? 34 : double.NaN);
+                item.MinHeight = (compact ? 32 : 43);
+                item.Height = (compact ? 34 : double.NaN);
                 if (item is Button button)
                 {
-                    button.Padding = (flag ? new Thickness(8.0, 3.0, 8.0, 3.0) : new Thickness(14.0, 8.0, 14.0, 8.0));
-                    button.Margin = new Thickness(flag ? 2 : 4);
+                    button.Padding = (compact ? new Thickness(8.0, 3.0, 8.0, 3.0) : new Thickness(14.0, 8.0, 14.0, 8.0));
+                    button.Margin = new Thickness(compact ? 2 : 4);
                 }
             }
             // In compact mode the search box moves from its own dock row into the toolbar. On the
             // way back it is put at index 1 of the dock, so it sits just below the element at
             // index 0.
-            if (flag)
+            if (compact)
             {
                 dock.Children.Remove(search);
                 search.Width = 160;
@@ -494,25 +491,25 @@ public sealed partial class MainWindow : Window
         /// </summary>
         internal void OnRootSizeChanged(object sender, SizeChangedEventArgs e)
         {
-            bool flag = root.ActualWidth < 1100 || root.ActualHeight < 600;
-            owner._cartSummary.Visibility = (flag ? Visibility.Collapsed : Visibility.Visible);
-            heading.Children[1].Visibility = (flag ? Visibility.Collapsed : Visibility.Visible);
+            bool compact = root.ActualWidth < 1100 || root.ActualHeight < 600;
+            owner._cartSummary.Visibility = (compact ? Visibility.Collapsed : Visibility.Visible);
+            heading.Children[1].Visibility = (compact ? Visibility.Collapsed : Visibility.Visible);
             heading.ToolTip = (owner._store.CurrentShift.HasValue ? "الصندوق مفتوح • الأسعار قبل الضريبة" : "افتح الصندوق لبدء البيع");
-            owner._cartTotal.FontSize = (flag ? 24 : 29);
-            pay.Height = (flag ? 48 : 59);
-            pay.FontSize = (flag ? 17 : 20);
-            ((FrameworkElement)heading.Children[0]).Margin = (flag ? new Thickness(4.0, 0.0, 4.0, 0.0) : new Thickness(4.0));
-            owner._cartTotal.Margin = (flag ? new Thickness(4.0, 1.0, 4.0, 1.0) : new Thickness(4.0));
-            owner._cartSecondary.Margin = (flag ? new Thickness(4.0, 0.0, 4.0, 0.0) : new Thickness(4.0));
-            bool flag2 = cart.ActualWidth < 560;
-            recalled.Content = (flag2 ? "معلقة" : "الطلبات المعلقة");
+            owner._cartTotal.FontSize = (compact ? 24 : 29);
+            pay.Height = (compact ? 48 : 59);
+            pay.FontSize = (compact ? 17 : 20);
+            ((FrameworkElement)heading.Children[0]).Margin = (compact ? new Thickness(4.0, 0.0, 4.0, 0.0) : new Thickness(4.0));
+            owner._cartTotal.Margin = (compact ? new Thickness(4.0, 1.0, 4.0, 1.0) : new Thickness(4.0));
+            owner._cartSecondary.Margin = (compact ? new Thickness(4.0, 0.0, 4.0, 0.0) : new Thickness(4.0));
+            bool narrowCart = cart.ActualWidth < 560;
+            recalled.Content = (narrowCart ? "معلقة" : "الطلبات المعلقة");
             foreach (Button item in tools.Children.OfType<Button>())
             {
-                item.Width = (flag2 ? 42 : double.NaN);
-                item.MinWidth = (flag2 ? 42 : 44);
-                item.Padding = (flag2 ? new Thickness(3.0) : new Thickness(10.0, 4.0, 10.0, 4.0));
-                item.Margin = (flag2 ? new Thickness(1.0, 0.0, 1.0, 0.0) : new Thickness(3.0, 0.0, 3.0, 0.0));
-                item.FontSize = (flag2 ? 13 : 14);
+                item.Width = (narrowCart ? 42 : double.NaN);
+                item.MinWidth = (narrowCart ? 42 : 44);
+                item.Padding = (narrowCart ? new Thickness(3.0) : new Thickness(10.0, 4.0, 10.0, 4.0));
+                item.Margin = (narrowCart ? new Thickness(1.0, 0.0, 1.0, 0.0) : new Thickness(3.0, 0.0, 3.0, 0.0));
+                item.FontSize = (narrowCart ? 13 : 14);
             }
         }
 
@@ -539,7 +536,7 @@ public sealed partial class MainWindow : Window
 
         internal T FindById<T>(string id) where T : DependencyObject
         {
-            return MainWindow.afd(owner._content).OfType<T>().FirstOrDefault((T element) => AutomationProperties.GetAutomationId(element) == id);
+            return MainWindow.Descendants(owner._content).OfType<T>().FirstOrDefault((T element) => AutomationProperties.GetAutomationId(element) == id);
         }
 
         /// <summary>
@@ -562,7 +559,7 @@ public sealed partial class MainWindow : Window
             double productOffset = this.FindById<ScrollViewer>("ProductScroll")?.VerticalOffset ?? 0.0;
             double categoryOffset = this.FindById<ScrollViewer>("CategoryScroll")?.HorizontalOffset ?? 0.0;
             double pageOffset = (owner._content.Content as PageViewport)?.VerticalOffset ?? 0.0;
-            ScrollViewer cartScroller = ((owner._cartGrid == null) ? null : MainWindow.afd(owner._cartGrid).OfType<ScrollViewer>().FirstOrDefault());
+            ScrollViewer cartScroller = ((owner._cartGrid == null) ? null : MainWindow.Descendants(owner._cartGrid).OfType<ScrollViewer>().FirstOrDefault());
             double cartVertical = cartScroller?.VerticalOffset ?? 0.0;
             double cartHorizontal = cartScroller?.HorizontalOffset ?? 0.0;
             // Columns are keyed by SortMemberPath so each saved setting is matched to the rebuilt
@@ -622,15 +619,15 @@ public sealed partial class MainWindow : Window
                 if (owner._refresh == new Action(owner.Pos))
                 {
                     owner.UpdateLayout();
-                    ScrollViewer scrollViewer = this.FindById<ScrollViewer>("ProductScroll");
-                    if (scrollViewer != null)
+                    ScrollViewer productScroll = this.FindById<ScrollViewer>("ProductScroll");
+                    if (productScroll != null)
                     {
-                        scrollViewer.ScrollToVerticalOffset(Math.Min(productOffset, scrollViewer.ScrollableHeight));
+                        productScroll.ScrollToVerticalOffset(Math.Min(productOffset, productScroll.ScrollableHeight));
                     }
-                    ScrollViewer scrollViewer2 = this.FindById<ScrollViewer>("CategoryScroll");
-                    if (scrollViewer2 != null)
+                    ScrollViewer categoryScroll = this.FindById<ScrollViewer>("CategoryScroll");
+                    if (categoryScroll != null)
                     {
-                        scrollViewer2.ScrollToHorizontalOffset(Math.Min(categoryOffset, scrollViewer2.ScrollableWidth));
+                        categoryScroll.ScrollToHorizontalOffset(Math.Min(categoryOffset, categoryScroll.ScrollableWidth));
                     }
                     PageViewport pageViewport = owner._content.Content as PageViewport;
                     if (pageViewport != null)
@@ -639,11 +636,11 @@ public sealed partial class MainWindow : Window
                     }
                     if (owner._cartGrid != null)
                     {
-                        ScrollViewer scrollViewer3 = MainWindow.afd(owner._cartGrid).OfType<ScrollViewer>().FirstOrDefault();
-                        if (scrollViewer3 != null)
+                        ScrollViewer rebuiltCartScroller = MainWindow.Descendants(owner._cartGrid).OfType<ScrollViewer>().FirstOrDefault();
+                        if (rebuiltCartScroller != null)
                         {
-                            scrollViewer3.ScrollToVerticalOffset(Math.Min(cartVertical, scrollViewer3.ScrollableHeight));
-                            scrollViewer3.ScrollToHorizontalOffset(Math.Min(cartHorizontal, scrollViewer3.ScrollableWidth));
+                            rebuiltCartScroller.ScrollToVerticalOffset(Math.Min(cartVertical, rebuiltCartScroller.ScrollableHeight));
+                            rebuiltCartScroller.ScrollToHorizontalOffset(Math.Min(cartHorizontal, rebuiltCartScroller.ScrollableWidth));
                         }
                     }
                     // Focus is restored only when it was inside the layout editor window that is
@@ -661,9 +658,9 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed partial class cj
+    private sealed partial class BulkRemovalScope
     {
-        public MainWindow baa;
+        public MainWindow owner;
 
         public HashSet<long> selected;
 

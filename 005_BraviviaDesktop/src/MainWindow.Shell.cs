@@ -202,7 +202,7 @@ public sealed partial class MainWindow
     /// <summary>The profit trend's points: the dashboard's daily rows summed per day, week or month.</summary>
     IReadOnlyList<InsightPoint> TrendPoints(DataTable table, string interval)
     {
-        var period = new ea { interval = interval, owner = this, table = table };
+        var period = new TrendPeriodScope { interval = interval, owner = this, table = table };
         return table.Rows.Cast<DataRow>().GroupBy(period.RowPeriod).OrderBy(g => g.Key, StringComparer.Ordinal).Select(g => SalesInsight(table, g)).ToList();
     }
 

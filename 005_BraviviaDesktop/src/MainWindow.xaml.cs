@@ -12,13 +12,13 @@ using Bravivia.Infrastructure;
 namespace Bravivia.Desktop;
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class cj
+    private sealed partial class BulkRemovalScope
     {
         internal void EnsureNotInCarts()
         {
             // A product still in the sale or purchase cart blocks deletion and archiving.
-            if (baa._cart.Any(l => selected.Contains(l.ProductId))
-                || baa._purchase.Any(l => selected.Contains(l.ProductId)))
+            if (owner._cart.Any(l => selected.Contains(l.ProductId))
+                || owner._purchase.Any(l => selected.Contains(l.ProductId)))
             {
                 throw new BusinessException("احذف الأصناف المحددة من سلة البيع أو الشراء الحالية قبل حذفها أو أرشفتها.");
             }
@@ -29,14 +29,14 @@ public sealed partial class MainWindow : Window
             // checked.
             if (allProducts && !acknowledge.IsChecked.GetValueOrDefault()) return;
             EnsureNotInCarts();
-            var result = baa._store.RemoveProducts(
+            var result = owner._store.RemoveProducts(
                 capturedIds,
                 preview.Items.Where(item => item.Archive).Select(item => item.Id).ToArray());
-            baa._productNotice = L.IsEnglish
+            owner._productNotice = L.IsEnglish
                 ? $"Deleted: {result.DeleteCount} • Archived: {result.ArchiveCount}"
                 : $"تم الحذف: {result.DeleteCount} • تمت الأرشفة: {result.ArchiveCount}";
             window.Close();
-            baa.Products();
+            owner.Products();
         }
         internal void AcknowledgeChecked(object sender, System.Windows.RoutedEventArgs args)
         {
@@ -145,7 +145,7 @@ public sealed partial class MainWindow : Window
             // Ctrl+T edits the selected line only when Ctrl is the only modifier and a row is
             // selected.
             if (e.Key == System.Windows.Input.Key.T && System.Windows.Input.Keyboard.Modifiers == System.Windows.Input.ModifierKeys.Control
-                && ((System.Windows.Controls.Primitives.Selector)owner._purchaseGrid).SelectedItem != null)
+                && owner._purchaseGrid.SelectedItem != null)
             {
                 e.Handled = true;
                 Ui.Try(owner.EditPurchaseLine);
@@ -157,7 +157,7 @@ public sealed partial class MainWindow : Window
             // Below 1100×600 the layout goes compact: the second heading child is hidden and the
             // fonts shrink.
             bool compact = root.ActualWidth < 1100 || root.ActualHeight < 600;
-            ((UIElement)heading.Children[1]).Visibility = compact ? Visibility.Collapsed : Visibility.Visible;
+            heading.Children[1].Visibility = compact ? Visibility.Collapsed : Visibility.Visible;
             heading.ToolTip = L.T("المواد والمكونات فقط — الوصفات تُحضّر من مكوناتها");
             ((TextBlock)heading.Children[0]).FontSize = compact ? 17 : 20;
             owner._purchaseTotal.FontSize = compact ? 19 : 23;
@@ -168,7 +168,7 @@ public sealed partial class MainWindow : Window
             return owner._purchaseBarcodeInput;
         }
 
-        internal void Loaded(object sender, System.Windows.RoutedEventArgs args) { ((UIElement)barcodeInput).Focus(); }
+        internal void Loaded(object sender, System.Windows.RoutedEventArgs args) { barcodeInput.Focus(); }
     }
 
     private sealed class ScanScope
@@ -185,7 +185,7 @@ public sealed partial class MainWindow : Window
             purchase.owner.AddPurchaseProduct(id, false);
             purchase.owner._scanNotice.Dismiss();
             input.Clear();
-            ((UIElement)purchase.barcodeInput).Focus();
+            purchase.barcodeInput.Focus();
         }
     }
     private sealed class RecipeScope
@@ -599,12 +599,12 @@ public sealed partial class MainWindow : Window
             if (!App.IsSmoke) await RefreshAsync();
         }
     }
-    private sealed partial class ea
+    private sealed partial class TrendPeriodScope
     {
         public string interval;
         public MainWindow owner;
         public System.Data.DataTable table;
-        public ea()
+        public TrendPeriodScope()
         {
         }
         internal string PeriodStart(string date)
