@@ -1,9 +1,9 @@
 using System.IO;
 using System.Windows;
 using System.Windows.Automation;
+using System.Windows.Controls.Primitives;
 using Bravivia.Core;
 using Bravivia.Infrastructure;
-using WPF = System.Windows.Controls;
 
 namespace Bravivia.Desktop;
 
@@ -12,8 +12,8 @@ internal sealed class LockScreen : Window
     private readonly Store _store; private readonly string _username; private bool _pin, _unlocked, _signout, _unlocking;
     private readonly Func<string, bool> _confirmSignout;
     private readonly PasswordInput _secret = new();
-    private readonly WPF.TextBlock _error = Ui.Text("", 14, false), _mode = Ui.Text("", 15, false);
-    private readonly WPF.Primitives.UniformGrid _pad = new() { Columns = 3 };
+    private readonly TextBlock _error = Ui.Text("", 14, false), _mode = Ui.Text("", 15, false);
+    private readonly UniformGrid _pad = new() { Columns = 3 };
 
     public LockScreen(Window owner, Store store, string username, string name, bool hasPin,
         Func<string, bool>? confirmSignout = null)
@@ -39,7 +39,7 @@ internal sealed class LockScreen : Window
         }
         var grid = Brand.Backdrop(true);
         AutomationProperties.SetAutomationId(grid, "LockBackdrop");
-        var panel = new WPF.StackPanel { Width = 390, Margin = new Thickness(28) };
+        var panel = new StackPanel { Width = 390, Margin = new Thickness(28) };
         panel.Children.Add(Brand.Mark(78));
         panel.Children.Add(Ui.Text("ميزان", 34, true));
         panel.Children.Add(Ui.Text("مرحبًا " + name, 19, true));

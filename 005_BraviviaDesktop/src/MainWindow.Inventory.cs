@@ -13,7 +13,6 @@ using Microsoft.Win32;
 using Bravivia.Core;
 using Bravivia.Infrastructure;
 using WpfButton = System.Windows.Controls.Button;
-using Ctl = System.Windows.Controls;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 using MediaBrush = System.Windows.Media.Brush;
 
@@ -27,11 +26,11 @@ public sealed partial class MainWindow : Window
         if (!ConfirmExit()) return;
         var review = _store.ExportSynchronizationReview();
         Window window = new() { Owner = this, Title = Localized("مراجعة واستعادة المزامنة", "Review & recover synchronization"), Width = 820, Height = 720, WindowStartupLocation = WindowStartupLocation.CenterOwner };
-        var body = new Ctl::StackPanel { Margin = new Thickness(22) };
+        var body = new StackPanel { Margin = new Thickness(22) };
         body.Children.Add(Ui.Text(Localized("اعتماد بيانات الخادم مع حفظ كل العمل المحلي", "Use server data and preserve all local work"), 23, true));
         body.Children.Add(Ui.Text(Localized("ستُحفظ نسخة موثقة وكاملة من هذه الشركة وكل العمليات غير المرفوعة. ستُفتح نسخة جديدة من الخادم وتصبح النسخة القديمة مؤرشفة. راجع العمليات المؤرشفة مع الخادم قبل إعادة إدخال أي فاتورة أو دفعة؛ لن تُرحّل هذه العمليات تلقائيًا.", "A verified full backup and every unuploaded operation will be retained. A fresh server replica will open and this replica will be archived. Compare archived work with the server before re-entering any invoice or payment; these operations are not posted automatically."), 15));
         body.Children.Add(Ui.Text(Localized("العمليات التي تحتاج مراجعة: ", "Operations requiring reconciliation: ") + review.Operations.Count.ToString(), 18, true));
-        var operations = new Ctl::StackPanel();
+        var operations = new StackPanel();
         foreach (var entry in review.Operations)
         {
             operations.Children.Add(Ui.Text(entry.CreatedAt + " · " + entry.Method + " · " + entry.State, 13, true));
@@ -43,9 +42,9 @@ public sealed partial class MainWindow : Window
         var secret = new PasswordInput();
         body.Children.Add(secret);
         body.Children.Add(Ui.Text(Localized("اكتب SERVER لتأكيد اختيار بيانات الخادم", "Type SERVER to confirm choosing server data")));
-        var confirm = new Ctl::TextBox { FlowDirection = System.Windows.FlowDirection.LeftToRight };
+        var confirm = new TextBox { FlowDirection = System.Windows.FlowDirection.LeftToRight };
         body.Children.Add(confirm);
-        var acknowledgment = new Ctl::CheckBox { Content = Localized("سأراجع العمليات المؤرشفة قبل إعادة إدخالها لمنع التكرار.", "I will reconcile archived operations before re-entering them to prevent duplicates.") };
+        var acknowledgment = new CheckBox { Content = Localized("سأراجع العمليات المؤرشفة قبل إعادة إدخالها لمنع التكرار.", "I will reconcile archived operations before re-entering them to prevent duplicates.") };
         body.Children.Add(acknowledgment);
         var status = Ui.Text("");
         body.Children.Add(status);
@@ -68,9 +67,8 @@ public sealed partial class MainWindow : Window
                 var username = _store.User.Username;
                 // Synchronization stays paused for the whole replacement, so the worker cannot
                 // upload or pull into the replica being archived.
-                ReplicaRecoveryResult result = await worker.WithSynchronizationPausedAsync(profile =>
+                recovered = await worker.WithSynchronizationPausedAsync(profile =>
                     ReplicaRecovery.ReplaceWithServerAsync(profile, _store, username, password));
-                recovered = result;
                 // Clear busy before setting DialogResult. Setting it closes the window, and the
                 // Closing handler would cancel that close while busy is still true.
                 busy = false;
@@ -116,7 +114,7 @@ public sealed partial class MainWindow : Window
         tools.Children.Add(Ui.Button("تحويل بين المستودعات", () => StockTransferForm(Ui.Selected(grid)).ShowDialog(), true, "TransferStock"));
         tools.Children.Add(Ui.Button("مطابقة أرصدة المستودعات", () => ShowTable("مطابقة أرصدة المستودعات", _store.LocationReconciliation()))); tools.Children.Add(Ui.Button("تصدير", () => Ui.Export(grid, "المستودعات")));
         tools.Children.Add(zeros); tools.Children.Add(expired);
-        void Lot()
+        void LoadLots()
         {
             // An inventory warehouse of 0 means all warehouses and is passed as null. Zero
             // balances are dropped unless the checkbox asks for them. Value is balance times cost,
@@ -140,8 +138,8 @@ public sealed partial class MainWindow : Window
         }
         // An empty selection falls back to warehouse 1. The working warehouse is never left at 0:
         // choosing "all" keeps working warehouse 1.
-        warehouse.SelectionChanged += (_, _) => { _inventoryWarehouse = (long?)warehouse.SelectedValue ?? 1;  _warehouseId = _inventoryWarehouse == 0 ? 1 : _inventoryWarehouse; Lot(); };
-        zeros.Checked += (_, _) => Lot(); zeros.Unchecked += (_, _) => Lot(); expired.Checked += (_, _) => Lot(); expired.Unchecked += (_, _) => Lot();
+        warehouse.SelectionChanged += (_, _) => { _inventoryWarehouse = (long?)warehouse.SelectedValue ?? 1;  _warehouseId = _inventoryWarehouse == 0 ? 1 : _inventoryWarehouse; LoadLots(); };
+        zeros.Checked += (_, _) => LoadLots(); zeros.Unchecked += (_, _) => LoadLots(); expired.Checked += (_, _) => LoadLots(); expired.Unchecked += (_, _) => LoadLots();
         KeyboardActions.Toolbar(grid, tools, "تحويل بين المستودعات");
         ToolbarMenu.Group(tools, "المستودعات", "WarehouseActions", ["NewWarehouse", "تعديل المستودع"]);
         ToolbarMenu.Group(tools, "إجراءات المخزون", "InventoryActions",
@@ -151,7 +149,7 @@ public sealed partial class MainWindow : Window
         var note = Ui.Text("يُصرف المخزون حسب أقرب صلاحية أولًا. الدفعات المنتهية قبل اليوم لا تُستخدم في البيع أو الوصفات. التحويل يحفظ الدفعة والصلاحية ولا يغيّر القيمة الإجمالية.", 13);
         DockPanel.SetDock(note, Dock.Bottom); panel.Children.Add(note);
         panel.Children.Add(Ui.Card(grid, new Thickness(4)));
-        Lot();
+        LoadLots();
         SetPage("المستودعات والجرد والصلاحية", panel, Inventory);
     }
 
@@ -198,19 +196,19 @@ public sealed partial class MainWindow : Window
         Window window = new() { Owner = this, Title = L.T("جرد جماعي"), Width = 1200, Height = 800, WindowState = WindowState.Maximized, WindowStartupLocation = WindowStartupLocation.CenterOwner };
         DockPanel panel = new() { Margin = new Thickness(22) };
         // Single throws if the warehouse id is not among the listed warehouses.
-        var header = new Ctl::StackPanel(); header.Children.Add(Ui.Text("جرد: " + _store.Warehouses(false).Single(w => w.Id == warehouse).Name, 25, true));
+        var header = new StackPanel(); header.Children.Add(Ui.Text("جرد: " + _store.Warehouses(false).Single(w => w.Id == warehouse).Name, 25, true));
         header.Children.Add(Ui.Text("أدخل الكمية المعدودة لكل دفعة بوحدة التخزين. التكلفة عند الزيادة — " + currency + " لكل وحدة تخزين، وتقبل كسور العملة. الرصيد لن يتغير حتى الاعتماد."));
-        var reason = new Ctl::TextBox { Text = "جرد فعلي" }; System.Windows.Automation.AutomationProperties.SetAutomationId(reason, "CountReason"); header.Children.Add(reason);
-        var openingBalance = new Ctl::CheckBox { Content = L.T("جرد افتتاحي مقابل رأس المال — للأصناف غير المستخدمة فقط"), IsChecked = false };
+        var reason = new TextBox { Text = "جرد فعلي" }; System.Windows.Automation.AutomationProperties.SetAutomationId(reason, "CountReason"); header.Children.Add(reason);
+        var openingBalance = new CheckBox { Content = L.T("جرد افتتاحي مقابل رأس المال — للأصناف غير المستخدمة فقط"), IsChecked = false };
         System.Windows.Automation.AutomationProperties.SetAutomationId(openingBalance, "OpeningStockCount");
         header.Children.Add(openingBalance);
         DockPanel.SetDock(header, Dock.Top); panel.Children.Add(header);
-        var grid = new Ctl::DataGrid { AutoGenerateColumns = false, IsReadOnly = false, CanUserAddRows = false, CanUserDeleteRows = false,
+        var grid = new DataGrid { AutoGenerateColumns = false, IsReadOnly = false, CanUserAddRows = false, CanUserDeleteRows = false,
             ColumnWidth = new DataGridLength(1, DataGridLengthUnitType.Star) };
         System.Windows.Automation.AutomationProperties.SetAutomationId(grid, "CountLines");
         Column("الصنف", "Product", false, false); Column("الوحدة", "Unit", false, false); Column("الدفعة", "Batch", false, false);
         Column("الصلاحية", "Expiry", false, false); Column("رصيد النظام", "Expected", false, false); Column("المعدود فعليًا", "Actual", true, false); Column("تكلفة الزيادة — " + currency, "Cost", true, true);
-        var footer = new Ctl::StackPanel();
+        var footer = new StackPanel();
         footer.Children.Add(Ui.Text("تُسجل فروق الكميات والتكلفة بقيود وحركات مخزون. إذا تغير المخزون أثناء الجرد، يجب إعادة التحميل. لا تترك بيعًا أو شراءً جاريًا أثناء العد.", 13));
         footer.Children.Add(Ui.Row(Ui.Button("اعتماد الجرد", Post, false, "PostStockCount"), Ui.Button("إعادة تحميل الأرصدة", Load, true, "ReloadStockCount"), Ui.Button("إلغاء", window.Close, true)));
         DockPanel.SetDock(footer, Dock.Bottom); panel.Children.Add(footer);

@@ -11,7 +11,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using MInput = System.Windows.Input.Keyboard;
 namespace Bravivia.Desktop;
 
 internal static class PurchaseScanSmoke
@@ -54,7 +53,7 @@ internal static class PurchaseScanSmoke
                 input.Text = code;
                 // A KeyDown for Enter is raised directly on the box, imitating the terminator a
                 // scanner sends, without going through real keyboard input.
-                input.RaiseEvent(new KeyEventArgs(MInput.PrimaryDevice, PresentationSource.FromVisual(main), Environment.TickCount, Key.Enter) { RoutedEvent = MInput.KeyDownEvent });
+                input.RaiseEvent(new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromVisual(main), Environment.TickCount, Key.Enter) { RoutedEvent = Keyboard.KeyDownEvent });
                 Pump();
             }
             main.Show();
