@@ -90,7 +90,7 @@ internal static class BarcodeReportSmoke
                      "Print-after-save remains in product form");
                   Find<Button>(form,"GenerateProductBarcode").RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                   // Generated barcodes are expected to be exactly 16 characters long.
-                  Check(((TextBox)(object)form.FieldControl("barcode")).Text.Length==16,"Generated field missing");
+                  Check(((TextBox)form.FieldControl("barcode")).Text.Length==16,"Generated field missing");
                }
                finally{form.Close();}
                var win=new BarcodeLabelWindow(main,store,id)

@@ -185,8 +185,8 @@ internal static class CurrencyRateSmoke
                     Near(Ui.Exchange(1, "KWD", "USD"), 3, "Third-currency conversion changed");
                 }
             });
-            foreach (var language2 in new[] { "ar", "en" })
-                foreach (var basis in new[] { "USD", "LBP", "EUR" }) Scenario(check, folder, basis, language2);
+            foreach (var scenarioLanguage in new[] { "ar", "en" })
+                foreach (var basis in new[] { "USD", "LBP", "EUR" }) Scenario(check, folder, basis, scenarioLanguage);
         }
         finally { L.SetLanguage(language, false); Ui.DisplayCurrency = display; }
     }

@@ -387,7 +387,7 @@ internal static class ProductBulkSmoke
         {
             // Barcodes must keep their leading zeros, which shows they were read as text, not as
             // numbers.
-            if(rows.Count!=300||rows.Any(r=>r.Error!=null)||rows.Select(r=>r.Barcode).Distinct().Count()!=rows.Count||
+            if(rows.Count!=ProductImportFile.TemplateProductCount||rows.Any(r=>r.Error!=null)||rows.Select(r=>r.Barcode).Distinct().Count()!=rows.Count||
                rows.Any(r=>!r.Barcode.StartsWith("00",StringComparison.Ordinal)))
                 throw new Exception("Template rows, unique text barcodes or parse errors are incorrect.");
             // With no rows the commit button must stay disabled until the built-in demo preview

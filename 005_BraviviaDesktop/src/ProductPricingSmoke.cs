@@ -60,7 +60,7 @@ internal static class ProductPricingSmoke {
                             foreach (var (key, value) in new[] { ("name", "Pricing sample"), ("price", "10"),
                                 ("referenceCost", "4"), ("wholesale", "8"), ("wholesale2", "7") })
                                 ((TextBox)f.FieldControl(key)).Text = value;
-                            ((FrameworkElement)f.FieldControl("wholesale2")).BringIntoView();
+                            f.FieldControl("wholesale2").BringIntoView();
                             Render(f, Path.Combine(folder, "product-pricing-" + language + ".png"));
                             Find<Button>(f, "FormSave").RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                         });

@@ -112,7 +112,7 @@ internal static class PurchaseUnitSmoke
             });
             Check("Purchase unit changes convert quantity and cost together; saved grams retain batch, expiry and inventory valuation",()=>{
                 var form=main.PurchaseLineForm(beans);
-                Drive(form,()=>{var q=Find<AmountBox>(form,"Field_quantity");if(!q.IsKeyboardFocusWithin||q.SelectionLength!=q.Text.Length)throw new System.Exception("Purchase editor does not focus/select quantity");((System.Windows.Controls.Primitives.Selector)Find<System.Windows.Controls.ComboBox>(form,"Field_unit")).SelectedValue="غرام";
+                Drive(form,()=>{var q=Find<AmountBox>(form,"Field_quantity");if(!q.IsKeyboardFocusWithin||q.SelectionLength!=q.Text.Length)throw new System.Exception("Purchase editor does not focus/select quantity");Find<System.Windows.Controls.ComboBox>(form,"Field_unit").SelectedValue="غرام";
                 if(Money.Parse(q.Text)!=1000||Money.Parse(Find<AmountBox>(form,"Field_cost").Text)!=0.01m||!Find<System.Windows.Controls.TextBlock>(form,"PurchaseLinePreview").Text.Contains("10.00"))throw new System.Exception("Kilogram to gram conversion lost quantity or total");
                 Find<System.Windows.Controls.TextBox>(form,"Field_batch").Text="BEAN-NEW";Find<System.Windows.Controls.TextBox>(form,"Field_expiry").Text=DateTime.Today.AddMonths(6).ToString("yyyy-MM-dd");
                 WindowLayout.Fit(form,new System.Windows.Rect(-20000,-20000,640,480));Pump(form);System.Linq.Enumerable.First(System.Linq.Enumerable.OfType<SmoothScrollViewer>(Children(form))).ScrollToEnd();Pump(form);Inside(Find<System.Windows.Controls.Button>(form,"FormSave"),form);Render(form,folder,"74-purchase-unit-form");Click(form,"FormSave");});
@@ -132,22 +132,22 @@ internal static class PurchaseUnitSmoke
                 var boxes=main.PurchaseLineForm(third);
                 // 24 pieces switched to boxes becomes 1 box, and quantity 2 is then typed, so the
                 // expected addition is 2 × 24 = 48 pieces.
-                Drive(boxes,()=>{Find<AmountBox>(boxes,"Field_quantity").Text="24";((System.Windows.Controls.Primitives.Selector)Find<System.Windows.Controls.ComboBox>(boxes,"Field_unit")).SelectedValue="علبة";Find<AmountBox>(boxes,"Field_quantity").Text="2";Click(boxes,"FormSave");});Pump(main);
+                Drive(boxes,()=>{Find<AmountBox>(boxes,"Field_quantity").Text="24";Find<System.Windows.Controls.ComboBox>(boxes,"Field_unit").SelectedValue="علبة";Find<AmountBox>(boxes,"Field_quantity").Text="2";Click(boxes,"FormSave");});Pump(main);
                 if(cup.Unit!="علبة"||cup.Quantity!=2||cup.StockAddition!="48 قطعة")throw new System.Exception("Two boxes did not show 48 pieces");
                 var rendered=(System.Windows.Controls.DataGridRow)grid.ItemContainerGenerator.ContainerFromItem(cup);
                 if(Find<System.Windows.Controls.TextBlock>(rendered,"PurchaseRowStockAddition").Text!="سيُضاف: 48 قطعة")throw new System.Exception("Stock addition text did not refresh after edit");
                 var pieces=main.PurchaseLineForm(third);
-                Drive(pieces,()=>{((System.Windows.Controls.Primitives.Selector)Find<System.Windows.Controls.ComboBox>(pieces,"Field_unit")).SelectedValue="قطعة";Click(pieces,"FormSave");});
+                Drive(pieces,()=>{Find<System.Windows.Controls.ComboBox>(pieces,"Field_unit").SelectedValue="قطعة";Click(pieces,"FormSave");});
                 // Changing only the unit from 2 boxes back to pieces must convert the quantity to
                 // 48 and leave the stock addition unchanged.
                 if(cup.Quantity!=48||cup.StockAddition!="48 قطعة")throw new System.Exception("Unit-only change altered stock addition");
                 var fractional=main.PurchaseLineForm(beans);
-                Drive(fractional,()=>{((System.Windows.Controls.Primitives.Selector)Find<System.Windows.Controls.ComboBox>(fractional,"Field_unit")).SelectedValue="كغ";Find<AmountBox>(fractional,"Field_quantity").Text="0.125";Click(fractional,"FormSave");});
+                Drive(fractional,()=>{Find<System.Windows.Controls.ComboBox>(fractional,"Field_unit").SelectedValue="كغ";Find<AmountBox>(fractional,"Field_quantity").Text="0.125";Click(fractional,"FormSave");});
                 var bean=System.Linq.Enumerable.Single(grid.Items.OfType<CartRow>(),r=>r.Id==beans);
                 // 0.125 kilogram × 1000 gives the expected 125 grams.
                 if(bean.Unit!="كغ"||bean.Quantity!=0.125m||bean.StockAddition!="125 غرام")throw new System.Exception("Fractional kilograms did not show grams");
                 var reset=main.PurchaseLineForm(beans);
-                Drive(reset,()=>{((System.Windows.Controls.Primitives.Selector)Find<System.Windows.Controls.ComboBox>(reset,"Field_unit")).SelectedValue="غرام";Find<AmountBox>(reset,"Field_quantity").Text="1,000";Click(reset,"FormSave");});
+                Drive(reset,()=>{Find<System.Windows.Controls.ComboBox>(reset,"Field_unit").SelectedValue="غرام";Find<AmountBox>(reset,"Field_quantity").Text="1,000";Click(reset,"FormSave");});
                 if(bean.StockAddition!="1,000 غرام")throw new System.Exception("Changed quantity did not update stock preview");
                 // Sales carts built by CartRow.Create must not receive the template column that
                 // purchase rows use for the stock addition.
@@ -156,16 +156,16 @@ internal static class PurchaseUnitSmoke
             Check("Nonrepresentable unit costs and quantities stay unchanged with a clear inline precision warning",()=>{
                 main.AddPurchaseProduct(cheap,true);
                 var form=main.PurchaseLineForm(cheap);
-                Drive(form,()=>{((System.Windows.Controls.Primitives.Selector)Find<System.Windows.Controls.ComboBox>(form,"Field_unit")).SelectedValue="غرام";
+                Drive(form,()=>{Find<System.Windows.Controls.ComboBox>(form,"Field_unit").SelectedValue="غرام";
                     // 3 USD per kilogram is 0.003 per gram, below the currency's precision, so the
                     // unit change must be refused: the unit stays kilogram, quantity 1 and cost 3,
                     // with an inline warning instead of a silent 0 per gram.
-                    if((string)((System.Windows.Controls.Primitives.Selector)Find<System.Windows.Controls.ComboBox>(form,"Field_unit")).SelectedValue!="كغ"||Money.Parse(Find<AmountBox>(form,"Field_quantity").Text)!=1||Money.Parse(Find<AmountBox>(form,"Field_cost").Text)!=3||!Find<System.Windows.Controls.TextBlock>(form,"PurchaseUnitWarning").Text.Contains("دقة العملة"))throw new System.Exception("$3/kg rounded silently to $0/g");
+                    if((string)Find<System.Windows.Controls.ComboBox>(form,"Field_unit").SelectedValue!="كغ"||Money.Parse(Find<AmountBox>(form,"Field_quantity").Text)!=1||Money.Parse(Find<AmountBox>(form,"Field_cost").Text)!=3||!Find<System.Windows.Controls.TextBlock>(form,"PurchaseUnitWarning").Text.Contains("دقة العملة"))throw new System.Exception("$3/kg rounded silently to $0/g");
                     Click(form,"FormSave");});
                 if(form.Result?.Unit!="كغ"||form.Result.Price!=300)throw new System.Exception("Rejected unit change altered cost");
                 // 0.5 gram is 0.0005 kilogram, too fine to hold, so switching to kilogram must be
                 // refused and the quantity left at 0.5; the form is closed without saving.
-                var grams=main.PurchaseLineForm(beans);Drive(grams,()=>{Find<AmountBox>(grams,"Field_quantity").Text="0.5";((System.Windows.Controls.Primitives.Selector)Find<System.Windows.Controls.ComboBox>(grams,"Field_unit")).SelectedValue="كغ";if((string)((System.Windows.Controls.Primitives.Selector)Find<System.Windows.Controls.ComboBox>(grams,"Field_unit")).SelectedValue!="غرام"||Money.Parse(Find<AmountBox>(grams,"Field_quantity").Text)!=0.5m||Find<System.Windows.Controls.TextBlock>(grams,"PurchaseUnitWarning").Text.Length==0)throw new System.Exception("Subprecision quantity silently rounded");grams.Close();});
+                var grams=main.PurchaseLineForm(beans);Drive(grams,()=>{Find<AmountBox>(grams,"Field_quantity").Text="0.5";Find<System.Windows.Controls.ComboBox>(grams,"Field_unit").SelectedValue="كغ";if((string)Find<System.Windows.Controls.ComboBox>(grams,"Field_unit").SelectedValue!="غرام"||Money.Parse(Find<AmountBox>(grams,"Field_quantity").Text)!=0.5m||Find<System.Windows.Controls.TextBlock>(grams,"PurchaseUnitWarning").Text.Length==0)throw new System.Exception("Subprecision quantity silently rounded");grams.Close();});
             });
             Check("Purchase and sales cart totals sort numerically, toggle direction, and retain live order after quantity changes",()=>{
                 main.AddPurchaseProduct(third,true);Pump(main);var grid=Find<System.Windows.Controls.DataGrid>(main,"PurchaseCart");

@@ -513,14 +513,14 @@ internal static class Smoke
                 nested.TryRun(() => nestedCount++);
             });
             if (nestedCount != 1) throw new Exception("Reentrant activation succeeded");
-            time += 200;
+            time += ProductClickGate.QuietMilliseconds;
             nested.TryRun(() => nestedCount++);
             if (nestedCount != 2) throw new Exception("Guard stayed locked");
             var failing = new ProductClickGate(() => time);
             // An action that throws must still release the gate. The exception passes through to
             // the caller, which swallows it here.
             try { failing.TryRun(() => throw new InvalidOperationException("Synthetic")); } catch (InvalidOperationException) { }
-            time += 200;
+            time += ProductClickGate.QuietMilliseconds;
             if (!failing.TryRun(() => { })) throw new Exception("Failure left guard locked");
         });
         Case("POS duplicate mouse-click events add once without replacing visual elements", () =>
@@ -814,12 +814,12 @@ internal static class Smoke
         {
             // A separate company file is used so the login flow starts from a fresh file with
             // known credentials.
-            var store2 = Path.Combine(folder, "login-" + Guid.NewGuid().ToString() + ".db");
-            using (Store.Create(store2, "شركة الدخول", "USD", "admin", "LoginTest456")) { }
+            var loginCompanyPath = Path.Combine(folder, "login-" + Guid.NewGuid().ToString() + ".db");
+            using (Store.Create(loginCompanyPath, "شركة الدخول", "USD", "admin", "LoginTest456")) { }
             var login = new LoginWindow { WindowState = WindowState.Normal };
             Smoke.ShowSmokeDialog(login, () =>
             {
-                login.SelectCompany(store2);
+                login.SelectCompany(loginCompanyPath);
                 Require<TextBox>(login, "Username").Text = "admin";
                 Require<PasswordInput>(login, "Password").Password = "LoginTest456";
                 Require<CheckBox>(login, "ShowPassword").IsChecked = true;
@@ -990,12 +990,12 @@ internal static class Smoke
                 ids.Add(new CartLine(item, 1));
             }
             var total = invoiceStore.Quote(ids).Item3;
-            var long1 = invoiceStore.PostDocument("sale", ids, new[] { new Payment("cash", total, "LBP") });
+            var longInvoiceId = invoiceStore.PostDocument("sale", ids, new[] { new Payment("cash", total, "LBP") });
             foreach (var thermal in new[] { false, true })
             {
                 // The last argument (276 or 720) is passed along with the thermal flag. With 60
                 // lines the document must spill onto at least two pages.
-                var invoice = ReceiptWindow.Build(invoiceStore, long1, thermal, "LBP", thermal ? 276 : 720);
+                var invoice = ReceiptWindow.Build(invoiceStore, longInvoiceId, thermal, "LBP", thermal ? 276 : 720);
                 var paginator = (DynamicDocumentPaginator)((IDocumentPaginatorSource)invoice).DocumentPaginator;
                 paginator.ComputePageCount();
                 if (paginator.PageCount < 2) throw new Exception("Long invoice did not paginate");
