@@ -118,15 +118,15 @@ internal sealed class CartRow : IIdentifiedRow, INotifyPropertyChanged
         }
         if (showUnit)
         {
-            var sales = new FrameworkElementFactory(typeof(StackPanel));
-            sales.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+            var itemCell = new FrameworkElementFactory(typeof(StackPanel));
+            itemCell.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
             var name = new FrameworkElementFactory(typeof(TextBlock));
             name.SetBinding(TextBlock.TextProperty, new Binding(nameof(Name)));
             name.SetBinding(FrameworkElement.ToolTipProperty, new Binding(nameof(Name)));
             name.SetValue(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis);
             name.SetValue(TextBlock.TextWrappingProperty, TextWrapping.NoWrap);
             name.SetValue(FrameworkElement.MarginProperty, new Thickness());
-            sales.AppendChild(name);
+            itemCell.AppendChild(name);
             var unit = new FrameworkElementFactory(typeof(TextBlock));
             unit.SetBinding(TextBlock.TextProperty, new Binding(nameof(Unit)) { StringFormat = L.T("الوحدة: {0}") });
             unit.SetValue(TextBlock.FontSizeProperty, 11.0);
@@ -135,7 +135,7 @@ internal sealed class CartRow : IIdentifiedRow, INotifyPropertyChanged
             unit.SetValue(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis);
             unit.SetValue(FrameworkElement.MarginProperty, new Thickness());
             unit.SetValue(AutomationProperties.AutomationIdProperty, "PurchaseRowUnit");
-            sales.AppendChild(unit);
+            itemCell.AppendChild(unit);
             var transfer = new FrameworkElementFactory(typeof(TextBlock));
             transfer.SetBinding(TextBlock.TextProperty, new Binding(nameof(StockAddition)) { StringFormat = L.T("سيُضاف: {0}") });
             transfer.SetBinding(FrameworkElement.ToolTipProperty, new Binding(nameof(StockAddition)) { StringFormat = L.T("الكمية التي ستُضاف إلى المخزون عند اعتماد الفاتورة: {0}") });
@@ -144,20 +144,20 @@ internal sealed class CartRow : IIdentifiedRow, INotifyPropertyChanged
             transfer.SetValue(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis);
             transfer.SetValue(FrameworkElement.MarginProperty, new Thickness());
             transfer.SetValue(AutomationProperties.AutomationIdProperty, "PurchaseRowStockAddition");
-            sales.AppendChild(transfer);
+            itemCell.AppendChild(transfer);
             var prices = new FrameworkElementFactory(typeof(TextBlock));
             prices.SetBinding(TextBlock.TextProperty, new Binding(nameof(SellingPrices)));
             prices.SetBinding(FrameworkElement.ToolTipProperty, new Binding(nameof(SellingPrices)));
             prices.SetValue(TextBlock.FontSizeProperty, 11.0);
             prices.SetValue(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis);
             prices.SetValue(FrameworkElement.MarginProperty, new Thickness());
-            sales.AppendChild(prices);
+            itemCell.AppendChild(prices);
             grid.Columns.Add(new DataGridTemplateColumn
             {
                 Header = L.T("الصنف / الوحدة"),
                 SortMemberPath = nameof(Name),
                 Width = new DataGridLength(2, DataGridLengthUnitType.Star),
-                CellTemplate = new DataTemplate { VisualTree = sales }
+                CellTemplate = new DataTemplate { VisualTree = itemCell }
             });
             // Tall enough for the four stacked lines in the item cell: name, unit, stock to add
             // and selling prices.

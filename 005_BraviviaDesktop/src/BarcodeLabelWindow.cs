@@ -37,11 +37,11 @@ internal sealed class BarcodeLabelWindow : Window
         codes = new ComboBox { MinWidth = 220, FlowDirection = System.Windows.FlowDirection.LeftToRight };
         name = new CheckBox { IsChecked = true }; price = new CheckBox { IsChecked = false };
         preview = new ContentControl(); status = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        var grid = new DockPanel { Margin = new Thickness(20) };
+        var root = new DockPanel { Margin = new Thickness(20) };
         var actions = Ui.Row();
         print = Ui.Button(T("Print labels", "طباعة الملصقات"), Print, false, "PrintBarcodeLabels");
         actions.Children.Add(print); actions.Children.Add(Ui.Button(T("Close", "إغلاق"), Close, true));
-        DockPanel.SetDock(actions, Dock.Bottom); grid.Children.Add(actions);
+        DockPanel.SetDock(actions, Dock.Bottom); root.Children.Add(actions);
         var panel = new StackPanel();
         panel.Children.Add(Ui.Text(Title, 22, true));
         panel.Children.Add(Ui.Text(T("Choose the label size loaded in your printer. One page equals one label.", "اختر مقاس الملصق الموجود في الطابعة. كل صفحة تعادل ملصقًا واحدًا."), 13, false));
@@ -59,7 +59,7 @@ internal sealed class BarcodeLabelWindow : Window
         panel.Children.Add(Ui.Row(name, price));
         panel.Children.Add(Ui.Text(T("Uses the saved product and base selling price. For USB/network printers, install the manufacturer's driver. Select the same paper size and actual size (100%) in printer settings. Android uses its available print service; direct Bluetooth printing depends on that service.", "تُستخدم بيانات الصنف المحفوظ وسعر البيع الأساسي. لطابعات USB والشبكة ثبّت تعريف الشركة المصنّعة، واختر مقاس الورق نفسه والطباعة بالحجم الفعلي (100%). يستخدم أندرويد خدمة الطباعة المتاحة؛ ويعتمد البلوتوث على دعمها."), 12, false));
         preview.Margin = new Thickness(6, 18, 6, 10); panel.Children.Add(preview);
-        panel.Children.Add(status); grid.Children.Add(Ui.Scroll(panel)); Content = grid;
+        panel.Children.Add(status); root.Children.Add(Ui.Scroll(panel)); Content = root;
         // Any input change rebuilds the plan at once, so the preview, status text and Print button
         // always reflect the current values.
         foreach (var control in new[] { width, height, copies, margin })

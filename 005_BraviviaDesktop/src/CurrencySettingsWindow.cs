@@ -75,10 +75,10 @@ internal sealed class CurrencySettingsWindow : Window
         // The base currency sorts last; the rest sort by code.
         foreach (var pair in _store.CurrencyRates().OrderBy(pair => pair.Key == _store.Currency ? 1 : 0).ThenBy(pair => pair.Key))
         {
-            var direction = DefaultDirection(_store.Currency, pair.Key) == Forward;
+            var isForward = DefaultDirection(_store.Currency, pair.Key) == Forward;
             // The base row always shows 1 because it converts to itself.
-            var quote = pair.Key == _store.Currency ? 1 : QuotedRate(pair.Key, direction ? Forward : Reverse, pair.Value);
-            table.Rows.Add(pair.Key, Equation(direction ? _store.Currency : pair.Key, quote, direction ? pair.Key : _store.Currency), L.T(pair.Key == _store.Currency ? "العملة الأساسية" : pair.Key == _store.SecondaryCurrency ? "العملة الثانوية" : ""));
+            var quote = pair.Key == _store.Currency ? 1 : QuotedRate(pair.Key, isForward ? Forward : Reverse, pair.Value);
+            table.Rows.Add(pair.Key, Equation(isForward ? _store.Currency : pair.Key, quote, isForward ? pair.Key : _store.Currency), L.T(pair.Key == _store.Currency ? "العملة الأساسية" : pair.Key == _store.SecondaryCurrency ? "العملة الثانوية" : ""));
         }
         _grid.ItemsSource = table.DefaultView;
         // Reselects the edited currency after saving, else the secondary currency, else the first

@@ -59,7 +59,7 @@ internal sealed class DatabaseWizard : Window
         var localOptions = new Expander { Header = S("إعدادات محلية متقدمة", "Advanced local settings"), Content = _local, Margin = new Thickness(6), IsExpanded = false };
         Add(_direct, S("الخادم / عنوان IP", "Server / IP"), _host, "DatabaseHost");
         var row = new Grid(); row.ColumnDefinitions.Add(new()); row.ColumnDefinitions.Add(new() { Width = new GridLength(125) });
-        var db = new StackPanel(); Add(db, S("اسم قاعدة البيانات", "Database name"), _database, "DatabaseName"); row.Children.Add(db);
+        var databaseField = new StackPanel(); Add(databaseField, S("اسم قاعدة البيانات", "Database name"), _database, "DatabaseName"); row.Children.Add(databaseField);
         var port = new StackPanel(); Add(port, S("المنفذ", "Port"), _port, "DatabasePort"); Grid.SetColumn(port, 1); row.Children.Add(port); _direct.Children.Add(row);
         Add(_direct, S("مستخدم MySQL", "MySQL username"), _dbUser, "DatabaseUsername"); Add(_direct, S("كلمة مرور MySQL", "MySQL password"), _dbPassword, "DatabasePassword");
         _tls.Content = S("TLS موثّق — مطلوب للإنترنت", "Verified TLS — required over the internet"); _direct.Children.Add(_tls);
@@ -247,8 +247,7 @@ internal sealed class DatabaseWizard : Window
             return;
         }
         RequireDatabaseMode();
-        var connection = await Connection();
-        var options = connection;
+        var options = await Connection();
         // The table count is taken before anything is written, and both the migration guard and
         // the initialization guard rely on it.
         var before = await TableCount(options);

@@ -235,31 +235,31 @@ internal static class FullScreenMode
     [StructLayout(LayoutKind.Sequential)]
     struct MinMaxInfo
     {
-        public Point Reserved;
-        public Point MaxSize;
-        public Point MaxPosition;
-        public Point MinTrackSize;
-        public Point MaxTrackSize;
+        public NativePoint Reserved;
+        public NativePoint MaxSize;
+        public NativePoint MaxPosition;
+        public NativePoint MinTrackSize;
+        public NativePoint MaxTrackSize;
     }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
     struct MonitorInfo
     {
         public int Size;
-        public Rect Monitor;
-        public Rect Work;
+        public NativeRect Monitor;
+        public NativeRect Work;
         public int Flags;
     }
 
     [StructLayout(LayoutKind.Sequential)]
-    struct Point
+    struct NativePoint
     {
         public int X;
         public int Y;
     }
 
     [StructLayout(LayoutKind.Sequential)]
-    struct Rect
+    struct NativeRect
     {
         public int Left;
         public int Top;

@@ -62,7 +62,7 @@ internal sealed class InsightChart:FrameworkElement
  }
  void DrawCartesian(DrawingContext dc,double width,double height)
  {double left=58,bottom=height-53,top=15,plotHeight=bottom-top,right=width-12,plotWidth=right-left;decimal[] values=_points.SelectMany(p=>_compare?new[]{p.Value,p.Cost,p.Profit}:new[]{p.Value}).ToArray();decimal max=Math.Max(1,values.Max()),min=Math.Min(0,values.Min());double y(decimal value)=>bottom-(double)((value-min)/(max-min))*plotHeight;
-  for(int line=0;line<=3;line++){decimal value=min+(max-min)*line/3;double yy=y(value);dc.DrawLine(new Pen(new SolidColorBrush(Color.FromRgb(230,235,244)),1),new Point(left,yy),new Point(right,yy));Text(dc,Compact(value),new Point(0,yy-10),10,null,55);}
+  for(int line=0;line<=3;line++){decimal value=min+(max-min)*line/3;double gridY=y(value);dc.DrawLine(new Pen(new SolidColorBrush(Color.FromRgb(230,235,244)),1),new Point(left,gridY),new Point(right,gridY));Text(dc,Compact(value),new Point(0,gridY-10),10,null,55);}
   // Line segments are tracked per series. There are at most three series: value, cost and profit.
   double step=plotWidth/Math.Max(1,_points.Count), zero=y(0); Point?[] previous=new Point?[3];
   for(int i=0;i<_points.Count;i++)

@@ -102,6 +102,6 @@ internal sealed class InvoicePresentation
     /// </summary>
     public static string Quantity(long value) => (value / 1000m).ToString("#,##0.###", CultureInfo.InvariantCulture);
     public static string UnitQuantity(decimal value) => value.ToString("#,##0.###", CultureInfo.InvariantCulture);
-    public string DollarRateLabel => $"1 {Currency} = {_basePerDisplayUnit.ToString("#,##0.########", CultureInfo.InvariantCulture)} {Basis}";
-    public string ExchangeNote => Currency == Basis ? "" : $"عرض محوّل من {Basis} • {DollarRateLabel}";
+    public string DisplayRateLabel => $"1 {Currency} = {_basePerDisplayUnit.ToString("#,##0.########", CultureInfo.InvariantCulture)} {Basis}";
+    public string ExchangeNote => Currency == Basis ? "" : $"عرض محوّل من {Basis} • {DisplayRateLabel}";
 }

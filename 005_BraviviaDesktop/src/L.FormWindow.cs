@@ -114,9 +114,9 @@ sealed class FormWindow : Window
             var page = (DockPanel)Content!;
             // The last child is the scroll holding the fields, because the action row was added
             // first. Docked at the bottom, the action row stays outside the tabs.
-            var actions = (UIElement)page.Children[^1]; page.Children.Remove(actions);
+            var fields = page.Children[^1]; page.Children.Remove(fields);
             var tabs = new TabControl();
-            tabs.Items.Add(new TabItem { Header = L.T("بيانات الصنف"), Content = actions });
+            tabs.Items.Add(new TabItem { Header = L.T("بيانات الصنف"), Content = fields });
             page.Children.Add(tabs);
             _tabs = tabs;
         }

@@ -200,7 +200,7 @@ internal static class L
         {
             // Replaces each English key, longest first and only as whole words, wherever it appears,
             // so messages with extra wording around them are still localised.
-            foreach (var ap in AccessErrors.Where(x => text.Contains(x.Key, StringComparison.Ordinal)).OrderByDescending(x => x.Key.Length)) text = Regex.Replace(text, (char.IsLetterOrDigit(ap.Key[0]) ? "(?<![\\p{L}\\p{N}_])" : "") + Regex.Escape(ap.Key) + (char.IsLetterOrDigit(ap.Key[^1]) ? "(?![\\p{L}\\p{N}_])" : ""), _ => ap.Value);
+            foreach (var entry in AccessErrors.Where(x => text.Contains(x.Key, StringComparison.Ordinal)).OrderByDescending(x => x.Key.Length)) text = Regex.Replace(text, (char.IsLetterOrDigit(entry.Key[0]) ? "(?<![\\p{L}\\p{N}_])" : "") + Regex.Escape(entry.Key) + (char.IsLetterOrDigit(entry.Key[^1]) ? "(?![\\p{L}\\p{N}_])" : ""), _ => entry.Value);
             return text;
         }
         // Text with no character in the Arabic block U+0600–U+06FF is returned unchanged, which

@@ -114,9 +114,9 @@ public sealed class LoginWindow : Window
         var slogan = Ui.Text("حسابات واضحة.\nبيع أسرع.", 27, true);
         slogan.Foreground = Brushes.White;
         info.Children.Add(slogan);
-        var info2 = Ui.Text("نقطة بيع  •  مخزون  •  محاسبة\n\nمحلي أو سحابي • مزامنة آمنة\nعملات متعددة • العربية والإنجليزية", 15);
-        info2.Foreground = new SolidColorBrush(Color.FromRgb(200, 222, 238)); info2.Margin = new Thickness(4, 25, 4, 4);
-        info.Children.Add(info2); panel.Children.Add(info);
+        var features = Ui.Text("نقطة بيع  •  مخزون  •  محاسبة\n\nمحلي أو سحابي • مزامنة آمنة\nعملات متعددة • العربية والإنجليزية", 15);
+        features.Foreground = new SolidColorBrush(Color.FromRgb(200, 222, 238)); features.Margin = new Thickness(4, 25, 4, 4);
+        info.Children.Add(features); panel.Children.Add(info);
         Grid.SetColumn(panel, 1); grid.Children.Add(panel);
         Content = grid;
         // Below 900 pixels the brand panel is dropped and the small brand mark shown instead.
@@ -179,11 +179,10 @@ public sealed class LoginWindow : Window
         {
             // An archived connection maps to its active replacement; a null result means nothing
             // replaced it, and the user is sent to recovery instead.
-            var current = LoginCompanyChoices.Resolve(resolved, Infrastructure.DatabaseProfiles.List())
+            resolved = LoginCompanyChoices.Resolve(resolved, Infrastructure.DatabaseProfiles.List())
                 ?? throw new Core.BusinessException(L.IsEnglish
                     ? "This company connection was archived. Choose its active replacement or use database recovery."
                     : "تمت أرشفة اتصال هذه الشركة. اختر الاتصال الحالي أو استخدم استعادة قاعدة البيانات.");
-            resolved = current;
         }
         var choices = ReadChoices();
         // Lookup order: the normal list first, then the list that includes recovery entries, and

@@ -42,11 +42,11 @@ public sealed partial class MainWindow
     internal void Contacts()
     {
         var dock = new DockPanel();
-        var view = new DataTable();
-        view.Columns.Add("الرقم", typeof(long)); view.Columns.Add("الاسم"); view.Columns.Add("الهاتف");
-        view.Columns.Add("حد الائتمان", typeof(long)); view.Columns.Add("الرصيد", typeof(long));
-        foreach (var c in _store.Contacts(_contactKind)) view.Rows.Add(c.Id, c.Name, c.Phone, c.Limit, c.Balance);
-        var grid = Ui.Grid(Ui.Display(view, _baseCurrency, "حد الائتمان", "الرصيد"));
+        var table = new DataTable();
+        table.Columns.Add("الرقم", typeof(long)); table.Columns.Add("الاسم"); table.Columns.Add("الهاتف");
+        table.Columns.Add("حد الائتمان", typeof(long)); table.Columns.Add("الرصيد", typeof(long));
+        foreach (var c in _store.Contacts(_contactKind)) table.Rows.Add(c.Id, c.Name, c.Phone, c.Limit, c.Balance);
+        var grid = Ui.Grid(Ui.Display(table, _baseCurrency, "حد الائتمان", "الرصيد"));
         var toolbar = Ui.Row(Ui.Button("العملاء", () => { _contactKind = "customer"; Contacts(); }, _contactKind != "customer"),
             Ui.Button("الموردون", () => { _contactKind = "supplier"; Contacts(); }, _contactKind != "supplier"),
             Ui.Button("إضافة", () => EditContact(null), false, "AddContact"),
@@ -95,9 +95,9 @@ public sealed partial class MainWindow
         // Cancellations from the previous release can only be toggled by non-cashiers, and only
         // when at least one such deleted document exists for this kind; otherwise the deleted view
         // is forced off so a stale flag cannot hide current invoices.
-        var canDeleteFiltered = _store.User.Role is not "cashier"
+        var canToggleDeleted = _store.User.Role is not "cashier"
             && _store.Documents(_invoiceKind, "0001-01-01", Store.Today, true).Rows.Count > 0;
-        if (!canDeleteFiltered) _deletedInvoices = false;
+        if (!canToggleDeleted) _deletedInvoices = false;
         // Date and optional clock filters are turned into local-time bounds once here, so the
         // register query and the displayed rows use the same window.
         var bounds = InvoiceFilters.LocalBounds(_invoiceFrom, _invoiceTo, _invoiceFromTime, _invoiceToTime, TimeZoneInfo.Local);
@@ -150,7 +150,7 @@ public sealed partial class MainWindow
             toolbar.Children.Add(Ui.Button("مرتجع", () => ReturnDialog(Ui.Selected(grid, "الرقم"))));
         }
         if (_store.User.Role == "admin") toolbar.Children.Add(Ui.Button("حذف الفاتورة", scope.DeleteInvoice, automationId: "DeleteInvoice"));
-        if (canDeleteFiltered) toolbar.Children.Add(Ui.Button(_deletedInvoices ? "الفواتير الحالية" : "إلغاءات الإصدار السابق",
+        if (canToggleDeleted) toolbar.Children.Add(Ui.Button(_deletedInvoices ? "الفواتير الحالية" : "إلغاءات الإصدار السابق",
             scope.ToggleDeleted, automationId: "ToggleDeletedInvoices"));
         toolbar.Children.Add(Ui.Button("تصدير", () => Ui.Export(grid, "الفواتير")));
         KeyboardActions.Toolbar(grid, toolbar, "تفاصيل / طباعة", "التكلفة والربحية", "تسديد", "مرتجع", "حذف الفاتورة");

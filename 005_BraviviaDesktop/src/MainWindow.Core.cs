@@ -87,8 +87,7 @@ public sealed partial class MainWindow : Window
         if (data.CanSeeCosts)
         {
             var cost = new StackPanel();
-            var intervalChoice = new ComboBox { Width = 180, ItemsSource = new[] { new Choice("daily", "يومي"), new Choice("weekly", "أسبوعي"), new Choice("monthly", "شهري") }, SelectedValuePath = "Value", SelectedValue = _profitInterval };
-            var interval = intervalChoice;
+            var interval = new ComboBox { Width = 180, ItemsSource = new[] { new Choice("daily", "يومي"), new Choice("weekly", "أسبوعي"), new Choice("monthly", "شهري") }, SelectedValuePath = "Value", SelectedValue = _profitInterval };
             // The guard against an unchanged value stops a rebuild loop, since Dashboard() creates
             // a new ComboBox whose selection is set again on each build.
             Id(interval, "ProfitInterval"); interval.SelectionChanged += (_, _) => { if ((string?)interval.SelectedValue is { } value && value != _profitInterval) { _profitInterval = value; Dashboard(); } };
@@ -102,8 +101,7 @@ public sealed partial class MainWindow : Window
         var products = new StackPanel();
         // The profit sort option is removed for users who cannot see costs, so _dashboardSort is
         // expected to stay quantity or revenue for them.
-        var sortChoice = new ComboBox { Width = 200, ItemsSource = new[] { new Choice("quantity", "الكمية المباعة"), new Choice("revenue", "الإيراد"), new Choice("profit", "مجمل الربح") }.Where(c => data.CanSeeCosts || c.Value != "profit").ToList(), SelectedValuePath = "Value", SelectedValue = _dashboardSort };
-        var sort = sortChoice;
+        var sort = new ComboBox { Width = 200, ItemsSource = new[] { new Choice("quantity", "الكمية المباعة"), new Choice("revenue", "الإيراد"), new Choice("profit", "مجمل الربح") }.Where(c => data.CanSeeCosts || c.Value != "profit").ToList(), SelectedValuePath = "Value", SelectedValue = _dashboardSort };
         // Same guard as the interval picker: a rebuild only happens when the chosen sort really
         // changes.
         Id(sort, "TopProductSort"); sort.SelectionChanged += (_, _) => { if ((string?)sort.SelectedValue is { } value && value != _dashboardSort) { _dashboardSort = value; Dashboard(); } };

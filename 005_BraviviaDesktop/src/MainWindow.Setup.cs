@@ -72,11 +72,11 @@ internal void FinishSmoke(){_cart.Clear();_purchase.Clear();SwitchCompany=true;C
 public MainWindow(Store store){if(!App.IsSmoke)Bravivia.Infrastructure.CommercialWorkspace.Require(store,App.ActiveDatabaseProfile);Themes.Apply(store.Theme);Ui.DisplayCurrency=store.Currency;Ui.ConfigureCurrency(store);AutomationProperties.SetAutomationId(_content,"PageContent");Style=(Style)Application.Current.FindResource(typeof(Window));_store=store;_baseCurrency=store.Currency;Title=L.T("ميزان — ")+store.Company;Width=1420;Height=910;MinWidth=640;MinHeight=440;WindowStartupLocation=WindowStartupLocation.CenterScreen;
 WindowStyle=WindowStyle.SingleBorderWindow;ResizeMode=ResizeMode.CanResize;WindowState=WindowState.Maximized;
 var shell=new Grid();shell.ColumnDefinitions.Add(_sidebarColumn);shell.ColumnDefinitions.Add(new(){Width=new(1,GridUnitType.Star)});
-var sidebar=_sidebar;AutomationProperties.SetAutomationId(sidebar,"Sidebar");sidebar.SetResourceReference(Panel.BackgroundProperty,"Sidebar");shell.SetResourceReference(Panel.BackgroundProperty,"PageBackground");
+AutomationProperties.SetAutomationId(_sidebar,"Sidebar");_sidebar.SetResourceReference(Panel.BackgroundProperty,"Sidebar");shell.SetResourceReference(Panel.BackgroundProperty,"PageBackground");
 var sidebarHeader=new StackPanel{Margin=new(18,10,18,12),ToolTip=store.User.Name+" • "+RoleLabel(store.User.Role)};
 _sidebarClose=Ui.Button("إغلاق القائمة ×",()=>{_compactSidebarOpen=false;ApplySidebarVisibility();},true,"CloseSidebar");sidebarHeader.Children.Add(_sidebarClose);
 var title=Ui.Text("ميزان",28,true);title.Foreground=Brushes.White;sidebarHeader.Children.Add(title);
-var company=Ui.RawText(store.Company,13);company.TextWrapping=TextWrapping.NoWrap;company.TextTrimming=TextTrimming.CharacterEllipsis;company.Foreground=new SolidColorBrush(Color.FromRgb(182,213,209));sidebarHeader.Children.Add(company);DockPanel.SetDock(sidebarHeader,Dock.Top);sidebar.Children.Add(sidebarHeader);
+var company=Ui.RawText(store.Company,13);company.TextWrapping=TextWrapping.NoWrap;company.TextTrimming=TextTrimming.CharacterEllipsis;company.Foreground=new SolidColorBrush(Color.FromRgb(182,213,209));sidebarHeader.Children.Add(company);DockPanel.SetDock(sidebarHeader,Dock.Top);_sidebar.Children.Add(sidebarHeader);
 var nav=new StackPanel();
 AddNav(nav,"◈  الرئيسية",Dashboard,"Dashboard");
 // The sidebar depends on the role. Admin and cashier get POS. A cashier gets a Contacts entry only
@@ -86,8 +86,8 @@ if(store.User.Role=="cashier" && store.CanCollectCustomerPayments())AddNav(nav,"
 if(store.User.Role is "admin" or"accountant"){AddNav(nav,"▤  الأصناف والمخزون",Products,"Products");AddNav(nav,"▧  المستودعات والجرد",Inventory,"Inventory");AddNav(nav,"▧  المشتريات",Purchases,"Purchases");AddNav(nav,"◉  العملاء والموردون",Contacts,"Contacts");AddNav(nav,"◫  الأصول الثابتة",Assets,"Assets");AddNav(nav,"≋  المحاسبة",Accounting,"Accounting");AddNav(nav,"↗  التقارير",Reports,"Reports");}
 // Every role, including roles with no match above, sees Dashboard, Invoices, Cash and Settings.
 AddNav(nav,"▣  الفواتير",Invoices,"Invoices");AddNav(nav,"◷  الصندوق والورديات",Cash,"Cash");AddNav(nav,"⚙  الإعدادات",Settings,"Settings");
-var signOut=Ui.Button(L.IsEnglish?"Sign out":"تسجيل الخروج",SignOut,true,"SidebarSignOut");signOut.Foreground=Brushes.White;signOut.SetResourceReference(Control.BackgroundProperty,"NavSelected");signOut.Margin=new(10,8,10,12);signOut.MinHeight=48;AutomationProperties.SetName(signOut,L.IsEnglish?"Sign out":"تسجيل الخروج");DockPanel.SetDock(signOut,Dock.Bottom);sidebar.Children.Add(signOut);sidebar.Children.Add(Ui.Scroll(nav));
-shell.Children.Add(sidebar);
+var signOut=Ui.Button(L.IsEnglish?"Sign out":"تسجيل الخروج",SignOut,true,"SidebarSignOut");signOut.Foreground=Brushes.White;signOut.SetResourceReference(Control.BackgroundProperty,"NavSelected");signOut.Margin=new(10,8,10,12);signOut.MinHeight=48;AutomationProperties.SetName(signOut,L.IsEnglish?"Sign out":"تسجيل الخروج");DockPanel.SetDock(signOut,Dock.Bottom);_sidebar.Children.Add(signOut);_sidebar.Children.Add(Ui.Scroll(nav));
+shell.Children.Add(_sidebar);
 var main=new Grid{FlowDirection=FlowDirection.LeftToRight};Grid.SetColumn(main,1);AutomationProperties.SetAutomationId(main,"Workspace");
 var body=new DockPanel{Margin=new(16,8,16,8),FlowDirection=L.Flow};
 var header=new Grid{Margin=new(0,0,0,8)};AutomationProperties.SetAutomationId(header,"MainHeader");header.ColumnDefinitions.Add(new(){Width=GridLength.Auto});header.ColumnDefinitions.Add(new(){Width=new(1,GridUnitType.Star)});header.ColumnDefinitions.Add(new(){Width=GridLength.Auto});

@@ -175,15 +175,15 @@ public sealed partial class MainWindow : Window
         var transfer = Ui.Button(L.IsEnglish ? "Transfer stock" : "نقل المخزون", () => StockTransferForm(Ui.Selected(grid, "الرقم")).ShowDialog(), true, null).Authorized("TransferStock");
         var reconcile = Ui.Button(L.IsEnglish ? "Reconcile" : "مطابقة", () => ShowTable("مطابقة المستودعات", _store.LocationReconciliation(), Array.Empty<string>()), true, null);
         var add = Ui.Button(L.IsEnglish ? "Add" : "إضافة", () => WarehouseForm(0L).ShowDialog(), true, null);
-        var edbtn = Ui.Button(L.IsEnglish ? "Edit" : "تحرير", () => WarehouseForm(_inventoryWarehouse).ShowDialog(), true, null);
+        var edit = Ui.Button(L.IsEnglish ? "Edit" : "تحرير", () => WarehouseForm(_inventoryWarehouse).ShowDialog(), true, null);
         var count = Ui.Button(L.IsEnglish ? "Stock count" : "جرد المخزون", () => StockCountWindow(_inventoryWarehouse).ShowDialog(), true, null);
-        var exp = Ui.Button(L.IsEnglish ? "Export" : "تصدير", () => Ui.Export(grid, "الدفعات والصلاحية"), true, null);
+        var export = Ui.Button(L.IsEnglish ? "Export" : "تصدير", () => Ui.Export(grid, "الدفعات والصلاحية"), true, null);
         bool enabled(Button b) => !ToolbarMenu.Matches(b, "TransferStock") || grid.SelectedItem != null;
         // Only the transfer button depends on a selected row; the others stay enabled even on an
         // empty grid.
-        grid.SelectionChanged += (_, _) => { foreach (var b in new[] { add, edbtn, transfer, reconcile, count, exp }) b.IsEnabled = enabled(b); };
+        grid.SelectionChanged += (_, _) => { foreach (var b in new[] { add, edit, transfer, reconcile, count, export }) b.IsEnabled = enabled(b); };
         RegisterRefresh(load);
-        Navigate(L.IsEnglish ? "Batches and expiry" : "الدفعات والصلاحية", true)!.Content = Ui.Page(L.IsEnglish ? "Batches and expiry" : "الدفعات والصلاحية", Ui.Row(L.IsEnglish ? "Warehouse" : "المستودع", warehouse), Ui.Row(zeros, expired), Ui.Row(add, edbtn, transfer, reconcile, count, exp), grid);
+        Navigate(L.IsEnglish ? "Batches and expiry" : "الدفعات والصلاحية", true)!.Content = Ui.Page(L.IsEnglish ? "Batches and expiry" : "الدفعات والصلاحية", Ui.Row(L.IsEnglish ? "Warehouse" : "المستودع", warehouse), Ui.Row(zeros, expired), Ui.Row(add, edit, transfer, reconcile, count, export), grid);
     }
 #endif
 

@@ -57,10 +57,10 @@ internal sealed class PosLayoutWindow : Window
         foreach (string category in products.Select(p => p.Category).Distinct().OrderBy(c => savedCategories.TryGetValue(c, out PosCategory? saved) ? saved.Order : int.MaxValue).ThenBy(c => c, StringComparer.CurrentCulture).ToList())
         {
             // A category missing from the saved layout is visible by default.
-            _categories.Rows.Add(_categories.Rows.Count, category, !savedCategories.TryGetValue(category, out PosCategory? row) || row.Visible);
+            _categories.Rows.Add(_categories.Rows.Count, category, !savedCategories.TryGetValue(category, out PosCategory? saved) || saved.Visible);
         }
         foreach (Product product in products.OrderBy(p => savedProducts.TryGetValue(p.Id, out PosProduct? saved) ? saved.Order : int.MaxValue).ThenBy(p => p.Name, StringComparer.CurrentCulture).ThenBy(p => p.Id))
-            _products.Rows.Add(_products.Rows.Count, product.Name, savedProducts.TryGetValue(product.Id, out PosProduct? row) ? row.Visible : product.Kind != "raw", product.Id, product.Category);
+            _products.Rows.Add(_products.Rows.Count, product.Name, savedProducts.TryGetValue(product.Id, out PosProduct? saved) ? saved.Visible : product.Kind != "raw", product.Id, product.Category);
         DockPanel root = new() { Margin = new Thickness(14) };
         TextBlock heading = Ui.Text("رتّب التصنيفات والأصناف، واختر ما يظهر في نقطة البيع.", 19, bold: true);
         DockPanel.SetDock(heading, Dock.Top);

@@ -73,7 +73,7 @@ public sealed partial class MainWindow : Window
         ToolbarMenu.Group(actions, "إنشاء", "AccountingCreate", ["NewJournal", "حساب جديد"], true);
         // The journal actions menu is enabled only while a grid row is selected, since both
         // actions read the selected entry id.
-        ToolbarMenu.Group(actions, "إجراءات القيد", "JournalActions", ["تفاصيل القيد", "عكس القيد"], false, _ => ((Selector)grid).SelectedItem != null);
+        ToolbarMenu.Group(actions, "إجراءات القيد", "JournalActions", ["تفاصيل القيد", "عكس القيد"], false, _ => grid.SelectedItem != null);
         ToolbarMenu.Group(actions, "أدوات", "AccountingTools", ["دليل الحسابات", "مطابقة السجلات", "إغلاق فترة", "تصدير"], false);
         DockPanel.SetDock(actions, Dock.Top); root.Children.Add(actions);
         // An empty closed_through setting means no period has been closed yet.
@@ -121,11 +121,11 @@ public sealed partial class MainWindow : Window
             // Double-click drill-down applies only to the ledger, sales and purchases reports, and
             // only when a data row is selected. Any other report type, or a click on a header or
             // empty area, does nothing.
-            if(((Choice)type.SelectedItem).Value is not ("ledger" or "sales" or "purchases")||((DataGrid)grid).SelectedItem is not DataRowView row) return;
+            if(((Choice)type.SelectedItem).Value is not ("ledger" or "sales" or "purchases")||grid.SelectedItem is not DataRowView row) return;
             // A row whose voucher-number cell is null yields id 0 rather than throwing. The
             // document label falls back to an empty string, so neither prefix check below matches
             // it.
-            long id=Convert.ToInt64(((DataRowView)row)["رقم السند"]??0L,CultureInfo.InvariantCulture); string label=row["المستند"]?.ToString()??"";
+            long id=Convert.ToInt64(row["رقم السند"]??0L,CultureInfo.InvariantCulture); string label=row["المستند"]?.ToString()??"";
             if(((Choice)type.SelectedItem).Value=="ledger"){
                 // Ledger lines that come from an invoice reload the whole reports page instead of
                 // opening a detail window. The prefixes are passed through L.T, so the comparison
@@ -209,7 +209,7 @@ public sealed partial class MainWindow : Window
             Ui.Button("تصدير",()=>Ui.Export(grid,"الأصول الثابتة"))); DockPanel.SetDock(actions,Dock.Top);root.Children.Add(actions);
         // Within the asset menu, the schedule and history entries need a selected row. The
         // all-assets depreciation review and export stay enabled with no selection.
-        ToolbarMenu.Group(actions,"إجراءات الأصل","AssetActions",["AssetSchedule","تاريخ الأصل","AllDepreciation","تصدير"],false,btn => !(ToolbarMenu.Matches(btn,"AssetSchedule")||ToolbarMenu.Matches(btn,"تاريخ الأصل"))||((Selector)grid).SelectedItem!=null);
+        ToolbarMenu.Group(actions,"إجراءات الأصل","AssetActions",["AssetSchedule","تاريخ الأصل","AllDepreciation","تصدير"],false,btn => !(ToolbarMenu.Matches(btn,"AssetSchedule")||ToolbarMenu.Matches(btn,"تاريخ الأصل"))||grid.SelectedItem!=null);
         var note=Ui.Text("الأصول مستقلة عن مخزون البيع ولا تظهر في POS. الإهلاك يُحسب تلقائيًا؛ راجع الجدول ثم اعتمد المستحق. الأرشفة تخفي الأصل إداريًا وتحفظ إهلاكه وقيمته؛ لا تُعد بيعًا أو شطبًا للأصل.", 14); DockPanel.SetDock(note,Dock.Bottom); root.Children.Add(note);
         root.Children.Add(Ui.Card(TableTotals.Wrap(grid,_baseCurrency,"التكلفة","القيمة المتبقية","الإهلاك المعتمد","القيمة الدفترية")));
         // Row shortcuts act on the selected asset. Enter opens its depreciation schedule, F2 opens

@@ -20,7 +20,7 @@ internal sealed class PurchaseLineWindow:Window {
   private readonly ProductSalePrices _selling;
   private readonly Action<ProductSalePrices>? _saveSelling;
   private readonly TextBox _retail=new(), _wholesale=new(), _wholesale2=new();
-  private ProductUnit _previousUnit;
+  private ProductUnit _currentUnit;
   private long _costBase; private bool _settingCost,_costEdited,_changingUnit;
   internal CartLine? Result{get;private set;}
   internal PurchaseLineWindow(Window owner, Store store, CartLine line, Action<CartLine> save, ProductSalePrices? selling=null, Action<ProductSalePrices>? saveSelling=null)
@@ -28,7 +28,7 @@ internal sealed class PurchaseLineWindow:Window {
     _product=store.Product(line.ProductId); _basis=store.Currency; _currency=Ui.ViewCurrency(_basis);
     // The unit falls back to the product's base unit when the line has none, and a missing price
     // starts the cost at zero.
-    _previousUnit=store.Unit(line.ProductId, line.Unit ?? _product.Unit); _costBase=line.Price??0;
+    _currentUnit=store.Unit(line.ProductId, line.Unit ?? _product.Unit); _costBase=line.Price??0;
     Style=(Style)Application.Current.FindResource(typeof(Window)); Owner=owner; Title=L.T("وحدة وكمية وتكلفة الشراء"); Width=560; MinWidth=360; MinHeight=270; MaxHeight=820; SizeToContent=SizeToContent.Height; WindowStartupLocation=WindowStartupLocation.CenterOwner;
     KeyboardActions.DialogKeys(this);
     var root=new DockPanel{Margin=new Thickness(18)};
@@ -38,7 +38,7 @@ internal sealed class PurchaseLineWindow:Window {
     var fields=new StackPanel();
     fields.Children.Add(Ui.Text(_product.Name,21,true));
     _unit.ItemsSource=store.Units(line.ProductId).Select(u=>new Choice(u.Name,u.Name)).ToList();
-    _unit.SelectedValuePath="Value";_unit.SelectedValue=_previousUnit.Name;
+    _unit.SelectedValuePath="Value";_unit.SelectedValue=_currentUnit.Name;
     Field("وحدة الشراء",_unit,"unit");
     fields.Children.Add(_equivalence);_equivalence.Foreground=Ui.Muted;
     _quantity.Text=line.Quantity.ToString("#,##0.###",CultureInfo.InvariantCulture);
@@ -77,33 +77,33 @@ internal sealed class PurchaseLineWindow:Window {
   /// BaseQuantity is called here only to validate the quantity against the chosen unit. Its result
   /// is discarded.
   /// </summary>
-  private CartLine Draft(){var q=Money.Parse(_quantity.Text);_store.BaseQuantity(_original.ProductId,q,_previousUnit.Name);var cost=Cost();Money.Valid(cost,false);
+  private CartLine Draft(){var q=Money.Parse(_quantity.Text);_store.BaseQuantity(_original.ProductId,q,_currentUnit.Name);var cost=Cost();Money.Valid(cost,false);
     var batch=_batch.Text.Trim();var expiry=_expiry.Text.Trim();
     // Expiry is optional. A blank value is stored as null, and anything else must be an exact ISO
     // calendar date.
     if(expiry.Length>0&&!DateOnly.TryParseExact(expiry,"yyyy-MM-dd",CultureInfo.InvariantCulture,DateTimeStyles.None,out _))throw new BusinessException("أدخل تاريخ الصلاحية بصيغة yyyy-MM-dd.");
-    return _original with{Quantity=q,Unit=_previousUnit.Name,Price=cost,BatchCode=batch.Length==0?null:batch,Expiry=expiry.Length==0?null:expiry};}
+    return _original with{Quantity=q,Unit=_currentUnit.Name,Price=cost,BatchCode=batch.Length==0?null:batch,Expiry=expiry.Length==0?null:expiry};}
   /// <summary>
   /// Switching units rescales quantity by oldFactor/newFactor and cost by newFactor/oldFactor, so
   /// the line total stays the same. For example, 3 units of factor 12 become 36 units of factor 1,
   /// and a cost of 1200 becomes 100. The _changingUnit flag stops the selection reset in the catch
   /// block from running this method again.
   /// </summary>
-  private void ChangeUnit(){if(_changingUnit||_unit.SelectedValue is not string name||name==_previousUnit.Name)return;var next=_store.Unit(_original.ProductId,name);_changingUnit=true;try{var oldQuantity=Money.Parse(_quantity.Text);var oldCost=Cost();var nextQuantity=oldQuantity*_previousUnit.Factor/next.Factor;_store.BaseQuantity(_original.ProductId,nextQuantity,next.Name);
-      var nextCost=Money.Round((decimal)oldCost*next.Factor/_previousUnit.Factor);Money.Valid(nextCost,false);
+  private void ChangeUnit(){if(_changingUnit||_unit.SelectedValue is not string name||name==_currentUnit.Name)return;var next=_store.Unit(_original.ProductId,name);_changingUnit=true;try{var oldQuantity=Money.Parse(_quantity.Text);var oldCost=Cost();var nextQuantity=oldQuantity*_currentUnit.Factor/next.Factor;_store.BaseQuantity(_original.ProductId,nextQuantity,next.Name);
+      var nextCost=Money.Round((decimal)oldCost*next.Factor/_currentUnit.Factor);Money.Valid(nextCost,false);
       // The rounded cost can lose precision when the new unit is much smaller. Then nextCost times
       // nextQuantity no longer matches the old total, and the change is refused instead of
       // silently moving the line total.
       if(Money.Round((decimal)nextCost*nextQuantity)!=Money.Round((decimal)oldCost*oldQuantity))throw new BusinessException("تكلفة هذه الوحدة أصغر من دقة العملة. احتفظ بالوحدة الحالية للحفاظ على إجمالي الشراء.");
-      // _previousUnit is only advanced after every check passes, so a failed conversion leaves
+      // _currentUnit is only advanced after every check passes, so a failed conversion leaves
       // quantity, cost and unit consistent with each other.
-      _previousUnit=next;_quantity.Text=nextQuantity.ToString("#,##0.###",CultureInfo.InvariantCulture);SetCost(nextCost);_warning.Text="";Preview();}
-    catch(Exception ex) when(ex is BusinessException or OverflowException){_unit.SelectedValue=_previousUnit.Name;_warning.Text="لم تتغير الوحدة: "+(ex is OverflowException?"القيمة أكبر من الحد المسموح.":ex.Message);}
+      _currentUnit=next;_quantity.Text=nextQuantity.ToString("#,##0.###",CultureInfo.InvariantCulture);SetCost(nextCost);_warning.Text="";Preview();}
+    catch(Exception ex) when(ex is BusinessException or OverflowException){_unit.SelectedValue=_currentUnit.Name;_warning.Text="لم تتغير الوحدة: "+(ex is OverflowException?"القيمة أكبر من الحد المسموح.":ex.Message);}
     finally{_changingUnit=false;}}
-  private void Preview(){_equivalence.Text=$"1 {_previousUnit.Name} = {_previousUnit.Factor.ToString("#,##0.###",CultureInfo.InvariantCulture)} {_product.Unit}";
+  private void Preview(){_equivalence.Text=$"1 {_currentUnit.Name} = {_currentUnit.Factor.ToString("#,##0.###",CultureInfo.InvariantCulture)} {_product.Unit}";
     // BaseQuantity appears to return thousandths of the base unit, which is why it is divided by
     // 1000 for display.
-    try{var q=Money.Parse(_quantity.Text);var stockQuantity=_store.BaseQuantity(_original.ProductId,q,_previousUnit.Name)/1000m;var total=Money.Round((decimal)Cost()*q);
+    try{var q=Money.Parse(_quantity.Text);var stockQuantity=_store.BaseQuantity(_original.ProductId,q,_currentUnit.Name)/1000m;var total=Money.Round((decimal)Cost()*q);
       _preview.Text=$"كمية المخزون: {stockQuantity.ToString("#,##0.###",CultureInfo.InvariantCulture)} {_product.Unit}\nإجمالي السطر: {Ui.Amount(total,_basis)}";}
     catch(Exception ex) when(ex is BusinessException or OverflowException)
     {_preview.Text="أدخل كمية وتكلفة صالحتين لعرض الإجمالي.";}}

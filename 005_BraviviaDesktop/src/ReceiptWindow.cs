@@ -132,7 +132,7 @@ internal static class ReceiptWindow
         }
         else
         {
-            var bottom=Table(content,.52,.48);bottom.Margin=new(0,0,0,12);var notes=Cell(new List<Block>{Text("بيانات الفاتورة",13,true),Text(invoice.CurrencyLabel,12,false,false,TextAlignment.Right,Muted)},new(0,8,20,8));if(invoice.ExchangeNote.Length>0){notes.Blocks.Add(NumericSuffix("عرض محوّل من "+invoice.Basis,invoice.DollarRateLabel,10));notes.Blocks.Add(Text("قيم العرض مقربة؛ فروق تقريب الملخص موضحة أدناه.",9,false,false,TextAlignment.Right,Muted));}
+            var bottom=Table(content,.52,.48);bottom.Margin=new(0,0,0,12);var notes=Cell(new List<Block>{Text("بيانات الفاتورة",13,true),Text(invoice.CurrencyLabel,12,false,false,TextAlignment.Right,Muted)},new(0,8,20,8));if(invoice.ExchangeNote.Length>0){notes.Blocks.Add(NumericSuffix("عرض محوّل من "+invoice.Basis,invoice.DisplayRateLabel,10));notes.Blocks.Add(Text("قيم العرض مقربة؛ فروق تقريب الملخص موضحة أدناه.",9,false,false,TextAlignment.Right,Muted));}
             if(document.Note.Length>0){notes.Blocks.Add(Text("ملاحظات",12,true));notes.Blocks.Add(Text(document.Note,11));}
             if(document.Lines.Any(l=>l.ReturnedQty>0))notes.Blocks.Add(Text("تظهر الكميات المرتجعة أسفل اسم الصنف، ويعرض الملخص صافي المبلغ بعد المرتجع.",10,false,false,TextAlignment.Right,Muted));
             // The summary is nested inside the right cell of the bottom table. Its width is 48% of
@@ -154,7 +154,7 @@ internal static class ReceiptWindow
             flow.Blocks.Add(payments);
         }
         if(thermal&&document.Note.Length>0)flow.Blocks.Add(Text("ملاحظات: "+document.Note,10));
-        if(thermal&&invoice.ExchangeNote.Length>0)flow.Blocks.Add(NumericSuffix("عرض محوّل من "+invoice.Basis,invoice.DollarRateLabel,9));
+        if(thermal&&invoice.ExchangeNote.Length>0)flow.Blocks.Add(NumericSuffix("عرض محوّل من "+invoice.Basis,invoice.DisplayRateLabel,9));
         var footer=new Section{BorderBrush=Rule,BorderThickness=new(0,1,0,0),Padding=new(0,10,0,0)};if(invoice.Footer.Length>0)footer.Blocks.Add(Text(invoice.Footer,thermal?11:13,true,false,TextAlignment.Center,accent));footer.Blocks.Add(Text(document.Number+"  •  "+invoice.Date,10,false,true,TextAlignment.Center,Muted));flow.Blocks.Add(footer);
         return flow;
     }
@@ -268,7 +268,7 @@ internal static class ReceiptWindow
         }
         b.Append("</tbody></table><section class='bottom'><div class='notes'>");
         if(!isThermal)b.Append("<p class='section'>بيانات الفاتورة</p><p>"+Html(invoice.CurrencyLabel)+"</p>");
-        if(invoice.ExchangeNote.Length>0)b.Append("<p class='muted'>عرض محوّل من "+Html(invoice.Basis)+" • <bdi dir='ltr'>"+Html(invoice.DollarRateLabel)+"</bdi></p><p class='muted'>قيم العرض مقربة؛ فروق تقريب الملخص موضحة أدناه.</p>");
+        if(invoice.ExchangeNote.Length>0)b.Append("<p class='muted'>عرض محوّل من "+Html(invoice.Basis)+" • <bdi dir='ltr'>"+Html(invoice.DisplayRateLabel)+"</bdi></p><p class='muted'>قيم العرض مقربة؛ فروق تقريب الملخص موضحة أدناه.</p>");
         if(document.Note.Length>0)b.Append("<p class='note'>"+Html(document.Note)+"</p>");
         b.Append("</div><table class='summary'><tbody>");
         if(invoice.Discount>0){Row("المجموع قبل الخصم",invoice.BeforeDiscount);Row("الخصم",-invoice.Discount);}

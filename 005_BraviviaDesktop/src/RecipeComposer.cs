@@ -24,7 +24,7 @@ internal sealed class RecipeComposer : DockPanel
     private readonly TextBlock _estimate = Ui.Text("", 14, true), _note = Ui.Text("", 12);
     private readonly Button _add;
     private bool _setting, _pending;
-    private string _previousUnit = "";
+    private string _selectedUnit = "";
 
     public RecipeComposer(Store store, IReadOnlyList<RecipePart>? existing = null)
     {
@@ -80,7 +80,7 @@ internal sealed class RecipeComposer : DockPanel
         _ingredient.SelectionChanged += (_, _) => SelectIngredient();
         // A change made by the user becomes the unit used for the note and for the pending add.
         // Changes made by code under _setting leave both untouched.
-        _unit.SelectionChanged += (_, _) => { if (!_setting && _unit.SelectedItem is string unit) { _previousUnit = unit; _pending = true; Note(); } };
+        _unit.SelectionChanged += (_, _) => { if (!_setting && _unit.SelectedItem is string unit) { _selectedUnit = unit; _pending = true; Note(); } };
         _quantity.TextChanged += (_, _) => { if (!_setting) _pending = true; Note(); };
         _search.TextChanged += (_, _) =>
         {
@@ -139,12 +139,12 @@ internal sealed class RecipeComposer : DockPanel
         _setting = true;
         try
         {
-            if (Selected is not { } id) { _unit.ItemsSource = null; _previousUnit = ""; return; }
+            if (Selected is not { } id) { _unit.ItemsSource = null; _selectedUnit = ""; return; }
             _unit.ItemsSource = _store.Units(id).Select(u => u.Name).ToList();
             // Defaults to the product's own stock unit. This assumes that unit appears among
             // _store.Units(id).
             _unit.SelectedItem = _products[id].Unit;
-            _previousUnit = (string)_unit.SelectedItem;
+            _selectedUnit = (string)_unit.SelectedItem;
             // Picking a new ingredient resets the quantity to one of the chosen unit.
             _quantity.Text = "1";
             _pending = !setting;
@@ -155,12 +155,12 @@ internal sealed class RecipeComposer : DockPanel
 
     private void Note()
     {
-        if (Selected is not { } id || _previousUnit.Length == 0) return;
+        if (Selected is not { } id || _selectedUnit.Length == 0) return;
         try
         {
             // BaseQuantity is divided by 1000 before display. For example, a base result of 18000
             // is shown as 18.
-            var amount = (decimal)_store.BaseQuantity(id, Money.Parse(_quantity.Text), _previousUnit) / 1000m;
+            var amount = (decimal)_store.BaseQuantity(id, Money.Parse(_quantity.Text), _selectedUnit) / 1000m;
             _note.Text = "يُخصم " + amount.ToString("#,##0.###", CultureInfo.InvariantCulture) + " " + _products[id].Unit +
                 " من المخزون لكل وحدة مباعة." + (_pending ? " سيُضاف هذا المكون عند الحفظ." : "");
         }
@@ -206,7 +206,7 @@ internal sealed class RecipeComposer : DockPanel
             // The stored unit overrides the default set by SelectIngredient during the selection
             // change above.
             _unit.SelectedItem = row.Unit;
-            _previousUnit = row.Unit;
+            _selectedUnit = row.Unit;
             _quantity.Text = row.Quantity.ToString(CultureInfo.InvariantCulture);
             _pending = false;
         }

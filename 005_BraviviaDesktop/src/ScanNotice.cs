@@ -57,10 +57,10 @@ internal static class WarningSound
         writer.Write("data"u8);writer.Write(13230);
         // 6615 samples at 22050 Hz give 0.3 s: a first tone until 0.12 s, silence until 0.17 s,
         // then a second tone restarting its phase.
-        for(int i=0;i<6615;i++){double t=i/22050.0;double b=t<.12?t:t-.17;
-            double s=t<.12?(740.0):(554.0);
-            double envelope=t<.12||t>=.17?Math.Sin(Math.PI*2*s*b)*.25*Math.Min(1,b*150)*Math.Exp(-b*14):0;
-            writer.Write((short)(envelope*32767));}
+        for(int i=0;i<6615;i++){double t=i/22050.0;double toneTime=t<.12?t:t-.17;
+            double pitch=t<.12?(740.0):(554.0);
+            double sample=t<.12||t>=.17?Math.Sin(Math.PI*2*pitch*toneTime)*.25*Math.Min(1,toneTime*150)*Math.Exp(-toneTime*14):0;
+            writer.Write((short)(sample*short.MaxValue));}
         return stream.ToArray();
     }
     internal static void Play()

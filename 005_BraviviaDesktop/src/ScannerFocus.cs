@@ -26,7 +26,7 @@ internal static partial class ScannerFocus
       var now = Keyboard.FocusedElement;
       // Focus is not taken back if the click moved it anywhere other than the box or the data grid
       // that had focus before.
-      if (now != previous && now != (IInputElement)box && (previousGrid is null || Ancestor<DataGrid>(now as DependencyObject) != previousGrid)) return;
+      if (now != previous && now != box && (previousGrid is null || Ancestor<DataGrid>(now as DependencyObject) != previousGrid)) return;
       // Focus is also left alone when it is in another text box or an open drop-down list.
       if (now is TextBox text && text != box) return;
       if (Ancestor<ComboBox>(now as DependencyObject) is { IsDropDownOpen: true }) return;

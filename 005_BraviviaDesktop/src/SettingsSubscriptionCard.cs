@@ -74,8 +74,8 @@ sealed class SettingsSubscriptionCard : Border
             var dateW = Math.Max(180, _dates.ActualWidth); var dateCols = Math.Max(1, (int)Math.Floor(dateW / 200));
             // Example: 650 px gives 3 columns of 650/3 − 10 ≈ 206 px each; under 400 px gives one
             // column, never narrower than 170 px.
-            foreach (var input in _dates.Children.OfType<FrameworkElement>())
-                input.Width = Math.Max(170, dateW / dateCols - 10);
+            foreach (var date in _dates.Children.OfType<FrameworkElement>())
+                date.Width = Math.Max(170, dateW / dateCols - 10);
         };
         _expiryTimer.Tick += delegate { Render(); };
         Render();

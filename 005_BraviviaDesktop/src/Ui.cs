@@ -28,14 +28,14 @@ internal static partial class Ui
         || (CurrencyRates.TryGetValue(from, out var a) && a > 0 && CurrencyRates.TryGetValue(to, out var b) && b > 0);
     public static string SecondaryFor(string basis)
     {
-        var view = ViewCurrency(basis);
+        var viewCurrency = ViewCurrency(basis);
         // When a display currency other than the basis is chosen, the basis itself becomes the
         // secondary amount. Otherwise the configured secondary currency is used, or the other
         // member of the USD and LBP pair.
-        var other = view != basis ? basis : SecondaryCurrency ?? (basis == "USD" ? "LBP" : "USD");
+        var other = viewCurrency != basis ? basis : SecondaryCurrency ?? (basis == "USD" ? "LBP" : "USD");
         // Null means no secondary line, either because it would repeat the main currency or
         // because no rate exists.
-        return other != view && CanExchange(basis, other) ? other : null;
+        return other != viewCurrency && CanExchange(basis, other) ? other : null;
     }
     public static string ViewCurrency(string basis) => DisplayCurrency ?? basis;
     public static System.Windows.Controls.TextBlock Text(string text, double size = 15, bool bold = false) => new LocalizedTextBlock
@@ -121,10 +121,10 @@ internal static partial class Ui
         p.Children.Add(Text(Amount(amount, basis), size, true));
         if (SecondaryFor(basis) != null)
         {
-            var sec = Text(SecondaryAmount(amount, basis), 12);
-            sec.Foreground = Muted;
-            System.Windows.Automation.AutomationProperties.SetAutomationId(sec, "SecondaryAmount");
-            p.Children.Add(sec);
+            var secondary = Text(SecondaryAmount(amount, basis), 12);
+            secondary.Foreground = Muted;
+            System.Windows.Automation.AutomationProperties.SetAutomationId(secondary, "SecondaryAmount");
+            p.Children.Add(secondary);
         }
         return p;
     }
@@ -173,12 +173,12 @@ internal static partial class Ui
         // currency at 0.5 come to 10 × 2 / 0.5 = 40.
         return amount * fromRate / toRate;
     }
-    public static long Minor(string s, string c)
+    public static long Minor(string text, string currency)
     {
-        var major = Bravivia.Core.Money.Parse(s);
+        var major = Bravivia.Core.Money.Parse(text);
         // Same precision rule as ToBase, so the minor-unit conversion below is exact.
-        if (decimal.Round(major, Bravivia.Core.CurrencyCatalog.Get(c).MinorDigits) != major) throw new Bravivia.Core.BusinessException("المبلغ يحتوي على منازل عشرية أكثر مما تسمح به العملة.");
-        var v = Bravivia.Core.Money.Minor(major, c); // integer arithmetic from here on
+        if (decimal.Round(major, Bravivia.Core.CurrencyCatalog.Get(currency).MinorDigits) != major) throw new Bravivia.Core.BusinessException("المبلغ يحتوي على منازل عشرية أكثر مما تسمح به العملة.");
+        var v = Bravivia.Core.Money.Minor(major, currency); // integer arithmetic from here on
         // The value is checked after conversion so that out-of-range amounts raise an error before
         // they reach the caller.
         Bravivia.Core.Money.Valid(v);
@@ -222,7 +222,7 @@ internal static partial class Ui
     };
     public static System.Data.DataTable Display(System.Data.DataTable source, string currency, params string[] moneyColumns)
     {
-        var view = ViewCurrency(currency);
+        var viewCurrency = ViewCurrency(currency);
         var visible = VisibleColumns(source).ToArray();
         var result = new System.Data.DataTable();
         foreach (System.Data.DataColumn column in visible)
@@ -231,7 +231,7 @@ internal static partial class Ui
             // shown for nulls.
             var c = result.Columns.Add(column.ColumnName, moneyColumns.Contains(column.ColumnName) ? typeof(string) : column.DataType);
             c.Caption = column.Caption;
-            if (moneyColumns.Contains(column.ColumnName)) SetMoneyHeader(c, view);
+            if (moneyColumns.Contains(column.ColumnName)) SetMoneyHeader(c, viewCurrency);
             else if (column.ExtendedProperties["Bravivia.DisplayCurrency"] is string sourceCurrency) SetMoneyHeader(c, sourceCurrency);
         }
         foreach (System.Data.DataRow row in source.Rows)
@@ -240,7 +240,7 @@ internal static partial class Ui
             foreach (System.Data.DataColumn column in visible)
                 target[column.ColumnName] = !moneyColumns.Contains(column.ColumnName) ? row[column]
                     : row[column] is System.DBNull ? "—"
-                    : Exchange(Bravivia.Core.Money.Major(Convert.ToInt64(row[column], System.Globalization.CultureInfo.InvariantCulture), currency), currency, view).ToString(NumberFormat(view), System.Globalization.CultureInfo.InvariantCulture);
+                    : Exchange(Bravivia.Core.Money.Major(Convert.ToInt64(row[column], System.Globalization.CultureInfo.InvariantCulture), currency), currency, viewCurrency).ToString(NumberFormat(viewCurrency), System.Globalization.CultureInfo.InvariantCulture);
             result.Rows.Add(target);
         }
         // A money sort must walk the stored minor units, not the formatted
